@@ -1,0 +1,10 @@
+namespace FENDANIA.PrivilegedOperations;
+
+/// <summary>
+/// Zero is the default, so an unset mode only requests a close.
+/// </summary>
+public enum ElevatedProcessStopMode
+{
+    CloseOnly = 0,
+    CloseThenKill = 1,
+}

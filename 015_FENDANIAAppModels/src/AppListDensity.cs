@@ -1,0 +1,11 @@
+namespace FENDANIA.App.Models
+{
+    /// <summary>
+    /// The density of the app list layout.
+    /// </summary>
+    public enum AppListDensity
+    {
+        Comfortable,
+        Compact
+    }
+}

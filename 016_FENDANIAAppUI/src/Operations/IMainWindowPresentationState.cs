@@ -1,0 +1,6 @@
+namespace FENDANIA.App.UI.Operations;
+
+public interface IMainWindowPresentationState
+{
+    bool IsVisibleToUser { get; }
+}

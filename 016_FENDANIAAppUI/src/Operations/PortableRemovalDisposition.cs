@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Operations;
+
+public enum PortableRemovalDisposition
+{
+    Permanent,
+
+    RecycleBin
+}

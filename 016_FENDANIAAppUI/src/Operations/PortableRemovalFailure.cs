@@ -1,0 +1,12 @@
+namespace FENDANIA.App.UI.Operations;
+
+public enum PortableRemovalFailure
+{
+    None,
+
+    ExecutableNotFound,
+
+    ExecutableRemovalFailed,
+
+    InstallFolderRemovalFailed
+}

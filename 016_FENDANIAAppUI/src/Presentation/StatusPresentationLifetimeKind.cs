@@ -1,0 +1,7 @@
+namespace FENDANIA.App.UI.Presentation;
+
+public enum StatusPresentationLifetimeKind
+{
+    UntilReplaced,
+    Timed
+}

@@ -1,0 +1,10 @@
+namespace FENDANIA.App.UI.Presentation;
+
+public enum StatusPresentationTone
+{
+    Neutral,
+    Information,
+    Warning,
+    Error,
+    Critical
+}

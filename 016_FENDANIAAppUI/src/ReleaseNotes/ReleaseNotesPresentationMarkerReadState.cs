@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.ReleaseNotes;
+
+public enum ReleaseNotesPresentationMarkerReadState
+{
+    Missing,
+    Valid,
+    Malformed
+}

@@ -1,0 +1,7 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum AppPackageApplyKind
+{
+    Installer,
+    Portable
+}

@@ -1,0 +1,9 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum AppPackageApplyResult
+{
+    Completed,
+    Failed,
+    InstallerCancelled,
+    UserCancelled
+}

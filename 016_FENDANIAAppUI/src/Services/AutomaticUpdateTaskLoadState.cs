@@ -1,0 +1,10 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum AutomaticUpdateTaskLoadState
+{
+    NotFound,
+
+    Loaded,
+
+    Unavailable
+}

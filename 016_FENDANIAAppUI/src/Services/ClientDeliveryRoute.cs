@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum ClientDeliveryRoute
+{
+    Direct,
+
+    BackendStream
+}

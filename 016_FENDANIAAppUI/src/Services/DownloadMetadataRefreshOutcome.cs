@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Services;
+
+internal enum DownloadMetadataRefreshOutcome
+{
+    Refreshed,
+
+    Unavailable
+}

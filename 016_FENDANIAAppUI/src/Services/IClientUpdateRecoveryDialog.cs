@@ -1,0 +1,7 @@
+namespace FENDANIA.App.UI.Services;
+
+public interface IClientUpdateRecoveryDialog
+{
+    Task<ClientUpdateRecoveryChoice> ShowAsync(
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+using FENDANIA.PrivilegedOperations;
+
+namespace FENDANIA.App.UI.Services;
+
+public interface IPrivilegedHostAvailabilityService
+{
+    PrivilegedHostAvailabilityResult Evaluate();
+}

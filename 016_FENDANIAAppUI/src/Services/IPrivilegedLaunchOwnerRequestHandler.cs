@@ -1,0 +1,7 @@
+namespace FENDANIA.App.UI.Services;
+
+public interface IPrivilegedLaunchOwnerRequestHandler
+{
+    PrivilegedLaunchOwnerHandlingResult Handle(
+        string message);
+}

@@ -1,0 +1,6 @@
+namespace FENDANIA.App.UI.Services;
+
+public interface IScheduledAutomaticUpdateAdmission
+{
+    bool Allows(ScheduledUpdateSelection selection);
+}

@@ -1,0 +1,6 @@
+namespace FENDANIA.App.UI.Services;
+
+public interface ISystemClock
+{
+    DateTimeOffset UtcNow { get; }
+}

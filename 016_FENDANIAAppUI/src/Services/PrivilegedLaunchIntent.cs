@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum PrivilegedLaunchIntent
+{
+    Manual,
+
+    Background
+}

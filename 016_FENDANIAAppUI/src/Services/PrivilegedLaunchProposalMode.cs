@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Services;
+
+public enum PrivilegedLaunchProposalMode
+{
+    Reuse,
+
+    Transfer
+}

@@ -1,0 +1,11 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsCategory
+{
+    AppearanceAndLanguage,
+    DownloadsAndInstallation,
+    AppListsAndSources,
+    UpdatesAndAutomation,
+    System,
+    DataAndDiagnostics
+}

@@ -1,0 +1,14 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsEffectId
+{
+    ThemeAndColorMode,
+    UiLanguage,
+    AppListPresentation,
+    DownloadAndInstallation,
+    Logging,
+    StartupRegistration,
+    AutomaticUpdateTaskRegistration,
+    WindowsIntegration,
+    PersistedSettingsIntegration
+}

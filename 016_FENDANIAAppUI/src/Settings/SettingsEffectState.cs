@@ -1,0 +1,10 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsEffectState
+{
+    NotRequired,
+    Applying,
+    Applied,
+    Cancelled,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsFailureOrigin
+{
+    ExpectedEnvironment,
+    ProductInvariant
+}

@@ -1,0 +1,9 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsSaveState
+{
+    Idle,
+    Saving,
+    Saved,
+    Failed
+}

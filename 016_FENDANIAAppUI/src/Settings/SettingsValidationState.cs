@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.Settings;
+
+public enum SettingsValidationState
+{
+    NotValidated,
+    Valid,
+    Invalid
+}

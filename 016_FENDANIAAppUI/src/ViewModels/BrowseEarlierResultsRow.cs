@@ -1,0 +1,40 @@
+using ZalnoRia.Core.Common.IO;
+using FENDANIA.App.Models;
+using FENDANIA.Models.Shared;
+
+namespace FENDANIA.App.UI.ViewModels;
+
+/// <summary>
+/// A synthetic row that stands for earlier results that have not been displayed yet.
+/// </summary>
+public sealed class BrowseEarlierResultsRow : SWPackageViewModel
+{
+    private bool _isLoading;
+    private bool _hasFailed;
+
+    /// <summary>Initialises a non-activating synthetic row.</summary>
+    public BrowseEarlierResultsRow(SettingsModel settings, ArchitectureCapabilities capabilities)
+        : base(
+            settings,
+            PackageArchitecturePolicy.ToPlatform(capabilities.Host),
+            applicationId: 0,
+            capabilities)
+    {
+    }
+
+    /// <summary>Indicates that the exact prior page is being fetched.</summary>
+    public bool IsLoading
+    {
+        get => _isLoading;
+        // SetProperty raises change notification only when the value differs, so repeated sets
+        // cause no extra UI updates.
+        set => SetProperty(ref _isLoading, value);
+    }
+
+    /// <summary>Indicates that retrieval of the exact prior page failed.</summary>
+    public bool HasFailed
+    {
+        get => _hasFailed;
+        set => SetProperty(ref _hasFailed, value);
+    }
+}

@@ -1,0 +1,8 @@
+namespace FENDANIA.App.UI.ViewModels;
+
+public enum BrowseImportSelectionChoice
+{
+    Cancel,
+    KeepSelected,
+    DiscardSelected
+}

@@ -1,0 +1,10 @@
+namespace FENDANIA.App.UI.ViewModels;
+
+public enum ClientUpdatePresentationState
+{
+    Unavailable,
+
+    Available,
+
+    Applying
+}

@@ -1,0 +1,397 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using ZalnoRia.Core;
+using ZalnoRia.Core.WPF.Helpers;
+using ZalnoRia.Core.WPF.Localization;
+using ZalnoRia.InstalledApps.Models;
+using CommunityToolkit.Mvvm.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using FENDANIA.App.Models;
+using FENDANIA.App.UI.Diagnostics;
+using FENDANIA.App.UI.Logging;
+using FENDANIA.App.UI.Operations;
+using FENDANIA.App.UI.Presentation;
+using FENDANIA.App.UI.Services;
+using FENDANIA.App.Web;
+using FENDANIA.App.Web.Security;
+using FENDANIA.Models.Shared;
+using FENDANIA.PrivilegedOperations;
+using WPApp = System.Windows.Application;
+namespace FENDANIA.App.UI.ViewModels;
+
+/// <summary>
+/// Shared view-model used by pages where every item is an update candidate.
+/// </summary>
+/// <typeparam name="TItem">The current-version evidence exposed by updatable rows.</typeparam>
+public abstract partial class UpdateAppsViewModelBase<TItem> :
+    SWAppsViewModelBase<TItem>,
+    IUpdateAppsViewModelBase<TItem>,
+    IAutomaticUpdateRunTarget,
+    IUpdateAppsNameOrderViewModel
+    where TItem : class, IUpdateSWInstallerViewModel, IAppRowViewModel
+{
+    /// <summary>
+    /// Updates the given applications.
+    /// </summary>
+    /// <param name="appsToUpdate">The applications to update.</param>
+    /// <param name="silent">Whether user interface notifications should be suppressed.</param>
+    /// <param name="autoApplyAllUpdates">Whether the automatic-update runner already owns the apply sweep.</param>
+    /// <param name="session">The foreground operation session that defines the intent, if any.</param>
+    /// <param name="ct">Cancels the work cooperatively.</param>
+    /// <param name="automatic">The automatic update batch this run belongs to, if any.</param>
+    /// <returns>The number of updated applications.</returns>
+    public async Task<int> UpdateAppsAsync(
+        List<TItem> appsToUpdate,
+        bool silent = false,
+        bool autoApplyAllUpdates = false,
+        ForegroundOperationSession? session = null,
+        CancellationToken ct = default,
+        AutomaticUpdateBatch? automatic = null)
+    {
+        IsApplyingUpdates = true;
+        // An explicit foreground session decides by its intent whether downloads are installed;
+        // the InstallAfterDownload setting applies only when no session is given.
+        var installAfterDownload = session is not null
+            ? session.Definition.Intent == ForegroundOperationIntent.Update
+            : Settings.InstallAfterDownload;
+        var orgWindowsState = WindowState.Normal;
+        // When the automatic-update runner owns the apply sweep, the window is never collapsed
+        // here, and the finally block likewise skips restoring it.
+        if (!autoApplyAllUpdates)
+        {
+            WpfHelper.Invoke(() =>
+            {
+                WindowInteraction.CollapseWindow();
+
+                var currentWin = WPApp.Current.MainWindow;
+                if (currentWin is not null)
+                {
+                    // The window state seen here is saved so the finally block can put it back
+                    // after the run.
+                    orgWindowsState = currentWin.WindowState;
+                    currentWin.WindowState = WindowState.Normal;
+                    currentWin.WindowState = orgWindowsState;
+                }
+            }, DispatcherPriority.Normal);
+        }
+        var processedCount = 0;
+        var updatedCount = 0;
+
+        // An update operation is begun on every target row before any work starts. Each of these
+        // sessions is disposed in the finally block, whatever the outcome.
+        var updateSessionsByApp = appsToUpdate.ToDictionary(
+            app => app,
+            app => app.SWStatus.BeginOperation(AppOperationKind.Update));
+        // Rows sharing a PackageUid form one work item. For example, three rows where two share a
+        // uid give two pipeline items.
+        var groupedApps = appsToUpdate
+            .GroupBy(x => x.SoftwareInstaller.PackageUid)
+            .ToList();
+        var groupedOtherMatchedApps = Apps
+            .Where(x => !appsToUpdate.Contains(x) && CouldShareUpdateIdentity(x, appsToUpdate))
+            .GroupBy(x => x.SoftwareInstaller.PackageUid)
+            .ToList();
+        var pipelineItems = groupedApps.Select(group => new UpdateBatchWorkItem(group)).ToList();
+        AdministratorAccessResolution? updateAdministratorAccess = null;
+        Task<AdministratorAccessResolution?>? updateAdministratorAccessTask = null;
+        Task? restorePointTask = null;
+        try
+        {
+            // Every target shows WaitingToDownload before the pipeline starts, so rows queued
+            // behind the first batch do not look idle.
+            foreach (var app in appsToUpdate)
+                app.SWStatus.SetStatus(SWPackageStatus.WaitingToDownload, Loc.Get("Status.WaitingToDownload"));
+
+            if (Settings.AutoSortAppsByUpdates)
+            {
+                OnAutomaticOperationStatusSort(DispatcherPriority.Normal);
+            }
+
+            // A null final stage means batches are only downloaded, never installed.
+            var finalStages = installAfterDownload
+                ? new Func<UpdateBatchWorkItem, CancellationToken, Task<AppBatchStageResult>>(InstallUpdateBatchAsync)
+                : null;
+            var updatePipeline = AppBatchPipeline.ExecuteAsync(
+                pipelineItems,
+                DownloadUpdateBatchAsync,
+                finalStages,
+                (processed, result) =>
+                {
+                    // The count is of rows, not batches. A completed batch of two rows adds 2.
+                    if (result.IsCompleted)
+                        updatedCount += processed.Items.Count;
+                },
+                ct,
+                workItem =>
+                {
+                    // On cancellation, only rows still in progress are relabelled. Rows already
+                    // finished keep their result text.
+                    foreach (var app in workItem.Items.Where(item => item.SWStatus.IsOperationInProgress()))
+                        app.SWStatus.StatusText = Loc.Get("Status.Cancelling");
+                },
+                kind => session?.Cancel(kind));
+            await updatePipeline;
+            return updatedCount;
+        }
+        finally
+        {
+            if (updateAdministratorAccess?.HostLifetime == PrivilegedHostLifetime.BatchOperation)
+            {
+                await ReleaseUpdateAdministratorBatchAsync();
+            }
+
+            // Work items are disposed before rows are finalised, whether the pipeline completed,
+            // threw or was cancelled.
+            foreach (var item in pipelineItems)
+                item.Dispose();
+
+            // Targets whose row still claims an in-progress operation here were not covered by any
+            // result path; complete each one instead of leaving the row stuck.
+            foreach (var (app, appSession) in updateSessionsByApp)
+            {
+                if (app.SWStatus.IsOperationInProgress())
+                {
+                    // The token decides the label. A row left in progress counts as Cancelled when
+                    // cancellation was requested, and as Failed otherwise.
+                    FinishRowOperation(
+                        app,
+                        ct.IsCancellationRequested ? AppOperationState.Cancelled : AppOperationState.Failed,
+                        Loc.Get(ct.IsCancellationRequested ? "Status.Cancelled" : "Status.UpdateNotCompleted"));
+                    OnAppBecameIdle(app);
+                }
+                appSession.Dispose();
+            }
+
+            // Local state is saved only when at least one row updated; a run with no successes
+            // writes nothing.
+            if (updatedCount > 0)
+            {
+                await SaveAppsLocalAsync();
+            }
+            // The flag is cleared only after rows are finalised and state is saved, so observers
+            // never see the run as finished while cleanup is still going on.
+            IsApplyingUpdates = false;
+            NotifyUpdateAvailabilityChanged();
+            if (!autoApplyAllUpdates)
+            {
+                WpfHelper.Invoke(() =>
+                {
+                    WindowInteraction.RestoreWindow();
+                    // The window state saved before the run is reapplied.
+                    WPApp.Current.MainWindow!.WindowState = orgWindowsState;
+                    WindowInteraction.CenterAndActivate(WPApp.Current.MainWindow!);
+                }, DispatcherPriority.Normal);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Queries remote update results for applications.
+    /// </summary>
+    /// <param name="apps">The applications to query.</param>
+    /// <param name="ct">A cancellation token.</param>
+    /// <returns>The update check result, or <see langword="null"/> when there is nothing to query.</returns>
+    protected async Task<SWUpdateCheckResult?> GetUpdatesResultAsync(
+        List<TItem> apps,
+        CancellationToken ct = default)
+    {
+        using var stopWatch = new StopClock("Executing GetUpdatesResultAsync", Logger, false);
+        ct.ThrowIfCancellationRequested();
+        // An empty list returns null before any request is mapped or sent.
+        if (apps.Count == 0)
+            return null;
+
+        // The portable flag is taken from the first row only and applied to the whole request, so
+        // callers pass lists whose rows agree on it.
+        var portable = apps.First().IsPortable;
+        return await GetUpdatesResultAsync(AppSoftwareRequestMapper.MapToAppSoftwareRequests(apps), portable, ct);
+    }
+
+    /// <summary>
+    /// Opens the application-submission flow for an application.
+    /// </summary>
+    /// <param name="appViewModel">The application to submit.</param>
+    /// <returns>A task that completes after the submission flow was opened or failed.</returns>
+    public async Task SubmitAppAsync(TItem? appViewModel)
+    {
+        if (appViewModel is null)
+            return;
+
+        try
+        {
+            var packageType = appViewModel.GetPackageType();
+            var request = new SubmitAppRequest(
+                appViewModel.AppName,
+                appViewModel.AppDisplayName,
+                appViewModel.DisplayVersion,
+                appViewModel.Publisher,
+                (InstallPlatformType)appViewModel.Platform,
+                appViewModel.Language,
+                packageType,
+                appViewModel.IsCurrentUser,
+                appViewModel.InstallLocation,
+                appViewModel.InstallExecutable);
+            var softwareClient = Ioc.Default.GetRequiredService<ISoftwareClient>();
+            var response = await softwareClient.PostSubmitAppRedirectAsync(request);
+            // A null response ends the flow with no URL opened and no status shown.
+            if (response is null)
+                return;
+
+            response.OpenUrl.OpenUrl();
+        }
+        catch (SignInNotCompletedException ex)
+        {
+            // The same occurrence id goes to the status bar and to the log entry, so the two can
+            // be matched.
+            var occurrence = FailureOccurrence.For(ex);
+            PublishStatus(
+                StatusFieldChange.Set(Loc.Get("Apps.SubmitSignInNotCompleted")),
+                StatusFieldChange.Preserve,
+                StatusPresentationTone.Warning,
+                default,
+                default,
+                occurrence.Id,
+                null);
+            OccurrenceLogger.TryLogOccurrence(
+                Logger,
+                occurrence,
+                LogLevel.Warning,
+                QuickInstallerEventIds.FeedbackSubmission,
+                ex,
+                "Sign-in was not completed, so the application was not submitted. Application={Application}.",
+                appViewModel.AppDisplayName);
+        }
+        catch (Exception ex)
+        {
+            var occurrence = FailureOccurrence.For(ex);
+            PublishStatus(
+                StatusFieldChange.Set(Loc.Get("Common.ErrorOccured")),
+                StatusFieldChange.Preserve,
+                StatusPresentationTone.Error,
+                default,
+                default,
+                occurrence.Id,
+                null);
+            OccurrenceLogger.TryLogOccurrence(
+                Logger,
+                occurrence,
+                LogLevel.Error,
+                QuickInstallerEventIds.FeedbackSubmission,
+                ex,
+                "Opening the application-submission flow failed. Application={Application}.",
+                appViewModel.AppDisplayName);
+        }
+    }
+
+    /// <summary>
+    /// Runs a targeted update check over the given applications.
+    /// </summary>
+    /// <param name="apps">The applications to re-check.</param>
+    /// <param name="reason">The reason for the refresh.</param>
+    /// <param name="ct">Cancels the work cooperatively.</param>
+    /// <returns>A task that completes after the targeted check ends.</returns>
+    public async Task RefreshTargetedUpdatesAsync(
+        IEnumerable<TItem> apps,
+        UpdateRefreshReason reason,
+        CancellationToken ct)
+    {
+        // Duplicates by AppKey are dropped and the first row for each key is kept, so no app is
+        // checked twice in one pass.
+        var distinctApps = apps.DistinctBy(app => app.AppKey).ToList();
+        var directCandidates = distinctApps.Where(IsEligibleForUpdateCheck).ToList();
+        // A check is required when a row carries a forced local check, when a row has a stale
+        // verdict, or when the user asked for one.
+        var refreshRequired = HasForcedObservedLocalCheck(directCandidates) ||
+            directCandidates.Any(app => app.SWStatus.IsUpdateVerdictStale) ||
+            reason == UpdateRefreshReason.UserRequested;
+        // Before any full update check has run, and with nothing forcing one, pending silent
+        // outcomes are committed without catalogue data and no targeted check is made.
+        if (!HasUpdatesBeenChecked && !refreshRequired)
+        {
+            CommitPendingSilentOutcomesWithoutCatalog(directCandidates);
+            return;
+        }
+
+        try
+        {
+            await _targetedUpdateChecks.RunTargetedCheckAsync(
+                directCandidates,
+                HasUpdatesBeenChecked || refreshRequired,
+                reason,
+                ct);
+        }
+        finally
+        {
+            // Forced local checks are completed even when the targeted check throws or is
+            // cancelled, so the flags do not stay set for the next refresh.
+            CompleteForcedObservedLocalChecks(directCandidates);
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task RefreshUpdatablesAfterObservedVersionChangeAsync(TItem? app, UpdateRefreshReason reason)
+    {
+        if (app is null)
+            return;
+
+        try
+        {
+            // Re-enrichment is queued until idle, and it bypasses the eligibility test applied to
+            // the other reasons.
+            if (reason == UpdateRefreshReason.TargetedReenrichment)
+            {
+                await _targetedUpdateChecks.RunPendingWhenIdleAsync(
+                    app,
+                    HasUpdatesBeenChecked,
+                    ReenrichTargetedUpdateCandidateAsync,
+                    CancellationToken.None);
+                return;
+            }
+
+            if (!IsEligibleForUpdateCheck(app))
+                return;
+
+            // An observed local version change may widen the set beyond the one row, because
+            // marking it returns every affected row.
+            var changedApps = reason != UpdateRefreshReason.ObservedLocalVersionChange
+                ? new List<TItem> { app }
+                : MarkObservedLocalVersionChange(new ObservedLocalVersionChange<TItem>(app));
+            var refreshRequired = HasForcedObservedLocalCheck(changedApps) ||
+                changedApps.Any(row => row.SWStatus.IsUpdateVerdictStale);
+
+            try
+            {
+                await _targetedUpdateChecks.RunTargetedCheckAsync(
+                    changedApps,
+                    HasUpdatesBeenChecked || refreshRequired,
+                    reason,
+                    CancellationToken.None);
+            }
+            finally
+            {
+                CompleteForcedObservedLocalChecks(changedApps);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            OccurrenceLogger.TryLogOccurrence(
+                Logger,
+                FailureOccurrence.For(ex),
+                LogLevel.Error,
+                QuickInstallerEventIds.BackgroundReconciliation,
+                ex,
+                "Targeted application update reconciliation failed. Application={Application}; Reason={Reason}.",
+                app.AppDisplayName,
+                reason);
+        }
+    }
+}

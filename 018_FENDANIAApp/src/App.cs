@@ -1,0 +1,387 @@
+using System.Configuration;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Windows;
+using ZalnoRia.Core.Windows.Configuration;
+using Microsoft.Extensions.Logging;
+using FENDANIA.App.Properties;
+using FENDANIA.App.UI;
+using FENDANIA.App.UI.Logging;
+using FENDANIA.App.UI.Services;
+using FENDANIA.App.UI.ViewModels;
+using Application = System.Windows.Application;
+
+namespace FENDANIA.App;
+
+public sealed partial class App : Application, IDisposable
+{
+    #region props
+
+    /// <summary>
+    /// Guards the dispatcher handler so only the first unhandled exception is reported. Later ones
+    /// are marked handled and ignored.
+    /// </summary>
+    private static readonly object LockObject = new();
+    private static bool _handlesException = false;
+    private static ViewModelLocator? _vmLocator;
+    private static Microsoft.Extensions.Logging.ILogger<App>? _logger;
+
+    /// <summary>
+    /// Built lazily and null if creation fails, so every caller uses ?. on it. OnStartup clears it
+    /// so it is rebuilt from the settings logger factory.
+    /// </summary>
+    public static Microsoft.Extensions.Logging.ILogger<App>? Logger =>
+        _logger ??= GetAppLogger();
+
+    /// <summary>
+    /// Uses the settings view model's factory once the locator exists, otherwise the LogHelper
+    /// factory.
+    /// </summary>
+    private static Microsoft.Extensions.Logging.ILogger<App>? GetAppLogger()
+    {
+        try
+        {
+            if (_vmLocator?.SettingsVM is not null)
+            {
+                return _vmLocator?.SettingsVM.LoggerFactory
+                    .CreateLogger<App>();
+            }
+
+            return LogHelper.LoggerFactory
+                .CreateLogger<App>();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    private static FENDANIA.App.Models.SettingsModel? _settings;
+
+    /// <summary>
+    /// Cached on the first non-null read. Until the locator is set it stays null and is looked up
+    /// again.
+    /// </summary>
+    public static FENDANIA.App.Models.SettingsModel? Settings =>
+        _settings ??= _vmLocator?.SettingsVM?.Settings;
+
+    public static bool IsAppShutdownStarted { get; set; }
+    private const string LOCATOR = "Locator";
+
+    private readonly SingleProgramInstance? _instance;
+    private bool _startMinimized;
+    private readonly bool _isInstallUpdates;
+    private Views.SplashWindow? _splash;
+    private Views.MainWindow? _mainWindow;
+    #endregion props
+
+    #region constructors
+
+    public App()
+    {
+        try
+        {
+            Current.DispatcherUnhandledException += OnDispatcherUnhandledException;
+            DispatcherUnhandledException += OnDispatcherUnhandledException;
+
+            AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
+            {
+                if (args.ExceptionObject is Exception e)
+                {
+                    ShowCriticalAppError(e);
+                }
+            };
+
+            Logger?.LogInformation("App init");
+
+            Syncfusion.Licensing.SyncfusionLicenseProvider.RegisterLicense(
+                "YOUR-SYNCFUSION-LICENSE-KEY");
+
+            // Shutdown only queues the exit, so the task folder is still deleted below. Returning
+            // here skips the single-instance check and the splash.
+            if (AppStartupInfo.ArgumentsDictionary.ContainsKey("UNINSTALL"))
+            {
+                TraceConfiguration.Register(); //Trace debug messages
+                Logger?.LogInformation("App /UNINSTALL");
+                MainViewModel.SkipSaveSettings = true;
+                Current.Shutdown();
+
+                //Delete existing tasks on uninstall
+                try
+                {
+                    ApplicationTask.DeleteAppTaskFolder();
+                    Logger?.LogInformation("/UNINSTALL: App tasks deleted");
+                }
+                catch (Exception e)
+                {
+                    ShowCriticalAppError(e);
+                }
+
+                return;
+            }
+
+            // Read before the instance check because a second copy uses it to choose between
+            // forwarding arguments and asking the running copy to show itself.
+            _isInstallUpdates = AppStartupInfo.ArgumentsDictionary.ContainsKey("UPDATE");
+            _instance = new ZalnoRia.Core.Windows.Configuration.SingleProgramInstance(true);
+            // Waits 5 * 1000 = 5000 ms.
+            _instance.WaitForSingleInstance(5 * 1000);
+            if (!_instance.IsSingleInstance)
+            {
+                Logger?.LogInformation("Another app instance is running.");
+                // Makes OnStartup and OnExit return early, so this copy never shows a window or
+                // saves settings over those of the running copy.
+                IsAppShutdownStarted = true;
+                MainViewModel.SkipSaveSettings = true;
+
+                var msgWindow = ZalnoRia.Core.Windows.Interop.SafeUser32Api.FindWindow(null, "QIMessageWindow");
+                if (msgWindow != IntPtr.Zero)
+                {
+                    if (_isInstallUpdates)
+                    {
+                        // The running copy receives all arguments as one space-separated text
+                        // message.
+                        var message = string.Join(" ", AppStartupInfo.Arguments);
+                        Logger?.LogInformation("Sending message to app instance.");
+                        ZalnoRia.Core.Windows.Messaging.Messaging.SendText(message, msgWindow);
+                    }
+                    else
+                    {
+                        ZalnoRia.Core.Windows.Messaging.Messaging.SendMessage(msgWindow, 1025);
+                    }
+                }
+                else
+                {
+                    ZalnoRia.Core.WPF.MessageBoxExtensions.ShowErrorBox(
+                        "Could not find QI Message Window", null);
+                }
+
+                Logger?.LogInformation("Existing App instance running, shutting down...");
+                Current.Shutdown();
+                return;
+            }
+
+            try
+            {
+                var noSplash = new SettingService().GetUserSetting("NoSplash", false);
+                // No splash when it is turned off, on a minimized start, or on an update run.
+                if (!noSplash && !AppStartupInfo.ArgumentsDictionary.ContainsKey("MINIMIZED") && !_isInstallUpdates)
+                {
+                    _splash = Views.SplashWindow.Show(@"Resources\Splash-Loading.png", false);
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e.ToString());
+                Logger?.LogError(e, "Error showing splash screen");
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            //Cancelled or closing
+        }
+        catch (Exception e)
+        {
+            Trace.WriteLine(e.ToString());
+            ShowCriticalAppError(e);
+            Current?.Shutdown();
+        }
+    }
+
+    #endregion
+
+    #region error handling
+
+    /// <summary>
+    /// NotImplementedException exits with code -1 without logging or a dialog. Once shutdown has
+    /// started, errors are only logged: no server report and no message box.
+    /// </summary>
+    public static void ShowCriticalAppError(Exception e)
+    {
+        try
+        {
+            switch (e)
+            {
+                case NotImplementedException:
+                    Current?.Shutdown(-1);
+                    return;
+            }
+
+            // Reports the innermost exception's message but keeps it as the inner exception.
+            var exception = e?.GetMostInnerException();
+            var botEx = new Exception(
+                $"CRITICAL: An unhandled exception has occurred in the application:\r\n\r\n{exception?.Message}", exception);
+            Logger?.LogCritical(botEx, "Critical error in Main");
+            if (IsAppShutdownStarted)
+            {
+                return; //App is constantly shutting down, we're outta here!
+            }
+
+            LogExceptionToServer(botEx);
+            ZalnoRia.Core.WPF.MessageBoxExtensions.ShowErrorMessageBox(botEx);
+        }
+        catch (OperationCanceledException)
+        {
+            //Cancelled or closing
+        }
+        catch (Exception e2)
+        {
+            // A failure while reporting is shown in a fallback error box instead.
+            ZalnoRia.Core.WPF.MessageBoxExtensions.ShowErrorMessageBox(e2, true);
+        }
+    }
+
+    private static void LogExceptionToServer(Exception exception)
+    {
+        _vmLocator?.Main?.LogExceptionToServer(exception);
+    }
+
+    /// <summary>Handler for unhandled exceptions in the application dispatcher.</summary>
+    /// <param name="sender">Object.</param>
+    /// <param name="e">Dispatcher Unhandled Exception event.</param>
+    private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    {
+        lock (LockObject)
+        {
+            // Set before the early returns so WPF never treats a repeated exception as unhandled.
+            e.Handled = true;
+            if (_handlesException)
+            {
+                return;
+            }
+
+            _handlesException = true;
+            // This COM error code is swallowed without logging or shutdown.
+            if (e.Exception is COMException { ErrorCode: -2147221040 })
+            {
+                e.Handled = true;
+                return;
+            }
+
+            if (e.Exception is not NotImplementedException)
+            {
+                Logger?.LogCritical(e.Exception, "Unhandled exception.");
+                ShowCriticalAppError(e.Exception);
+            }
+            else
+            {
+                Logger?.LogCritical(e.Exception, "Unhandled exception.");
+            }
+
+            // IsAppShutdownStarted makes OnExit return early, so settings are not saved after a
+            // crash.
+            IsAppShutdownStarted = true;
+            MainViewModel.SkipSaveSettings = true;
+            Current.Shutdown(-1);
+        }
+    }
+
+    #endregion
+
+    #region event handlers
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        // A second instance has already requested shutdown, so no window is created.
+        if (IsAppShutdownStarted)
+        {
+            return;
+        }
+
+        try
+        {
+            // The locator comes from the "Locator" resource in App.xaml. If it is missing, the
+            // catch below shuts the app down with -1.
+            _vmLocator = TryFindResource(LOCATOR) as ViewModelLocator
+                ?? throw new NotSupportedException("Cannot find ViewModelLocator Locator resource at startup.");
+            _logger = null;
+            Logger?.LogDebug("OnStartup");
+            ZalnoRia.Core.WPF.Helpers.WpfHelper.SetToUseCurrentCulture();
+
+            _startMinimized = AppStartupInfo.ArgumentsDictionary.ContainsKey("MINIMIZED")
+                || _vmLocator.SettingsVM.Settings.AppViewSettings.AppStartNextMinimized;
+            var currentMinToTray = _vmLocator.SettingsVM.Settings.MinimizeToTray;
+            // Forced on while the main window is created and first shown, then restored below.
+            _vmLocator.SettingsVM.Settings.MinimizeToTray = true;
+
+            _mainWindow = new Views.MainWindow();
+            if (_isInstallUpdates || _startMinimized)
+            {
+                _mainWindow.WindowState = WindowState.Minimized;
+            }
+
+            _mainWindow.Show();
+            _splash?.CloseSplashScreen();
+
+            // A minimized next start happens once, then the flag is cleared.
+            _vmLocator.SettingsVM.Settings.AppViewSettings.AppStartNextMinimized = false;
+            _vmLocator.SettingsVM.Settings.MinimizeToTray = currentMinToTray;
+            Logger?.LogDebug("OnStartup completed");
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        catch (Exception ex)
+        {
+            Logger?.LogCritical(ex, "Error in OnStartup");
+            EventLog.WriteEntry("QuickInstaller", ex.ToString(), EventLogEntryType.Error);
+            LogExceptionToServer(ex);
+            IsAppShutdownStarted = true;
+            Current.Shutdown(-1);
+        }
+
+        // Still called after a failed start, but not after cancellation.
+        base.OnStartup(e);
+    }
+
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs? e)
+    {
+        // While PreventExit is set, a Windows logoff or shutdown is cancelled.
+        if (ViewModelLocator.PreventExit && e != null)
+        {
+            e.Cancel = true;
+        }
+
+        base.OnSessionEnding(e);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (IsAppShutdownStarted)
+        {
+            return;
+        }
+
+        // Set first so a repeated exit does not save twice.
+        IsAppShutdownStarted = true;
+        try
+        {
+            Logger?.LogDebug("Exiting application...");
+            var settings = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default
+                .GetRequiredService<SettingsViewModel>();
+            MainViewModel.SkipSaveSettings = true;
+            settings.SaveUserSettings();
+            FENDANIA.App.Properties.Settings.Default.Save();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ee)
+        {
+            System.Diagnostics.Trace.TraceError(ee.ToString());
+            LogExceptionToServer(ee);
+        }
+
+        base.OnExit(e);
+    }
+
+    public void Dispose()
+    {
+        _mainWindow?.Dispose();
+        // Null on the uninstall path, which returns before the instance is created.
+        _instance?.Dispose();
+    }
+
+    #endregion
+}
