@@ -20,7 +20,7 @@ internal sealed record SevenZipEncodedHeader(
     ulong PackPosition,
     ulong PackSize,
     SevenZipHeaderCoder[] Coders,
-    (int InputIndex, int OutputCoder)[] BindPairs,
+    (int InIndex, int OutIndex)[] BindPairs,
     int[] PackedInputs,
     ulong[] OutputSizes,
     bool ContainsAesCoder);

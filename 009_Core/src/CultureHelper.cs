@@ -149,7 +149,7 @@ public static class CultureHelper
     /// </param>
     /// <exception cref="ArgumentOutOfRangeException">$"LCID {lcid} doesn't exist</exception>
     /// <example>GetCultureInfo(1031)</example>
-    public static CultureInfo GetCultureInfo(int lcid, bool throwIfNotExist = false)
+    public static CultureInfo GetCultureInfo(this int lcid, bool throwIfNotExist = false)
     {
         // 0 means "no culture", so the result is null even when throwIfNotExist is set.
         if (lcid == 0)

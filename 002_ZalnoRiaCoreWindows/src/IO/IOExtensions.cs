@@ -60,14 +60,6 @@ public static class IOExtensions
 		return (!string.IsNullOrWhiteSpace(path) && path.IndexOfAny(Path.GetInvalidPathChars()) == -1);
 	}
 
-	public static FileVersionInfo? GetVersionInfo(this string filename)
-	{
-		if (!FileExists(filename, false, "File doesn't exist."))
-			return null;
-
-		return FileVersionInfo.GetVersionInfo(filename);
-	}
-
 	public static string CalculateMD5(this string filename)
 	{
 		using var md5 = System.Security.Cryptography.MD5.Create();
@@ -75,81 +67,5 @@ public static class IOExtensions
 
 		// Hex digits with dashes removed, lowercased: 32 characters for the 16-byte hash.
 		return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-	}
-
-	public static Version? GetFileVersion(this string filename, bool getFullVersion = false, bool productVersion = false)
-	{
-		return GetFileVersion(GetVersionInfo(filename), getFullVersion, productVersion);
-	}
-
-	public static Version? GetFileVersion(this FileVersionInfo? fvi, bool getFullVersion = false, bool productVersion = false)
-	{
-		if (fvi == null)
-			return null;
-
-		string? version;
-
-		if (!productVersion)
-		{
-			if (!string.IsNullOrWhiteSpace(fvi.FileVersion))
-				version = fvi.FileVersion;
-			else
-				version = fvi.ProductVersion;
-		}
-		else
-		{
-			if (!string.IsNullOrWhiteSpace(fvi.ProductVersion))
-				version = fvi.ProductVersion;
-			else
-				version = fvi.FileVersion;
-		}
-
-		if (version != null)
-			version = version.Replace(',', '.').Trim();
-
-		// The parsed string version is kept, and below it is replaced only by a greater version
-		// built from the numeric parts.
-		Version? result = version.ToVersion(getFullVersion);
-		// When productVersion is set, the string version already fills productVer, so the numeric
-		// product parts are read only if that string is blank.
-		string? fileVersion = "", productVer = productVersion ? version : "";
-
-		// If we have a file version, let's use that
-		if (fvi.FileMajorPart != 0 || fvi.FileMinorPart != 0 || fvi.FileBuildPart != 0
-			|| fvi.FilePrivatePart != 0)
-				fileVersion = $"{fvi.FileMajorPart}.{fvi.FileMinorPart}.{fvi.FileBuildPart}.{fvi.FilePrivatePart}";
-
-		// If we have a product version, let's use that
-		if (string.IsNullOrWhiteSpace(productVer))
-		{
-			if (fvi.ProductMajorPart != 0 || fvi.ProductMinorPart != 0 || fvi.ProductBuildPart != 0
-				|| fvi.ProductPrivatePart != 0)
-				productVer = $"{fvi.ProductMajorPart}.{fvi.ProductMinorPart}.{fvi.ProductBuildPart}.{fvi.ProductPrivatePart}";
-		}
-
-		if (!productVersion)
-		{
-			if (!string.IsNullOrEmpty(fileVersion))
-				version = fileVersion;
-			else
-				version = productVer;
-		}
-		else
-		{
-			if (!string.IsNullOrEmpty(productVer))
-				version = productVer;
-			else
-				version = fileVersion;
-		}
-
-		var vers = version.ToVersion(getFullVersion);
-
-		if (result == null && vers != null)
-			result = vers;
-
-		if (vers != null && result != null && vers > result)
-			result = vers;
-
-		return result;
 	}
 }

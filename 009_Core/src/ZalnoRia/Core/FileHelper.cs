@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using static ZalnoRia.Core.Common.IOFileExtensions;
 
 namespace ZalnoRia.Core;
 

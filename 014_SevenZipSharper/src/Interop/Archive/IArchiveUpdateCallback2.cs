@@ -6,7 +6,7 @@ namespace SevenZipSharper.Interop.Archive;
 
 [Guid("23170F69-40C1-278A-0000-000600820000")]
 [GeneratedComInterface(StringMarshalling = StringMarshalling.Utf16)]
-internal partial interface IArchiveUpdateCallback2 : IArchiveUpdateCallback, IProgress
+internal partial interface IArchiveUpdateCallback2 : IArchiveUpdateCallback
 {
 	[PreserveSig]
 	int GetVolumeSize(uint index, nint size);

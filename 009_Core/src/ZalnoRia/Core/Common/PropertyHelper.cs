@@ -4,8 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Text.Json;
 
-using WixToolset.Dtf.WindowsInstaller;
-
 namespace ZalnoRia.Core.Common;
 
 public static class PropertyHelper

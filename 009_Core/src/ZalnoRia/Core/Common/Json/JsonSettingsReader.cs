@@ -84,11 +84,10 @@ namespace ZalnoRia.Core.Common.Json
                 ToCamelCase(type.Name.Replace(_sectionNameSuffix, string.Empty));
             if (!string.IsNullOrEmpty(json))
             {
-                dynamic parsedObjects = JsonSerializer.Deserialize<dynamic>(json, JsonSerializerSettings);
+                var parsedObjects = JsonSerializer.Deserialize<JsonElement>(json, JsonSerializerSettings);
                 // Only the top-level property with exactly this name is looked up; a missing
                 // section yields a new default instance rather than null.
-                var targetJson = parsedObjects[section];
-                if (targetJson == null)
+                if (!parsedObjects.TryGetProperty(section, out var targetJson) || targetJson.ValueKind == JsonValueKind.Null)
                     return Activator.CreateInstance(type);
 
                 // The section is serialized back to text and deserialized again so the same

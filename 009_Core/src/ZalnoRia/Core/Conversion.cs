@@ -1,0 +1,101 @@
+using System.ComponentModel;
+using System.Globalization;
+using System.Diagnostics.CodeAnalysis;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace ZalnoRia.Core;
+
+/// <summary>Converts values, mostly text read from settings and files, to other types.</summary>
+public static class Conversion
+{
+    /// <summary>
+    /// Converts the value to the type (nullable types take their underlying type); text goes
+    /// through the type's converter, other values through IConvertible. Throws when it can't.
+    /// </summary>
+    public static object? GetValue(Type type, object? value, CultureInfo? culture = null)
+    {
+        culture ??= CultureInfo.InvariantCulture;
+        var target = Nullable.GetUnderlyingType(type) ?? type;
+        if (value == null || (value is string s && s.Length == 0 && target != typeof(string)))
+            return type.IsValueType && target == type ? Activator.CreateInstance(type) : null;
+
+        if (target.IsInstanceOfType(value))
+            return value;
+
+        if (target.IsEnum)
+            return value is string text ? Enum.Parse(target, text, true) : Enum.ToObject(target, value);
+
+        if (value is string str)
+            return TypeDescriptor.GetConverter(target).ConvertFromString(null, culture, str);
+
+        return value is IConvertible
+            ? Convert.ChangeType(value, target, culture)
+            : TypeDescriptor.GetConverter(target).ConvertFrom(null, culture, value);
+    }
+
+    /// <summary>The text converted to T, or the default when the text is empty or doesn't convert.</summary>
+    public static T ConvertTo<T>(this string? value, T defaultValue)
+    {
+        if (string.IsNullOrEmpty(value))
+            return defaultValue;
+
+        try
+        {
+            return GetValue(typeof(T), value) is T result ? result : defaultValue;
+        }
+        catch (Exception ex) when (ex is FormatException or ArgumentException or InvalidCastException or OverflowException or NotSupportedException)
+        {
+            return defaultValue;
+        }
+    }
+
+    public static string? ToStringX(this object? value, string? defaultValue = null)
+        => value?.ToString() ?? defaultValue;
+
+    /// <summary>
+    /// The first version found in the text ("Setup 2.5.1" gives 2.5.1; a lone number gives n.0), or
+    /// null. A full version has all four parts, the missing ones set to 0.
+    /// </summary>
+    public static Version? ToVersion(this string? text, bool getFullVersion = false)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+            return null;
+
+        var match = Regex.Match(text, @"\d+(\.\d+){1,3}");
+        if (!match.Success)
+            match = Regex.Match(text.Trim(), @"^\d+$");
+
+        if (!match.Success)
+            return null;
+
+        var parts = match.Value.Split('.');
+        if (parts.Length == 1)
+            parts = [parts[0], "0"];
+
+        if (!Version.TryParse(string.Join('.', parts), out var version))
+            return null;
+
+        return getFullVersion
+            ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0))
+            : version;
+    }
+
+    /// <summary>True when there is no version or every part of it is zero.</summary>
+    public static bool IsEmpty([NotNullWhen(false)] this Version? version)
+        => version == null || (version.Major <= 0 && version.Minor <= 0 && version.Build <= 0 && version.Revision <= 0);
+
+    public static string ToDateAndTimeMillisecString(this DateTime time)
+        => time.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+
+    /// <summary>Seconds since 1970-01-01 UTC.</summary>
+    public static long ToUnixTime(this DateTime time) => new DateTimeOffset(time).ToUnixTimeSeconds();
+
+    /// <summary>The text with accents and other combining marks removed ("Ångström" gives "Angstrom").</summary>
+    public static string RemoveDiacritics(this string text)
+    {
+        var decomposed = text.Normalize(NormalizationForm.FormD);
+        var kept = decomposed.Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark);
+        return new string(kept.ToArray()).Normalize(NormalizationForm.FormC);
+    }
+}

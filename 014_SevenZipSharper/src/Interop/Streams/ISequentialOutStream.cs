@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.Marshalling;
+
+namespace SevenZipSharper.Interop.Streams;
+
+[Guid("23170F69-40C1-278A-0000-000300020000")]
+[GeneratedComInterface(StringMarshalling = StringMarshalling.Utf16)]
+internal partial interface ISequentialOutStream
+{
+	[PreserveSig]
+	int Write([In, MarshalUsing(CountElementName = nameof(size))] byte[] data, uint size, out uint processedSize);
+}
