@@ -138,7 +138,7 @@ public static class InstalledArchitectureClassifier
 
         // Missing parts add nothing to the text. Splitting on non-alphanumerics turns "App (x64)"
         // into "App" and "x64".
-        string[] recognized = TokenSeparator
+        ObservedArchitecture[] recognized = TokenSeparator
             .Split(
                 $"{evidence.DisplayName} {evidence.UninstallArguments} {evidence.InstallSource}")
             .Select(static token => token.ToLowerInvariant() switch
@@ -158,7 +158,7 @@ public static class InstalledArchitectureClassifier
         return recognized switch
         {
             [ObservedArchitecture onlyArchitecture] => onlyArchitecture,
-            [] when evidence.HasX86LocationEvidence => ObservedArchitecture.X86,
+            [] when evidence.PreferProgramFilesX86 => ObservedArchitecture.X86,
             _ => ObservedArchitecture.Unknown,
         };
     }

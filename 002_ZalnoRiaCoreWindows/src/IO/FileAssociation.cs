@@ -30,7 +30,7 @@ public class FileAssociation
 			return;
 
 		// the FileExt or extension
-		using (RegistryKey? extensionKey = Registry.ClassesRoot.CreateSubKey(extension))
+		using (RegistryKey? extensionKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(extension))
 		{
 			if (extensionKey == null)
 				return;
@@ -40,14 +40,14 @@ public class FileAssociation
 			extensionKey.SetValue(string.Empty, className);
 
 			// The verb/class .al-file/open
-			using RegistryKey? verbKey = Registry.ClassesRoot.CreateSubKey(className);
+			using RegistryKey? verbKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(className);
 			if (verbKey == null)
 				return;
 
 			verbKey.SetValue(string.Empty, description);
 
 			// The command performed. It opens the program with the file as argument
-			using RegistryKey? commandKey = Registry.ClassesRoot.CreateSubKey(className + "\\Shell\\Open\\Command");
+			using RegistryKey? commandKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(className + "\\Shell\\Open\\Command");
 			if (commandKey == null)
 				return;
 
@@ -69,6 +69,6 @@ public class FileAssociation
 	{
 		// The opened key is never disposed here; only existence under HKEY_CLASSES_ROOT is tested,
 		// not what it points to.
-		return Registry.ClassesRoot.OpenSubKey(extension, false) != null;
+		return Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(extension, false) != null;
 	}
 }

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using static ZalnoRia.Core.Windows.FileHelper;
+using static ZalnoRia.Core.FileHelper;
 
 namespace ZalnoRia.Core.Windows.IO;
 

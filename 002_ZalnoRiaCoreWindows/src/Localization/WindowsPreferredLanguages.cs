@@ -31,7 +31,7 @@ public static class WindowsPreferredLanguages
     {
         try
         {
-            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(KeyPath);
+            using RegistryKey? key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(KeyPath);
 
             return key?.GetValue(ValueName) is string[] languages
                 ? languages

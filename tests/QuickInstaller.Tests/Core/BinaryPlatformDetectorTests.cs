@@ -10,7 +10,7 @@ public class BinaryPlatformDetectorTests
     /// A minimal PE image: DOS header, COFF header, optional header whose CLR directory (when
     /// corFlags is given) points through one section to a CLI header holding the flags.
     /// </summary>
-    private static byte[] BuildPe(ushort machine, bool pe32Plus, uint? corFlags)
+    internal static byte[] BuildPe(ushort machine, bool pe32Plus, uint? corFlags)
     {
         var image = new byte[0x600];
         var span = image.AsSpan();

@@ -1,0 +1,50 @@
+using System.Globalization;
+using ZalnoRia.Core.WPF.Localization;
+
+namespace QuickInstaller.Tests.Wpf;
+
+[TestClass]
+public class LocTests
+{
+    [TestMethod]
+    public void Texts_ComeFromTheLanguageFiles_AndFollowALanguageChange()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        var userFolder = Directory.CreateDirectory(Path.Combine(folder, "user")).FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "en.json"), """{ "Common.Close": "Close", "Status.Found": "{0} apps found", "Common.Help": "Help" }""");
+            File.WriteAllText(Path.Combine(folder, "de.json"), """{ "Common.Close": "Schließen", "Status.Found": "{0} Apps gefunden" }""");
+            File.WriteAllText(Path.Combine(userFolder, "de.json"), """{ "Common.Close": "Zumachen" }""");
+            var provider = new JsonLanguageProvider { LanguageFolder = folder, UserLanguageFolder = userFolder };
+
+            provider.ResolveInitialCulture("de-AT").Name.ShouldBe("de-AT");
+            provider.ResolveInitialCulture("xx-unknown").Name.ShouldBeOneOf("en", CultureInfo.CurrentUICulture.Name);
+            provider.CurrentCulture = CultureInfo.GetCultureInfo("en");
+            Loc.Init(provider);
+            var changes = 0;
+            EventHandler counter = (_, _) => changes++;
+            Loc.LanguageChanged += counter;
+            try
+            {
+                Loc.Get("Status.Found", 3).ShouldBe("3 apps found");
+                Loc.Get("Missing.Key").ShouldBe("Missing.Key");
+
+                provider.CurrentCulture = CultureInfo.GetCultureInfo("de-AT"); // no de-AT file: de, then en
+
+                changes.ShouldBe(1);
+                Loc.Get("Common.Close").ShouldBe("Zumachen"); // the user's file first
+                Loc.Get("Status.Found", 3).ShouldBe("3 Apps gefunden");
+                Loc.Get("Common.Help").ShouldBe("Help");
+            }
+            finally
+            {
+                Loc.LanguageChanged -= counter;
+            }
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}
