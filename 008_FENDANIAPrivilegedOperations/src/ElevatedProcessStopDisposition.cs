@@ -5,8 +5,8 @@ namespace FENDANIA.PrivilegedOperations;
 /// </summary>
 public enum ElevatedProcessStopDisposition
 {
-    Stopped = 0,
+    Terminated = 0,
     AlreadyExited = 1,
     StillRunning = 2,
-    Refused = 3,
+    Skipped = 3,
 }

@@ -5,6 +5,6 @@ namespace FENDANIA.PrivilegedOperations;
 /// </summary>
 public enum ElevatedProcessStopMode
 {
-    CloseOnly = 0,
-    CloseThenKill = 1,
+    Graceful = 0,
+    Forceful = 1,
 }

@@ -1,3 +1,4 @@
+using ZalnoRia.Core.Common.InstallPackage;
 using FENDANIA.Models.Shared;
 
 namespace FENDANIA.PrivilegedOperations;

@@ -1,6 +1,5 @@
 using ZalnoRia.Core.Common;
 using ZalnoRia.Core.Common.InstallPackage;
-using FENDANIA.ClientUpdate.Contracts;
 using FENDANIA.Models.Shared;
 
 namespace FENDANIA.PrivilegedOperations;

@@ -2,7 +2,7 @@ namespace FENDANIA.PrivilegedOperations;
 
 public enum PrivilegedHostLifetime
 {
-    Operation,
+    Request,
     InteractiveSession,
     Batch
 }

@@ -8,11 +8,13 @@ public enum PrivilegedPortablePayloadKind
 
 public enum PrivilegedExecutionOutcome
 {
-    Completed,
+    Succeeded,
     Rejected,
     Failed,
     ElevationDeclined,
-    Cancelled
+    Cancelled,
+    Unavailable,
+    Unsupported
 }
 
 public enum SharedShortcutTarget

@@ -3,7 +3,7 @@ namespace FENDANIA.PrivilegedOperations;
 public enum PrivilegedHostHandoffPurpose
 {
     SessionTransfer,
-    ExplicitElevatedLaunch
+    ElevatedLaunch
 }
 
 /// <summary>

@@ -10,5 +10,6 @@ public enum PrivilegedHostAvailabilityStatus
     InvalidProductRoot,
     CallerIdentityUnavailable,
     CallerCodeRootWritable,
-    PortableCatalogOnly
+    PortableCatalogOnly,
+    UnsupportedPortableLayout
 }

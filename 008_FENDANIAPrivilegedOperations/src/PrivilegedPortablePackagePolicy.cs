@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using FENDANIA.ClientUpdate.Contracts;
 
 namespace FENDANIA.PrivilegedOperations;
 

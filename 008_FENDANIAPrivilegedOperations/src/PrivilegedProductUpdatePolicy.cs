@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using FENDANIA.ClientUpdate.Contracts;
 
 namespace FENDANIA.PrivilegedOperations;
 

@@ -6,7 +6,7 @@ public enum PrivilegedOperationKind
     /// <summary>
     /// These numbers go over the wire; values 10 and 11 are skipped and must not be reused.
     /// </summary>
-    ApplyCatalogInstaller = 1,
+    InstallCatalogUpdate = 1,
     InstallMsixMachine = 2,
     ApplyProductUpdate = 3,
     UninstallPackage = 4,
@@ -16,10 +16,11 @@ public enum PrivilegedOperationKind
     ApplyPortablePackage = 8,
     RemovePortablePackage = 9,
     ConfigureOwnedTasks = 12,
-    StopElevatedProcesses = 13,
+    StopOwnedProcesses = 13,
     RemoveUninstallEntry = 14,
     CreateSystemRestorePoint = 15,
-    ConfigureSharedShortcut = 16
+    ConfigureSharedShortcut = 16,
+    InstallInternetApplicationWingetBatch = 17
 }
 
 public enum PrivilegedProductChannel

@@ -6,7 +6,8 @@ public enum ScheduledIntegrationState
     /// NotRegistered is 0, so a default value means nothing is registered.
     /// </summary>
     NotRegistered,
-    Ready,
+    Valid,
     Moved,
-    Unavailable
+    Unknown,
+    Missing
 }

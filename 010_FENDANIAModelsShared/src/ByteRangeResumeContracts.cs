@@ -24,6 +24,6 @@ public enum ByteRangeResponseDecision
 /// </summary>
 public enum ContentHashAlgorithm
 {
-    Md5 = 1,
+    MD5 = 1,
     Sha256 = 2,
 }

@@ -23,6 +23,8 @@ public class InstallPackageOptions : IInstallOptions
 	public string? UpdateSilentSwitch { get; set; }
 	public string? SilentUninstallSwitch { get; set; }
 	public bool IsSilentDisabled { get; set; }
+	/// <summary>The wire name of <see cref="IsSilentDisabled"/>.</summary>
+	public bool IsAttendedOnly { get => IsSilentDisabled; set => IsSilentDisabled = value; }
 	public string? SwitchLM { get; set; }
 	public string? SwitchCU { get; set; }
 	public string? UninstallSwitchLM { get; set; }

@@ -5,9 +5,9 @@ public enum InstallScopeType : short
 {
     Unknown = 0,
     /// <summary>
-    /// Both = LocalMachine|User (1|2).
+    /// Both = Machine|User (1|2).
     /// </summary>
-    LocalMachine = 1,
+    Machine = 1,
     User = 2,
     Both = 3
 }

@@ -116,7 +116,7 @@ namespace FENDANIA.Models.Shared
         /// </summary>
         public int UpdateSpecificity(InstallPlatformType packageMask, InstallPlatformType observed) => ResolveUpdate(packageMask, observed) is CpuArch c && packageMask == ToPlatform(c) ? 0 : 1;
         public int Specificity(InstallPlatformType mask) => Resolve(mask) is CpuArch c && mask == ToPlatform(c) ? 0 : 1;
-        public System.Linq.IOrderedEnumerable<Models.Shared.V1.SWInstaller> Order(System.Collections.Generic.IEnumerable<Models.Shared.V1.SWInstaller> packages, System.Collections.Generic.IEnumerable<int> preferredLanguages = null)
+        public System.Linq.IOrderedEnumerable<SWInstaller> Order(System.Collections.Generic.IEnumerable<SWInstaller> packages, System.Collections.Generic.IEnumerable<int> preferredLanguages = null)
         {
             // Duplicates are removed so IndexOf reflects first preference; null means no language
             // preference.

@@ -54,6 +54,20 @@ public class SWInstaller
 		this.DownloadFileSize = swInst.DownloadFileSize;
 	}
 
+	/// <summary>
+	/// Takes the refreshed download values of the package: version and installer file when given,
+	/// size and last update check.
+	/// </summary>
+	public void UpdateInstallerValues( SWPackage package )
+	{
+		if ( !string.IsNullOrEmpty( package.AppDisplayVersion ) )
+			this.AppDisplayVersion = package.AppDisplayVersion;
+		if ( !string.IsNullOrEmpty( package.InstallerFile ) )
+			this.InstallerFile = package.InstallerFile;
+		this.DownloadSize = package.DownloadSize;
+		this.PackageLastUpdateCheck = package.PackageLastUpdateCheck;
+	}
+
 	public Guid PackageUid { get; set; }
 	public string? AppName
 	{

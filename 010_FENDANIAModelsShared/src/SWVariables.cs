@@ -28,6 +28,11 @@ namespace FENDANIA.Models.Shared
 		public const string CPU = "%CPU%";
 		public const string BITS = "%BITS%";
 		public static List<string> SupportedExtensions { get; } = new List<string> { ".exe", ".msi", ".zip", ".7z", ".msix", ".msixbundle" };
+		/// <summary>Matches a version number, such as 1.2 or 10.0.19041.1, where %VERSION% stands in a search.</summary>
+		public const string VersionPattern = @"\d+(?:\.\d+)+";
+		public static bool HasVersionVariable(this string? text) => text?.Contains(VERSION, StringComparison.OrdinalIgnoreCase) == true;
+		/// <summary>%VERSION% replaced by the version, or by <see cref="VersionPattern"/> when none is given.</summary>
+		public static string? ReplaceVersionVariable(this string? text, string? version = null) => text?.Replace(VERSION, version ?? VersionPattern, StringComparison.OrdinalIgnoreCase);
 		/// <summary>
 		/// Language placeholders are expanded before processor placeholders.
 		/// </summary>

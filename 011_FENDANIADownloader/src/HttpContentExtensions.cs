@@ -92,9 +92,7 @@ public static class HttpContentExtensions
     /// <summary>
     /// Any host starting with "mega." counts, except the one installer URL excluded here.
     /// </summary>
-    public static bool IsUrlMega(this Uri uri) => 
-        uri.Host.StartsWith("mega.", StringComparison.OrdinalIgnoreCase) &&
-        !uri.AbsoluteUri.Equals("https://mega.nz/MEGAsyncSetup64.exe", StringComparison.OrdinalIgnoreCase) ;
+    public static bool IsUrlMega(this Uri uri) => ZalnoRia.Core.Web.UriExtensions.IsUrlMega(uri);
     /// <summary>
     /// Throws on a string that is not an absolute URI.
     /// </summary>

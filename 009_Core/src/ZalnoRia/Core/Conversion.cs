@@ -76,10 +76,15 @@ public static class Conversion
         if (!Version.TryParse(string.Join('.', parts), out var version))
             return null;
 
-        return getFullVersion
-            ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0))
-            : version;
+        return getFullVersion ? version.GetFullVersion() : version;
     }
+
+    /// <summary>The version with all four parts, missing ones set to 0, so 1.2 equals 1.2.0.0.</summary>
+    public static Version? GetFullVersion(this Version? version)
+        => version is null ? null : new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+
+    /// <summary>"0x409" for 1033.</summary>
+    public static string ToHex(this int value) => $"0x{value:x}";
 
     /// <summary>True when there is no version or every part of it is zero.</summary>
     public static bool IsEmpty([NotNullWhen(false)] this Version? version)

@@ -459,4 +459,8 @@ public static class IOExtensions
         return list;
     }
     #endregion
+
+    /// <summary>The name with each character that a file name can't hold replaced.</summary>
+    public static string ReplaceIllegalFileNameChars(this string fileName, char replacement)
+        => string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? replacement : c));
 }

@@ -747,6 +747,9 @@ namespace ZalnoRia.Core
             return text.SplitList(new[] { sep }, trim, totalCount, defaultValue);
         }
 
+        /// <summary>The ';'-separated values, trimmed.</summary>
+        public static List<string> SplitList(this string text) => text.SplitList(';');
+
         public static List<string> SplitLines(this string text)
         {
             // CR and LF both split and empty entries are dropped, so blank lines disappear.

@@ -34,7 +34,7 @@ public sealed record CatalogInstallerAuthorizationPayload(
 /// Signature is carried alongside the payload, not inside it, so changing any payload field means
 /// the signature must be produced again.
 /// </summary>
-public sealed record CatalogInstallerAuthorizationResponse(
+public sealed record CatalogInstallerAuthorization(
     CatalogInstallerAuthorizationPayload Payload,
     byte[] Signature
 );
