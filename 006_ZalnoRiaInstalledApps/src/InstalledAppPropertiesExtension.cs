@@ -18,6 +18,17 @@ namespace ZalnoRia.InstalledApps;
 
 public static class InstalledAppPropertiesExtension
 {
+	/// <summary>
+	/// Associates the executable with the app at the given confidence. The executable is set first,
+	/// because setting it resets the confidence, then the confidence and the working folder.
+	/// </summary>
+	public static void SetExecutableAssociation(this IInstalledApp app, string? executable, ExecutableAssociationConfidence confidence, string? workingDirectory)
+	{
+		app.InstallExecutable = executable;
+		app.ExecutableAssociationConfidence = confidence;
+		app.InstallExecutableWorkingDirectory = workingDirectory;
+	}
+
 	public static List<string> AppNameSkipLocationList { get; set; } = ["Development Kit", "SDK", "Microsoft .NET Framework", "Redistributable"];
 
 	public static List<string> MainExecValueNames { get; set; } = ["DisplayName_Localized", "MainProgram"];
@@ -427,8 +438,7 @@ public static class InstalledAppPropertiesExtension
 					app.DisplayVersion.ToVersion(true),
 					app.Publisher,
 					app.RegCompany,
-					installLocation,
-					requireDescendant: true);
+					installLocation);
 				if (directCandidate != null)
 				{
 					execPath = directCandidate.Executable;
@@ -445,7 +455,7 @@ public static class InstalledAppPropertiesExtension
 				installLocation = string.Empty;
 				execPath = string.Empty;
 				workingDirectory = null;
-				execConfidence = ExecutableAssociationConfidence.None;
+				execConfidence = ExecutableAssociationConfidence.NotEstimated;
 
 				ExecutableAssociationResolution? searchAppPaths = AppPathCandidateSelector.Select(
 					appPaths,
@@ -539,7 +549,7 @@ public static class InstalledAppPropertiesExtension
 			string? initialExec = app.InstallExecutable;
 			ExecutableAssociationConfidence initialConfidence = app.ExecutableAssociationConfidence;
 			string? initialWorkingDirectory = app.InstallExecutableWorkingDirectory;
-			app.SetExecutableAssociation(null, ExecutableAssociationConfidence.None, null);
+			app.SetExecutableAssociation(null, ExecutableAssociationConfidence.NotEstimated, null);
 			app.SetExecutableAssociation(initialExec, initialConfidence, initialWorkingDirectory);
 		}
 	}

@@ -85,7 +85,7 @@ public static class CultureHelper
     /// </summary>
     /// <param name="languageName">Name of the language.</param>
     /// <example>GetLCIDFromName("German")</example>
-    public static int GetLCIDFromName(string languageName)
+    public static int GetLCIDFromName(this string languageName)
     {
         try
         {
@@ -118,7 +118,7 @@ public static class CultureHelper
         }
     }
 
-    public static CultureInfo GetCultureInfo(string languageName)
+    public static CultureInfo GetCultureInfo(this string languageName)
     {
         try
         {

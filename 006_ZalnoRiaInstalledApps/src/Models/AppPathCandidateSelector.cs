@@ -63,7 +63,7 @@ public static partial class AppPathCandidateSelector
         var unchallengedIdentity = selected.ProductAgreement == AppPathProductAgreement.Exact
             && (hasAnchor || selected.VersionAgreement == AppPathVersionAgreement.Exact);
         var confidence = unchallengedIdentity
-            ? ExecutableAssociationConfidence.VerifiedIdentity
+            ? ExecutableAssociationConfidence.Trusted
             : ExecutableAssociationConfidence.VerifiedExecutable;
         // The anchor wins as the reported folder; otherwise the app folder, then the file's own
         // folder, and an empty string if neither is known.

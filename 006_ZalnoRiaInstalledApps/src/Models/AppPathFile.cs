@@ -54,7 +54,7 @@ public class AppPathFile
 				var fileVersion = FileName.GetVersionInfo();
 				if (fileVersion != null)
 				{
-					FileFullVersion = fileVersion.GetFileVersion(asVersion: true);
+					FileFullVersion = fileVersion.GetFileVersion(getFullVersion: true);
 					FileDescription = fileVersion.FileDescription;
 					ProductName = fileVersion.ProductName;
 					CompanyName = fileVersion.CompanyName;

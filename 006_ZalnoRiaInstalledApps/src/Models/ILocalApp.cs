@@ -35,6 +35,6 @@ public interface ILocalApp
 	public bool IsMsix => false;
 	public string PackageFamilyName => null;
 	public MsixOrigin MsixOrigin => MsixOrigin.Unknown;
-	public InstallPackage.MsixRegistrationScope MsixRegistrationScope => default;
+	public Core.Common.InstallPackage.MsixRegistrationScope MsixRegistrationScope => default;
 	#endregion
 }

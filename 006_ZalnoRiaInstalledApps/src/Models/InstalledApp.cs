@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using ZalnoRia.Core;
-using ZalnoRia.Core.Common.OS;
 using ZalnoRia.Core.Common;
 using ZalnoRia.Core.Windows;
 using Microsoft.Extensions.Logging;
@@ -56,7 +55,7 @@ namespace ZalnoRia.InstalledApps.Models
                 // Confidence is reset only when the path actually changes; a blank path drops it
                 // to None and any other new path sets it to Provider, overwriting a higher level
                 // set earlier.
-                if (!_installExecutable.EqualsX(value)) this.ExecutableAssociationConfidence = string.IsNullOrWhiteSpace(value) ? ExecutableAssociationConfidence.None : ExecutableAssociationConfidence.Provider;
+                if (!_installExecutable.EqualsX(value)) this.ExecutableAssociationConfidence = string.IsNullOrWhiteSpace(value) ? ExecutableAssociationConfidence.NotEstimated : ExecutableAssociationConfidence.Provider;
                 _installExecutable = value;
                 // Setting the path refreshes the version info, which in turn refreshes both
                 // executable versions.
@@ -80,7 +79,7 @@ namespace ZalnoRia.InstalledApps.Models
         private FileVersionInfo? _executableVersionInfo;
 
         public string? InstallExecutableWorkingDirectory { get; set; } = null;
-        public ExecutableAssociationConfidence ExecutableAssociationConfidence { get; set; } = ExecutableAssociationConfidence.None;
+        public ExecutableAssociationConfidence ExecutableAssociationConfidence { get; set; } = ExecutableAssociationConfidence.NotEstimated;
         /// <summary>
         /// Exposed only at Trusted confidence; a Provider-level path returns null here.
         /// </summary>

@@ -22,6 +22,11 @@ namespace ZalnoRia.InstalledApps.Models
         SystemComponents = 1 << 2,
 
         /// <summary>
+        /// A scan for apps not listed yet: standard applications.
+        /// </summary>
+        New = Applications,
+
+        /// <summary>
         /// Include all entries.
         /// </summary>
         All = Applications | Updates | SystemComponents

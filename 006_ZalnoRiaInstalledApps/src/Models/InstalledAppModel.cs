@@ -147,7 +147,7 @@ public enum AppPathProductAgreement
     /// <summary>
     /// Only part of the owning product root matched.
     /// </summary>
-    PartialOverlap = 1,
+    MultipleOptionalTokenDifferences = 1,
 
     /// <summary>
     /// The full owning product root was contained.
@@ -168,7 +168,7 @@ public enum AppPathVersionAgreement
     /// <summary>
     /// Version information does not align with an uninstall-derived version string.
     /// </summary>
-    Mismatch = 0,
+    Differs = 0,
 
     /// <summary>
     /// No executable version evidence is available.
@@ -178,7 +178,7 @@ public enum AppPathVersionAgreement
     /// <summary>
     /// Major and minor segments aligned.
     /// </summary>
-    MajorMinor = 2,
+    SameMajorAndMinor = 2,
 
     /// <summary>
     /// File version aligned with an uninstall-derived version string.
@@ -194,7 +194,7 @@ public enum ExecutableAssociationConfidence
     /// <summary>
     /// No usable executable association is available.
     /// </summary>
-    None = 0,
+    NotEstimated = 0,
 
     /// <summary>
     /// The executable association is useful but not decisive.
@@ -204,5 +204,15 @@ public enum ExecutableAssociationConfidence
     /// <summary>
     /// The executable association should be treated as authoritative.
     /// </summary>
-    Trusted = 2
+    Trusted = 2,
+
+    /// <summary>
+    /// The uninstall entry names the executable.
+    /// </summary>
+    Provider = 3,
+
+    /// <summary>
+    /// A known executable of the product matched, without proof that it is the product's own.
+    /// </summary>
+    VerifiedExecutable = 4
 }

@@ -1,5 +1,4 @@
 using ZalnoRia.InstalledApps.Models;
-using ZalnoRia.Core.Collections.Generic;
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
@@ -14,12 +13,12 @@ namespace ZalnoRia.InstalledApps.Services
         /// <summary>
         /// Prioritizes startup-critical pipeline performance (low-specification optimization).
         /// </summary>
-        StartupCritical = 0,
+        Ordinary = 0,
 
         /// <summary>
         /// Enables full background analysis for detailed metadata and stability validation.
         /// </summary>
-        Maintenance = 1
+        Background = 1
     }
 
     /// <summary>
@@ -54,7 +53,7 @@ namespace ZalnoRia.InstalledApps.Services
         /// </summary>
         /// <param name="priority">Task execution priority (Default is StartupCritical).</param>
         /// <returns>Task representing queued background operation.</returns>
-        Task RefreshAppPathsAsync(AppPathsRefreshPriority priority = AppPathsRefreshPriority.StartupCritical);
+        Task RefreshAppPathsAsync(AppPathsRefreshPriority priority = AppPathsRefreshPriority.Ordinary);
 
         /// <summary>
         /// Gets currently cached App Paths collection snapshot.

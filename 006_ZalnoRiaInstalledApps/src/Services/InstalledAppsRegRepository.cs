@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
 using ZalnoRia.Core;
+using ZalnoRia.Core.Common;
 using ZalnoRia.Core.Windows.Registry;
 using ZalnoRia.InstalledApps.Models;
 using Microsoft.Extensions.Logging;

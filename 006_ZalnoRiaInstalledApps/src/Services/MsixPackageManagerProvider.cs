@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using ZalnoRia.Core.Common.InstallPackage;
 using Microsoft.Extensions.Logging;
+using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 
 namespace ZalnoRia.InstalledApps.Services;

@@ -16,7 +16,7 @@ public class PortableAppsRepository : IPortableAppsRepository
     /// The Windows directory carries a trailing '*' wildcard pattern, so everything under it is
     /// skipped; Distinct removes duplicates where the folders resolve to the same path.
     /// </summary>
-    public static readonly List<string> DefaultExcludedList = [WinPathHelper.ProgramFiles, WinPathHelper.ProgramFilesX86, $"{WinPathHelper.WindowsDirectory}*", WinPathHelper.MyDocuments, WinPathHelper.CommonDocuments].Distinct().ToList();
+    public static readonly List<string> DefaultExcludedList = new List<string> { WinPathHelper.ProgramFiles, WinPathHelper.ProgramFilesX86, $"{WinPathHelper.WindowsDirectory}*", WinPathHelper.MyDocuments, WinPathHelper.CommonDocuments }.Distinct().ToList();
     public static readonly List<string> DefaultIncludedList = [WinPathHelper.DownloadsDirectory];
 
     /// <summary>

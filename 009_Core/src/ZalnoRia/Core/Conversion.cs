@@ -50,6 +50,46 @@ public static class Conversion
         }
     }
 
+    /// <summary>The value as a whole number, or the default when it isn't one.</summary>
+    public static int ToInt(this object? value, int defaultValue = 0)
+        => int.TryParse(value?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
+
+    /// <summary>True for "true", "yes", "y", "on" and non-zero numbers, in any case; false otherwise.</summary>
+    public static bool ToBool(this string? text)
+    {
+        var value = text?.Trim();
+        return value?.ToLowerInvariant() is "true" or "yes" or "y" or "on" || (int.TryParse(value, out var number) && number != 0);
+    }
+
+    /// <summary>
+    /// A date as Windows writes it in the registry ("20240131") or in an ISO, invariant or local
+    /// form; null when it isn't one.
+    /// </summary>
+    public static DateTime? UniversalParseDate(this string? text)
+    {
+        var value = text?.Trim();
+        if (string.IsNullOrEmpty(value))
+            return null;
+
+        if (DateTime.TryParseExact(value, ["yyyyMMdd", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
+            || DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date))
+            return date;
+
+        return null;
+    }
+
+    /// <summary>The text, trimmed, with the version found in it.</summary>
+    public static string? GetVersion(this string? text, out Version? version)
+    {
+        version = text.ToVersion();
+        return text?.Trim();
+    }
+
+    /// <summary>The registry's DWORD Version value: major in the top byte, minor in the next, build in the low word; null for 0.</summary>
+    public static Version? RegDwordIntegerVersionParse(this int value)
+        => value == 0 ? null : new Version((value >> 24) & 0xFF, (value >> 16) & 0xFF, value & 0xFFFF);
+
     public static string? ToStringX(this object? value, string? defaultValue = null)
         => value?.ToString() ?? defaultValue;
 

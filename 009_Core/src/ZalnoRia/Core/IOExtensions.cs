@@ -463,4 +463,41 @@ public static class IOExtensions
     /// <summary>The name with each character that a file name can't hold replaced.</summary>
     public static string ReplaceIllegalFileNameChars(this string fileName, char replacement)
         => string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? replacement : c));
+
+    /// <summary>The program of a command line, without its arguments or icon index.</summary>
+    public static string? GetFilePath(this string? command) => command.GetFilePath(out _);
+
+    /// <summary>
+    /// Splits a command line as Windows stores it ("\"C:\App\uninst.exe\" /S", "C:\App\app.exe,0",
+    /// "MsiExec.exe /X{…}") into the program and its arguments; with mustExist, null when the
+    /// program isn't an existing file.
+    /// </summary>
+    public static string? GetFilePath(this string? command, out string? arguments, bool mustExist = false)
+    {
+        arguments = null;
+        if (string.IsNullOrWhiteSpace(command))
+            return null;
+
+        var text = Environment.ExpandEnvironmentVariables(command.Trim());
+        string path, rest;
+        if (text[0] == '"')
+        {
+            var closing = text.IndexOf('"', 1);
+            path = closing > 0 ? text[1..closing] : text.Trim('"');
+            rest = closing > 0 ? text[(closing + 1)..] : string.Empty;
+        }
+        else
+        {
+            var exeEnd = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            var end = exeEnd >= 0 ? exeEnd + 4 : text.IndexOf(',') is var comma and >= 0 ? comma : text.Length;
+            path = text[..end];
+            rest = text[end..];
+        }
+
+        // An icon index (",0") is no argument.
+        rest = System.Text.RegularExpressions.Regex.Replace(rest, @"^\s*,\s*-?\d+", string.Empty).Trim();
+        arguments = rest.Length == 0 ? null : rest;
+        path = path.Trim();
+        return mustExist && !File.Exists(path) ? null : path;
+    }
 }

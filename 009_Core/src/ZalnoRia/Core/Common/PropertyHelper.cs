@@ -46,7 +46,7 @@ public static class PropertyHelper
     /// <param name="source">Source object.</param>
     /// <returns></returns>
     [DebuggerStepThrough]
-    public static T1 CopyProperties<T1>(object source) where T1 : new()
+    public static T1 CopyProperties<T1>(this object source) where T1 : new()
     {
         var propertyObject = new T1();
         CopyProperties(source, propertyObject);
@@ -64,7 +64,7 @@ public static class PropertyHelper
     /// <param name="overWriteIfEmpty">Indicates whether to overwrite a property when the property value is empty in destination and either it's null or an empty string in source?  Can be used with overwrite.</param>
     /// <param name="excludedProps"></param>
     [DebuggerStepThrough]
-    public static void CopyProperties<T1, T2>(T2 source, T1 destination, bool overwrite = true, bool overWriteIfEmpty = true, string[]? excludedProps = null)
+    public static void CopyProperties<T1, T2>(this T2 source, T1 destination, bool overwrite = true, bool overWriteIfEmpty = true, string[]? excludedProps = null)
     {
         // Copying the array into a list lets a null excludedProps become an empty list, so the
         // Where filter below never has to check for null.
