@@ -73,7 +73,7 @@ public sealed record CoordinatorCommandLine(Uri ServiceUrl, ClientReleaseChannel
         // Both paths are made absolute against the current directory. Restart values pass through
         // SafeRestartArguments.Filter before they are stored.
         return new(serviceUrl,channel,edition,deploymentMode,installScope,Required("rid"),clientVersion,trigger,clientProcessId,
-            Path.GetFullPath(Required("client-exe")),values.TryGetValue("package-root",out string? packageRoot)?Path.GetFullPath(packageRoot):null,SafeRestartArguments.Filter(restart),acceptedEula);
+            Path.GetFullPath(Required("client-exe")),values.TryGetValue("package-root",out string? packageRoot)?Path.GetFullPath(packageRoot):null,FENDANIA.PrivilegedOperations.PrivilegedProductRestartArgumentPolicy.Filter(restart),acceptedEula);
 
         // An option that is present but blank counts as missing.
         string Required(string name)=>values.TryGetValue(name,out string? value)&&!string.IsNullOrWhiteSpace(value)?value:throw new ArgumentException("Missing coordinator argument: "+name);

@@ -103,7 +103,7 @@ public static class Program
 					options.Channel,
 					options.Edition,
 					options.RuntimeIdentifier,
-					ClientUpdateProtocolVersion: 1,
+					CoordinatorContractVersion: 1,
 					options.DeploymentMode),
 				options.RestartArguments,
 				options.AcceptedEula);
