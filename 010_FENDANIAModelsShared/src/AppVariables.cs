@@ -22,6 +22,9 @@ public static class AppVariables
 
     public static string AppTempFolder => Path.Combine(Path.GetTempPath(), FolderName);
 
+    /// <summary>The app's own folder in <see cref="AppTempFolder"/>.</summary>
+    public static string GetAppTempFolder(this string appName) => Path.Combine(AppTempFolder, appName.ReplaceIllegalFileNameChars('_'));
+
     /// <summary>The program's four-part version.</summary>
     public static string AppVersion => ProgramVersion.ToString();
 

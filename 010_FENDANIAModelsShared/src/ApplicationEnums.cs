@@ -5,11 +5,11 @@ namespace FENDANIA.Models.Shared;
 /// </summary>
 public enum UpdateKind : short
 {
-    None = 0,
+    Unknown = 0,
     Major = 1,
     Minor = 2,
-    Build = 3,
-    Revision = 4
+    Patch = 3,
+    PackageRevision = 4
 }
 
 public enum VersionSeparationType : short

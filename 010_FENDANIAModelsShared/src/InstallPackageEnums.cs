@@ -27,3 +27,9 @@ public enum DisplayPackageType : short
     Portable = 4,
     Msix = 8
 }
+
+public enum SWInstallerStatusEnum : short
+{
+    Enabled = 0,
+    Disabled = 1
+}

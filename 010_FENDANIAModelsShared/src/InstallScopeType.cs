@@ -11,3 +11,8 @@ public enum InstallScopeType : short
     User = 2,
     Both = 3
 }
+
+public static class InstallScopeTypeExtensions
+{
+    public static bool IsUserScope(this InstallScopeType scope) => scope == InstallScopeType.User;
+}

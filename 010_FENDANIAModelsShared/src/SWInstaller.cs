@@ -139,6 +139,8 @@ public class SWInstaller
 	/// with illegal characters turned into underscores.
 	/// </summary>
 	public string InternalInstallerFile => $"{AppName}_{AppDisplayVersion}_{Platforms}{LCIDFilePart}{InstallerFile.GetExtension()}".ReplaceIllegalFileNameChars( '_' );
+	/// <summary>Where the installer is downloaded to in <paramref name="folder"/>.</summary>
+	public string GetDownloadFileName( string folder ) => Path.Combine( folder, InternalInstallerFile );
 	public DateTime? PackageLastUpdateCheck { get; set; }
 	public DateTime? PackageLastModified { get; set; }
 	public string? AppLogoUrl { get; set; }
@@ -179,5 +181,16 @@ public class SWInstaller
 	public bool HasError { get; set; }
 	public string? ErrorMessage { get; set; }
 	public Guid? SubmitUid { get; set; }
+	public PackageType PackageType { get; set; }
+	public DisplayPackageType DisplayPackageType { get; set; }
+	public bool IsMsix => DisplayPackageType == DisplayPackageType.Msix;
+	public string? PackageFamilyName { get; set; }
+	public InstallScopeType InstallScope { get; set; }
+	/// <summary>Enabled installers are offered; the catalog keeps the others for its own use.</summary>
+	public SWInstallerStatusEnum Status { get; set; }
+	/// <summary>The service's update verdict for the app it was matched to: null when it gave none.</summary>
+	public bool? UpdateVerdict { get; set; }
+	public UpdateKind UpdateKind { get; set; }
+	public bool IsSuperseded { get; set; }
 	public override string ToString() => $"{AppName} {AppDisplayVersion} {Platforms} {LCID} Portable={IsPortable} Beta={IsBeta} Switch={InstallOptions.SilentSwitch}";
 }

@@ -6,5 +6,6 @@ public enum UserSettingsStorageLocation
     /// Zero is the default, so an unset value means LocalAppData.
     /// </summary>
     LocalAppData = 0,
-    BesideExecutable = 1
+    BesideExecutable = 1,
+    Roaming = 2
 }

@@ -2,6 +2,8 @@ namespace FENDANIA.Models.Shared;
 
 public static class VersionExtensions
 {
+	/// <summary>True when both versions are known and <paramref name="version"/> is the higher one.</summary>
+	public static bool IsNewer( this Version? version, Version? compareTo ) => version != null && compareTo != null && version > compareTo;
 	/// <summary>
 	/// A None separation matches without parsing either string; otherwise both strings are parsed
 	/// and compared by the Version overload.

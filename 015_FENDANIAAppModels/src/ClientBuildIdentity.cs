@@ -23,7 +23,7 @@ public static class ClientBuildIdentity
     /// <summary>
     /// Gets the build-time client edition compiled into this client binary.
     /// </summary>
-    public const ClientEdition Edition = ClientEdition.Classic;
+    public const ClientEdition Edition = ClientEdition.Installed;
 
     /// <summary>
     /// Gets the neutral update coordinator contract compiled into this client.
@@ -69,6 +69,6 @@ public static class ClientBuildIdentity
     /// </summary>
     public static UserSettingsStorageLocation GetDefaultUserSettingsLocation(ClientEdition edition)
         => edition == ClientEdition.Portable
-            ? UserSettingsStorageLocation.LocalApplicationData
+            ? UserSettingsStorageLocation.LocalAppData
             : UserSettingsStorageLocation.Roaming;
 }

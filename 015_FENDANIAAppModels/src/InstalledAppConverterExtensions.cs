@@ -1,3 +1,4 @@
+using ZalnoRia.Core;
 using FENDANIA.Models.Shared;
 using ZalnoRia.InstalledApps.Models;
 

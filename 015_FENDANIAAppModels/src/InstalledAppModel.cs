@@ -147,13 +147,13 @@ public class InstalledAppModel : AppModelBase, IInstalledAppModel, IInstalledApp
     protected override void OnInstallExecutableChanged()
     {
         // While JSON is being read, the stored confidence is kept and rechecked in OnDeserialized.
-        // Otherwise any change of executable resets confidence to Weak, even from Exact, because
-        // the setter turns NotEstimated into Weak.
+        // Otherwise any change of executable resets confidence to Heuristic, even from Trusted, because
+        // the setter turns NotEstimated into Heuristic.
         if (!_isJsonDeserializing)
         {
             ExecutableAssociationConfidence = string.IsNullOrWhiteSpace(InstallExecutable)
                 ? ExecutableAssociationConfidence.NotEstimated
-                : ExecutableAssociationConfidence.Weak;
+                : ExecutableAssociationConfidence.Heuristic;
         }
         // With no ExecutableVersionInfo, both versions become null. The two reads differ only in
         // their last argument.
@@ -481,14 +481,14 @@ public class InstalledAppModel : AppModelBase, IInstalledAppModel, IInstalledApp
         set
         {
             // When no executable is set, the result is always NotEstimated. When one is set,
-            // NotEstimated becomes Weak. During deserialization the raw value is kept, because
+            // NotEstimated becomes Heuristic. During deserialization the raw value is kept, because
             // InstallExecutable may not be read yet.
             var normalized = _isJsonDeserializing
                 ? value
                 : string.IsNullOrWhiteSpace(InstallExecutable)
                     ? ExecutableAssociationConfidence.NotEstimated
                     : value == ExecutableAssociationConfidence.NotEstimated
-                        ? ExecutableAssociationConfidence.Weak
+                        ? ExecutableAssociationConfidence.Heuristic
                         : value;
             if (SetProperty(ref _executableAssociationConfidence, normalized))
             {
@@ -499,7 +499,7 @@ public class InstalledAppModel : AppModelBase, IInstalledAppModel, IInstalledApp
 
     [JsonIgnore]
     public string? ProcessControlExecutable =>
-        ExecutableAssociationConfidence == ExecutableAssociationConfidence.Exact
+        ExecutableAssociationConfidence == ExecutableAssociationConfidence.Trusted
             ? InstallExecutable
             : null;
 
@@ -515,7 +515,7 @@ public class InstalledAppModel : AppModelBase, IInstalledAppModel, IInstalledApp
         ExecutableAssociationConfidence = string.IsNullOrWhiteSpace(InstallExecutable)
             ? ExecutableAssociationConfidence.NotEstimated
             : _executableAssociationConfidence == ExecutableAssociationConfidence.NotEstimated
-                ? ExecutableAssociationConfidence.Weak
+                ? ExecutableAssociationConfidence.Heuristic
                 : _executableAssociationConfidence;
     }
 

@@ -42,7 +42,7 @@ public static class InstalledAppModelExtensions
         // Location and executable are set before filling missing values and the icon, which may
         // depend on them.
         app.InstallLocation = normalizedInstallLocation;
-        app.SetExecutableAssociation(newExecFilePath, ExecutableAssociationConfidence.Strong, Path.GetDirectoryName(newExecFilePath));
+        app.SetExecutableAssociation(newExecFilePath, ExecutableAssociationConfidence.Trusted, Path.GetDirectoryName(newExecFilePath));
         app.SetMissingValues();
         ((IUpdateSWInstaller)app).SetAppIcon(false);
 

@@ -1,8 +1,7 @@
+using ZalnoRia.Core;
 using ZalnoRia.Core.Common.Json;
-using ZalnoRia.Core.Common.Storage;
 using ZalnoRia.InstalledApps.Models;
 using ZalnoRia.InstalledApps.Services;
-using FENDANIA.App.Models.Models;
 using FENDANIA.Models.Shared;
 using System.Diagnostics;
 using System.Text.Json;
@@ -43,12 +42,20 @@ public static class LocalAppService
         }
     }
 
-    public static LocalAppSettings GetOrAddAppSettings(IUpdateSWInstaller install)
+    /// <summary>
+    /// Finds or adds the app's entry and gives it to the app as its AppSettings.
+    /// </summary>
+    public static LocalAppSettings GetOrAddAppSettings(this IUpdateSWInstaller install)
     {
         // When there are no settings, a throwaway list is used, so anything added to it is not
         // kept by Save.
         var apps = AppsSettings?.Apps ?? new List<LocalAppSettings>(0);
-        return LocalAppSettings.GetOrAddAppSettings(apps, install)!;
+        var appSettings = LocalAppSettings.GetOrAddAppSettings(apps, install)!;
+        if (!ReferenceEquals(install.AppSettings, appSettings))
+        {
+            install.AppSettings = appSettings;
+        }
+        return appSettings;
     }
 
     private static void Refresh()

@@ -34,7 +34,7 @@ public static class MatchExtensions
             }
             // An unknown app platform matches any installer; otherwise the installer must share at
             // least one platform bit with the app.
-            if (app.Platform != PlatformType.Unknown && ((int)app.Platform & (int)x.Platforms) <= 0)
+            if (app.Platform != PlatformType.Undefined && ((int)app.Platform & (int)x.Platforms) <= 0)
             {
                 return false;
             }
@@ -103,7 +103,7 @@ public static class MatchExtensions
             {
                 return false;
             }
-            if (likeApp.Platform != PlatformType.Unknown && ((int)likeApp.Platform & (int)x.Platforms) == 0)
+            if (likeApp.Platform != PlatformType.Undefined && ((int)likeApp.Platform & (int)x.Platforms) == 0)
             {
                 return false;
             }

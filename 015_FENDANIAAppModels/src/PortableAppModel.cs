@@ -8,6 +8,8 @@ using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.ViewModels;
 using ZalnoRia.InstalledApps;
 using ZalnoRia.InstalledApps.Models;
+using ZalnoRia.Core;
+using FENDANIA.Models.Shared;
 
 namespace FENDANIA.App.Models;
 
@@ -38,6 +40,7 @@ public class PortableAppModel : ObservableObject, IUpdateSWInstaller, ISWInstall
   private int _language;
   private string? _publisher;
   private bool _restartRequired;
+  private bool _isChecked;
   private FENDANIA.Models.Shared.SWInstaller? _softwareInstaller;
 
   #endregion Fields
@@ -443,7 +446,7 @@ public class PortableAppModel : ObservableObject, IUpdateSWInstaller, ISWInstall
       {
         // The image is created on the UI thread through WpfHelper.Invoke. A failure is traced and
         // the previous icon is kept.
-        WpfHelper.Invoke(() => AppIcon = InstallExecutable?.GetImageFromIconFile());
+        WpfHelper.Invoke(() => AppIcon = InstallExecutable?.GetImageFromIconFile(false));
       }
       catch (Exception exception)
       {
@@ -535,19 +538,59 @@ public class PortableAppModel : ObservableObject, IUpdateSWInstaller, ISWInstall
   /// Gets a value to indicate the update status for this app is set to install minors and betas only
   /// </summary>
   [JsonIgnore]
-  public bool IsIgnoreMajor => IgnoreUpdate.IgnoreType == IgnoreVersionType.Major;
+  public bool IsIgnoreMajor => IgnoreUpdate.IgnoreType == IgnoreVersionType.UntilNextMajor;
 
   /// <summary>
   /// Gets a value to indicate the update status for this app is set to install betas only
   /// </summary>
   [JsonIgnore]
-  public bool IsIgnoreMinor => IgnoreUpdate.IgnoreType == IgnoreVersionType.Minor;
+  public bool IsIgnoreMinor => IgnoreUpdate.IgnoreType == IgnoreVersionType.UntilNextMinor;
 
   /// <summary>
   /// Gets a value indicating if a submitted uid is set in the app settings
   /// </summary>
   [JsonIgnore]
   public bool IsSubmitted => _appSettings?.SubmittedUid.IsNotEmpty() ?? false;
+
+  /// <summary>
+  /// Gets a value indicating if the app was submitted from here: the app settings hold the submission's time
+  /// </summary>
+  [JsonIgnore]
+  public bool IsSubmittedByMe => IsSubmitted && _appSettings?.SubmittedTime is not null;
+
+  /// <summary>
+  /// Gets the key that identifies this row for its lifetime
+  /// </summary>
+  [JsonIgnore]
+  public Guid AppKey { get; } = Guid.NewGuid();
+
+  /// <summary>
+  /// Gets or sets a value indicating if the row is selected
+  /// </summary>
+  [JsonIgnore]
+  public bool IsChecked
+  {
+    get => _isChecked;
+    set => SetProperty(ref _isChecked, value);
+  }
+
+  /// <summary>
+  /// Gets or sets the service's update verdict, null when it gave none
+  /// </summary>
+  [JsonIgnore]
+  public bool? UpdateVerdict { get; set; }
+
+  /// <summary>
+  /// Gets or sets the kind of update the service found
+  /// </summary>
+  [JsonIgnore]
+  public FENDANIA.Models.Shared.UpdateKind UpdateKind { get; set; }
+
+  /// <summary>
+  /// Gets or sets a value indicating if a newer package supersedes the matched one
+  /// </summary>
+  [JsonIgnore]
+  public bool UpdateSuperseded { get; set; }
 
   /// <summary>
   /// Gets or sets the app settings that are local to this machine.  Sharepoint Settings are also stored with this file.

@@ -17,7 +17,7 @@ public static class SWInstallerExtensions
     /// A null installer always counts as absent; an installer with an error counts only when
     /// includeErrors is true.
     /// </summary>
-    public static bool HasSoftware(this SWInstaller swInstaller,bool includeErrors) =>
+    public static bool HasSoftware(this SWInstaller? swInstaller, bool includeErrors = false) =>
         swInstaller != null && (includeErrors || swInstaller.HasError == false);
 
     /// <summary>
@@ -79,7 +79,7 @@ public static class SWInstallerExtensions
         }
     }
 
-    public static FENDANIA.App.Models.RememberedApps.RememberedState ApplyRememberedStatus(this IUpdateSWInstaller app)
+    public static LocalAppSettings? ApplyRememberedStatus(this IUpdateSWInstaller app)
     {
         // Ignored is applied only after a successful check with an installer present, so an
         // unchecked row is never marked Ignored here.

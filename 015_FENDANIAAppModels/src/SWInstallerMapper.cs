@@ -1,3 +1,4 @@
+using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
 using FENDANIA.Models.Shared.V1.Updates;
 
@@ -25,7 +26,7 @@ public static class SWInstallerMapper
             ShortDescription = a.ShortDescription,
             Description = a.Description,
             DescriptionUrl = a.DescriptionUrl,
-            LCID = a.LCID,
+            LCID = (short)a.LCID,
             DownloadSize = a.DownloadSize,
             ErrorMessage = a.ErrorMessage,
             HasError = a.HasError,

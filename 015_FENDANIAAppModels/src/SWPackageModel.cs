@@ -230,7 +230,7 @@ public class SWPackageModel : ObservableRecipient
             // property is notified.
             _selectedInstall = null;
             ExecutionContext = null;
-            _selectedPlatformType = InstallPlatformType.None;
+            _selectedPlatformType = InstallPlatformType.Unknown;
             _selectedLCID = 0;
             NotifySelectionChanged(true, true);
         }

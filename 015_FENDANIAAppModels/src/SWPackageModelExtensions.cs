@@ -18,7 +18,7 @@ public static class SWPackageModelExtensions
     public static SWPackageInstallModel GetPreferredSWPackageInstalls(
         this List<SWPackageInstallModel> swPackageInstalls,
         IEnumerable<int> preferredLCIDs,
-        IEnumerable<InstallPlatformType> preferredPlatforms,
+        InstallOrder<InstallPlatformType> preferredPlatforms,
         PackageArchitecturePolicy policy)
     {
         var candidates = swPackageInstalls.Where(x => x.SoftwareInstaller != null).ToList();

@@ -1,3 +1,4 @@
+using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
 
 namespace FENDANIA.App.Models

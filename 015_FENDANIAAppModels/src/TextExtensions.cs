@@ -12,10 +12,10 @@ public static class TextExtensions
     {
         PlatformType.x86 => "32 bit",
         PlatformType.x64 => "64 bit",
-        PlatformType.I64 => "Itanium",
+        PlatformType.Itanium => "Itanium",
         PlatformType.Arm64 => "Arm 64",
         PlatformType.Arm32 => "Arm 32",
-        PlatformType.All => "Any",
+        PlatformType.AnyCpu => "Any",
         _ => null,
     };
 }

@@ -101,18 +101,17 @@ namespace FENDANIA.App.Models
         }
 
         /// <summary>
-        /// Lower ranks sort first: x64, then x86, arm64, arm32, neutral, anycpu and unknown. Any
+        /// Lower ranks sort first: x64, then x86, arm64, arm32, anycpu and unknown. Any
         /// other value shares the last rank, 7.
         /// </summary>
         private static int GetPlatformRank(PlatformType platform) => platform switch
         {
             PlatformType.x64 => 0,
             PlatformType.x86 => 1,
-            PlatformType.arm64 => 2,
-            PlatformType.arm32 => 3,
-            PlatformType.neutral => 4,
-            PlatformType.anycpu => 5,
-            PlatformType.unknown => 6,
+            PlatformType.Arm64 => 2,
+            PlatformType.Arm32 => 3,
+            PlatformType.AnyCpu => 5,
+            PlatformType.Undefined => 6,
             _ => 7
         };
     }

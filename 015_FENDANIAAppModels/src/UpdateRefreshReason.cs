@@ -33,5 +33,20 @@ public enum UpdateRefreshReason
 	/// <summary>
 	/// An install operation needs to verify whether the target is now visible locally.
 	/// </summary>
-	PostInstallVerification
+	PostInstallVerification,
+
+	/// <summary>
+	/// A scheduled automatic-update run checks the app.
+	/// </summary>
+	AutomaticUpdate,
+
+	/// <summary>
+	/// Enrichment of the app's paths finished; only the enriched rows are checked again.
+	/// </summary>
+	AfterEnrichment,
+
+	/// <summary>
+	/// A queued re-enrichment of one row runs once the list is idle.
+	/// </summary>
+	TargetedReenrichment
 }

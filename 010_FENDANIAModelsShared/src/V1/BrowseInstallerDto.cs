@@ -22,7 +22,7 @@ public sealed record BrowseInstallerDto(
     DateTime? PackageLastModified,
     string AppLogoUrl,
     ZalnoRia.Core.Common.InstallPackage.InstallPackageType InstallerType,
-    InstallPackageOptions InstallOptions,
+    FENDANIA.Models.Shared.InstallPackageOptions InstallOptions,
     [property: Obsolete("MD5 package hashing was retired; use ContentHash. Always null.")]
     string HashValue,
     ContentHash ContentHash,

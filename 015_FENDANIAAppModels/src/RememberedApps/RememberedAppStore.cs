@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using ZalnoRia.InstalledApps;
-using FENDANIA.App.Models.RememberedApps.Migration;
-using FENDANIA.App.Models.RememberedApps.Persistence;
 
 namespace FENDANIA.App.Models.RememberedApps;
 

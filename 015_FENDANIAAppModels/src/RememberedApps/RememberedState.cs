@@ -1,4 +1,3 @@
-using FENDANIA.Models.Shared.Inject.Settings;
 
 namespace FENDANIA.App.Models.RememberedApps;
 

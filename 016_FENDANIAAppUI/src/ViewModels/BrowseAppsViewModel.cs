@@ -1789,7 +1789,7 @@ public sealed partial class BrowseAppsViewModel
             if (!appInstall.HasSoftwareInstaller)
             {
                 appInstall.SWStatus.SetUpdate(
-                    AppUpdateState.ServerError,
+                    AppUpdateState.DefinitionError,
                     Loc.Get("Status.ServerError"));
                 return;
             }

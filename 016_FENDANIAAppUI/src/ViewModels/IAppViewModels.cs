@@ -366,7 +366,7 @@ internal sealed class AppRowChrome
     }
 
     public bool IsExtraDetailsVisible =>
-        _settings.ListDensity == AppListDensity.Precise;
+        _settings.ListDensity == AppListDensity.Comfortable;
 
     public Visibility ExtraDetailsVisible =>
         IsExtraDetailsVisible.ToVisibility();

@@ -66,7 +66,7 @@ public interface IUpdateAppsViewModelBase<TItem> : ISWAppsViewModelBase<TItem>, 
     /// passed in so it is not checked again.
     /// </summary>
     Task RefreshUpdates(List<TItem>? appList = null, SWUpdateCheckResult? appUpdatesCheck = null, CancellationToken ct = default);
-    Task RefreshUpdate(TItem app, UpdateRefreshReason reason = UpdateRefreshReason.UserInitiated);
+    Task RefreshUpdate(TItem app, UpdateRefreshReason reason = UpdateRefreshReason.ExplicitUserCheck);
     /// <summary>
     /// Same operation as the ILocalAppRowHost member, typed to this screen's item type.
     /// </summary>

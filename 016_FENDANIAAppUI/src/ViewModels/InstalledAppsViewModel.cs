@@ -172,7 +172,7 @@ namespace FENDANIA.App.UI.ViewModels
                     case InstalledAppMembershipDisposition.Removed:
                         Removed++;
                         break;
-                    case InstalledAppMembershipDisposition.RetainedTransient:
+                    case InstalledAppMembershipDisposition.OperationRetained:
                         Retained++;
                         break;
                     case InstalledAppMembershipDisposition.Ambiguous:
@@ -2336,12 +2336,12 @@ namespace FENDANIA.App.UI.ViewModels
             // Registry reconciliation is deferred for the whole install, so the installer's
             // intermediate registry writes are not applied mid-operation.
             await using var deferral = await _appListSynchronizer.DeferChangesAsync(
-                AppMutationReason.Mutation,
+                AppMutationReason.RowMutation,
                 ct);
 
             // Marks the coming version change as this app's own install, so reconciliation does
             // not treat it as an external change.
-            app.RecordOperationIntent(InstalledAppOperationIntent.Update);
+            app.RecordOperationIntent(InstalledAppOperationIntent.InstallOrUpdate);
             SWInstallOptions swInstallOptions = CreateUpdateInstallOptions(app, silent);
 
             try
@@ -2377,10 +2377,10 @@ namespace FENDANIA.App.UI.ViewModels
             try
             {
                 await using var deferral = await _appListSynchronizer.DeferChangesAsync(
-                    AppMutationReason.Mutation,
+                    AppMutationReason.RowMutation,
                     ct);
 
-                app.RecordOperationIntent(InstalledAppOperationIntent.Update);
+                app.RecordOperationIntent(InstalledAppOperationIntent.InstallOrUpdate);
                 app.IsMonitoringEnabled = false;
                 monitoringDisabled = true;
                 if (Settings.IsDevMode && Settings.RunAsAdmin)

@@ -274,7 +274,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 				case SearchWebType.Google:
 					SearchWeb.SearchGoogle(AppDisplayName.CleanAppName());
 					break;
-				case SearchWebType.ProcessName:
+				case SearchWebType.ProcessLibrary:
 					var installFiles = SelectedInstall?.SoftwareInstaller.ExecPath?.GetFileName(false);
 					// Falls back from the installer's executable path to the install's own path;
 					// if neither gives a file name, nothing is searched.
@@ -285,7 +285,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 						
 					SearchWeb.SearchProcessInfo(installFiles);
 					break;
-				case SearchWebType.ProcessNameShouldIRemoveIt:
+				case SearchWebType.ShouldIRemoveIt:
 					SearchWeb.SearchShouldIRemoveIt(AppDisplayName.CleanAppName());
 					break;
 			}

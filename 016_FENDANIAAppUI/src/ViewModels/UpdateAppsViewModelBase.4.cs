@@ -309,7 +309,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
         // verdict, or when the user asked for one.
         var refreshRequired = HasForcedObservedLocalCheck(directCandidates) ||
             directCandidates.Any(app => app.SWStatus.IsUpdateVerdictStale) ||
-            reason == UpdateRefreshReason.UserRequested;
+            reason == UpdateRefreshReason.ExplicitUserCheck;
         // Before any full update check has run, and with nothing forcing one, pending silent
         // outcomes are committed without catalogue data and no targeted check is made.
         if (!HasUpdatesBeenChecked && !refreshRequired)

@@ -352,7 +352,7 @@ namespace FENDANIA.App.Web.Clients
 			}
 
 			var login = await OidcDesktopLogin.LoginAsync(
-				authority: _endpointProvider.GetAuthorityAddress(),
+				issuerBaseUri: _endpointProvider.GetAuthorityAddress(),
 				clientId: _clientId,
 				loopbackPorts: LoopbackPorts,
 				ct: ct,

@@ -93,6 +93,10 @@ public static class Conversion
     public static string? ToStringX(this object? value, string? defaultValue = null)
         => value?.ToString() ?? defaultValue;
 
+    /// <summary>The first dotted version in the text ("Tool 2.5.1 setup" gives "2.5.1"), or null.</summary>
+    public static string? GetVersionInString(this string? text)
+        => text is null ? null : Regex.Match(text, @"\d+(\.\d+){1,3}") is { Success: true } match ? match.Value : null;
+
     /// <summary>
     /// The first version found in the text ("Setup 2.5.1" gives 2.5.1; a lone number gives n.0), or
     /// null. A full version has all four parts, the missing ones set to 0.

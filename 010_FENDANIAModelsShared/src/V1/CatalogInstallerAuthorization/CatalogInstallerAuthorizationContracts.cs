@@ -28,3 +28,17 @@ public enum CatalogInstallerKind : uint
     Executable = 1,
     Msi = 2,
 }
+
+/// <summary>
+/// What the client asks the service to authorize for one package: the operation, the exact
+/// artifact and arguments, and the privileged session that will run it.
+/// </summary>
+public sealed record CatalogInstallerAuthorizationRequest(
+    Guid ForegroundOperationId,
+    Guid PrivilegedSessionId,
+    byte[] ArtifactSha256,
+    CatalogInstallerKind InstallerKind,
+    CatalogInstallerOperationIdentity OperationIdentity,
+    CatalogInstallerInteraction Interaction,
+    IReadOnlyList<string> NormalizedArguments,
+    InstallScopeType InstallScope);

@@ -28,7 +28,7 @@ public record AppUpdateResponse(
     string Description, 
     string ShortDescription, 
     string DescriptionUrl, 
-    InstallPackageOptions? InstallOptions, 
+    FENDANIA.Models.Shared.InstallPackageOptions? InstallOptions, 
     int InstallerType, 
     bool IsWebInstaller, 
     bool UseAppIconUrl, 
@@ -38,7 +38,7 @@ public record AppUpdateResponse(
     DateTime? PackageLastModified, 
     List<SWRelatedApp>? RelatedInstalledApps,
     string? PackageFamilyName = null,
-    UpdateKind UpdateKind = None,
+    UpdateKind UpdateKind = Unknown,
     bool IsSuperseded = false,
     InstallScopeType InstallScope = InstallScopeType.Unknown)
 {

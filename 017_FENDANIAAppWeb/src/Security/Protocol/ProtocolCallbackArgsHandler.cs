@@ -6,16 +6,6 @@ using System.Threading.Tasks;
 
 namespace FENDANIA.App.Web.Security.Protocol
 {
-    public enum ProtocolCallbackHandlingStatus
-    {
-        NotProtocolCallback,
-        InvalidCallback,
-        Forwarded,
-        Failed,
-        ReceiverUnavailable,
-        Cancelled,
-    }
-
     public readonly record struct ProtocolCallbackHandlingResult(
         ProtocolCallbackHandlingStatus Status,
         Exception? Exception = null
