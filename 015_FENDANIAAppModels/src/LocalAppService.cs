@@ -98,13 +98,15 @@ public static class LocalAppService
             }
 
             // A boot later than the stored one means the machine restarted, so every pending
-            // restart flag is cleared. The new boot time is not written back here.
+            // restart flag is cleared. The new boot time is kept, so the next Save stores it and a
+            // later start without a restart keeps the flags set since.
             if (systemBootTime > AppsSettings.SystemBootTime)
             {
                 foreach (var item in AppsSettings.Apps)
                 {
                     item.RestartRequired = false;
                 }
+                AppsSettings.SystemBootTime = systemBootTime;
             }
         }
     }

@@ -175,6 +175,14 @@ namespace FENDANIA.App.Web.Security
                 logger.LogError(ex, "Failed to open system browser. Will try with explorer.exe fallback...");
             }
 
+            ShowOpenBrowserFailure(uriString, usedFallback);
+        }
+
+        /// <summary>
+        /// Puts the sign-in address on the clipboard and tells the user to open it by hand.
+        /// </summary>
+        private static void ShowOpenBrowserFailure(string uriString, bool usedFallback)
+        {
             // Clipboard access needs an STA thread, as used in WPF.
             Clipboard.SetText(uriString);
 
