@@ -541,12 +541,6 @@ public sealed class AnalyticsConsentSettingsWorkflow
         await _deletion.ProcessPendingAsync(cancellationToken);
     }
 }
-
-public sealed record AnalyticsLocalState
-{
-    public int SchemaVersion { get; init; } = 1;
-
-    public string? CurrentIdentifier { get; init; }
     public int CurrentIdentifierYear { get; init; }
 
     public IReadOnlyList<string> PendingDeletionIdentifiers { get; init; } = Array.Empty<string>();

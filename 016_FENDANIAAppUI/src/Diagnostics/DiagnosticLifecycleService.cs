@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using QI.ReleaseNotes.Abstractions;
 using System.Diagnostics.Metrics;
 
 namespace FENDANIA.App.UI.Diagnostics;

@@ -1,4 +1,3 @@
-using ZalnoRia.Core.Common.Observability;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1.Diagnostics;
 

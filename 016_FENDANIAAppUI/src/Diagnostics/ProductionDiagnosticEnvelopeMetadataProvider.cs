@@ -3,7 +3,6 @@ using ZalnoRia.Core.Windows.Helpers;
 using FENDANIA.App.UI.Logging;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1.Diagnostics;
-using QI.ReleaseNotes.Abstractions;
 
 namespace FENDANIA.App.UI.Diagnostics;
 

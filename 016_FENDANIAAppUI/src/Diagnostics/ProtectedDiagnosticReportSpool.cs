@@ -4,7 +4,6 @@ using System.Net.Mime;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using ZalnoRia.Core.Common.Observability;
 using ZalnoRia.Core.Common.Json;
 using Microsoft.Extensions.Logging;
 using FENDANIA.Models.Shared;

@@ -7,7 +7,7 @@ public sealed record BuiltInTheme(string Id, string DisplayName);
 /// <summary>
 /// Applies a theme selection and reports the selection in effect and the themes on offer.
 /// </summary>
-public interface IThemeManager
+public interface IThemeManager : IDisposable
 {
     ThemeSelection Current { get; }
 
