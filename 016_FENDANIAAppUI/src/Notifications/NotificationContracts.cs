@@ -128,3 +128,8 @@ public interface INotificationProvider
         NotificationIdentity notification,
         CancellationToken cancellationToken = default);
 }
+
+/// <summary>The QuickInstaller toast provider the broker delivers through.</summary>
+public interface IQuickInstallerNotificationProvider : INotificationProvider
+{
+}

@@ -152,11 +152,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
         // any pending retry in place.
         if (Equals(previous, current))
         {
-            var unchanged = Status with
-            {
-                RequestedRevision = revision,
-                Storage = SettingsStorageState.NoChanges
-            };
+            var unchanged = Status with { RequestedRevision = revision };
             SetStatus(unchanged);
             return new SettingsCommitResult<TSnapshot>(
                 SettingsCommitOutcome.NoChanges, previous, unchanged);
@@ -176,13 +172,12 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
             var failed = new SettingsCommitStatus(
                 revision,
                 revision - 1,
-                SettingsStorageState.Failed,
-                SettingsEffectState.NotRequested,
+                SettingsValidationState.NotValidated,
+                SettingsSaveState.Failed,
+                SettingsEffectState.NotRequired,
                 "Settings validation failed.",
-                Failure: new SettingsCommitFailure(
-                    SettingsFailureOrigin.SnapshotProvider,
-                    ex.Message),
-                RetryAction: SettingsRetryAction.RetryStorage);
+                StorageError: ex,
+                StorageFailureOrigin: SettingsFailureOrigin.ProductInvariant);
 
             lock (_sync)
             {
@@ -201,22 +196,26 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
             var invalid = new SettingsCommitStatus(
                 revision,
                 revision - 1,
-                SettingsStorageState.Invalid,
-                SettingsEffectState.NotRequested,
+                SettingsValidationState.Invalid,
+                SettingsSaveState.Idle,
+                SettingsEffectState.NotRequired,
                 validation.Message ?? "Settings are invalid.");
             SetStatus(invalid);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.Invalid, previous, invalid);
+                SettingsCommitOutcome.ValidationFailed, previous, invalid);
         }
 
         var requestedEffects = work.Effects.Distinct().ToArray();
         var saving = Status with
         {
             RequestedRevision = revision,
-            Storage = SettingsStorageState.Saving,
+            Validation = SettingsValidationState.Valid,
+            Save = SettingsSaveState.Saving,
             Effects = requestedEffects.Length == 0
-                ? SettingsEffectState.NotRequested
+                ? SettingsEffectState.NotRequired
                 : SettingsEffectState.Applying,
+            ValidationMessage = null,
+            StorageError = null,
             EffectFailures = null
         };
         SetStatus(saving);
@@ -229,8 +228,8 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
         {
             var cancelled = saving with
             {
-                Storage = SettingsStorageState.NoChanges,
-                Effects = SettingsEffectState.NotRequested
+                Save = SettingsSaveState.Idle,
+                Effects = SettingsEffectState.NotRequired
             };
             SetStatus(cancelled);
             return new SettingsCommitResult<TSnapshot>(
@@ -241,10 +240,10 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
             var origin = GetStorageFailureOrigin(ex);
             var failed = saving with
             {
-                Storage = SettingsStorageState.Failed,
-                Effects = SettingsEffectState.NotRequested,
-                Failure = new SettingsCommitFailure(origin, ex.Message),
-                RetryAction = SettingsRetryAction.RetryOperation
+                Save = SettingsSaveState.Failed,
+                Effects = SettingsEffectState.NotRequired,
+                StorageError = ex,
+                StorageFailureOrigin = origin
             };
             lock (_sync)
             {
@@ -267,9 +266,9 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
         {
             RequestedRevision = revision,
             CommittedRevision = revision,
-            Storage = SettingsStorageState.Saved,
+            Save = SettingsSaveState.Saved,
             Effects = requestedEffects.Length == 0
-                ? SettingsEffectState.NotRequested
+                ? SettingsEffectState.NotRequired
                 : SettingsEffectState.Applying
         };
         SetStatus(storageComplete);

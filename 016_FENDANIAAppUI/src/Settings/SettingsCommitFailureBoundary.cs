@@ -148,14 +148,15 @@ internal sealed class SettingsCommitFailureBoundary
             exception,
             ownership,
             CancellationOrigin.Internal,
-            IsCallerOwned: true,
+            true,
             expectation)
         {
             Operation = new FailureOperationContext(
-                OperationBoundary: "Settings",
-                OperationName: operation,
-                CurrentPhase: phase,
-                CurrentOutcome: "Failed")
+                "Settings",
+                operation,
+                phase,
+                "Failed",
+                false)
         };
 
         // The outcome code depends on the classification, so the context is built first,

@@ -3,9 +3,11 @@ namespace FENDANIA.App.UI.Settings;
 public enum SettingsCommitOutcome
 {
     Saved,
+    NoChanges,
     ValidationFailed,
     StorageFailed,
     EffectsCancelled,
     EffectsFailed,
-    RetryUnavailable
+    RetryUnavailable,
+    Cancelled
 }
