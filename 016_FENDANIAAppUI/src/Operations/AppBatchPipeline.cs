@@ -326,8 +326,8 @@ internal static class AppBatchPipeline
             // The token has been observed after apply returns. Never await a UI wait with that token.
             if (result.RequestedCancellation != ForegroundOperationCancellationKind.None)
             {
-                // Installer or user cancellation of one item escalates to the whole batch through
-                // the caller's callback, then throws if that already cancelled the token.
+                // A user cancellation, or a failure that cancels the batch, escalates to the whole batch
+                // through the caller's callback, then throws if that already cancelled the token.
                 requestCancellation(result.RequestedCancellation);
                 cancellationToken.ThrowIfCancellationRequested();
             }
@@ -356,19 +356,22 @@ internal static class AppBatchPipeline
         try
         {
             var result = await stageAsync(item, cancellationToken);
-            return result.Outcome switch
+            return result switch
             {
-                AppBatchStageOutcome.Completed => AppBatchTerminalResult.Completed(),
-                AppBatchStageOutcome.Failed => AppBatchTerminalResult.Failed(stage, result.Failure!),
-                AppBatchStageOutcome.InstallerCancelled => AppBatchTerminalResult.Cancelled(
+                { Failure: null } => AppBatchTerminalResult.Completed(stage),
+                { IsRowCancellation: true } => AppBatchTerminalResult.Cancelled(
                     stage,
                     result.Failure!,
-                    ForegroundOperationCancellationKind.InstallerCancelled),
-                AppBatchStageOutcome.UserCancelled => AppBatchTerminalResult.Cancelled(
+                    ForegroundOperationCancellationKind.None),
+                { RequestedCancellation: ForegroundOperationCancellationKind.User } => AppBatchTerminalResult.Cancelled(
                     stage,
                     result.Failure!,
-                    ForegroundOperationCancellationKind.UserCancelled),
-                _ => throw new ArgumentOutOfRangeException(nameof(result), result.Outcome, null)
+                    ForegroundOperationCancellationKind.User),
+                _ => AppBatchTerminalResult.Failed(
+                    stage,
+                    result.Failure!,
+                    result.FailureExpectation,
+                    result.FailureOccurrence) with { RequestedCancellation = result.RequestedCancellation }
             };
         }
         catch (Exception ex) when (CancellationClassifier.RepresentsCancellation(ex, cancellationToken))
@@ -380,7 +383,7 @@ internal static class AppBatchPipeline
         }
         catch (Exception ex)
         {
-            return AppBatchTerminalResult.Failed(stage, ex);
+            return AppBatchTerminalResult.Failed(stage, ex, FailureExpectation.Infer);
         }
     }
 

@@ -103,22 +103,22 @@ public sealed class ForegroundOperationBatch
         var notCompleted = items.Count(item => item.Outcome == ForegroundOperationItemOutcome.NotCompleted);
 
         // An empty batch is Completed unless cancellation was requested. Any failure wins over
-        // cancellation: e.g. 3 items with 1 failed, 1 cancelled, 1 completed gives Partial, and
+        // cancellation: e.g. 3 items with 1 failed, 1 cancelled, 1 completed gives Mixed, and
         // all 3 failed gives Failed.
         var outcome = TotalCount == 0
             ? cancellationRequested
-                ? ForegroundOperationOutcome.Stopped
+                ? ForegroundOperationOutcome.Cancelled
                 : ForegroundOperationOutcome.Completed
             : completed == TotalCount
                 ? ForegroundOperationOutcome.Completed
                 : failed > 0
                     ? failed == TotalCount
                         ? ForegroundOperationOutcome.Failed
-                        : ForegroundOperationOutcome.Partial
+                        : ForegroundOperationOutcome.Mixed
                     : cancellationRequested || cancelled > 0
-                        ? ForegroundOperationOutcome.Stopped
+                        ? ForegroundOperationOutcome.Cancelled
                         : completed > 0 && notCompleted > 0
-                            ? ForegroundOperationOutcome.Partial
+                            ? ForegroundOperationOutcome.Mixed
                             : ForegroundOperationOutcome.Failed;
 
         return new ForegroundOperationBatchResult(

@@ -43,27 +43,21 @@ public sealed class ForegroundOperationRunner : IForegroundOperationRunner
         // cancellation while waiting for it throws before any session exists.
         using var leaseScope = _activityGate is null
             ? null
-            : await _activityGate.AcquireAsync(definition.Descriptor, internalCancellation)
+            : await _activityGate.EnterAsync(internalCancellation)
                 .ConfigureAwait(true);
-        var session = ForegroundOperationSession.Begin(Guid.NewGuid(), definition, internalCancellation);
-        EventHandler<ForegroundOperationCancellationKind> cancellationObserver = delegate { };
-        EventHandler<ForegroundOperationPhase> phaseObserver = delegate { };
-        var observersAttached = false;
-        Exception? observerFailure = null;
+        using var session = new ForegroundOperationSession(definition, internalCancellation);
+        EventHandler<ForegroundOperationCancellationKind> cancellationObserver = (_, cancellationKind) =>
+            _presentation.CancellationRequested(session, cancellationKind);
+        EventHandler<ForegroundOperationPhase> phaseObserver = (_, phase) => _presentation.PhaseChanged(session, phase);
+        session.CancellationRequested += cancellationObserver;
+        session.PhaseChanged += phaseObserver;
+        Exception? startFailure = null;
         try {
-            // Initial state is pushed before observers attach so the screen starts from no
-            // cancellation and the session's first phase.
-            _presentation.CancellationRequested(session, ForegroundOperationCancellationKind.None);
-            _presentation.PhaseChanged(session, session.Phase);
-            cancellationObserver = (_, cancellationKind) =>
-                _presentation.CancellationRequested(session, cancellationKind);
-            phaseObserver = (_, phase) => _presentation.PhaseChanged(session, phase);
-            session.CancellationRequested += cancellationObserver;
-            session.PhaseChanged += phaseObserver;
-            observersAttached = true;
+            session.Start();
+            _presentation.Started(session);
         }
         catch (Exception exception) {
-            observerFailure = exception;
+            startFailure = exception;
             session.RequestInternalCancellation();
         }
 
@@ -71,9 +65,9 @@ public sealed class ForegroundOperationRunner : IForegroundOperationRunner
         // always see the session for a call that got past the lease.
         sessionStarted?.Invoke(session);
 
-        Exception? failure = observerFailure;
+        Exception? failure = startFailure;
         try {
-            if (observerFailure is null) {
+            if (startFailure is null) {
                 await body(session, session.Token).ConfigureAwait(true);
             }
         }
@@ -81,38 +75,27 @@ public sealed class ForegroundOperationRunner : IForegroundOperationRunner
             failure = exception;
         }
         finally {
-            if (observersAttached) {
-                session.CancellationRequested -= cancellationObserver;
-                session.PhaseChanged -= phaseObserver;
-            }
-            session.FinishBody();
+            session.CancellationRequested -= cancellationObserver;
+            session.PhaseChanged -= phaseObserver;
         }
 
-        var outcome = failure is null ? ForegroundOperationOutcome.Completed : ClassifyOutcome(session, failure);
-        _presentation.OperationFinished(session, outcome);
-        return new ForegroundOperationResult(outcome, session.Phase, session.Descriptor, failure);
+        try {
+            var outcome = failure is null ? ForegroundOperationOutcome.Completed : ClassifyOutcome(session, failure);
+            var result = session.PublishTerminal(outcome);
+            await _presentation.TerminalAsync(session, result, failure).ConfigureAwait(true);
+            return result;
+        }
+        finally {
+            _presentation.Ended(session);
+        }
     }
 
     private static ForegroundOperationOutcome ClassifyOutcome(
         ForegroundOperationSession session, Exception exception)
     {
-        // Any cancellation kind other than User, including none, is attributed to internal
-        // supervision.
-        var origin = session.CancellationKind == ForegroundOperationCancellationKind.User
-            ? CancellationOrigin.User
-            : CancellationOrigin.InternalSupervision;
-        // Cancellation is passed as requested even when none was, letting the classifier decide
-        // from the exception and token whether this was a cancellation.
-        var decision = FailureClassifier.Classify(
-            exception,
-            origin,
-            cancellationRequested: true,
-            dynamicExpectation: FailureExpectation.Infer,
-            cancellationToken: session.Token);
-        // Only user-cancelled and interrupted-cleanup classifications count as Cancelled; every
-        // other failure, including one raised after a cancel request, is Failed.
-        return decision.Classification is FailureClassification.UserCanceled
-            or FailureClassification.CleanupInterrupted
+        // Only a failure that represents cancellation of the session's token counts as Cancelled;
+        // every other failure is Failed.
+        return CancellationClassifier.RepresentsCancellation(exception, session.Token)
             ? ForegroundOperationOutcome.Cancelled
             : ForegroundOperationOutcome.Failed;
     }

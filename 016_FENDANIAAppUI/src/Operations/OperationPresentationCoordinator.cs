@@ -505,7 +505,7 @@ namespace FENDANIA.App.UI.Operations
             }
 
             // The terminal exception is recorded only when it is not this operation's own user or
-            // timeout cancellation, and when it is not the same instance as an item's exception.
+            // internal cancellation, and when it is not the same instance as an item's exception.
             // Otherwise one failure would be reported twice.
             if (terminalException is not null
                 && !IsOwningCancellation(session, terminalException))
@@ -562,25 +562,27 @@ namespace FENDANIA.App.UI.Operations
         }
 
         /// <summary>
-        /// The expected origin depends on how the session is being cancelled: UserPageCancellation
-        /// for user cancellation, LocalTimeout otherwise. Either cancellation class counts as the
-        /// operation's own.
+        /// The expected origin depends on how the session is being cancelled: User for user
+        /// cancellation, Internal otherwise. Either cancellation class counts as the operation's
+        /// own.
         /// </summary>
         private static bool IsOwningCancellation(
             ForegroundOperationSession session,
             Exception exception)
         {
             CancellationOrigin expectedOrigin = session.CancellationKind == ForegroundOperationCancellationKind.User
-                ? CancellationOrigin.UserPageCancellation
-                : CancellationOrigin.LocalTimeout;
-            FailureClassification classification = FailureClassifier.Classify(
+                ? CancellationOrigin.User
+                : CancellationOrigin.Internal;
+            FailureClassification classification = FailureClassifier.Classify(new FailureContext(
+                FailureOccurrence.For(exception),
                 exception,
+                FailureOwnership.Unknown,
                 expectedOrigin,
-                lineageBelongsToOperation: true,
+                IsForeground: true,
                 FailureExpectation.Infer,
-                session.Token).Classification;
-            return classification is FailureClassification.UserCancellation
-                or FailureClassification.InternalOperationCancellation;
+                session.Token)).Classification;
+            return classification is FailureClassification.UserRequestedCancellation
+                or FailureClassification.InternalCancellation;
         }
 
         private void ClearTransientCancellationDetail(
@@ -615,8 +617,8 @@ namespace FENDANIA.App.UI.Operations
             // Ownership maps the declared expectation. Any expectation not listed, including
             // Infer, becomes Unknown.
             CancellationOrigin expectedOrigin = session.CancellationKind == ForegroundOperationCancellationKind.User
-                ? CancellationOrigin.UserPageCancellation
-                : CancellationOrigin.LocalTimeout;
+                ? CancellationOrigin.User
+                : CancellationOrigin.Internal;
             FailureOwnership ownership = expectation switch
             {
                 FailureExpectation.ExpectedExternalOutcome =>
@@ -632,7 +634,7 @@ namespace FENDANIA.App.UI.Operations
                 exception,
                 ownership,
                 expectedOrigin,
-                lineageBelongsToOperation: true,
+                IsForeground: true,
                 expectation,
                 session.Token)
             {
