@@ -3,10 +3,7 @@ using ZalnoRia.Core.WPF.Localization;
 using Microsoft.Extensions.Logging;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.Logging;
-using FENDANIA.App.UI.Services.Workers;
-using FENDANIA.App.UI.Utilities;
 using FENDANIA.App.UI.ViewModels;
-using FENDANIA.App.UI.Views.MainWindowTabs.SettingsTab.AppSettingsView;
 using FENDANIA.Models.Shared;
 
 namespace FENDANIA.App.UI;

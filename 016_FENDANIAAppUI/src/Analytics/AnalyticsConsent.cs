@@ -541,11 +541,3 @@ public sealed class AnalyticsConsentSettingsWorkflow
         await _deletion.ProcessPendingAsync(cancellationToken);
     }
 }
-    public int CurrentIdentifierYear { get; init; }
-
-    public IReadOnlyList<string> PendingDeletionIdentifiers { get; init; } = Array.Empty<string>();
-    public int LastAttemptUtcDayNumber { get; init; }
-    public long NextAttemptUtcTicks { get; init; }
-    public int LastSuccessfulUtcDayNumber { get; init; }
-    public static AnalyticsLocalState Empty { get; } = new();
-}
