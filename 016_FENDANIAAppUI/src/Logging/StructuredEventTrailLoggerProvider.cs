@@ -16,6 +16,9 @@ public sealed class StructuredEventTrailLoggerProvider(
 {
     private const string OriginalFormatKey = "{OriginalFormat}";
     private const string Redacted = "[redacted]";
+    private readonly RecentStructuredEventTrail _trail = trail;
+    private readonly Func<LogLevel> _minimumLevel = minimumLevel;
+    private readonly Func<bool> _isDisabled = isDisabled;
 
     public ILogger CreateLogger(string categoryName) => new TrailLogger(this, categoryName);
 
@@ -28,7 +31,7 @@ public sealed class StructuredEventTrailLoggerProvider(
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
         public bool IsEnabled(LogLevel logLevel) =>
-            logLevel != LogLevel.None && !owner.isDisabled() && logLevel >= owner.minimumLevel();
+            logLevel != LogLevel.None && !owner._isDisabled() && logLevel >= owner._minimumLevel();
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
@@ -58,7 +61,7 @@ public sealed class StructuredEventTrailLoggerProvider(
                     }
                 }
             }
-            owner.trail.Add(new StructuredEventTrailEntry(
+            owner._trail.Add(new StructuredEventTrailEntry(
                 DateTimeOffset.UtcNow,
                 category,
                 logLevel,

@@ -1,0 +1,140 @@
+using FENDANIA.App.UI.ReleaseNotes;
+using FENDANIA.App.UI.Settings;
+using Microsoft.Extensions.Logging.Abstractions;
+using QI.ReleaseNotes;
+
+namespace QuickInstaller.Tests.AppUI;
+
+[TestClass]
+public sealed class ReleaseNotesPresentationTests
+{
+    private sealed class CountingPresenter : IReleaseNotesPresenter
+    {
+        public int Presented;
+
+        public ValueTask PresentAsync(ReleaseNotesDialogViewModel viewModel, CancellationToken cancellationToken)
+        {
+            Presented++;
+            return ValueTask.CompletedTask;
+        }
+    }
+
+    private static ReleaseNoteEntry Entry(string version) =>
+        new(version, version, new DateOnly(2026, 12, 1), [new ReleaseNoteTextGroup("New", ["a change"])], []);
+
+    private static (ReleaseNotesPresentationCoordinator Coordinator, CountingPresenter Presenter) Launch(string store, string version)
+    {
+        var presenter = new CountingPresenter();
+        return (new ReleaseNotesPresentationCoordinator(Entry(version), ReleaseNotesChannel.Release, 5,
+            new FileReleaseNotesPresentationMarkerStore(store), presenter, NullLogger<ReleaseNotesPresentationCoordinator>.Instance), presenter);
+    }
+
+    [TestMethod]
+    public async Task The_notes_show_once_after_an_upgrade_and_not_on_a_first_install()
+    {
+        var store = Path.Combine(Path.GetTempPath(), $"qi-notes-{Guid.NewGuid():N}.json");
+        try
+        {
+            var (first, firstPresenter) = Launch(store, "1.0.0.0");
+            (await first.PresentIfEligibleAsync(() => true)).ShouldBeFalse();
+            first.Dispose();
+
+            var (upgraded, presenter) = Launch(store, "1.1.0.0");
+            (await upgraded.PresentIfEligibleAsync(() => false)).ShouldBeFalse();
+            (await upgraded.PresentIfEligibleAsync(() => true)).ShouldBeTrue();
+            (await upgraded.PresentIfEligibleAsync(() => true)).ShouldBeFalse();
+            upgraded.Dispose();
+
+            var (again, againPresenter) = Launch(store, "1.1.0.0");
+            (await again.PresentIfEligibleAsync(() => true)).ShouldBeFalse();
+            again.Dispose();
+
+            (firstPresenter.Presented, presenter.Presented, againPresenter.Presented).ShouldBe((0, 1, 0));
+        }
+        finally
+        {
+            File.Delete(store);
+        }
+    }
+
+    [TestMethod]
+    public void The_shipped_catalog_has_the_entry_of_a_release_build()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "QuickInstaller.sln")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+        var catalog = ReleaseNotesCatalogCodec.Parse(File.ReadAllBytes(Path.Combine(root, "018_FENDANIAApp", "src", "ReleaseNotes", "release-notes.json")));
+
+        ReleaseNotesCatalogRules.SelectForBuild(catalog, ReleaseNotesChannel.Release, "1.0.0.0").Version.ShouldBe("1.0.0.0");
+        Should.Throw<InvalidOperationException>(() => ReleaseNotesCatalogRules.SelectForBuild(catalog, ReleaseNotesChannel.Release, "0.9.0.0"));
+    }
+}
+
+[TestClass]
+public sealed class SettingsCommitTests
+{
+    private sealed class Effect(SettingsEffectId id, Func<int, Exception?> failure) : ISettingsEffect<int>
+    {
+        public readonly List<int> Applied = [];
+
+        public SettingsEffectId Id => id;
+
+        public ValueTask ApplyAsync(int previous, int current, CancellationToken cancellationToken)
+        {
+            if (failure(current) is { } error)
+            {
+                throw error;
+            }
+            Applied.Add(current);
+            return ValueTask.CompletedTask;
+        }
+    }
+
+    [TestMethod]
+    public async Task Invalid_settings_are_not_saved_and_a_failed_save_is_retried()
+    {
+        var saved = new List<int>();
+        var failSave = true;
+        var coordinator = new SettingsCommitCoordinator<int>(0, (value, _) =>
+        {
+            if (failSave) throw new IOException("disk full");
+            saved.Add(value);
+            return ValueTask.CompletedTask;
+        });
+
+        var invalid = await coordinator.CommitAsync(_ => -1, value => value < 0 ? SettingsValidationResult.Invalid("negative") : SettingsValidationResult.Valid);
+        invalid.Outcome.ShouldBe(SettingsCommitOutcome.ValidationFailed);
+        invalid.Status.ValidationMessage.ShouldBe("negative");
+
+        var failed = await coordinator.CommitAsync(_ => 5);
+        failed.Outcome.ShouldBe(SettingsCommitOutcome.StorageFailed);
+        failed.Status.StorageError.ShouldBeOfType<IOException>();
+        coordinator.CommittedSnapshot.ShouldBe(0);
+
+        failSave = false;
+        var retried = await coordinator.RetryAsync();
+        retried.Outcome.ShouldBe(SettingsCommitOutcome.Saved);
+        (coordinator.CommittedSnapshot, saved.Single()).ShouldBe((5, 5));
+        (await coordinator.CommitAsync(value => value)).Outcome.ShouldBe(SettingsCommitOutcome.NoChanges);
+    }
+
+    [TestMethod]
+    public async Task A_failed_effect_keeps_the_save_and_only_it_is_retried()
+    {
+        var failTheme = true;
+        var theme = new Effect(SettingsEffectId.ThemeAndColorMode, _ => failTheme ? new InvalidOperationException("no theme") : null);
+        var language = new Effect(SettingsEffectId.UiLanguage, _ => null);
+        var coordinator = new SettingsCommitCoordinator<int>(0, (_, _) => ValueTask.CompletedTask, [theme, language]);
+
+        var result = await coordinator.CommitAsync(_ => 1, effects: [SettingsEffectId.ThemeAndColorMode, SettingsEffectId.UiLanguage]);
+
+        result.Outcome.ShouldBe(SettingsCommitOutcome.EffectsFailed);
+        result.Status.Save.ShouldBe(SettingsSaveState.Saved);
+        result.Status.EffectFailures!.Single().Effect.ShouldBe(SettingsEffectId.ThemeAndColorMode);
+        failTheme = false;
+        (await coordinator.RetryAsync()).Outcome.ShouldBe(SettingsCommitOutcome.Saved);
+        (theme.Applied.Count, language.Applied.Count).ShouldBe((1, 1));
+    }
+}
