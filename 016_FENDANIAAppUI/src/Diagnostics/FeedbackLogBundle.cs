@@ -31,10 +31,10 @@ internal static class FeedbackLogBundle
         string commonStorageFolder)
     {
         var logs = new List<FeedbackLogFile>();
-        AddAvailableLog(logs, FeedbackLogFileKind.ClientLog, clientLogPath, "text/plain");
+        AddAvailableLog(logs, FeedbackLogFileKind.QuickInstaller, clientLogPath, "text/plain");
         AddAvailableLog(
             logs,
-            FeedbackLogFileKind.ClientUpdateCoordinatorLog,
+            FeedbackLogFileKind.ClientUpdateCoordinator,
             Path.Combine(userLocalStorageFolder, CoordinatorLogFileName),
             "text/plain");
 
@@ -45,7 +45,7 @@ internal static class FeedbackLogBundle
         var latestAuditFile = TryGetLatestFile(auditDirectory, AuditFilePattern);
         if (latestAuditFile is not null)
         {
-            AddAvailableLog(logs, FeedbackLogFileKind.PrivilegedOperationAudit, latestAuditFile, "application/x-ndjson");
+            AddAvailableLog(logs, FeedbackLogFileKind.PrivilegedOperationHostAudit, latestAuditFile, "application/x-ndjson");
         }
 
         return logs;
@@ -58,6 +58,11 @@ internal static class FeedbackLogBundle
             // ReadWrite and Delete sharing let the file be read while the logger still holds it
             // open or rotates it.
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            // Only the newest part of a log larger than the attachment limit is sent.
+            if (stream.Length > FeedbackLogFileRules.MaximumContentBytes)
+            {
+                stream.Seek(-FeedbackLogFileRules.MaximumContentBytes, SeekOrigin.End);
+            }
             using var memory = new MemoryStream();
             stream.CopyTo(memory);
             // Empty files are left out, so a report never carries a zero-byte attachment.
@@ -81,9 +86,9 @@ internal static class FeedbackLogBundle
     {
         try
         {
-            // ascending: true with FirstOrDefault picks the first entry in LogHelper's order that
-            // still exists; files removed after listing are skipped.
-            return LogHelper.GetLogFiles(ascending: true).FirstOrDefault(File.Exists);
+            // LogHelper lists newest first, so this picks the newest log that still exists; files
+            // removed after listing are skipped.
+            return LogHelper.GetLogFiles().FirstOrDefault(File.Exists);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
