@@ -1,5 +1,4 @@
 using ZalnoRia.Core.Windows.Configuration;
-using ZalnoRia.Core.Windows.Native;
 using Microsoft.Extensions.Logging;
 using FENDANIA.App.Models;
 using FENDANIA.App.Web;
@@ -9,14 +8,6 @@ using FENDANIA.Models.Shared.V1.Updates;
 using ZalnoRia.Core.Common.IO;
 using ZalnoRia.Core.Windows;
 
-
-/// <summary>
-/// Asks the server which of the given installed or portable apps have newer versions.
-/// </summary>
-public interface IAppUpdatesService
-{
-    Task<SWUpdateCheckResult> GetUpdatesAsync(List<AppSoftwareRequest> appRequests, bool isPortableApps, CancellationToken ct);
-}
 namespace FENDANIA.App.UI.Services
 {
     public class AppUpdatesService : IAppUpdatesService
@@ -71,12 +62,12 @@ namespace FENDANIA.App.UI.Services
                 // the runtime distinction between the prod and beta updaters
                 // is not visible. Keep sending Production here until the
                 // updater can reliably report its release channel.
-                ReleaseChannel: FENDANIA.Models.Shared.V1.ClientUpdates.ClientReleaseChannel.Production,
-                Edition: FENDANIA.Models.Shared.V1.ClientUpdates.ClientEdition.Qi,
-                Runtime: ClientBuildIdentity.RuntimeIdentifier,
-                SchemaVersion: 1,
-                Deployment: ClientBuildIdentity.DeploymentMode,
-                SupportedInstallerArchitectures: PackageArchitecturePolicy.ToRequestMask(_capabilities)
+                ClientReleaseChannel: FENDANIA.Models.Shared.V1.ClientUpdates.ClientReleaseChannel.Production,
+                QuickInstallerEdition: ClientBuildIdentity.Edition,
+                ClientRuntimeIdentifier: ClientBuildIdentity.RuntimeIdentifier,
+                ClientCoordinatorContractVersion: ClientBuildIdentity.CoordinatorContractVersion,
+                QuickInstallerDeploymentMode: ClientBuildIdentity.DeploymentMode,
+                RunnablePlatforms: PackageArchitecturePolicy.ToRequestMask(_capabilities)
             );
 
             UpdatesCheckResultResponse response;

@@ -24,6 +24,8 @@ public static class GenericExtensions
         return isNullOrEmpty;
     }
 
+    public static bool IsNotEmpty<T>([NotNullWhen(true)] this IEnumerable<T>? collection) => !collection.IsEmpty();
+
     public static bool IsAnyNull<T>([NotNullWhen(false)] this IEnumerable<T>? collection)
     {
         // A null collection throws here instead of being treated as null.

@@ -15,6 +15,8 @@ namespace ZalnoRia.Core
 
         #region Regular String
 
+        public static bool IsNotNullOrWhiteSpace([NotNullWhen(true)] this string? text) => !string.IsNullOrWhiteSpace(text);
+
         #region EqualsX
 
         /// <summary>
