@@ -4,6 +4,7 @@ using System.Linq;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.ViewModels;
 using FENDANIA.Models.Shared;
+using FENDANIA.Models.Shared.V1.CatalogInstallerAuthorization;
 using FENDANIA.PrivilegedOperations;
 
 namespace FENDANIA.App.UI.Services;
@@ -15,7 +16,7 @@ public sealed record AppPackageApplyPreparation : IDisposable
 {
     public AppPackageApplyPreparation(
         IAppRowViewModel installer,
-        string execPath,
+        string? execPath,
         SWInstallOptions installOptions,
         IEnumerable<AppPackagePreparedExecution> executions,
         AppPackageApplyKind kind = AppPackageApplyKind.Installer,
@@ -57,18 +58,18 @@ public sealed record AppPackageApplyPreparation : IDisposable
                 ? Array.Empty<PrivilegeRequirement>()
                 : new[] { transformation.Transformation.Operation.PrivilegeRequirement })
             .ToArray();
-        // Administrator wins over LocalSystem, which wins over StandardUser; with only
-        // StandardUser entries or no entries, the result stays StandardUser.
-        PrivilegeRequirement = requirements.Any(static requirement => requirement == PrivilegeRequirement.AdministratorRequired)
-            ? PrivilegeRequirement.AdministratorRequired
-            : requirements.Any(static requirement => requirement == PrivilegeRequirement.LocalSystemRequired)
-                ? PrivilegeRequirement.LocalSystemRequired
-                : PrivilegeRequirement.StandardUser;
+        // Administrator wins over InstallerManaged, which wins over InteractiveUser; with only
+        // InteractiveUser entries or no entries, the result stays InteractiveUser.
+        PrivilegeRequirement = requirements.Any(static requirement => requirement == PrivilegeRequirement.Administrator)
+            ? PrivilegeRequirement.Administrator
+            : requirements.Any(static requirement => requirement == PrivilegeRequirement.InstallerManaged)
+                ? PrivilegeRequirement.InstallerManaged
+                : PrivilegeRequirement.InteractiveUser;
     }
 
     public IAppRowViewModel Installer { get; }
     public PackageExecutionContext? ExecutionContext { get; }
-    public string ExecPath { get; }
+    public string? ExecPath { get; }
     public SWInstallOptions InstallOptions { get; }
     public IReadOnlyList<AppPackagePreparedExecution> Executions { get; }
     public PrivilegeRequirement PrivilegeRequirement { get; }

@@ -4,7 +4,7 @@ public enum AppRemovalResult
 {
     Completed,
 
-    Failed,
+    FailedOrUnverified,
 
-    UserCancelled
+    Cancelled
 }

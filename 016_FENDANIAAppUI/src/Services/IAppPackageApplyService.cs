@@ -8,7 +8,7 @@ public interface IAppPackageApplyService
 {
     public Task<AppPackageApplyPreparation> PrepareInstallAsync(
         IAppRowViewModel installer,
-        string execPath,
+        string? execPath,
         SWInstallOptions swInstallOptions,
         CancellationToken ct);
 
@@ -18,7 +18,7 @@ public interface IAppPackageApplyService
     /// </summary>
     public Task<AppPackageApplyPreparation> PrepareInstallAsync(
         IAppRowViewModel installer,
-        string execPath,
+        string? execPath,
         SWInstallOptions swInstallOptions,
         Guid foregroundOperationId,
         CancellationToken ct);
@@ -35,16 +35,16 @@ public interface IAppPackageApplyService
 
     /// <summary>
     /// administratorAccess is a resolution obtained beforehand, for example from
-    /// ResolveAdministratorAccessAsync.
+    /// ResolveAdministratorAccessAsync; null when the package needs none.
     /// </summary>
     public Task<AppPackageApplyResult> ApplyPreparedAsync(
         AppPackageApplyPreparation preparation,
-        AdministratorAccessResolution administratorAccess,
+        AdministratorAccessResolution? administratorAccess,
         CancellationToken ct);
 
     public Task<bool> InstallAsync(
         IAppRowViewModel installer,
-        string execPath,
+        string? execPath,
         SWInstallOptions swInstallOptions,
         CancellationToken ct);
 
@@ -52,11 +52,6 @@ public interface IAppPackageApplyService
         IAppRowViewModel installer,
         string installExecutable,
         SWInstallOptions swInstallOptions,
-        CancellationToken ct);
-
-    public Task<PrivilegedExecutionResult> RemoveProtectedPortableAsync(
-        Guid packageUid,
-        AdministratorAccessResolution administratorAccess,
         CancellationToken ct);
 
     public Task ReleaseAdministratorBatchAsync();
