@@ -34,12 +34,12 @@ public static class ApplicationExitFailureReporter
         // anything else is treated as a bug.
         var isLocalEnvironment = LocalEnvironmentFailure.IsChain(exception);
         var expectation = isLocalEnvironment
-            ? FailureExpectation.Expected
-            : FailureExpectation.Bug;
+            ? FailureExpectation.ExpectedExternalOutcome
+            : FailureExpectation.UnexpectedProductFailure;
         var context = new FailureContext(
                 occurrence,
                 exception,
-                isLocalEnvironment ? FailureOwnership.LocalEnvironment : FailureOwnership.Bug,
+                isLocalEnvironment ? FailureOwnership.ExternalDependency : FailureOwnership.QuickInstallerProduct,
                 CancellationOrigin.Internal,
                 false,
                 expectation,
@@ -52,8 +52,8 @@ public static class ApplicationExitFailureReporter
                  "Failed",
                  false,
                  isLocalEnvironment
-                    ? FailureOperationOutcomeCode.LocalEnvironmentFailure
-                        : FailureOperationOutcomeCode.Failed)
+                    ? FailureOperationOutcomeCode.ExpectedExternalOutcome
+                        : FailureOperationOutcomeCode.UnexpectedProductFailure)
         };
 
         if (isLocalEnvironment)

@@ -110,17 +110,17 @@ namespace FENDANIA.App.UI.Services
 
             FailureOccurrence occurrence = FailureOccurrence.For(exception);
             var operation = new FailureOperationContext(
-                flow: "Background",
-                operationKind: "Maintenance",
-                operation: context,
-                outcome: "Failed",
-                cancellationRequestedAtSettlement: owningToken.IsCancellationRequested);
+                ActiveView: "Background",
+                Kind: "Maintenance",
+                Phase: context,
+                Outcome: "Failed",
+                CancellationRequested: owningToken.IsCancellationRequested);
             var failureContext = new FailureContext(
                 occurrence,
                 exception,
                 ownership,
                 cancellationOrigin,
-                preserveExceptionIdentity: false,
+                IsForeground: false,
                 expectation,
                 owningToken) with
             {
