@@ -56,7 +56,7 @@ public class SWInstaller
 
 	/// <summary>
 	/// Takes the refreshed download values of the package: version and installer file when given,
-	/// size and last update check.
+	/// size, content hash and last update check.
 	/// </summary>
 	public void UpdateInstallerValues( SWPackage package )
 	{
@@ -65,6 +65,7 @@ public class SWInstaller
 		if ( !string.IsNullOrEmpty( package.InstallerFile ) )
 			this.InstallerFile = package.InstallerFile;
 		this.DownloadSize = package.DownloadSize;
+		this.ContentHash = package.ContentHash;
 		this.PackageLastUpdateCheck = package.PackageLastUpdateCheck;
 	}
 
@@ -173,6 +174,8 @@ public class SWInstaller
 	public List<SWRelatedApp> RelatedInstalledApps { get; set; } = new();
 	public bool? IsMsi { get; set; }
 	public string? HashValue { get; set; }
+	/// <summary>The hash of the package file (SHA-256, or the retired MD5); null when not known.</summary>
+	public ContentHash? ContentHash { get; set; }
 	public InstallPackageType InstallerType { get; set; }
 	public bool IsWebInstaller { get; set; }
 

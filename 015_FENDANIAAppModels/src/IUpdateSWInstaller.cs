@@ -54,7 +54,10 @@ public interface IInstalledAppModel : IUpdateSWInstaller, IInstalledApp
 public interface ISWInstallerViewModel
 {
     SWStatusModel SWStatus { get; }
-    SWInstaller? SoftwareInstaller { get; }
+    SWInstaller? SoftwareInstaller { get; set; }
     PackageExecutionContext? ExecutionContext { get; }
-    bool IsBusy { get; }
+    bool IsBusy { get; set; }
+
+    /// <summary>Re-reads the values shown for the installer after its metadata changed.</summary>
+    Task RefreshAppValuesAsync(CancellationToken cancellationToken);
 }

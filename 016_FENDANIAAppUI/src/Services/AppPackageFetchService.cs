@@ -98,7 +98,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
             installer.IsBusy = true;
             ct.ThrowIfCancellationRequested();
 
-            installer.SetDownloadStatus(SWPackageStatus.Initializing);
+            swStatus.SetStatus(SWPackageStatus.Preparing);
 
             try
             {
@@ -146,7 +146,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
                 if (fileExists)
                     return true;
 
-                installer.SetDownloadStatus(SWPackageStatus.Downloading);
+                swStatus.SetStatus(SWPackageStatus.Processing);
                 fetchStarted = true;
 
                 ContentHash? expectedContentHash = GetPreferredContentHash(swInstaller);
@@ -170,7 +170,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
                         }
 
                         string downloadUrl = execution == null
-                            ? downloadPackage.DownloadUrl.ExpandVariables(swInstaller)
+                            ? downloadPackage.DownloadUrl.ExpandVariables(swInstaller.LCID, swInstaller.Platforms)
                             : execution.ExpandVariables(downloadPackage.DownloadUrl);
                         AppHttpClient onlineFile = downloadPackage.HttpOptions == null
                             ? new AppHttpClient(downloadUrl, downloadPackage.UserAgent,
@@ -233,8 +233,8 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
 
                 ResumableFetchSource source = new(downloadRequestFactory, refreshMetadataAsync,
                     downloadPackage.UseBackendStream
-                        ? ResumableFetchCompletionPolicy.RangeCapableRouteVerification
-                        : ResumableFetchCompletionPolicy.LegacyRouteVerification);
+                        ? ResumableFetchCompletionPolicy.RequireMetadataValidation
+                        : ResumableFetchCompletionPolicy.AllowCleanEof);
 
                 Action<bool> handleNegotiationChanged = isNegotiating =>
                 {
@@ -245,7 +245,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
 
                     lock (LockObject)
                     {
-                        installer.SetDownloadStatus(SWPackageStatus.Downloading,
+                        swStatus.SetStatus(SWPackageStatus.Processing,
                             Loc.Get("Status.ResumingDownload"));
                     }
                 };
@@ -256,8 +256,8 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
                     {
                         try
                         {
-                            if (swStatus.Status != SWPackageStatus.Downloading &&
-                                swStatus.Status != SWPackageStatus.Idle)
+                            if (swStatus.Status != SWPackageStatus.Processing &&
+                                swStatus.Status != SWPackageStatus.ProgressChanged)
                                 return;
 
                             swStatus.TotalBytesToReceive = total ?? -1;
@@ -265,7 +265,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
                             swStatus.Percentage = total > 0
                                 ? Math.Min(100, (double)completed * 100 / total.Value)
                                 : 0;
-                            installer.SetDownloadStatus(SWPackageStatus.Idle);
+                            swStatus.SetStatus(SWPackageStatus.ProgressChanged);
                         }
                         catch (Exception ex)
                         {
@@ -284,7 +284,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
                         source,
                         new ResumableFetchObserver(handleNegotiationChanged, handleProgressChanged),
                         downloadPackage.UseBackendStream
-                            ? ClientDeliveryRoute.RangeCapableBackendStream
+                            ? ClientDeliveryRoute.BackendStream
                             : ClientDeliveryRoute.Direct), ct);
 
                 fileInfo.Refresh();
@@ -301,7 +301,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
 
                 downloadFileName = EnsureCanonicalArtifactName(installer.SoftwareInstaller, downloadFileName);
 
-                installer.SetDownloadStatus(SWPackageStatus.Downloaded);
+                swStatus.SetStatus(SWPackageStatus.Completed);
 
                 if (swInstaller.PackageLastModified != null)
                 {
@@ -323,8 +323,8 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
 
                 FailureContext failure = FailureContext.QuickInstaller(FailureOccurrence.For(ex), ex, true,
                         permissionDenied || headerTimeout
-                            ? FailureExpectation.Expected
-                            : FailureExpectation.Unexpected,
+                            ? FailureExpectation.ExpectedExternalOutcome
+                            : FailureExpectation.UnexpectedProductFailure,
                         CancellationOrigin.Internal, ct) with
                     {
                         Operation = new FailureOperationContext("Apps", "Download",
@@ -355,7 +355,7 @@ public sealed class AppPackageFetchService : IAppPackageFetchService
             {
                 if (ct.IsCancellationRequested)
                 {
-                    installer.SetDownloadStatus(SWPackageStatus.Cancelled);
+                    swStatus.SetStatus(SWPackageStatus.Cancelled);
                 }
 
                 installer.IsBusy = false;

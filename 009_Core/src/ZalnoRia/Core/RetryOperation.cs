@@ -48,6 +48,23 @@ public class RetryOperation
         }
     }
 
+    /// <summary>The asynchronous form of <see cref="RetryAction"/>; cancellation ends the retries.</summary>
+    public async Task RetryActionAsync(Func<Task> action, CancellationToken ct = default)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                await action();
+                return;
+            }
+            catch (Exception ex) when (attempt < _retries && IsRetried(ex) && !ct.IsCancellationRequested)
+            {
+                await Task.Delay(_delayMilliseconds, ct);
+            }
+        }
+    }
+
     private bool IsRetried(Exception ex)
         => _retryExceptionTypes.Count == 0 || _retryExceptionTypes.Any(type => type.IsInstanceOfType(ex));
 }
