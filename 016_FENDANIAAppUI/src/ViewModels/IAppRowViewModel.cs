@@ -1,3 +1,4 @@
+using FENDANIA.Models.Shared;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.Models.Shared.V1;
