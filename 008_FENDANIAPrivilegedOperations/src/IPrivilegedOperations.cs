@@ -72,7 +72,7 @@ public interface IScheduledIntegrationStore
     /// <summary>
     /// Load, Save and Delete act on one registration, with no key.
     /// </summary>
-    ScheduledIntegrationRegistration Load();
+    ScheduledIntegrationRegistration? Load();
     void Save(ScheduledIntegrationRegistration registration);
     void Delete();
 }

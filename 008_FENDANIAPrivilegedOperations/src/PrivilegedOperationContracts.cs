@@ -57,7 +57,18 @@ public sealed record OwnedTaskConfigurationChoices(
     bool UpdatePortableApps,
     short IntervalDays,
     int StartMinuteOfDay,
-    bool OnlyWhenIdle);
+    bool OnlyWhenIdle)
+{
+    /// <summary>
+    /// Both desired states must be defined, the interval at least one day and the start minute
+    /// within one day (0 to 1439).
+    /// </summary>
+    public bool HasValidShape() =>
+        Enum.IsDefined(AutoStart)
+        && Enum.IsDefined(DailyUpdates)
+        && IntervalDays >= 1
+        && StartMinuteOfDay is >= 0 and < 1440;
+}
 
 /// <summary>The processes to stop with the host's rights, and how.</summary>
 public sealed record ElevatedProcessStopRequest(IReadOnlyList<ProcessStopTarget> Targets, ElevatedProcessStopMode Mode);

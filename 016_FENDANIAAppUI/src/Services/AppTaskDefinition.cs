@@ -1,4 +1,3 @@
-using ZalnoRia.Core.Windows.Native.SchedulerTaskTypes;
 using Microsoft.Win32.TaskScheduler;
 using System;
 

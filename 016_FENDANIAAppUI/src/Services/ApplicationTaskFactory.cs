@@ -1,6 +1,3 @@
-using FENDANIA.App.UI.Models.Domain.Interfaces;
-using FENDANIA.App.UI.Models.Domain;
-
 namespace FENDANIA.App.UI.Services
 {
     public sealed class ApplicationTaskFactory : IApplicationTaskFactory

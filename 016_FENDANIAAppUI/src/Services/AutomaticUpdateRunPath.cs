@@ -15,7 +15,7 @@ public static class AutomaticUpdateRunPath
     }
 
     /// <summary>
-    /// Machine always gets QuickInstaller.exe in the given directory and ignores
+    /// Installed always gets QuickInstaller.exe in the given directory and ignores
     /// applicationExecutablePath, though that path must still be non-blank.
     /// </summary>
     public static string ForEdition(
@@ -27,17 +27,17 @@ public static class AutomaticUpdateRunPath
         ArgumentException.ThrowIfNullOrWhiteSpace(applicationExecutablePath);
         var directory = Path.GetFullPath(applicationDirectory);
         var executable = Path.GetFullPath(applicationExecutablePath);
-        if (edition == ScheduledEdition.Machine)
+        if (edition == ScheduledEdition.Installed)
         {
             return FromApplicationDirectory(directory);
         }
 
-        if (edition != ScheduledEdition.User)
+        if (edition != ScheduledEdition.Portable)
         {
             throw new ArgumentOutOfRangeException(nameof(edition));
         }
 
-        // For User, the running executable must be named QuickInstaller.exe (case-insensitive) and
+        // For Portable, the running executable must be named QuickInstaller.exe (case-insensitive) and
         // sit directly in the application directory. A subfolder or a renamed copy throws.
         if (!Path.GetFileName(executable).Equals(
                 ExecutableName,

@@ -44,7 +44,7 @@ namespace FENDANIA.App.UI.Services
                 applicationDirectory,
                 applicationExecutablePath,
                 principalSid,
-                ScheduledEdition.Standard,
+                ScheduledEdition.Installed,
                 includeAdministratorLegacyTasks: false);
         }
 
@@ -79,7 +79,7 @@ namespace FENDANIA.App.UI.Services
                 applicationDirectory,
                 applicationExecutablePath,
                 principalSid,
-                isPortable ? ScheduledEdition.Portable : ScheduledEdition.Standard,
+                isPortable ? ScheduledEdition.Portable : ScheduledEdition.Installed,
                 includeAdministratorLegacyTasks: true);
         }
 
@@ -213,7 +213,7 @@ namespace FENDANIA.App.UI.Services
 
             // Only the standard edition gets legacy stores; portable builds always get an empty
             // list even when the plan holds legacy authorities.
-            IReadOnlyList<IAutomaticUpdateTaskStore> legacyStores = edition == ScheduledEdition.Standard
+            IReadOnlyList<IAutomaticUpdateTaskStore> legacyStores = edition == ScheduledEdition.Installed
                 ? authorityPlan.Legacy
                     .Select(CreateLegacyTaskStore)
                     .ToArray()

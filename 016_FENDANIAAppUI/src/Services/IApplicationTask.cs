@@ -6,7 +6,7 @@ namespace FENDANIA.App.UI.Services;
 public interface IApplicationTask : IDisposable
 {
     AppTaskDefinition AppTask { get; set; }
-    Microsoft.Win32.TaskScheduler.Task Task { get; }
+    Microsoft.Win32.TaskScheduler.Task? Task { get; }
     string TaskExecArguments { get; }
     string TaskExePath { get; }
     string TaskFolderPath { get; }

@@ -1,6 +1,6 @@
 namespace FENDANIA.App.UI.Services;
 
-public interface IScheduledUpdateRuntime
+public interface IScheduledUpdateRuntime : IDisposable
 {
     Task<ScheduledUpdateResult> RunAsync(
         ScheduledUpdateSelection selection,
