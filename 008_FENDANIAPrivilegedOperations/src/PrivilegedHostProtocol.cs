@@ -11,7 +11,8 @@ public sealed record PrivilegedHostEnvelope(
     PrivilegedSessionTransfer? Transfer = null,
     PrivilegedSessionTransferAcknowledgement? TransferAcknowledgement = null,
     PrivilegedOperationRequest? Request = null,
-    bool Release = false);
+    bool Release = false,
+    PrivilegedExecutionResult? Result = null);
 
 public sealed record PrivilegedHandshakeResult(
     bool IsValid,

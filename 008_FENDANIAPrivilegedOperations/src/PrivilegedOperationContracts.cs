@@ -57,7 +57,13 @@ public sealed record OwnedTaskConfigurationChoices(
     bool UpdatePortableApps,
     short IntervalDays,
     int StartMinuteOfDay,
-    bool OnlyWhenIdle);
+    bool OnlyWhenIdle)
+{
+    /// <summary>Defined states, at least one day between runs, and a start minute within the day.</summary>
+    public bool HasValidShape()
+        => Enum.IsDefined(AutoStart) && Enum.IsDefined(DailyUpdates)
+           && IntervalDays >= 1 && StartMinuteOfDay is >= 0 and < 1440;
+}
 
 /// <summary>The processes to stop with the host's rights, and how.</summary>
 public sealed record ElevatedProcessStopRequest(IReadOnlyList<ProcessStopTarget> Targets, ElevatedProcessStopMode Mode);

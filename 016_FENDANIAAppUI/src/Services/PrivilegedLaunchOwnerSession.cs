@@ -84,8 +84,76 @@ public static class PrivilegedLaunchOwnerMessageCodec
             null));
     }
 
+    /// <summary>
+    /// A proposal carries kind, request id, intent and mode, and a scheduled invocation exactly when
+    /// the intent is background; a commit field being set makes the message unrecognized.
+    /// </summary>
+    public static bool TryParseProposal(
+        string? message,
+        out PrivilegedLaunchOwnerProposal proposal)
+    {
+        proposal = null!;
+        if (!TryDeserialize(message, out var wire) || wire.Kind != "proposal"
+            || wire.RequestId == Guid.Empty
+            || wire.Intent is not { } intent || !Enum.IsDefined(intent)
+            || wire.Mode is not { } mode || !Enum.IsDefined(mode)
+            || (wire.ScheduledRequestId is null) != (wire.ScheduledSelection is null)
+            || (intent == PrivilegedLaunchIntent.Background) != (wire.ScheduledRequestId is not null)
+            || wire.ExpectedOwnerProcessId is not null || wire.Descriptor is not null)
+        {
+            return false;
+        }
+
+        ScheduledClientInvocation? scheduledInvocation = null;
+        if (wire.ScheduledRequestId is { } scheduledRequestId)
+        {
+            var selection = (ScheduledUpdateSelection)wire.ScheduledSelection!.Value;
+            if (scheduledRequestId == Guid.Empty
+                || !ScheduledUpdateSelectionContract.IsValid(selection))
+            {
+                return false;
+            }
+
+            scheduledInvocation = new ScheduledClientInvocation(scheduledRequestId, selection);
+        }
+
+        proposal = new PrivilegedLaunchOwnerProposal(
+            new PrivilegedLaunchOwnerRequest(wire.RequestId, intent, scheduledInvocation),
+            mode);
+        return true;
+    }
+
+    /// <summary>
+    /// A commit carries kind, request id, owner process id and, for a transfer, a well-formed
+    /// descriptor for an elevated launch; any proposal field being set makes it unrecognized.
+    /// </summary>
+    public static bool TryParseCommit(
+        string? message,
+        out PrivilegedLaunchOwnerCommit commit)
+    {
+        commit = null!;
+        PrivilegedHostHandoffDescriptor? descriptor = null;
+        if (!TryDeserialize(message, out var wire) || wire.Kind != "commit"
+            || wire.RequestId == Guid.Empty
+            || wire.ExpectedOwnerProcessId is not > 0 || wire.Intent is not null
+            || wire.Mode is not null || wire.ScheduledRequestId is not null
+            || wire.ScheduledSelection is not null
+            || (wire.Descriptor is not null
+                && (!PrivilegedHostHandoffDescriptorCodec.TryDeserialize(wire.Descriptor, out descriptor)
+                    || descriptor.Purpose != PrivilegedHostHandoffPurpose.ElevatedLaunch)))
+        {
+            return false;
+        }
+
+        commit = new PrivilegedLaunchOwnerCommit(
+            wire.RequestId,
+            wire.ExpectedOwnerProcessId.Value,
+            descriptor);
+        return true;
+    }
+
     public static bool TryParseAbort(
-        string message,
+        string? message,
         out Guid requestId,
         out int expectedOwnerProcessId)
     {
@@ -125,12 +193,12 @@ public static class PrivilegedLaunchOwnerMessageCodec
         => Prefix + Convert.ToBase64String(
             System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(message));
 
-    private static bool TryDeserialize(string message, out WireMessage wire)
+    private static bool TryDeserialize(string? message, out WireMessage wire)
     {
         wire = null!;
         // The prefix is checked first, so messages in another format or version are rejected
         // without attempting a base64 or JSON decode.
-        if (!message.StartsWith(Prefix, StringComparison.Ordinal))
+        if (message is null || !message.StartsWith(Prefix, StringComparison.Ordinal))
         {
             return false;
         }
@@ -521,4 +589,95 @@ public sealed class PrivilegedLaunchOwnerRequestHandler
         {
         }
     }
+}
+
+/// <summary>
+/// The side of a second, elevated copy that offers its launch to the running copy instead of
+/// running beside it. It first proposes that the running copy reuse the host it already retains;
+/// when that is refused, it proposes to hand over a host of its own, prepares it, binds its
+/// session to the running copy's process and commits. A transfer proposal that is accepted but
+/// cannot be committed is aborted, so the running copy frees its reservation at once.
+/// </summary>
+public sealed class PrivilegedLaunchOwnerSession
+{
+    private readonly IPrivilegedHostHandoffClient _client;
+    private readonly Func<string, CancellationToken, Task<int?>> _sendToOwner;
+
+    /// <param name="client">The privileged-host client of this elevated copy.</param>
+    /// <param name="sendToOwner">
+    /// Sends one message to the running copy and returns its process id when it accepted the
+    /// message, or null when it refused it or could not be reached.
+    /// </param>
+    public PrivilegedLaunchOwnerSession(
+        IPrivilegedHostHandoffClient client,
+        Func<string, CancellationToken, Task<int?>> sendToOwner)
+    {
+        _client = client
+            ?? throw new ArgumentNullException(nameof(client));
+        _sendToOwner = sendToOwner
+            ?? throw new ArgumentNullException(nameof(sendToOwner));
+    }
+
+    /// <summary>
+    /// True when the running copy took the launch over, so this copy can exit; false when this
+    /// copy must go on by itself.
+    /// </summary>
+    public async Task<bool> TryHandOverAsync(
+        PrivilegedLaunchIntent intent,
+        ScheduledClientInvocation? scheduledInvocation,
+        CancellationToken cancellationToken)
+    {
+        var request = new PrivilegedLaunchOwnerRequest(Guid.NewGuid(), intent, scheduledInvocation);
+        var reuseOwner = await _sendToOwner(
+            PrivilegedLaunchOwnerMessageCodec.CreateProposal(request, PrivilegedLaunchProposalMode.Reuse),
+            cancellationToken).ConfigureAwait(false);
+        if (reuseOwner is { } reuseOwnerProcessId)
+        {
+            return await _sendToOwner(
+                PrivilegedLaunchOwnerMessageCodec.CreateCommit(request.RequestId, reuseOwnerProcessId, null),
+                cancellationToken).ConfigureAwait(false) == reuseOwnerProcessId;
+        }
+
+        var transferOwner = await _sendToOwner(
+            PrivilegedLaunchOwnerMessageCodec.CreateProposal(request, PrivilegedLaunchProposalMode.Transfer),
+            cancellationToken).ConfigureAwait(false);
+        if (transferOwner is not { } ownerProcessId)
+        {
+            return false;
+        }
+
+        PrivilegedHostHandoffDescriptor descriptor;
+        PrivilegedHostTransferResult transfer;
+        try
+        {
+            // The running copy keeps the host until it exits: a background run depends on that,
+            // and an explicit elevated launch asks for administrator access for the session.
+            descriptor = await _client.PrepareHandoffAsync(
+                PrivilegedHostLifetime.InteractiveSession,
+                PrivilegedHostHandoffPurpose.ElevatedLaunch,
+                cancellationToken).ConfigureAwait(false);
+            transfer = await _client.TransferToAsync(descriptor, ownerProcessId, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch
+        {
+            await AbortAsync(request.RequestId, ownerProcessId).ConfigureAwait(false);
+            throw;
+        }
+
+        if (!transfer.IsTransferred)
+        {
+            await AbortAsync(request.RequestId, ownerProcessId).ConfigureAwait(false);
+            return false;
+        }
+
+        return await _sendToOwner(
+            PrivilegedLaunchOwnerMessageCodec.CreateCommit(request.RequestId, ownerProcessId, descriptor),
+            cancellationToken).ConfigureAwait(false) == ownerProcessId;
+    }
+
+    private Task<int?> AbortAsync(Guid requestId, int ownerProcessId)
+        => _sendToOwner(
+            PrivilegedLaunchOwnerMessageCodec.CreateAbort(requestId, ownerProcessId),
+            CancellationToken.None);
 }

@@ -16,9 +16,9 @@ public sealed record PrivilegedLaunchOwnerProposal(
 
 /// <summary>
 /// Commit is matched to its request by RequestId; ExpectedOwnerProcessId names the one process
-/// meant to own the launch.
+/// meant to own the launch. Descriptor is null when the owner reuses the host it already retains.
 /// </summary>
 public sealed record PrivilegedLaunchOwnerCommit(
     Guid RequestId,
     int ExpectedOwnerProcessId,
-    PrivilegedHostHandoffDescriptor Descriptor);
+    PrivilegedHostHandoffDescriptor? Descriptor);
