@@ -74,7 +74,8 @@ public sealed class ClientUpdateOrchestrationService(
             var eula = policy.Artifact.Manifest.Eula;
             if (!await IsEulaAcceptedAsync(eula, interactive, ct).ConfigureAwait(false))
             {
-                if (!interactive) UpdateStaged?.Invoke(this, policy.LatestVersion);
+                // Declined or not yet asked, the update stays offered; its licence is asked again on the restart.
+                (interactive ? InteractiveUpdateStaged : UpdateStaged)?.Invoke(this, policy.LatestVersion);
                 return;
             }
 
