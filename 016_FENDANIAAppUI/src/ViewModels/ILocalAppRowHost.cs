@@ -5,6 +5,7 @@ using ZalnoRia.Core.WPF.DataTypes;
 using ZalnoRia.InstalledApps.Models;
 using CommunityToolkit.Mvvm.Input;
 using FENDANIA.App.Models;
+using FENDANIA.App.UI.Services;
 
 namespace FENDANIA.App.UI.ViewModels;
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using ZalnoRia.Core;
+using ZalnoRia.Core.Common;
 using ZalnoRia.InstalledApps.Models;
 using FENDANIA.App.Models;
 

@@ -69,7 +69,7 @@ internal sealed class InstallObservationTracker
         {
             // A pending restart counts as success without waiting, because the installed version
             // may not show until after the restart.
-            if (_row.RestartRequired)
+            if (_row is IUpdateSWInstaller { RestartRequired: true })
             {
                 return true;
             }
@@ -86,7 +86,7 @@ internal sealed class InstallObservationTracker
             if (observedChange)
             {
                 // The status text captured before the update is restored here.
-                _row.SWStatus.SetStatus(SWPackageStatus.NeedsUpdate, swStatusText);
+                _row.SWStatus.SetStatus(SWPackageStatus.NotChecked, swStatusText);
                 return true;
             }
 
