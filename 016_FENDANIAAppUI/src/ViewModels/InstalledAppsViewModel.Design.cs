@@ -1,11 +1,8 @@
 using ZalnoRia.InstalledApps;
-using ZalnoRia.InstalledApps.Events;
 using ZalnoRia.InstalledApps.Services;
 
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Services;
-
-using Syncfusion.Data;
 
 using System;
 using System.Collections;
@@ -95,7 +92,7 @@ namespace FENDANIA.App.UI.ViewModels
             AdministratorAccessResolution administratorAccess,
             bool isBatch,
             CancellationToken cancellationToken)
-            => Task.FromResult(AppRemovalResult.Failed);
+            => Task.FromResult(AppRemovalResult.FailedOrUnverified);
         public Task RequestReconcileAsync() => Task.CompletedTask;
 
         public Task ReconcileChangedRegistryKeysAsync(

@@ -1,12 +1,8 @@
 using ZalnoRia.Core;
 using ZalnoRia.Core.Common;
 using ZalnoRia.Core.Windows.Configuration;
-using ZalnoRia.Core.Windows.Extensions;
 using ZalnoRia.Core.Windows.Helpers;
-using ZalnoRia.Core.Windows.Native;
 using ZalnoRia.Core.Windows.Registry;
-using ZalnoRia.Core.Windows.Registry.Native;
-using ZalnoRia.Core.WPF.Commands;
 using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps;
@@ -15,14 +11,12 @@ using ZalnoRia.InstalledApps.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using FENDANIA.App.Models;
-using FENDANIA.App.UI.Commands;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.Logging;
 using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Presentation;
 using FENDANIA.App.UI.Services;
 using FENDANIA.Downloader.AppHttpClient.Models;
-using FENDANIA.Downloader.AppHttpClient.Services;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
 using FENDANIA.PrivilegedOperations;
@@ -622,7 +616,7 @@ namespace FENDANIA.App.UI.ViewModels
                 if (obj is InstalledAppViewModel app && app.IsMsix)
                     return app.MsixOrigin switch
                     {
-                        MsixOrigin.Store => showStore,
+                        MsixOrigin.MicrosoftStore => showStore,
                         MsixOrigin.System => showSystem,
                         MsixOrigin.Unknown => true,
                         _ => showStore || showSystem
@@ -642,7 +636,7 @@ namespace FENDANIA.App.UI.ViewModels
 
             return Apps.Count(app => app is not { IsMsix: true } || app.MsixOrigin switch
             {
-                MsixOrigin.Store => showStore,
+                MsixOrigin.MicrosoftStore => showStore,
                 MsixOrigin.System => showSystem,
                 MsixOrigin.Unknown => true,
                 _ => showStore || showSystem
@@ -707,10 +701,8 @@ namespace FENDANIA.App.UI.ViewModels
                 return true;
 
             SWPackageStatus status = app.SWStatus.PresentedStatus;
-            return status is SWPackageStatus.Downloading
-                or SWPackageStatus.Installing
-                or SWPackageStatus.Uninstalling
-                or SWPackageStatus.Updating;
+            return status is SWPackageStatus.ProgressChanged
+                or SWPackageStatus.Processing;
         }
 
         protected override bool PreserveVisibleMaintenanceState => true;
@@ -1584,15 +1576,11 @@ namespace FENDANIA.App.UI.ViewModels
                 Loc.Get("Status.Cancelled"),
                 Loc.Get("Common.ErrorOccured"),
                 FailureExpectation.ExpectedExternalOutcome,
-                PackageKey: null,
-                PackageIdentities: null,
-                StatusText: result => result.Outcome == ForegroundOperationOutcome.Succeeded
+                terminalStatusFactory: result => result.Outcome == ForegroundOperationOutcome.Completed
                     ? Loc.Get("InstalledApps.ScanCompletedFormat", Apps.Count)
                     : result.Outcome == ForegroundOperationOutcome.Cancelled
                         ? Loc.Get("Status.Cancelled")
-                        : Loc.Get("Common.ErrorOccured"),
-                FailurePackageContext: null,
-                PreserveResultOnCancellation: true);
+                        : Loc.Get("Common.ErrorOccured"));
 
         public override async Task OnScanAppsAsync(CancellationToken ct)
         {
@@ -1642,7 +1630,7 @@ namespace FENDANIA.App.UI.ViewModels
             foreach (IInstalledApp installedApp in installedApps)
             {
                 ct.ThrowIfCancellationRequested();
-                AddNewApp(preparedApps, installedApp);
+                AddNewApp(preparedApps, new InstalledAppViewModel(this, installedApp));
             }
 
             // Rows whose registry source was absent are retained. A row that became present again
@@ -1874,7 +1862,7 @@ namespace FENDANIA.App.UI.ViewModels
             foreach (IInstalledApp app in missingApps)
             {
                 ct.ThrowIfCancellationRequested();
-                AddNewApp(newApps, app);
+                AddNewApp(newApps, new InstalledAppViewModel(this, app));
             }
 
             await SetAllInstalledAppsValues(newApps, Repository.AppPathsService.GetAppPathsList(), ct);
@@ -2141,7 +2129,7 @@ namespace FENDANIA.App.UI.ViewModels
             // existing file under the install location, unless the association is already
             // confirmed. For example, "C:\App" with "bin\a.exe" is checked as "C:\App\bin\a.exe".
             string location = Path.GetFullPath(Path.Combine(app.InstallLocation!, app.SoftwareInstaller.ExecPath!));
-            return app.ExecutableAssociationConfidence != ExecutableAssociationConfidence.Confirmed &&
+            return app.ExecutableAssociationConfidence != ExecutableAssociationConfidence.Trusted &&
                    !location.FileExists(false);
         }
 
@@ -2582,11 +2570,8 @@ namespace FENDANIA.App.UI.ViewModels
                 Loc.Get("Status.Cancelled"),
                 Loc.Get("Status.MaintenanceNotCompleted"),
                 FailureExpectation.UnexpectedProductFailure,
-                PackageKey: null,
-                PackageIdentities: [app.AppKey.ToString()],
-                StatusText: _ => app.SWStatus.StatusText,
-                FailurePackageContext: null,
-                PreserveResultOnCancellation: true),
+                itemIds: [app.AppKey.ToString()],
+                terminalStatusFactory: _ => app.SWStatus.StatusText),
                 async (session, ct) =>
                 {
                     completed = await app.ExecuteMaintenanceActionAsync(actionId, ct);

@@ -1,7 +1,5 @@
 using ZalnoRia.Core;
-using ZalnoRia.Core.Extensions;
 using ZalnoRia.Core.WPF;
-using ZalnoRia.Core.WPF.MVVM.MVVM;
 using ZalnoRia.InstalledApps;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -135,7 +133,7 @@ namespace FENDANIA.App.UI.ViewModels
             bool isBatch,
             CancellationToken cancellationToken)
         {
-            return Task.FromResult(FENDANIA.App.UI.Services.AppRemovalResult.Failed);
+            return Task.FromResult(FENDANIA.App.UI.Services.AppRemovalResult.FailedOrUnverified);
         }
 
         /// <summary>
