@@ -152,6 +152,29 @@ public class SWInstallsCacheService
     }
 
     /// <summary>
+    /// One page of the catalog for a browse query, for this machine's platforms and the preferred
+    /// language.
+    /// </summary>
+    public Task<BrowseAppsResponse> SearchBrowseAppsAsync(string searchText, IReadOnlyList<int> categoryIds, bool searchAllCategories,
+        LicenseTypeEnum licenseType, int installType, bool searchDescriptions, int pageIndex, CancellationToken ct)
+    {
+        var request = new BrowseAppsRequest(
+            Environment.OSVersion.Version.ToString(),
+            PackageArchitecturePolicy.ToPlatform(Capabilities.Host),
+            PackageArchitecturePolicy.ToRequestMask(Capabilities),
+            _settings.PreferredAppLanguage,
+            searchText,
+            categoryIds,
+            searchAllCategories,
+            licenseType,
+            installType,
+            searchDescriptions,
+            pageIndex);
+
+        return _softwareClient.SearchBrowseAppsAsync(request, ct);
+    }
+
+    /// <summary>
     /// The next caller that needs the installers gets them all from the service again.
     /// </summary>
     public void ResetSwCheck()

@@ -211,7 +211,7 @@ public sealed partial class BrowseAppsViewModel
                  new SWLicenseType
                 {
                     Description = "Free",
-                    LicenseTypeId = LicenseTypeEnum.Free,
+                    LicenseTypeId = LicenseTypeEnum.Freeware,
                     Name = "Free"
                 },
                  new SWLicenseType
@@ -223,7 +223,7 @@ public sealed partial class BrowseAppsViewModel
                   new SWLicenseType
                 {
                     Description = "Paid",
-                    LicenseTypeId = LicenseTypeEnum.PaidVersion,
+                    LicenseTypeId = LicenseTypeEnum.Paid,
                     Name = "Paid"
                 }
                   ];
@@ -497,6 +497,72 @@ public sealed partial class BrowseAppsViewModel
         NotifyQueryCommands();
         return request.Completion;
     }
+
+    /// <summary>
+    /// Fetches the request's page and, while the request is still the current one, commits it to
+    /// the window or presents its failure. A request cancelled or replaced meanwhile ends as
+    /// Superseded; whoever abandoned it has already restored the state.
+    /// </summary>
+    private async Task<BrowseRequestOutcome> RunRequestAsync(BrowseQueryRequest request)
+    {
+        var ct = request.Cancellation.Token;
+        var query = request.Query;
+        BrowseAppsResponse response;
+        try
+        {
+            response = await SWInstallsCache.SearchBrowseAppsAsync(
+                    query.SearchText,
+                    query.CategoryIds,
+                    query.SearchAllCategories,
+                    query.LicenseType,
+                    query.InstallType,
+                    query.SearchDescriptions,
+                    request.PageIndex,
+                    ct)
+                .ConfigureAwait(true);
+        }
+        catch (Exception exception) when (!IsCurrentRequest(request))
+        {
+            // The failure of an abandoned request is only logged; its cancellation not even that.
+            if (!CancellationClassifier.RepresentsCancellation(exception, ct))
+            {
+                LogRequestFailure(request, exception, presented: false);
+            }
+            return BrowseRequestOutcome.Superseded;
+        }
+        catch (Exception exception)
+        {
+            return FailRequest(exception);
+        }
+
+        if (!IsCurrentRequest(request))
+        {
+            return BrowseRequestOutcome.Superseded;
+        }
+
+        // Cleared before the commit, so the published rows may already ask for the next page.
+        _inflight = null;
+        try
+        {
+            CommitResponse(request, response);
+        }
+        catch (Exception exception)
+        {
+            return FailRequest(exception);
+        }
+        return BrowseRequestOutcome.Committed;
+
+        BrowseRequestOutcome FailRequest(Exception exception)
+        {
+            _inflight = null;
+            PresentRequestFailure(request, exception);
+            NotifyQueryCommands();
+            return BrowseRequestOutcome.Failed(exception);
+        }
+    }
+
+    private bool IsCurrentRequest(BrowseQueryRequest request) =>
+        ReferenceEquals(_inflight, request) && request.Generation == _windowGeneration;
 
     private void LogRequestFailure(BrowseQueryRequest request, Exception exception, bool presented) =>
         OccurrenceLogger.TryLogOccurrence(
@@ -885,14 +951,14 @@ public sealed partial class BrowseAppsViewModel
 
     #region Commands
     protected override ForegroundOperationDefinition CreateRefreshOperationDefinition() => new(
-        OperationKind: "BrowseApps.Load",
-        Intent: ForegroundOperationIntent.Scan,
-        InProgressStatusText: Loc.Get("BrowseApps.Loading"),
-        CompletedStatusText: Loc.Get("BrowseApps.ResultsLoadedFormat", LoadedResultCount),
-        CancelledStatusText: Loc.Get("Status.Cancelled"),
-        FailedStatusText: Loc.Get("Common.ErrorOccured"),
-        FailureExpectation: FailureExpectation.ExpectedExternalOutcome,
-        StatusTextFactory: terminal => terminal.Outcome switch
+        owner: "BrowseApps.Load",
+        intent: ForegroundOperationIntent.Scan,
+        activeStatus: Loc.Get("BrowseApps.Loading"),
+        completedStatus: Loc.Get("BrowseApps.ResultsLoadedFormat", LoadedResultCount),
+        cancelledStatus: Loc.Get("Status.Cancelled"),
+        failedStatus: Loc.Get("Common.ErrorOccured"),
+        terminalFailureExpectation: FailureExpectation.ExpectedExternalOutcome,
+        terminalStatusFactory: terminal => terminal.Outcome switch
         {
             ForegroundOperationOutcome.Completed => Loc.Get(
                 "BrowseApps.ResultsLoadedFormat",
@@ -1060,7 +1126,7 @@ public sealed partial class BrowseAppsViewModel
         get
         {
             var totalLength = CheckedApps.Where(x => x.HasSoftwareInstaller)
-                .Sum(x => x.SelectedInstall?.DownloadSize ?? 0);
+                .Sum(x => x.SelectedInstall?.SoftwareInstaller.DownloadSize ?? 0);
             // Installers without a known size add 0. A negative sum would wrap when cast to ulong.
             return ((ulong)totalLength).ToFileSize();
         }
@@ -1161,16 +1227,16 @@ public sealed partial class BrowseAppsViewModel
             ? Loc.Get("Status.DownloadingApplicationsMixedFormat", 0, 0, 0, items.Count)
             : Loc.Get("Status.ApplyingApplicationsMixedFormat", 0, 0, 0, items.Count);
         return new ForegroundOperationDefinition(
-            OperationKind: "BrowseApps.Apply",
-            Intent: intent,
-            InProgressStatusText: inProgressMessage,
-            CompletedStatusText: completedMessage,
-            CancelledStatusText: cancelledMessage,
-            FailedStatusText: Loc.Get("Common.ErrorOccured"),
-            FailureExpectation: FailureExpectation.UnexpectedProductFailure,
+            owner: "BrowseApps.Apply",
+            intent: intent,
+            activeStatus: inProgressMessage,
+            completedStatus: completedMessage,
+            cancelledStatus: cancelledMessage,
+            failedStatus: Loc.Get("Common.ErrorOccured"),
+            terminalFailureExpectation: FailureExpectation.UnexpectedProductFailure,
             mixedMessage,
-            ItemIds: items.Select(GetForegroundOperationItemId),
-            StatusTextFactory: result => result.Outcome switch
+            itemIds: items.Select(GetForegroundOperationItemId),
+            terminalStatusFactory: result => result.Outcome switch
             {
                 ForegroundOperationOutcome.Completed => isDownloadOnly
                     ? Loc.Get("Status.DownloadingApplicationsCompletedFormat", result.Counts.Completed)
@@ -1228,25 +1294,25 @@ public sealed partial class BrowseAppsViewModel
         if (!Settings.InstallAfterDownload)
         {
             return new ForegroundOperationDefinition(
-                OperationKind: "BrowseApps.DownloadSingle",
-                Intent: ForegroundOperationIntent.Download,
-                InProgressStatusText: Loc.Get("Status.PreparingDownload"),
-                CompletedStatusText: Loc.Get("Status.DownloadCompleted"),
-                CancelledStatusText: Loc.Get("Status.DownloadCancelled"),
-                FailedStatusText: Loc.Get("Common.ErrorOccured"),
-                FailureExpectation: FailureExpectation.UnexpectedProductFailure,
-                ItemIds: [GetForegroundOperationItemId(item)]);
+                owner: "BrowseApps.DownloadSingle",
+                intent: ForegroundOperationIntent.Download,
+                activeStatus: Loc.Get("Status.PreparingDownload"),
+                completedStatus: Loc.Get("Status.DownloadCompleted"),
+                cancelledStatus: Loc.Get("Status.DownloadCancelled"),
+                failedStatus: Loc.Get("Common.ErrorOccured"),
+                terminalFailureExpectation: FailureExpectation.UnexpectedProductFailure,
+                itemIds: [GetForegroundOperationItemId(item)]);
         }
 
         return new ForegroundOperationDefinition(
-            OperationKind: "BrowseApps.InstallSingle",
-            Intent: ForegroundOperationIntent.Install,
-            InProgressStatusText: Loc.Get("Status.ApplyingAppFormat", displayName),
-            CompletedStatusText: Loc.Get("Status.ApplyingAppCompletedFormat", displayName),
-            CancelledStatusText: Loc.Get("Status.ApplyingAppCancelledFormat", displayName),
-            FailedStatusText: Loc.Get("Status.ApplyingAppFailedFormat", displayName),
-            FailureExpectation: FailureExpectation.UnexpectedProductFailure,
-            ItemIds: [GetForegroundOperationItemId(item)]);
+            owner: "BrowseApps.InstallSingle",
+            intent: ForegroundOperationIntent.Install,
+            activeStatus: Loc.Get("Status.ApplyingAppFormat", displayName),
+            completedStatus: Loc.Get("Status.ApplyingAppCompletedFormat", displayName),
+            cancelledStatus: Loc.Get("Status.ApplyingAppCancelledFormat", displayName),
+            failedStatus: Loc.Get("Status.ApplyingAppFailedFormat", displayName),
+            terminalFailureExpectation: FailureExpectation.UnexpectedProductFailure,
+            itemIds: [GetForegroundOperationItemId(item)]);
     }
 
     #endregion Commands
@@ -1335,7 +1401,7 @@ public sealed partial class BrowseAppsViewModel
                         cancellationTokenForDownload);
                 batchItem.SetPreparation(preparation);
                 download.SWStatus.SetStatus(
-                    SWPackageStatus.AppIsUpdating,
+                    SWPackageStatus.Queued,
                     Loc.Get("Status.DownloadedWaitingToInstall"));
             }
             return AppBatchStageResult.Completed;
@@ -1365,8 +1431,8 @@ public sealed partial class BrowseAppsViewModel
             // Administrator access is resolved only for packages whose prepared requirement may or
             // must have it.
             if (batchItem.PreparedPrivilegeRequirement is
-                PrivilegeRequirement.RequiresAdministrator or
-                PrivilegeRequirement.MayRequireAdministrator)
+                PrivilegeRequirement.Administrator or
+                PrivilegeRequirement.InstallerManaged)
             {
                 access = await resolveAdministratorAccessAsync(token);
             }
@@ -1395,7 +1461,7 @@ public sealed partial class BrowseAppsViewModel
                 foreach (var app in AppsToUpdate)
                 {
                     app.SWStatus.SetStatus(
-                        SWPackageStatus.AppIsUpdating,
+                        SWPackageStatus.Queued,
                         Loc.Get("Status.WaitingToDownload"));
                 }
 
@@ -1438,7 +1504,7 @@ public sealed partial class BrowseAppsViewModel
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 foreach (var app in AppsToUpdate.Where(
-                    app => app.SWStatus.OperationState == AppOperationState.InProgress))
+                    app => app.SWStatus.IsOperationInProgress()))
                 {
                     app.SWStatus.SetSWCancelled();
                 }
@@ -1542,7 +1608,7 @@ public sealed partial class BrowseAppsViewModel
                     session.OperationId,
                     token));
                 download.SWStatus.SetStatus(
-                    SWPackageStatus.AppIsUpdating,
+                    SWPackageStatus.Queued,
                     Loc.Get("Status.DownloadedWaitingToInstall"));
             }
             return AppBatchStageResult.Completed;
@@ -1566,8 +1632,8 @@ public sealed partial class BrowseAppsViewModel
             }
             AdministratorAccessResolution? access = null;
             if (batchItem.PreparedPrivilegeRequirement is
-                PrivilegeRequirement.RequiresAdministrator or
-                PrivilegeRequirement.MayRequireAdministrator)
+                PrivilegeRequirement.Administrator or
+                PrivilegeRequirement.InstallerManaged)
             {
                 access = await resolveAdministratorAccessAsync(token);
             }
@@ -1685,8 +1751,7 @@ public sealed partial class BrowseAppsViewModel
     {
         // A status that already shows a failure is kept. Only a new exception is recorded.
         if (app.SWStatus.PresentedStatus is
-            SWPackageStatus.InstallFailed or
-            SWPackageStatus.DownloadFailed)
+            SWPackageStatus.Error)
         {
             return;
         }
@@ -1758,7 +1823,7 @@ public sealed partial class BrowseAppsViewModel
         return new SWInstallOptions(
             downloadFileName,
             silent,
-            install.SoftwareInstaller.IsMsi,
+            install.SoftwareInstaller.IsMsi ?? false,
             false,
             install.ExecPath,
             install.InstallOptions.ForceUninstall,
@@ -1912,14 +1977,14 @@ public sealed partial class BrowseAppsViewModel
 
         var result = await RunForegroundOperationAsync(
                 new ForegroundOperationDefinition(
-                    OperationKind: "BrowseApps.Import",
-                    Intent: ForegroundOperationIntent.Import,
-                    InProgressStatusText: Loc.Get("BrowseApps.ImportApplicationsTitle"),
-                    CompletedStatusText: Loc.Get("BrowseApps.ImportCompletedFormat", 0),
-                    CancelledStatusText: Loc.Get("Status.Cancelled"),
-                    FailedStatusText: Loc.Get("Common.ErrorOccured"),
-                    FailureExpectation: FailureExpectation.ExpectedExternalOutcome,
-                    StatusTextFactory: terminal => terminal.Outcome switch
+                    owner: "BrowseApps.Import",
+                    intent: ForegroundOperationIntent.Import,
+                    activeStatus: Loc.Get("BrowseApps.ImportApplicationsTitle"),
+                    completedStatus: Loc.Get("BrowseApps.ImportCompletedFormat", 0),
+                    cancelledStatus: Loc.Get("Status.Cancelled"),
+                    failedStatus: Loc.Get("Common.ErrorOccured"),
+                    terminalFailureExpectation: FailureExpectation.ExpectedExternalOutcome,
+                    terminalStatusFactory: terminal => terminal.Outcome switch
                     {
                         ForegroundOperationOutcome.Completed => outcome?.StatusText ??
                                                                 Loc.Get("Status.Cancelled"),
@@ -2185,7 +2250,7 @@ public sealed partial class BrowseAppsViewModel
         DisposeRows(removed);
         // Staged rows that were not imported are disposed, including the rows for apps that were
         // already installed.
-        DisposeRows(staged.Cast<SWPackageViewModel>().Except(importedMatches, ReferenceEqualityComparer.Instance));
+        DisposeRows(staged.Cast<SWPackageViewModel>().Except(importedMatches, ReferenceEqualityComparer.Instance).Cast<SWPackageViewModel>());
         return new BrowseImportSummary(importedMatches.Count, alreadyInstalled, notFound);
     }
 

@@ -17,7 +17,7 @@ public sealed class BrowseEarlierResultsRow : SWPackageViewModel
         : base(
             settings,
             PackageArchitecturePolicy.ToPlatform(capabilities.Host),
-            applicationId: 0,
+            preferredLcid: 0,
             capabilities)
     {
     }

@@ -190,7 +190,7 @@ public sealed class BrowseResultSession
 
     public void EndOperation() => _operationActive = false;
 
-    public List<SWPackageViewModel> Compose(bool byStatus)
+    public List<SWPackageViewModel> Compose(bool byStatus = false)
     {
         var rows = new List<SWPackageViewModel>();
         rows.AddRange(OrderRetained(byStatus));
@@ -302,7 +302,7 @@ public sealed class BrowseResultSession
         {
             // OrderByDescending is stable, so installed rows move to the front while keeping their
             // relative order.
-            rows = rows.OrderByDescending(row => row.SWStatus.Status == SWPackageStatus.Installed);
+            rows = rows.OrderByDescending(row => row.SWStatus.Status == SWPackageStatus.IsInstalled);
         }
         return rows.ToList();
     }

@@ -1,19 +1,13 @@
 using ZalnoRia.Core;
 using ZalnoRia.Core.WPF;
-using ZalnoRia.Core.WPF.AppLogging;
-using ZalnoRia.Core.WPF.Dialogs;
 using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.Localization;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using FENDANIA.App.Downloader.AppClientApis;
 using FENDANIA.App.UI.Messaging;
 using FENDANIA.App.Models;
-using FENDANIA.App.UI.Views;
-using FENDANIA.Download.IO;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
-using static ZalnoRia.Core.WPF.Helpers.IWpfHelper;
 
 namespace FENDANIA.App.UI.ViewModels;
 
@@ -42,7 +36,7 @@ public class DesignBrowseAppsViewModel : SWAppsViewModelBase<SWPackageViewModel>
 		
 		List<SWPackageViewModel> lstTest =
 		[
-			new(Settings, InstallPlatformType.X86Platform, 1033)
+			new(Settings, InstallPlatformType.x86, 1033)
 			{
 				AppDisplayName = installer.AppDisplayName,
 				Publisher = installer.Publisher,
@@ -50,7 +44,7 @@ public class DesignBrowseAppsViewModel : SWAppsViewModelBase<SWPackageViewModel>
 				Description = installer.Description,
 				PackageInstalls = lstInstall
 			},
-			new(Settings, InstallPlatformType.X64Platform, 1033)
+			new(Settings, InstallPlatformType.x64, 1033)
 			{
 				AppDisplayName = installer2.AppDisplayName,
 				Publisher = installer2.Publisher,

@@ -5,17 +5,15 @@ using ZalnoRia.Core;
 using ZalnoRia.Core.Common;
 using ZalnoRia.Core.Common.Http;
 using ZalnoRia.Core.WPF;
-using ZalnoRia.Core.WPF.Dialogs.OpenFile;
+using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.Localization;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using FENDANIA.App.UI.Messaging;
 using FENDANIA.App.Models;
-using FENDANIA.App.Models.Messaging;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
-using static ZalnoRia.Core.WPF.Helpers.IWpfHelper;
 using Microsoft.Extensions.Logging;
 using static ZalnoRia.Core.WPF.MessageBoxExtensions;
 
@@ -56,7 +54,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 	/// </summary>
 	public IAppRowHost? FeedbackHost => Ioc.Default.GetRequiredService<IBrowseAppsViewModel>();
 
-	public (string AppFeedbackData, string? UserFeedback) CreateFeedbackData(SWInstaller installer) =>
+	public (string UrlData, string? Body) CreateFeedbackData(SWInstaller installer) =>
 		(installer.GetAppFeedbackData(), null);
 
 	public bool HandlesFeedbackFailureOnRow => false;
@@ -175,12 +173,12 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 		// before any install options are expanded.
 		var context = ExecutionContext ?? throw new PackageExecutionException("No package is selected for execution.");
 		context.ValidateCurrent();
-		SoftwareInstaller?.ExpandInstallOptionsVariables(text, architecture: context.Architecture);
+		context.ExpandVariables(text);
                 ((ICommonViewModel?)Host)?.Logger.LogDebug("Preparing package execution. PackageUid={PackageUid}; Architecture={Architecture}.", context.PackageUid, PackageArchitecturePolicy.GetArchitectureName(context.Architecture));
 		// The null-forgiving operator assumes a selected install exists once the context is valid.
 		if (SoftwareInstaller!.IsPortable)
 			// Get clean name, do not rely on welcome screen text box to contain right value
-			SoftwareInstaller.InstallOptions.ExtractToFolder = _settings.ActualPortableAppsLocation + "\\" + SoftwareInstaller.AppDisplayName.CleanAppName().ReplaceIllegalFileNameChars();
+			SoftwareInstaller.InstallOptions.ExtractToFolder = _settings.ActualPortableAppsLocation + "\\" + SoftwareInstaller.AppDisplayName.CleanAppName().ReplaceIllegalFileNameChars('_');
 
 	}
 		
@@ -243,7 +241,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 	{
 		// RestartRequired must be set before this call; otherwise the package is marked as
 		// finished instead of waiting for a restart.
-		var swStatus = RestartRequired ? SWPackageStatus.WaitingForRestart : SWPackageStatus.InstalledEndOfProcess;
+		var swStatus = RestartRequired ? SWPackageStatus.RestartRequired : SWPackageStatus.Completed;
 		// Busy is cleared before the status is awaited, so the row is usable again while the
 		// status update runs.
 		IsBusy = false;
@@ -298,6 +296,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 	public RelayCommand<string> OpenInternetCommand => _openInternetCommand ??= new(url => url.OpenUrl(), url => url.IsValidUrl(true));
 
 	private RelayCommand<Guid>? _openSoftwareOnlineCommand;
+	public RelayCommand<Guid> OpenSoftwareOnlineCommand => _openSoftwareOnlineCommand ??= new(packageUid => this.OpenSoftwarePage(packageUid));
 	
 	public bool CanFeedbackApp => AppRowCommands.CanFeedback(this);
 
@@ -324,7 +323,7 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 
 	public bool IsPortable { get; set; }
 	public bool IsBeta { get; set; }
-	public InstallScopeType InstallScope { get; set; } = InstallScopeType.Undefined;
+	public InstallScopeType InstallScope { get; set; } = InstallScopeType.Unknown;
 
 	public bool? IsMsi { get; set; }
 	
@@ -354,12 +353,12 @@ public partial class SWPackageViewModel : SWPackageModel, IAppRowViewModel, ISWI
 			{
 				// The Installed status replaces only a finished or failed update check, or an
 				// empty status, so other states such as a pending update are kept.
-				if (SWStatus.Status is SWPackageStatus.UpdateCheckFinished or SWPackageStatus.UpdateCheckFailed || string.IsNullOrEmpty(SWStatus.StatusText))
-					SWStatus.SetStatus(SWPackageStatus.Installed, Loc.Get("Status.Installed"));
+				if (SWStatus.Status is SWPackageStatus.UpToDate or SWPackageStatus.HasServerError || string.IsNullOrEmpty(SWStatus.StatusText))
+					SWStatus.SetStatus(SWPackageStatus.IsInstalled, Loc.Get("Status.Installed"));
 			}
 			else
 			{
-				SWStatus.SetStatus(SWPackageStatus.UpdateCheckFinished, Loc.Get("Status.NotInstalled"));
+				SWStatus.SetStatus(SWPackageStatus.UpToDate, Loc.Get("Status.NotInstalled"));
 			}
 		}
 	}
