@@ -16,7 +16,7 @@ public class AboutViewModel : CommonViewModel
     {
         // Read once at construction; the version cannot change while the process runs, so no
         // change notification is raised for it.
-        AppVersion = AppStartupInfo.FileVersion.ToDisplayString();
+        AppVersion = AppStartupInfo.FileVersion.ToString(3);
     }
 
     public string AppVersion { get; set; }

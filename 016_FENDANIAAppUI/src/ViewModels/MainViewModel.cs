@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Notifications.Wpf.Core.Controls;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.Logging;
@@ -38,6 +37,12 @@ namespace FENDANIA.App.UI.ViewModels
 {
     public class MainViewModel : CommonViewModel, IDisposable, IAutomaticUpdateRunPresenter
     {
+        /// <summary>
+        /// Set when the program exits without its settings being saved (a second copy, /UNINSTALL,
+        /// a failed start).
+        /// </summary>
+        public static bool SkipSaveSettings { get; set; }
+
         private bool _disposed;
         private FireOnceTimer? _initialAppUpdateCheckTimer;
         private bool _scheduledStartupPending;
@@ -177,7 +182,7 @@ namespace FENDANIA.App.UI.ViewModels
         {
             await SettingsVM.CommitPendingSettingsAsync();
             await SettingsVM.WhenSettingsCommitsIdleAsync();
-            // Owned tasks are not applied while persisting or applying is still in progress.
+            // Owned tasks are not applied while saving is still in progress.
             if (SettingsCommitBlocksClose(includeEffectOutcomes: false)) return;
             await SettingsVM.ApplyPendingOwnedTasksAsync();
             await SettingsVM.WhenSettingsCommitsIdleAsync();
@@ -186,11 +191,11 @@ namespace FENDANIA.App.UI.ViewModels
         private bool SettingsCommitBlocksClose(bool includeEffectOutcomes)
         {
             var status = SettingsVM.CommitStatus;
-            // The && binds tighter than ||. Persisting and Applying always block, while the two
-            // completed-with-failure states block only when includeEffectOutcomes is true. The
-            // close path passes true, so those failures stay visible in the open workspace.
-            return status is SettingsCommitDisplayState.Persisting or SettingsCommitDisplayState.Applying
-                || includeEffectOutcomes && status is SettingsCommitDisplayState.CompletedWithScheduleFailure or SettingsCommitDisplayState.CompletedWithCacheFailure;
+            // The && binds tighter than ||. Saving always blocks, while a failed effect (task
+            // schedule or cache) blocks only when includeEffectOutcomes is true. The close path
+            // passes true, so those failures stay visible in the open workspace.
+            return status is SettingsCommitDisplayState.Saving
+                || includeEffectOutcomes && status is SettingsCommitDisplayState.SavedEffectFailed;
         }
 
         private List<ICommonViewModel>? _pageViewModels;
@@ -807,7 +812,7 @@ namespace FENDANIA.App.UI.ViewModels
                 if (SettingsVM.Settings.PrevGetDirSizes != null)
                 {
                     if (SettingsVM.Settings.GetDirSizes && !InstalledAppsVM!.IsRefreshing)
-                        _ = InstalledAppsVM!.GetDirSizesAsync();
+                        InstalledAppsVM!.GetDirSizesAsync();
                 }
 
                 if (cancelVisibilityChanged)
@@ -933,7 +938,8 @@ namespace FENDANIA.App.UI.ViewModels
                     occurrence,
                     LogLevel.Error,
                     QuickInstallerEventIds.NavigationFailure,
-                    messageTemplate: "Cannot show the main window: MainWindow is null.");
+                    null,
+                    "Cannot show the main window: MainWindow is null.");
                 return false;
             }
 
@@ -1145,7 +1151,8 @@ namespace FENDANIA.App.UI.ViewModels
                         occurrence,
                         LogLevel.Information,
                         QuickInstallerEventIds.StatusOccurrence,
-                        messageTemplate: "Restart cancelled.");
+                        null,
+                        "Restart cancelled.");
                     return;
                 }
 
@@ -1582,7 +1589,8 @@ namespace FENDANIA.App.UI.ViewModels
                     FailureOccurrence.Start(),
                     LogLevel.Warning,
                     QuickInstallerEventIds.SelfUpdate,
-                    messageTemplate: "Auto-updating already active.");
+                    null,
+                    "Auto-updating already active.");
                 return false;
             }
 
@@ -1711,6 +1719,19 @@ namespace FENDANIA.App.UI.ViewModels
             return _failureReporter.TryQueue(failure);
         }
 
+        /// <summary>
+        /// A critical error the application shows to the user: logged and queued as a diagnostic
+        /// of the product.
+        /// </summary>
+        public void LogExceptionToServer(Exception exception)
+        {
+            var failure = FailureContext.QuickInstaller(FailureOccurrence.For(exception), exception, true,
+                FailureExpectation.UnexpectedProductFailure);
+            LogMainFailure(exception, LogLevel.Critical, QuickInstallerEventIds.UnexpectedProductFailure,
+                "Critical application error.");
+            TryQueueDiagnostic(failure);
+        }
+
         private RelayCommand? _logoutUser;
 
         public RelayCommand LogoutUser => _logoutUser ??= new RelayCommand(
@@ -1726,7 +1747,7 @@ namespace FENDANIA.App.UI.ViewModels
                     // The user is shown as logged out before the service call completes, and a
                     // failing logout does not restore the previous state.
                     SetLoggedInUser(null);
-                    await _userContextService.LogoutAsync();
+                    await _userContextService.LogoutAsync(CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
@@ -1757,7 +1778,7 @@ namespace FENDANIA.App.UI.ViewModels
             {
                 try
                 {
-                    await _userContextService.EnsureAuthenticatedAsync();
+                    await _userContextService.EnsureAuthenticatedAsync(CancellationToken.None);
                 }
                 catch (Exception ex)
                 {

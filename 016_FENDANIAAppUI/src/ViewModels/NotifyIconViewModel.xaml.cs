@@ -23,7 +23,7 @@ namespace FENDANIA.App.UI.ViewModels
                     // Null-conditional calls make the command do nothing when there is no
                     // application or main window.
                     Application.Current?.MainWindow?.Show();
-                }, () => Application.Current?.MainWindow == null));
+                }, () => Application.Current?.MainWindow != null));
             }
         }
 
@@ -35,7 +35,7 @@ namespace FENDANIA.App.UI.ViewModels
                     ?? (_hideWindowCommand = new RelayCommand(() =>
                 {
                     Application.Current?.MainWindow?.Hide();
-                }, () => Application.Current?.MainWindow == null));
+                }, () => Application.Current?.MainWindow != null));
             }
         }
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FENDANIA.App.UI.Models;
 using ZalnoRia.Core.WPF.Localization;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Logging;
