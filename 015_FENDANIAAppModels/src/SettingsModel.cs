@@ -84,6 +84,7 @@ public class SettingsModel : ObservableObject, IUserSettings
     public bool KeepAdministratorAccessUntilQuickInstallerCloses { get; set; }
     public string ThemeId { get; set; } = BuiltInThemeIds.QuickInstaller;
     public bool? IsDarkMode { get; set; }
+    public ThemeColorMode ColorMode { get; set; }
     public string UILanguage { get; set; } = string.Empty;
     public bool ScanOnStartup { get; set; } = true;
     public bool GetDirSizes { get; set; }

@@ -5,5 +5,11 @@ namespace FENDANIA.App.UI.Settings;
 /// </summary>
 public sealed class SettingsEffectCancelledException : Exception
 {
+    public SettingsEffectCancelledException(SettingsEffectId effect, string? message)
+        : base(message)
+    {
+        Effect = effect;
+    }
+
     public SettingsEffectId Effect { get; }
 }

@@ -76,6 +76,15 @@ namespace FENDANIA.App.UI.ViewModels
         }
 
 
+        /// <summary>
+        /// Writes the values into the user settings; a null value removes its key.
+        /// </summary>
+        public void SetUserSettings(IReadOnlyDictionary<string, object?> values)
+        {
+            _iniUser.SetValues(UserSettingsSection, values);
+        }
+
+
         public T GetAppSetting<T>(string key, T defaultValue)
         {
             return _appIni.GetValue(AppSettingsSection, key, defaultValue);
