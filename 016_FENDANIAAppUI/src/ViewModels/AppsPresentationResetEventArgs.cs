@@ -1,30 +1,3 @@
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-
-using ZalnoRia.Core.Compression;
-using ZalnoRia.Core.Windows.Threading;
-using ZalnoRia.InstalledApps;
-using ZalnoRia.InstalledApps.Events;
-using ZalnoRia.InstalledApps.Services;
-using ZalnoRia.InstalledApps.Tasks;
-
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-
-using Microsoft.Extensions.Logging;
-
-using FENDANIA.App.Models;
-using FENDANIA.App.UI.Extensions;
-using FENDANIA.App.UI.Services;
-using FENDANIA.App.UI.Windows;
-using FENDANIA.App.Web.Contracts.Api.Admin;
-using FENDANIA.ClientUpdate.Contracts;
-
-using Simplified.Models.App;
-
-using Syncfusion.Data;
-
-
 namespace FENDANIA.App.UI.ViewModels;
 
 /// <summary>
