@@ -348,9 +348,25 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         return AppsToUpdate;
     }
 
-    protected abstract ForegroundOperationDefinition CreateApplyOperationDefinition(IReadOnlyList<TItem> items);
+    protected virtual ForegroundOperationDefinition CreateApplyOperationDefinition(IReadOnlyList<TItem> items) => new(
+        GetType().Name + ".Apply",
+        Settings.InstallAfterDownload ? ForegroundOperationIntent.Install : ForegroundOperationIntent.Download,
+        Loc.Get("Status.ApplyingApplicationsFormat", items.Count),
+        Loc.Get("Status.ApplyingApplicationsCompletedFormat", items.Count),
+        Loc.Get("Status.ApplyingApplicationsCancelled"),
+        Loc.Get("Common.ErrorOccured"),
+        FailureExpectation.ExpectedExternalOutcome,
+        itemIds: items.Select(GetForegroundOperationItemId));
 
-    protected abstract ForegroundOperationDefinition CreateSingleApplyOperationDefinition(TItem item);
+    protected virtual ForegroundOperationDefinition CreateSingleApplyOperationDefinition(TItem item) => new(
+        GetType().Name + ".ApplySingle",
+        Settings.InstallAfterDownload ? ForegroundOperationIntent.Install : ForegroundOperationIntent.Download,
+        Loc.Get("Status.ApplyingAppFormat", GetForegroundOperationDisplayName(item)),
+        Loc.Get("Status.ApplyingApplicationsCompletedFormat", 1),
+        Loc.Get("Status.ApplyingApplicationsCancelled"),
+        Loc.Get("Common.ErrorOccured"),
+        FailureExpectation.ExpectedExternalOutcome,
+        itemIds: [GetForegroundOperationItemId(item)]);
 
     /// <summary>Applies AppsToUpdate; runs inside the apply foreground operation.</summary>
     protected abstract Task ApplyUpdatesAsync(bool silent, CancellationToken ct, bool autoApplyAllUpdates = false);
