@@ -1,3 +1,4 @@
+<<<<<<< HEAD
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 
@@ -13,6 +14,8 @@ using Microsoft.Extensions.Logging;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Services;
 
+=======
+>>>>>>> wip-vm-base
 namespace FENDANIA.App.UI.ViewModels;
 
 /// <summary>
