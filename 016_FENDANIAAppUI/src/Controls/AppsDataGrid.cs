@@ -2,10 +2,9 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Threading;
-using ZalnoRia.Core.WPF.Input;
 using ZalnoRia.InstalledApps;
+using FENDANIA.App.Models;
 using FENDANIA.App.UI.ViewModels;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Logging;
 using Syncfusion.Data;
 using Syncfusion.UI.Xaml.Grid;
@@ -119,7 +118,7 @@ namespace FENDANIA.App.UI.Controls
                 return;
             }
 
-            GridColumn? appIconColumn = Columns.FirstOrDefault(column => column.MappingName == nameof(AppInfo.AppIconVisible));
+            GridColumn? appIconColumn = Columns.FirstOrDefault(column => column.MappingName == nameof(SWPackageViewModel.AppIconVisible));
             if (appIconColumn is null)
             {
                 return;
@@ -149,6 +148,20 @@ namespace FENDANIA.App.UI.Controls
             // Deferred to Loaded priority so the inherited density value has settled before row
             // heights are recomputed.
             grid.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, grid.RefreshDensityRowHeights);
+        }
+
+        /// <summary>
+        /// Rows take their height from their content, which the density changes, so the visual container
+        /// measures them again.
+        /// </summary>
+        private void RefreshDensityRowHeights()
+        {
+            if (!IsLoaded)
+            {
+                return;
+            }
+
+            GridHelper.GetVisualContainer(this).InvalidateMeasureInfo();
         }
 
         private void AttachPresentationTransaction(object? dataContext)
@@ -397,8 +410,8 @@ namespace FENDANIA.App.UI.Controls
         {
             // An installed-apps list has DisplayName and an updates list has AppDisplayName;
             // whichever column exists is sorted.
-            GridColumn? column = Columns.FirstOrDefault(c => c.MappingName == nameof(AppInfo.DisplayName))
-                ?? Columns.FirstOrDefault(c => c.MappingName == nameof(UpdateInfo.AppDisplayName));
+            GridColumn? column = Columns.FirstOrDefault(c => c.MappingName == nameof(IUpdateSWInstaller.DisplayName))
+                ?? Columns.FirstOrDefault(c => c.MappingName == nameof(IUpdateSWInstaller.AppDisplayName));
             if (column is not null)
             {
                 SortColumnDescriptions.Add(new SortColumnDescription
@@ -451,8 +464,8 @@ namespace FENDANIA.App.UI.Controls
         /// Adding the name sort takes precedence over removing it when a single change does both.
         /// </summary>
         public static UpdateAppsNameSortAction ResolveUpdateAppsNameSortAction(string? addedColumnName, string? removedColumnName) =>
-            addedColumnName == nameof(UpdateInfo.DisplayName) ? UpdateAppsNameSortAction.Apply :
-            removedColumnName == nameof(UpdateInfo.DisplayName) ? UpdateAppsNameSortAction.Remove :
+            addedColumnName == nameof(IUpdateSWInstaller.DisplayName) ? UpdateAppsNameSortAction.Apply :
+            removedColumnName == nameof(IUpdateSWInstaller.DisplayName) ? UpdateAppsNameSortAction.Remove :
             UpdateAppsNameSortAction.None;
 
         private void DataGrid_SortColumnsChanging(object? sender, GridSortColumnsChangingEventArgs e)

@@ -41,12 +41,12 @@ public class SWStatusSortComparer : IComparer<object?>, IComparer
     /// </summary>
     private static int GetUpdateSortOrder(IUpdateSWInstaller item)
     {
-        if (item.SWStatus.Status == SWPackageStatus.Unknown)
+        if (item.SWStatus.Status == SWPackageStatus.NotChecked)
         {
             return 1;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.RemovingSoftware)
+        if (item.SWStatus.Status == SWPackageStatus.Processing)
         {
             return 2;
         }
@@ -61,12 +61,12 @@ public class SWStatusSortComparer : IComparer<object?>, IComparer
             return 4;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.NotInstalled)
+        if (item.SWStatus.Status == SWPackageStatus.NoDefinitionAvailable)
         {
             return 5;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.InstallationFailed || item.SWStatus.Status == SWPackageStatus.RemovalFailed)
+        if (item.SWStatus.Status == SWPackageStatus.Error || item.SWStatus.Status == SWPackageStatus.NotCompleted)
         {
             return 6;
         }
@@ -92,12 +92,12 @@ public class SWStatusSortComparer : IComparer<object?>, IComparer
         }
 
         // Updating shares rank 9 with submitted rows, so their relative order is left to the grid.
-        if (item.SWStatus.Status == SWPackageStatus.Updating)
+        if (item.SWStatus.Status == SWPackageStatus.ProgressChanged)
         {
             return 9;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.Deploying)
+        if (item.SWStatus.Status == SWPackageStatus.Preparing)
         {
             return 10;
         }
@@ -111,42 +111,42 @@ public class SWStatusSortComparer : IComparer<object?>, IComparer
     /// </summary>
     private static int GetSWInstallerSortOrder(ISWInstallerItem item)
     {
-        if (item.SWStatus.Status == SWPackageStatus.Unknown)
+        if (item.SWStatus.Status == SWPackageStatus.NotChecked)
         {
             return 1;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.RemovingSoftware)
+        if (item.SWStatus.Status == SWPackageStatus.Processing)
         {
             return 2;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.Updated)
+        if (item.SWStatus.Status == SWPackageStatus.Completed)
         {
             return 3;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.UpdateAvailable)
+        if (item.SWStatus.Status is SWPackageStatus.MajorUpdateAvailable or SWPackageStatus.MinorUpdateAvailable)
         {
             return 4;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.NotInstalled)
+        if (item.SWStatus.Status == SWPackageStatus.NoDefinitionAvailable)
         {
             return 5;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.InstallationFailed || item.SWStatus.Status == SWPackageStatus.RemovalFailed)
+        if (item.SWStatus.Status == SWPackageStatus.Error || item.SWStatus.Status == SWPackageStatus.NotCompleted)
         {
             return 6;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.Updating)
+        if (item.SWStatus.Status == SWPackageStatus.ProgressChanged)
         {
             return 9;
         }
 
-        if (item.SWStatus.Status == SWPackageStatus.Deploying)
+        if (item.SWStatus.Status == SWPackageStatus.Preparing)
         {
             return 10;
         }

@@ -16,8 +16,8 @@ namespace FENDANIA.App.UI.Converters
             // InvalidCastException.
             return (PlatformType?) value switch
             {
-                PlatformType.X86 => "32 bit",
-                PlatformType.X64 => "64 bit",
+                PlatformType.x86 => "32 bit",
+                PlatformType.x64 => "64 bit",
                 PlatformType.Itanium => "Itanium",
                 _ => null
             };

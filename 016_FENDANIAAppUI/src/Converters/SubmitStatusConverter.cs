@@ -14,10 +14,10 @@ public class SubmitStatusConverter : IValueConverter {
         // switch like any other value.
         var submitStatusEnum = ((SubmitStatusEnum?)value).GetValueOrDefault();
         return submitStatusEnum switch {
-            SubmitStatusEnum.Created => "Not submitted",
+            SubmitStatusEnum.Undefined => "Not submitted",
             SubmitStatusEnum.Submitted => "Submitted - Not processed",
-            SubmitStatusEnum.InProcessing => "In Process",
-            SubmitStatusEnum.Completed => "Completed",
+            SubmitStatusEnum.Processing => "In Process",
+            SubmitStatusEnum.Processed => "Completed",
             SubmitStatusEnum.Rejected => "Rejected",
             _ => null
         };
