@@ -1,21 +1,3 @@
-<<<<<<< HEAD
-using System.Runtime.ExceptionServices;
-using System.Security.Cryptography;
-
-using ZalnoRia.Core.Compression;
-using ZalnoRia.InstalledApps;
-using ZalnoRia.InstalledApps.Services;
-
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-
-using Microsoft.Extensions.Logging;
-
-using FENDANIA.App.Models;
-using FENDANIA.App.UI.Services;
-
-=======
->>>>>>> wip-vm-base
 namespace FENDANIA.App.UI.ViewModels;
 
 /// <summary>
