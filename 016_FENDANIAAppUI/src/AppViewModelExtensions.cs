@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Windows;
 using FENDANIA.App.UI.ViewModels;
+using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
 using ZalnoRia.Core;
 using FENDANIA.App.Models;
@@ -56,11 +57,11 @@ public static class AppViewModelExtensions
         {
             try
             {
-                if (newApp.SoftwareInstaller?.ExecPath.IsNotNullOrEmpty() == true && newApp.InstallLocation.IsNullOrEmpty())
+                if (newApp.SoftwareInstaller?.ExecPath.IsNotNullOrWhiteSpace() == true && string.IsNullOrEmpty(newApp.InstallLocation))
                 {
                     validationList.Add(newApp, newApp.SoftwareInstaller.ExecPath);
                 }
-                else if (newApp.SoftwareInstaller?.ExecPath.IsNotNullOrEmpty() == true && newApp.InstallLocation.IsNotNullOrEmpty())
+                else if (newApp.SoftwareInstaller?.ExecPath.IsNotNullOrWhiteSpace() == true && newApp.InstallLocation.IsNotNullOrWhiteSpace())
                 {
                     newApp.SetNewExecutable(newApp.InstallLocation, newApp.SoftwareInstaller.ExecPath);
                     newApp.SetAppUpdateStatus();

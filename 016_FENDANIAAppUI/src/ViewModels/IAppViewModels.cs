@@ -73,7 +73,7 @@ public static class AppRowCommands
 
             var host = row.FeedbackHost;
             var feedback = feedbackFactory(host, host.Logger, row.FeedbackSettings);
-            feedback.FeedbackType = UserFeedbackType.AppRelated;
+            feedback.FeedbackType = UserFeedbackType.App;
             feedback.AppInfo = feedbackData.AppInfo;
             feedback.AppContextData = feedbackData.ContextData;
 
@@ -144,6 +144,13 @@ public static class AppRowCommands
         row.OpenSoftwarePage(
             packageUid,
             static (uid, url, logger) => uid.OpenSoftwareOnline(url, logger));
+
+    private static void OpenSoftwareOnline(this Guid packageUid, string adminApiUrl, ILogger logger)
+    {
+        var url = new Uri(new Uri(adminApiUrl), $"packages/{packageUid}").AbsoluteUri;
+        logger.LogDebug("Opening the software page {Url}", url);
+        url.OpenUrl();
+    }
 
     internal static void OpenSoftwarePage(
         this IAppRowViewModel row,

@@ -32,8 +32,9 @@ public interface ILocalAppRowHost : IAppRowHost
     ValueTask<IAsyncDisposable> DeferChangesAsync(AppMutationReason reason, CancellationToken cancellationToken);
 }
 
-public interface ILocalAppRowViewModel : IAppRowViewModel, ISWInstallerViewModel, ILocalApp
+public interface ILocalAppRowViewModel : IAppRowViewModel, ISWInstallerViewModel, IUpdateSWInstallerViewModel
 {
+    void RaiseCanExecuteCommands();
     ZalnoRia.Core.Windows.Processes.IProcessService ProcessService { get; }
     string? StopExecutable { get; }    
 }

@@ -2,7 +2,6 @@ using System.Threading;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Services;
-using static ZalnoRia.Core.CoreObservable;
 
 namespace FENDANIA.App.UI.ViewModels;
 

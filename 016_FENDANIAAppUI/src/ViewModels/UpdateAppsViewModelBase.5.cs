@@ -10,7 +10,6 @@ using FENDANIA.App.UI.Logging;
 using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Presentation;
 using FENDANIA.App.UI.Services;
-using QI.Common;
 using FENDANIA.Downloader.AppHttpClient;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
@@ -24,9 +23,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using static FENDANIA.App.UI.Services.SWInstallService;
 using Application = System.Windows.Application;
-using SWApps = QI.Common.SWApps;
 
 namespace FENDANIA.App.UI.ViewModels
 {

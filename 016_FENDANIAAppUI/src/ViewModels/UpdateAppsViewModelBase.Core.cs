@@ -1,0 +1,725 @@
+using System.Collections;
+using System.IO;
+using System.Windows;
+using System.Windows.Threading;
+using ZalnoRia.Core;
+using ZalnoRia.Core.Common.Json;
+using ZalnoRia.Core.WPF;
+using ZalnoRia.Core.WPF.Helpers;
+using ZalnoRia.InstalledApps.Models;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using FENDANIA.App.Models;
+using FENDANIA.App.UI.Operations;
+using FENDANIA.App.UI.Presentation;
+using FENDANIA.App.UI.Services;
+using FENDANIA.Models.Shared;
+using FENDANIA.Models.Shared.V1;
+using FENDANIA.PrivilegedOperations;
+using ZalnoRia.InstalledApps;
+
+namespace FENDANIA.App.UI.ViewModels;
+
+/// <summary>
+/// Core of the local (installed and portable) apps screens: construction, the members the pages
+/// override, counts and badges, commands, the local list cache and filtering.
+/// </summary>
+public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBase<TItem>, IUpdateAppsViewModelBase<TItem>, ILocalAppRowHost, IAutomaticUpdateRunTarget, IUpdateAppsNameOrderViewModel
+    where TItem : class, IUpdateSWInstallerViewModel, IAppRowViewModel
+{
+    private readonly object _appsSyncObject = new();
+    private List<TItem> _appsWithUpdates = new(0);
+    private AppsFilterType _selectedAppsFilter;
+    private bool _hasUpdatesBeenChecked;
+    private bool _isCheckingUpdates;
+    private bool _isUninstalling;
+
+    protected UpdateAppsViewModelBase(
+        ILogger logger,
+        SettingsModel settings,
+        IAppPackageFetchService fetchService,
+        IAppUpdatesService appUpdatesService,
+        SWInstallsCacheService swInstallsCache,
+        IForegroundOperationRunner foregroundOperationRunner,
+        IStatusPresenter? statusPresenter = null)
+        : base(fetchService, logger, settings, swInstallsCache, foregroundOperationRunner, statusPresenter)
+    {
+        AppUpdatesService = appUpdatesService;
+    }
+
+    /// <summary>
+    /// For designers only: no services, nothing can run.
+    /// </summary>
+    protected UpdateAppsViewModelBase()
+    {
+        AppUpdatesService = null!;
+    }
+
+    protected IAppUpdatesService AppUpdatesService { get; }
+
+    /// <summary>
+    /// Cached lists older than this are not loaded.
+    /// </summary>
+    protected TimeSpan CacheLifeTime { get; } = TimeSpan.FromDays(1);
+
+    #region Members the pages provide
+
+    public abstract bool HideRelatedApps { get; }
+
+    public abstract bool IsMonitoringEnabled { get; set; }
+
+    public abstract bool UseLocalCache { get; }
+
+    public abstract string CachedAppsFilePath { get; }
+
+    public abstract DateTime? LastUpdateCheck { get; set; }
+
+    protected abstract void OnGotLocalApps();
+
+    public abstract Task OnScanAppsAsync(CancellationToken ct);
+
+    public abstract ValueTask<IAsyncDisposable> DeferChangesAsync(AppMutationReason reason, CancellationToken cancellationToken);
+
+    protected abstract void AddNewApp(IList appModels, TItem appModel);
+
+    /// <summary>
+    /// After an update check, formats the updates found for the given rows.
+    /// </summary>
+    protected abstract void AddNewUpdates(List<TItem> appsList);
+
+    protected abstract Task<AppPackageApplyPreparation> PrepareUpdateInstallAsync(TItem app, bool silent, Guid foregroundOperationId, CancellationToken ct);
+
+    protected abstract Task<AppPackageApplyResult> ApplyPreparedUpdateInstallAsync(TItem app, AppPackageApplyPreparation preparation, AdministratorAccessResolution administratorAccess, CancellationToken ct);
+
+    protected abstract Task<AppRemovalResult> UninstallAppAsync(
+        TItem app,
+        UninstallMode uninstallMode,
+        string optionId,
+        AppOperationSession operation,
+        AdministratorAccessResolution administratorAccess,
+        bool isBatch,
+        CancellationToken cancellationToken);
+
+    protected virtual bool RequiresAdministratorRemoval(TItem app) => true;
+
+    protected virtual Task<AdministratorAccessResolution> ResolveUpdateAdministratorAccessAsync(CancellationToken cancellationToken)
+        => Task.FromResult(AdministratorAccessResolution.NotRequired);
+
+    protected virtual Task ReleaseUpdateAdministratorBatchAsync() => Task.CompletedTask;
+
+    protected virtual Task<AdministratorAccessResolution> ResolveRemovalAdministratorAccessAsync(CancellationToken cancellationToken)
+        => Task.FromResult(AdministratorAccessResolution.NotRequired);
+
+    protected virtual Task ReleaseRemovalAdministratorBatchAsync() => Task.CompletedTask;
+
+    protected virtual Task<PrivilegedExecutionResult> CreateUpdateSystemRestorePointAsync(AdministratorAccessResolution access, CancellationToken cancellationToken)
+        => throw new NotSupportedException("This list does not create system restore points.");
+
+    protected virtual bool IsRemovalAvailable(TItem app) => app.CanUninstall;
+
+    protected virtual bool SupportsAutomaticRemoval(TItem app) => false;
+
+    protected virtual OperationBatchReviewRequest CreateRemovalReviewRequest(
+        IReadOnlyList<OperationBatchReviewItemSnapshot> items,
+        Func<OperationBatchReviewItemSnapshot, bool> availabilityValidator)
+        => new(items, availabilityValidator);
+
+    protected virtual Task<bool> RunReviewActionAsync(TItem app, string actionId) => Task.FromResult(false);
+
+    protected virtual bool RunCachedSourceRefreshAsSilentMaintenance => false;
+
+    protected virtual CancellationToken CachedSourceRefreshMaintenanceCancellationToken => CancellationToken.None;
+
+    protected virtual Task RefreshCachedAppsSourceAsync(CancellationToken ct) => OnScanAppsAsync(ct);
+
+    protected virtual IReadOnlyList<TItem> CreateCacheSnapshot()
+    {
+        lock (_appsSyncObject)
+        {
+            return Apps.ToList();
+        }
+    }
+
+    protected virtual bool IsEligibleForUpdateCheck(TItem app) => !app.IsBusy;
+
+    protected virtual bool CanRunSilentMaintenance(TItem app) => !app.IsBusy;
+
+    protected virtual bool PreserveVisibleMaintenanceState => false;
+
+    protected virtual AppSoftwareRequest CaptureUpdateCheckRequest(TItem app) => AppSoftwareRequestMapper.MapToAppSoftwareRequest(app, app.AppKey);
+
+    protected virtual bool HasPendingSilentOutcome(TItem app) => false;
+
+    protected virtual SWInstaller? CaptureCurrentInstaller(TItem app) => app.SoftwareInstaller;
+
+    protected virtual SWAppSubmission? CaptureCurrentSubmission(TItem app) => app.Submission;
+
+    protected virtual object CaptureSilentValidationState(TItem app) => app.AppKey;
+
+    protected virtual TItem CreateSilentStagingCopy(TItem app) => app;
+
+    protected virtual void ApplySilentStagingOutcome(TItem live, TItem staged)
+    {
+        if (!ReferenceEquals(live, staged))
+            live.SoftwareInstaller = staged.SoftwareInstaller;
+    }
+
+    protected virtual void ApplyVisibleStagingOutcome(TItem live, TItem staged)
+    {
+        if (!ReferenceEquals(live, staged))
+            live.SoftwareInstaller = staged.SoftwareInstaller;
+    }
+
+    protected virtual void ApplyPendingSilentOutcomesForVisibleCheck(IReadOnlyList<TItem> apps)
+    {
+    }
+
+    protected virtual void CommitPendingSilentOutcomesWithoutCatalog(IReadOnlyList<TItem> apps)
+    {
+    }
+
+    protected virtual void OnUpdateBatchCommitted(IReadOnlyCollection<TItem> apps, UpdateRefreshReason reason, bool lowPriority, bool classificationChanged)
+    {
+        if (classificationChanged && Settings.AutoSortAppsByUpdates)
+            OnAutomaticOperationStatusSort(DispatcherPriority.Background);
+    }
+
+    protected virtual Task PrepareForUpdateCheckAsync(CancellationToken ct) => Task.CompletedTask;
+
+    protected virtual Task<bool> ReenrichTargetedUpdateCandidateAsync(TItem app, CancellationToken ct) => Task.FromResult(false);
+
+    protected virtual void OnCachedStartupWorkflowTerminated(bool cancelled)
+    {
+    }
+
+    protected virtual void OnVisibleUpdateCheckTerminated()
+    {
+    }
+
+    protected virtual Task CompleteAppliedUpdateEnrichmentAsync(List<TItem> appsList, CancellationToken ct) => Task.CompletedTask;
+
+    protected virtual void QueuePostVisibleUpdateMaintenance(IReadOnlyList<TItem> apps)
+    {
+    }
+
+    #endregion
+
+    #region Local cache
+
+    /// <summary>
+    /// Loads the cached list; returns false when caching is off, a refresh is running or the cache
+    /// is missing, empty or older than <see cref="CacheLifeTime"/>.
+    /// </summary>
+    public async Task<bool> GetAppsLocalAsync()
+    {
+        if (!UseLocalCache || IsRefreshing)
+            return false;
+
+        IsRefreshing = true;
+        try
+        {
+            var newApps = await Task.Run(() =>
+            {
+                using var sw = new StopClock("Getting cached application values...", Logger, false);
+                if (!File.Exists(CachedAppsFilePath))
+                    return null;
+
+                var fi = new FileInfo(CachedAppsFilePath);
+                if (fi.LastWriteTime.Add(CacheLifeTime) < DateTime.Now)
+                {
+                    Logger.LogDebug("Skipping cached application values, the cache is too old {LastWriteTime}", fi.LastWriteTime);
+                    return null;
+                }
+
+                var cached = JsonFileHelper.ReadJsonFile<List<TItem>>(CachedAppsFilePath);
+                if (cached is { Count: > 0 } && fi.LastWriteTime.IsRebootedSince())
+                {
+                    // A reboot since the cache was written means the pending restarts happened.
+                    foreach (var app in cached)
+                        app.RestartRequired = false;
+                }
+                return cached;
+            });
+
+            if (newApps is not { Count: > 0 })
+                return false;
+
+            var newAppList = new List<TItem>(newApps.Count);
+            foreach (var app in newApps)
+                AddNewApp(newAppList, app);
+
+            SetApps(newAppList, Settings.AutoSortAppsByUpdates);
+            OnGotLocalApps();
+            IsViewRefreshed = true;
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, "Loading the cached application list failed");
+            return false;
+        }
+        finally
+        {
+            IsRefreshing = false;
+        }
+    }
+
+    /// <summary>
+    /// Shows the cached list (unless a scan without cache is asked for) and scans when the list is
+    /// still empty or a scan is asked for.
+    /// </summary>
+    public async Task LoadListIfNeededAsync(bool scanWithoutCache)
+    {
+        if (!scanWithoutCache && await GetAppsLocalAsync())
+            return;
+
+        if (scanWithoutCache || Apps.Count == 0)
+            await RequestRefreshAsync(acknowledgeTerminalOperations: false);
+    }
+
+    /// <summary>
+    /// Saves the cached list without waiting for it.
+    /// </summary>
+    protected void SaveLocalCache() => _ = SaveAppsLocalAsync();
+
+    public async Task SaveAppsLocalAsync()
+    {
+        if (!UseLocalCache)
+        {
+            if (File.Exists(CachedAppsFilePath))
+                File.Delete(CachedAppsFilePath);
+            return;
+        }
+
+        var snapshot = CreateCacheSnapshot();
+        await Task.Run(() =>
+        {
+            using var sw = new StopClock("Saving application cache values...", Logger, false);
+            try
+            {
+                JsonFileHelper.SaveJsonFile(snapshot, CachedAppsFilePath);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, "Saving the cached application list failed");
+            }
+        });
+    }
+
+    #endregion
+
+    #region Counts and badges
+
+    public void RefreshUpdatesCount() => AppsWithUpdates = Apps.Where(x => x.IsUpdateAvailable).ToList();
+
+    public List<TItem> AppsWithUpdates
+    {
+        get => _appsWithUpdates;
+        private set
+        {
+            if (!SetProperty(ref _appsWithUpdates, value))
+                return;
+
+            OnPropertyChanged(nameof(HasOnlyMinorUpdates));
+            OnPropertyChanged(nameof(HasAnyMajorUpdates));
+            OnPropertyChanged(nameof(HasAnyMinorUpdates));
+            OnPropertyChanged(nameof(HasAnyMajorUpdatesVisible));
+            OnPropertyChanged(nameof(HasAnyMinorUpdatesVisible));
+            OnPropertyChanged(nameof(IsAllUpToDate));
+            OnPropertyChanged(nameof(IsAllUpToDateVisible));
+            OnPropertyChanged(nameof(MajorUpdatesCount));
+            OnPropertyChanged(nameof(MinorUpdatesCount));
+            OnPropertyChanged(nameof(NullTotalUpdatesCount));
+            OnPropertyChanged(nameof(BadgeUpdateTooltip));
+            OnPropertyChanged(nameof(TotalUpToDateCount));
+            OnPropertyChanged(nameof(TotalMatchCount));
+        }
+    }
+
+    public string BadgeUpdateTooltip =>
+        NullTotalUpdatesCount is { } count ? Loc.Get("Apps.UpdatesAvailableFormat", count) : string.Empty;
+
+    /// <summary>
+    /// Counts distinct packages, so the 32- and 64-bit entries of one package count once.
+    /// </summary>
+    public int? NullTotalUpdatesCount => AppsWithUpdates.Count > 0
+        ? AppsWithUpdates.Select(x => x.SoftwareInstaller?.PackageUid).Distinct().Count()
+        : null;
+
+    public int TotalUpToDateCount => Apps.Count(x => x.HasSoftwareInstaller && !x.IsUpdateAvailable);
+
+    public int TotalMatchCount => Apps.Count(x => x.HasSoftwareInstaller);
+
+    public bool HasOnlyMinorUpdates => AppsWithUpdates.Count > 0 && AppsWithUpdates.All(x => x.IsMinorUpdate);
+
+    public bool HasAnyMinorUpdates => AppsWithUpdates.Any(x => x.IsMinorUpdate);
+
+    public Visibility HasAnyMinorUpdatesVisible => HasAnyMinorUpdates.ToVisibility();
+
+    public int MinorUpdatesCount => AppsWithUpdates.Count(x => x.IsMinorUpdate);
+
+    public bool HasAnyMajorUpdates => AppsWithUpdates.Any(x => x.IsMajorUpdate);
+
+    public Visibility HasAnyMajorUpdatesVisible => HasAnyMajorUpdates.ToVisibility();
+
+    public int MajorUpdatesCount => AppsWithUpdates.Count(x => x.IsMajorUpdate);
+
+    /// <summary>
+    /// Needs a completed check and a non-empty list.
+    /// </summary>
+    public bool IsAllUpToDate => Apps.Count > 0 && HasUpdatesBeenChecked && AppsWithUpdates.Count == 0;
+
+    public Visibility IsAllUpToDateVisible => IsAllUpToDate.ToVisibility();
+
+    public List<TItem> CheckedAppsWithUpdates => CheckedApps.Where(x => x.IsUpdateAvailable).ToList();
+
+    public override string CheckedDownloadFileSize => ((ulong)CheckedAppsWithUpdates.Sum(x => x.SoftwareInstaller?.DownloadSize ?? 0)).ToFileSize();
+
+    public string CheckedProgramsSize => ((ulong)CheckedApps.Sum(x => x.AppSize)).ToFileSize();
+
+    public override string ToolbarUpdatesText => $"{CheckedAppsWithUpdates.Count} / {AppsWithUpdates.Count}";
+
+    protected override void OnCheckedAppsChange()
+    {
+        base.OnCheckedAppsChange();
+        RefreshUpdatesCount();
+        OnPropertyChanged(nameof(CheckedAppsWithUpdates));
+        OnPropertyChanged(nameof(CheckedProgramsSize));
+        OnPropertyChanged(nameof(CheckedDownloadFileSize));
+        OnPropertyChanged(nameof(ToolbarUpdatesText));
+    }
+
+    #endregion
+
+    #region State
+
+    public bool HasUpdatesBeenChecked
+    {
+        get => _hasUpdatesBeenChecked;
+        protected set
+        {
+            if (SetProperty(ref _hasUpdatesBeenChecked, value))
+            {
+                OnPropertyChanged(nameof(HasUpdatesBeenCheckedVisible));
+                OnPropertyChanged(nameof(IsAllUpToDate));
+                OnPropertyChanged(nameof(IsAllUpToDateVisible));
+            }
+        }
+    }
+
+    public Visibility HasUpdatesBeenCheckedVisible => HasUpdatesBeenChecked.ToVisibility();
+
+    public bool IsCheckingUpdates
+    {
+        get => _isCheckingUpdates;
+        private set
+        {
+            SetProperty(ref _isCheckingUpdates, value);
+            OnPropertyChanged(nameof(IsBusy));
+            UpdateToolButtonsCanExecute();
+        }
+    }
+
+    public bool IsUninstalling
+    {
+        get => _isUninstalling;
+        set
+        {
+            SetProperty(ref _isUninstalling, value);
+            OnPropertyChanged(nameof(IsBusy));
+            UpdateToolButtonsCanExecute();
+        }
+    }
+
+    /// <summary>
+    /// Update checks and removals keep the screen busy as well.
+    /// </summary>
+    public override bool IsBusy
+    {
+        get => base.IsBusy || IsCheckingUpdates || IsUninstalling;
+        set => base.IsBusy = value;
+    }
+
+    public bool CanSubmitApps => !IsBusy && CheckedApps.Any(x => x.CanSubmitApp);
+
+    public override void UpdateToolButtonsCanExecute()
+    {
+        base.UpdateToolButtonsCanExecute();
+        WpfHelper.Invoke(() =>
+        {
+            RefreshUpdatesCount();
+            CheckUpdatesCommand.NotifyCanExecuteChanged();
+            SetUpdatesCheckedCommand.NotifyCanExecuteChanged();
+            UninstallCommand.NotifyCanExecuteChanged();
+            OnPropertyChanged(nameof(CanSubmitApps));
+            SubmitAppCommand.NotifyCanExecuteChanged();
+            SortAppsByStatusCommand.NotifyCanExecuteChanged();
+        }, DispatcherPriority.Normal);
+    }
+
+    #endregion
+
+    #region Filter and order
+
+    public AppsFilterType SelectedAppsFilter
+    {
+        get => _selectedAppsFilter;
+        set
+        {
+            // Without a list or while refreshing the filter takes effect on the next refresh.
+            SetProperty(ref _selectedAppsFilter, value);
+            if (!IsRefreshing && Apps.Count != 0)
+                FilterApps();
+        }
+    }
+
+    protected override Predicate<object> GetFilterAppView()
+    {
+        var searchPredicate = base.GetFilterAppView();
+        var selectedAppsFilter = SelectedAppsFilter;
+        return obj =>
+        {
+            var x = (TItem)obj;
+            var result = selectedAppsFilter switch
+            {
+                AppsFilterType.View => true,
+                AppsFilterType.ShortcutOnly => x.HasSoftwareInstaller,
+                _ when x.IgnoreUpdate.IgnoreType != IgnoreVersionType.None => false,
+                AppsFilterType.UpdatesOnly => x.IsUpdateAvailable,
+                AppsFilterType.UpToDate => x.HasSoftwareInstaller && !x.IsUpdateAvailable,
+                AppsFilterType.SubmittedOnline => x.IsSubmitted,
+                AppsFilterType.NotRegisteredOnline => !x.HasSoftwareInstaller && !x.IsSubmitted,
+                _ => true,
+            };
+            return result && searchPredicate(obj);
+        };
+    }
+
+    public override List<TItem> GetOrderApps(IEnumerable<TItem> list, bool byStatus)
+    {
+        var ordered = list
+            .OrderBy(x => x.DisplayName)
+            .ThenByDescending(x => x.Platform)
+            .ThenByDescending(x => x.DisplayVersionFull)
+            .ToList();
+        return byStatus ? base.GetOrderApps(ordered, true) : ordered;
+    }
+
+    public void RefreshAppsList(bool sortList)
+    {
+        List<TItem> apps;
+        lock (_appsSyncObject)
+        {
+            apps = Apps.ToList();
+        }
+        ReplaceVisibleApps(GetOrderApps(apps, sortList), AppsViewportDisposition.Preserve);
+        RefreshUpdatesCount();
+    }
+
+    public void RestoreNormalAppsOrder() => RefreshAppsList(sortList: false);
+
+    #endregion
+
+    #region Rows
+
+    public void RemoveApp(IUpdateSWInstallerViewModel app, bool setStatus)
+    {
+        if (app is not TItem item)
+            return;
+
+        WpfHelper.Invoke(() =>
+        {
+            lock (_appsSyncObject)
+            {
+                Apps.Remove(item);
+            }
+            if (setStatus)
+                PublishStatus(StatusFieldChange.Set(Loc.Get("Apps.RemovedFormat", item.DisplayName)), StatusFieldChange.Preserve);
+            RecalculateAppsTotalCount();
+            FilterApps();
+            RefreshUpdatesCount();
+        }, DispatcherPriority.Normal);
+
+        // The row is gone from the list first, so the saved cache leaves it out.
+        SaveLocalCache();
+    }
+
+    public void OnAppBecameIdle(IUpdateSWInstallerViewModel app)
+    {
+        if (app is TItem item)
+            item.RaiseCanExecuteCommands();
+        UpdateToolButtonsCanExecute();
+    }
+
+    public bool IsAutomaticSelectionUntouched(IUpdateSWInstallerViewModel? excludedApp = null) =>
+        Apps.Where(x => !ReferenceEquals(x, excludedApp)).All(x => x.IsChecked == (Settings.AppsUpdatesAutoCheck && x.CanUpdate));
+
+    public Task ApplyIgnoreUpdateAsync(IUpdateSWInstallerViewModel app, IgnoreVersionType ignoreType, Version versionToIgnore) =>
+        app is TItem item ? ApplyIgnoreUpdateAsync(item, ignoreType, versionToIgnore) : Task.CompletedTask;
+
+    public async Task ApplyIgnoreUpdateAsync(TItem app, IgnoreVersionType ignoreType, Version versionToIgnore)
+    {
+        app.IgnoreUpdate.IgnoreType = ignoreType;
+        app.IgnoreUpdate.Version = ignoreType == IgnoreVersionType.None ? null : versionToIgnore;
+        await RefreshUpdate(app, UpdateRefreshReason.ExplicitUserCheck);
+        FilterApps();
+        await SaveAppsLocalAsync();
+    }
+
+    public Task OpenSubmitAppAsync(IUpdateSWInstallerViewModel app) =>
+        app is TItem item ? OpenSubmitAppAsync(item) : Task.CompletedTask;
+
+    public Task OpenSubmitAppAsync(TItem appVM) => SubmitAppAsync(appVM);
+
+    #endregion
+
+    #region Update checks
+
+    public void SetUpdatesChecked()
+    {
+        WpfHelper.Invoke(() =>
+        {
+            foreach (var app in Apps)
+                app.IsChecked = app.CanUpdate;
+            RefreshCheckedItems();
+        }, DispatcherPriority.Normal);
+    }
+
+    /// <summary>
+    /// Checks the whole list against the catalogue and applies the result.
+    /// </summary>
+    public async Task OnCheckUpdatesAsync(CancellationToken ct, bool disableNotify = false)
+    {
+        if (IsCheckingUpdates)
+            return;
+
+        IsCheckingUpdates = true;
+        try
+        {
+            await PrepareForUpdateCheckAsync(ct);
+            var apps = Apps.Where(IsEligibleForUpdateCheck).ToList();
+            var result = apps.Count == 0
+                ? null
+                : await AppUpdatesService.GetUpdatesAsync(apps.Select(CaptureUpdateCheckRequest).ToList(), apps[0].IsPortable, ct);
+            ct.ThrowIfCancellationRequested();
+            HasUpdatesBeenChecked = true;
+            LastUpdateCheck = DateTime.Now;
+            await RefreshUpdates(apps, result, ct);
+        }
+        finally
+        {
+            IsCheckingUpdates = false;
+            OnVisibleUpdateCheckTerminated();
+        }
+    }
+
+    public async Task RefreshUpdates(List<TItem>? appList = null, SWUpdateCheckResult? appUpdatesCheck = null, CancellationToken ct = default)
+    {
+        if (!HasUpdatesBeenChecked)
+            return;
+
+        var disableCheckForUpdate = appList != null;
+        appList ??= Apps.ToList();
+        appUpdatesCheck ??= await AppUpdatesService.GetUpdatesAsync(appList.Select(CaptureUpdateCheckRequest).ToList(), appList.FirstOrDefault()?.IsPortable ?? false, ct);
+
+        WpfHelper.Invoke(() =>
+        {
+            foreach (var app in appList)
+                app.SoftwareInstaller = appUpdatesCheck.Matches?.GetValueOrDefault(app.AppKey);
+            AddNewUpdates(appList);
+            UpdateRelatedAppRows(appUpdatesCheck, null);
+            if (!disableCheckForUpdate && Settings.AppsUpdatesAutoCheck)
+                SetUpdatesChecked();
+            RefreshUpdatesCount();
+            FilterApps();
+        }, DispatcherPriority.Normal);
+
+        await SaveAppsLocalAsync();
+    }
+
+    public Task RefreshUpdate(TItem app, UpdateRefreshReason reason = UpdateRefreshReason.ExplicitUserCheck) =>
+        RefreshTargetedUpdatesAsync([app], reason, CancellationToken.None);
+
+    #endregion
+
+    #region Automatic updates
+
+    /// <summary>
+    /// Scans, checks and applies every update silently; returns how many rows were updated.
+    /// </summary>
+    public async Task<int> AutoInstallUpdates()
+    {
+        await PrepareAutomaticUpdateRunAsync(announceAvailableUpdates: false, CancellationToken.None);
+        var appsToUpdate = Apps.Where(x => x.IsUpdateAvailable && x.CanUpdateSilent).ToList();
+        return appsToUpdate.Count == 0 ? 0 : await UpdateAppsAsync(appsToUpdate, silent: true, autoApplyAllUpdates: true);
+    }
+
+    public async Task PrepareAutomaticUpdateRunAsync(bool announceAvailableUpdates, CancellationToken cancellationToken)
+    {
+        await LoadListIfNeededAsync(scanWithoutCache: Apps.Count == 0);
+        await OnCheckUpdatesAsync(cancellationToken, disableNotify: !announceAvailableUpdates);
+    }
+
+    public async Task<IReadOnlyList<AutomaticUpdateRunItem>> ApplyAutomaticUpdatesAsync(AutomaticUpdateBatchOptions options, CancellationToken cancellationToken)
+    {
+        var batch = new AutomaticUpdateBatch(options, Apps.Where(a => a.IsUpdateAvailable));
+        await RunAutomaticUpdateAsync(batch);
+        return batch.Complete(cancellationToken.IsCancellationRequested);
+    }
+
+    #endregion
+
+    #region Commands
+
+    private RelayCommand? _setUpdatesCheckedCommand;
+    public RelayCommand SetUpdatesCheckedCommand => _setUpdatesCheckedCommand ??= new(SetUpdatesChecked, () => !IsBusy && AppsWithUpdates.Count != 0);
+
+    private RelayCommand? _checkUpdatesCommand;
+    public RelayCommand CheckUpdatesCommand => _checkUpdatesCommand ??= new(
+        () => _ = RunForegroundOperationAsync(CreateRefreshOperationDefinition(), (_, ct) => OnCheckUpdatesAsync(ct), CancellationToken.None),
+        () => !IsBusy);
+
+    private RelayCommand? _submitAppCommand;
+    public RelayCommand SubmitAppCommand => _submitAppCommand ??= new(() => _ = SubmitAppAsync(SelectedApp), () => SelectedApp is { CanSubmitApp: true } && !IsBusy);
+
+    private RelayCommand? _uninstallCommand;
+    public RelayCommand UninstallCommand => _uninstallCommand ??= new(
+        () => _ = UninstallSelectedApps(CheckedApps.Count > 0 ? CheckedApps : SelectedApp is null ? [] : [SelectedApp]),
+        () => !IsBusy && (CheckedApps.Count > 0 || SelectedApp is not null));
+
+    private RelayCommand? _sortAppsByStatusCommand;
+    public RelayCommand SortAppsByStatusCommand => _sortAppsByStatusCommand ??= new(() => RefreshAppsList(sortList: true), () => !IsBusy && Apps.Count > 0);
+
+    #endregion
+
+    #region Apply
+
+    protected override async Task RefreshView(CancellationToken ct)
+    {
+        try
+        {
+            SWInstallsCache.StartGetSoftwareInstalls(ct);
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            Logger.LogError(ex, "Starting the catalogue download failed");
+        }
+
+        await OnScanAppsAsync(ct);
+        IsViewRefreshed = true;
+        ct.ThrowIfCancellationRequested();
+        await OnCheckUpdatesAsync(ct);
+    }
+
+    protected override async Task ApplyUpdatesAsync(bool silent, CancellationToken ct, bool autoApplyAllUpdates = false)
+    {
+        var appsToUpdate = autoApplyAllUpdates ? GetAppsToUpdate(false, null) : GetAppsToUpdate(true, null);
+        if (appsToUpdate.Count > 0)
+            await UpdateAppsAsync(appsToUpdate, silent, autoApplyAllUpdates, CurrentForegroundOperation, ct);
+    }
+
+    protected override async Task ApplySingleUpdateAsync(TItem item, bool silent, CancellationToken ct) =>
+        await UpdateAppsAsync([item], silent, false, CurrentForegroundOperation, ct);
+
+    #endregion
+}
