@@ -37,6 +37,11 @@ namespace FENDANIA.App.UI.ViewModels
 {
     public class InstalledAppsViewModel : UpdateAppsViewModelBase<InstalledAppViewModel>, IInstalledAppsViewModel, ILocalAppRowHost, IAutomaticUpdateRunTarget, IOrderedViewModel
     {
+        // The grid's last sort, written by AppsDataGrid
+        public string? OrderedColumnName { get; set; }
+
+        public ListSortDirection OrderedListSortDirection { get; set; }
+
         private sealed record AppPathsUpdateInputSnapshot(
             string? InstallLocation,
             string? InstallExecutable,
