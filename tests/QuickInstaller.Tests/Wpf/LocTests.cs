@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using ZalnoRia.Core.WPF.Localization;
 
 namespace QuickInstaller.Tests.Wpf;
@@ -46,5 +47,27 @@ public class LocTests
         {
             Directory.Delete(folder, true);
         }
+    }
+
+    [TestMethod]
+    public void The_bundled_English_file_has_a_text_for_every_key_the_code_asks_for()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "QuickInstaller.sln")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+        var provider = new JsonLanguageProvider { LanguageFolder = Path.Combine(root, "018_FENDANIAApp", "src", "Languages") };
+        provider.CurrentCulture = provider.ResolveInitialCulture("en");
+        Loc.Init(provider);
+        var keys = Directory.EnumerateDirectories(root, "0*")
+            .SelectMany(project => Directory.EnumerateFiles(project, "*.cs", SearchOption.AllDirectories))
+            .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Loc\.Get\(\s*""([^""]+)""").Select(match => match.Groups[1].Value))
+            .Distinct()
+            .ToList();
+
+        keys.Count.ShouldBeGreaterThan(100);
+        keys.Where(key => Loc.Get(key) == key).ShouldBeEmpty();
     }
 }
