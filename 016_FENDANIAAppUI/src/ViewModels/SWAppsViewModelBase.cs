@@ -332,6 +332,15 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
 
     public void PresentAppRowStatus(StatusPresentationEvent presentation) => PresentStatus(presentation);
 
+    /// <summary>
+    /// Shows the row's update status from its installer, on the UI thread.
+    /// </summary>
+    public virtual void Post_UpdateInstallStatus(TItem app, UpdateRefreshReason? reason = null)
+    {
+        if (app is IUpdateSWInstallerViewModel row)
+            WpfHelper.Invoke(row.SetAppUpdateStatus, DispatcherPriority.Background);
+    }
+
     protected virtual ForegroundOperationDefinition CreateRefreshOperationDefinition() => new(
         GetType().Name + ".Refresh",
         ForegroundOperationIntent.Scan,

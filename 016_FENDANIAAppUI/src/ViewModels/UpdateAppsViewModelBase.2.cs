@@ -75,7 +75,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 return automatic.AdministratorAccess;
             }
 
-            updateAdministratorAccessTask ??= StartAdministratorAccessResolutionAsync(token);
+            updateAdministratorAccessTask ??= ResolveUpdateAdministratorAccessAsync(token);
             updateAdministratorAccess = await updateAdministratorAccessTask;
             return updateAdministratorAccess;
         }
@@ -84,8 +84,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             "InstallerBatch.classification.begin",
             $"candidates={updateCandidates.Count}");
 
-        var groupReferences = GroupedInstalledInternetSoftwareItems[InstalledInternetSoftwareMenuView.AvailableApp.ToString()]
-            .ToPackageGroupLookup(a => a.SoftwareInstaller.PackageUid);
+        var groupReferences = Apps.Where(a => a.IsUpdateAvailable)
+            .GroupBy(a => a.SoftwareInstaller.PackageUid).ToDictionary(group => group.Key);
 
         // Holds one entry per candidate, with null for rows that are not installer-backed, so the
         // list stays index-aligned with updateCandidates.
@@ -95,10 +95,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.TraceDebug(
                 FENDANIA.App.UI.Diagnostics.PerformanceChannel.Adapters,
                 "InstallerBatch.row.classify.begin",
-                $"row=\"{FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.EscapeTraceText(app.Settings.Name)}\" type=\"{app.SoftwareInstaller}\"");
-            var appInstaller = app.SoftwareInstaller.ToEnum<SoftwareInstallerType>();
-
-            if (appInstaller is not (SoftwareInstallerType.installer or SoftwareInstallerType.installerasync))
+                $"row=\"{FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.EscapeTraceText(app.AppLogIdentity)}\" type=\"{app.SoftwareInstaller}\"");
+            if (app.SoftwareInstaller is not { IsPortable: false })
             {
                 wingetItems.Add(null);
                 continue;
@@ -111,7 +109,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.TraceDebug(
                 FENDANIA.App.UI.Diagnostics.PerformanceChannel.Adapters,
                 "InstallerBatch.row.classify.end",
-                $"row=\"{FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.EscapeTraceText(app.Settings.Name)}\" winget={wingetItems[^1] is not null}");
+                $"row=\"{FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.EscapeTraceText(app.AppLogIdentity)}\" winget={wingetItems[^1] is not null}");
         }
 
         // Interactive runs may always batch. Automatic runs batch only when the resolved host
@@ -141,16 +139,16 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
         // behind closing apps and elevation.
         await UpdateUpdateStatusOnly(pipelineItems.SelectMany(item => item.Items), Loc.Get("Status.WaitingInstallWinget"));
 
-        var pipeline = await AppBatchPipeline.Run(
+        var completedGroups = 0;
+        await AppBatchPipeline.ExecuteAsync(
             pipelineItems,
-            item => item?.Operation.Lane ?? FENDANIA.App.UI.Operations.OperationLane.NeverPipelined,
-            orchestrateCurrentBatchHost: !isAutomaticUntilQuickInstallerCloses,
-            prepareAsync: async (item, token) =>
+            fetchAsync: async (item, token) =>
         {
             // Only the first row of a group is closed before the install; that row is the one the
             // apply stage installs.
             await TryCloseAppBeforeUpdate(item.Items[0], token);
             token.ThrowIfCancellationRequested();
+            item.SetPreparation(await PrepareUpdateInstallAsync(item.Items[0], true, CurrentForegroundOperation?.OperationId ?? Guid.Empty, token));
             return AppBatchStageResult.Completed;
         }, applyAsync: async (item, token) =>
         {
@@ -215,8 +213,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                     }
 
                     var requiredPrivilege = item.PreparedPrivilegeRequirement;
-                    bool isElevatedUpdate = requiredPrivilege is PrivilegeRequirement.AdministratorRequired or
-                        PrivilegeRequirement.DynamicAdministratorRequired;
+                    bool isElevatedUpdate = requiredPrivilege is PrivilegeRequirement.Administrator or
+                        PrivilegeRequirement.InstallerManaged;
                     AdministratorAccessResolution? administratorAccess = null;
                     if (isElevatedUpdate && automatic is not null)
                     {
@@ -239,7 +237,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                     }
                     else if (isElevatedUpdate)
                     {
-                        updateAdministratorAccessTask ??= StartAdministratorAccessResolutionAsync(token);
+                        updateAdministratorAccessTask ??= ResolveUpdateAdministratorAccessAsync(token);
                         administratorAccess = await updateAdministratorAccessTask;
                         updateAdministratorAccess = administratorAccess;
                     }
@@ -272,7 +270,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                         {
                             updatedCount++;
                             appInstall.MarkPackageInstallSatisfied();
-                            appInstall.SetLastUpdated(DateTime.UtcNow);
+                            appInstall.AppSettings?.LastUpdated = DateTime.UtcNow;
                             appInstall.RaiseAppSettingsChanged();
                             automatic?.Mark(
                                 groupItems.Where(row => !reflectedRows.Contains(row)),
@@ -336,10 +334,10 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                     if (rowHasUpdate)
                     {
                         updatedCount++;
-                        await row.SetInstallStatusAsync(SWPackageStatus.Updated, true);
+                        await row.SetInstallStatusAsync(SWPackageStatus.Completed, true);
                         if (appInstall.AppSettings.LastUpdated is { } copiedLastUpdated)
                         {
-                            row.SetLastUpdated(copiedLastUpdated);
+                            row.AppSettings?.LastUpdated = copiedLastUpdated;
                         }
                         row.RaiseAppSettingsChanged();
                     }
@@ -368,7 +366,14 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
 
             RefreshUpdatesCount();
             return batchResult;
-        });
+        }, recordTerminal: (item, terminal) =>
+        {
+            if (terminal.State == AppBatchTerminalState.Completed)
+                completedGroups++;
+            RecordUpdateGroupTerminal(item, terminal, automatic, CurrentForegroundOperation, cancellationToken);
+        }, cancellationToken: cancellationToken,
+            requestCancellation: kind => RequestBatchCancellation(CurrentForegroundOperation, kind));
+        var pipelineCompleted = completedGroups == pipelineItems.Count;
 
         // The local counter is added once after the pipeline, because the stage closures only
         // increment the local.
@@ -377,14 +382,14 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
         FENDANIA.App.UI.Diagnostics.PerformanceDiagnostics.TraceDebug(
             FENDANIA.App.UI.Diagnostics.PerformanceChannel.Adapters,
             "InstallerBatch.pipeline.end",
-            $"completed={pipeline.Completed} operations={pipeline.Operations}");
+            $"completed={pipelineCompleted} operations={pipelineItems.Count}");
         FENDANIA.App.UI.Diagnostics.StartupTrace.Mark(
             "InstallerBatch.pipeline.end",
-            $"completed={pipeline.Completed}");
+            $"completed={pipelineCompleted}");
         // Reset after every batch run, so the next batch needs the installer to be marked ready
         // again.
         wingetReady = false;
 
-        return pipeline.Completed;
+        return pipelineCompleted;
     }
 }

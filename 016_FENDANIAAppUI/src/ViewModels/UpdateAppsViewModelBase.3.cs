@@ -2,6 +2,7 @@ using System.Threading;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Services;
+using static ZalnoRia.Core.CoreObservable;
 
 namespace FENDANIA.App.UI.ViewModels;
 
@@ -139,7 +140,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     {
         // A single row forms its own batch. Without an explicit reason, the row's own refresh
         // reason is used.
-        CommitUpdateBatch([app], reason ?? app.UpdateRefreshReason, lowPriority, commit: () =>
+        CommitUpdateBatch([app], reason ?? UpdateRefreshReason.ExplicitUserCheck, lowPriority, commit: () =>
         {
             BatchUpdate_InstallStatus(app, configureSource, identity, reason, lowPriority);
         });
@@ -176,7 +177,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     /// </summary>
     public List<SWPackageStatus> GetFailedUninstalls()
     {
-        var list = new List<SWPackageStatus> { SWPackageStatus.UninstallError };
+        var list = new List<SWPackageStatus> { SWPackageStatus.Error };
 
         if (FailedShouldRecheck is not null)
             list.Add(FailedShouldRecheck.SWStatus.GetPreviousStatus());
@@ -190,11 +191,11 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     /// confirmation dialog is open cannot change which applications enter the lifecycle.
     /// </summary>
     public async Task UninstallSelectedApps(IEnumerable<TItem> appsToUninstall)
-        => await StartUninstallAppCommand.StartAsync([.. appsToUninstall]);
+        => await UninstallAppsListAsync([.. appsToUninstall]);
 
     /// <summary>
     /// Uninstalls the application from the computer using the operating system's lifecycle authority.
     /// </summary>
     public async Task UninstallAppAsync()
-        => await StartUninstallAppCommand.StartAsync();
+        => await UninstallAppsListAsync(SelectedApp is null ? [] : [SelectedApp]);
 }

@@ -722,4 +722,242 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
         await UpdateAppsAsync([item], silent, false, CurrentForegroundOperation, ct);
 
     #endregion
+
+    #region Used by the pieces .cs, .2 and .3
+
+    private const AppBatchStage InstallUpdateStage = AppBatchStage.Apply;
+
+    /// <summary>
+    /// The package installer can take a batch; every batch run clears it.
+    /// </summary>
+    private bool wingetReady;
+
+    /// <summary>
+    /// The automatic update run being applied, if any.
+    /// </summary>
+    private AutomaticUpdateBatch? automaticUpdateBatch;
+
+    /// <summary>
+    /// Rows updated by the package-installer batches of this list.
+    /// </summary>
+    protected int UpdatedCount { get; set; }
+
+    /// <summary>
+    /// The row whose failed removal is checked again; the status it had before counts as failed too.
+    /// </summary>
+    protected TItem? FailedShouldRecheck { get; set; }
+
+    /// <summary>
+    /// Rows outside AppsToUpdate that share a package with one of them, grouped by package.
+    /// </summary>
+    private List<IGrouping<Guid, TItem>> GroupedOtherMatchedApps
+    {
+        get
+        {
+            var groupedApps = AppsToUpdate.GroupBy(x => x.SoftwareInstaller.PackageUid).ToList();
+            return Apps.Where(x => IsOtherMatchedApp(x, AppsToUpdate, groupedApps))
+                .GroupBy(x => x.SoftwareInstaller.PackageUid)
+                .ToList();
+        }
+    }
+
+    private ForegroundOperationDefinition CreateAutomaticUpdateOperationDefinition()
+    {
+        var items = GetAppsToUpdate(false, null);
+        return new(
+            GetType().Name + ".AutomaticUpdate",
+            ForegroundOperationIntent.Update,
+            ZalnoRia.Core.WPF.Localization.Loc.Get("Status.ApplyingApplicationsFormat", items.Count),
+            ZalnoRia.Core.WPF.Localization.Loc.Get("Status.ApplyingApplicationsCompletedFormat", items.Count),
+            ZalnoRia.Core.WPF.Localization.Loc.Get("Status.ApplyingApplicationsCancelled"),
+            ZalnoRia.Core.WPF.Localization.Loc.Get("Common.ErrorOccured"),
+            FENDANIA.App.UI.Diagnostics.FailureExpectation.ExpectedExternalOutcome,
+            itemIds: items.Select(GetForegroundOperationItemId));
+    }
+
+    /// <summary>
+    /// Applies the updates within the running foreground operation; returns how many rows were updated.
+    /// </summary>
+    private async Task<int> ApplyUpdatesWithCountAsync(bool silent, CancellationToken ct, bool autoApplyAllUpdates, AutomaticUpdateBatch? automatic)
+    {
+        var appsToUpdate = GetAppsToUpdate(!autoApplyAllUpdates, null);
+        if (appsToUpdate.Count == 0)
+            return 0;
+
+        automaticUpdateBatch = automatic;
+        try
+        {
+            return await UpdateAppsAsync(appsToUpdate, silent, autoApplyAllUpdates, CurrentForegroundOperation, ct, automatic);
+        }
+        finally
+        {
+            automaticUpdateBatch = null;
+        }
+    }
+
+    /// <summary>
+    /// Sets only the status text of the rows, on the UI thread.
+    /// </summary>
+    private Task UpdateUpdateStatusOnly(IEnumerable<TItem> rows, string statusText)
+    {
+        WpfHelper.Invoke(() =>
+        {
+            foreach (var row in rows)
+                row.SWStatus.StatusText = statusText;
+        }, DispatcherPriority.Normal);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Closes the app's processes before its update when the settings ask for it.
+    /// </summary>
+    private async Task TryCloseAppBeforeUpdate(TItem app, CancellationToken ct)
+    {
+        if (Settings.CloseProcessBeforeInstall && app is ILocalAppRowViewModel { StopExecutable: { Length: > 0 } stopExecutable } row)
+            await row.StopAppProcessesAsync(row.ProcessService.GetExecutableStopTargets(stopExecutable), ProcessStopMode.Graceful, ct);
+    }
+
+    /// <summary>
+    /// The exception a failed group reports: one a row recorded during the batch, else the failure
+    /// given, else a general one naming the stage.
+    /// </summary>
+    private Exception ResolveUpdateGroupFailureException(
+        IReadOnlyList<TItem> items,
+        IReadOnlyList<Exception?> previousExceptions,
+        Exception? failure,
+        AppBatchStage operation)
+    {
+        for (var i = 0; i < items.Count; i++)
+        {
+            var exception = items[i].SWStatus.LastException;
+            if (exception is not null && !ReferenceEquals(exception, previousExceptions[i]))
+                return exception;
+        }
+
+        return failure ?? new InvalidOperationException($"{operation} did not complete for the update of '{GetForegroundOperationItemId(items[0])}'.");
+    }
+
+    private void RecordUpdateGroupCompleted(ForegroundOperationSession? session, IReadOnlyList<TItem> items)
+    {
+        foreach (var app in items)
+        {
+            app.SWStatus.SetStatus(SWPackageStatus.Completed, ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UpdateCompleted"));
+            session?.RecordItemCompleted(GetForegroundOperationItemId(app));
+        }
+    }
+
+    private void RecordUpdateGroupFailure(
+        ForegroundOperationSession? session,
+        IReadOnlyList<TItem> items,
+        IReadOnlyList<Exception?> previousExceptions,
+        Exception? failure,
+        AppBatchStage operation,
+        FENDANIA.App.UI.Diagnostics.FailureExpectation failureExpectation)
+    {
+        var exception = ResolveUpdateGroupFailureException(items, previousExceptions, failure, operation);
+        foreach (var app in items)
+        {
+            // A row already showing this failure keeps its status.
+            if (!ReferenceEquals(app.SWStatus.LastException, exception))
+                app.SWStatus.SetException(exception);
+            session?.RecordItemFailed(GetForegroundOperationItemId(app), exception, failureExpectation, null, CreateDiagnosticPackageContext(app));
+        }
+    }
+
+    private void RecordUpdateGroupCancelled(ForegroundOperationSession? session, IReadOnlyList<TItem> items)
+    {
+        foreach (var app in items)
+        {
+            app.SWStatus.SetStatus(SWPackageStatus.Cancelled, ZalnoRia.Core.WPF.Localization.Loc.Get("Status.Cancelled"));
+            session?.RecordItemCancelled(GetForegroundOperationItemId(app));
+        }
+    }
+
+    /// <summary>
+    /// A skipped group was not run: its rows end not completed.
+    /// </summary>
+    private void RecordUpdateGroupSkipped(ForegroundOperationSession? session, IReadOnlyList<TItem> items)
+    {
+        foreach (var app in items)
+        {
+            app.SWStatus.SetStatus(SWPackageStatus.NotCompleted, ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UpdateNotCompleted"));
+            session?.RecordItemNotCompleted(GetForegroundOperationItemId(app));
+        }
+    }
+
+    /// <summary>
+    /// Shows on the live rows the update verdicts just committed from their staged copies, then
+    /// the counts and the filter.
+    /// </summary>
+    private void ApplyVisibleStagingPresentation(IEnumerable<TItem> stages)
+    {
+        var keys = stages.Select(stage => stage.AppKey).ToHashSet();
+        foreach (var row in Apps.Where(row => keys.Contains(row.AppKey)))
+            row.SetAppUpdateStatus();
+        RefreshUpdatesCount();
+        FilterApps();
+    }
+
+    /// <summary>
+    /// Whether a batch may check its rows again by the automatic selection: foreground batches when
+    /// the setting is on, background ones only while the user left the selection as it was.
+    /// </summary>
+    private bool IsAutomaticSelectionRegenerable(bool lowPriority) =>
+        Settings.AppsUpdatesAutoCheck && (!lowPriority || IsAutomaticSelectionUntouched());
+
+    private void ApplyTargetedAutomaticSelection(IReadOnlyCollection<TItem> rows, bool allowRegeneration)
+    {
+        if (!allowRegeneration)
+            return;
+
+        foreach (var row in rows)
+            row.IsChecked = row.CanUpdate;
+        RefreshCheckedItems();
+    }
+
+    /// <summary>
+    /// Stages a copy of the row's visible update state; the action puts it back on the row.
+    /// </summary>
+    private Action CreateVisibleUpdateRollback(TItem row)
+    {
+        var staged = CreateSilentStagingCopy(row);
+        return () => ApplyVisibleStagingOutcome(row, staged);
+    }
+
+    /// <summary>
+    /// Posts the row's update status as one low-priority batch over the given list identity.
+    /// </summary>
+    private void Post_UpdateInstallStatus(
+        TItem app,
+        Func<CoreObservable.IStatusSource, CoreObservable.IStatusSource> configureSource,
+        IReadOnlyCollection<TItem> identity,
+        UpdateRefreshReason? reason)
+        => ApplySourceStatus(app, configureSource, identity, reason, lowPriority: true);
+
+    /// <summary>
+    /// Sets one row's update status inside a committed batch; a row no longer in the list it was
+    /// taken from is left alone.
+    /// </summary>
+    private void BatchUpdate_InstallStatus(
+        TItem app,
+        Func<CoreObservable.IStatusSource, CoreObservable.IStatusSource> configureSource,
+        IReadOnlyCollection<TItem> identity,
+        UpdateRefreshReason? reason,
+        bool lowPriority)
+    {
+        if (!identity.Contains(app))
+            return;
+
+        configureSource(new InstallerStatusSource(app)).ApplyStatus();
+    }
+
+    /// <summary>
+    /// The row's update status taken from its installer.
+    /// </summary>
+    private sealed class InstallerStatusSource(TItem app) : CoreObservable.IStatusSource
+    {
+        public void ApplyStatus() => app.SetAppUpdateStatus();
+    }
+
+    #endregion
 }

@@ -23,8 +23,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     public Task RunAutomaticUpdateAsync(AutomaticUpdateBatch? batch = null)
     {
-        return Operations.ExecuteWithinOperationAsync(
-            OperationIntent.ApplyUpdates,
+        return RunForegroundOperationAsync(
+            CreateAutomaticUpdateOperationDefinition(),
             async (ForegroundOperationSession _, CancellationToken ct) => await ApplyUpdatesWithCountAsync(true, ct, true, batch));
     }
 
@@ -62,7 +62,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
         // Related rows are only touched for parents committed in this pass, so matches for rows
         // that were not committed leave their related apps unchanged.
-        ApplyRelatedUpdateRows(result, rows.Select(row => row.AppKey).ToHashSet());
+        UpdateRelatedAppRows(result, rows.Select(row => row.AppKey).ToHashSet());
         ApplyVisibleStagingPresentation(stagesByAppKey.Values);
         return Task.CompletedTask;
     }
@@ -91,7 +91,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
                     if (HideRelatedApps)
                         Apps.Remove(row);
                     else
-                        row.SWStatus?.SetStatus(SWPackageStatus.ReplacedByRelatedUpdate, installer.AppDisplayName);
+                        row.SWStatus?.SetStatus(SWPackageStatus.UpToDate, installer.AppDisplayName);
                 }
             }
         }
