@@ -916,12 +916,25 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     }
 
     /// <summary>
-    /// Stages a copy of the row's visible update state; the action puts it back on the row.
+    /// Takes the row's catalog match, update verdict and check; the action puts them back and
+    /// shows the status they give.
     /// </summary>
-    private Action CreateVisibleUpdateRollback(TItem row)
+    private static Action CreateVisibleUpdateRollback(TItem row)
     {
-        var staged = CreateSilentStagingCopy(row);
-        return () => ApplyVisibleStagingOutcome(row, staged);
+        var installer = row.SoftwareInstaller;
+        var verdict = row.UpdateVerdict;
+        var kind = row.UpdateKind;
+        var superseded = row.UpdateSuperseded;
+        var isChecked = row.IsChecked;
+        return () =>
+        {
+            row.SoftwareInstaller = installer;
+            row.UpdateVerdict = verdict;
+            row.UpdateKind = kind;
+            row.UpdateSuperseded = superseded;
+            row.SetAppUpdateStatus();
+            row.IsChecked = isChecked;
+        };
     }
 
     /// <summary>
