@@ -13,6 +13,11 @@ public sealed record AdministratorAccessResolution(
     bool IsBatch)
 {
     /// <summary>
+    /// For work that needs no elevation: nothing was asked and no host is held.
+    /// </summary>
+    public static AdministratorAccessResolution NotRequired { get; } = new(false, false, null, false);
+
+    /// <summary>
     /// A host kept until QuickInstaller closes outlives every batch; otherwise a batch keeps it for the batch and a
     /// single operation for its request.
     /// </summary>

@@ -22,7 +22,6 @@ using FENDANIA.App.Web;
 using FENDANIA.App.Web.Security;
 using FENDANIA.Models.Shared;
 using FENDANIA.PrivilegedOperations;
-using WPApp = System.Windows.Application;
 namespace FENDANIA.App.UI.ViewModels;
 
 /// <summary>
@@ -61,24 +60,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             ? session.Definition.Intent == ForegroundOperationIntent.Update
             : Settings.InstallAfterDownload;
         var orgWindowsState = WindowState.Normal;
-        // When the automatic-update runner owns the apply sweep, the window is never collapsed
-        // here, and the finally block likewise skips restoring it.
+        // When the automatic-update runner owns the apply sweep, the window is never minimized
+        // here, and the finally block likewise skips restoring it. The window state seen here is
+        // saved so the finally block can put it back after the run.
         if (!autoApplyAllUpdates)
         {
-            WpfHelper.Invoke(() =>
-            {
-                WindowInteraction.CollapseWindow();
-
-                var currentWin = WPApp.Current.MainWindow;
-                if (currentWin is not null)
-                {
-                    // The window state seen here is saved so the finally block can put it back
-                    // after the run.
-                    orgWindowsState = currentWin.WindowState;
-                    currentWin.WindowState = WindowState.Normal;
-                    currentWin.WindowState = orgWindowsState;
-                }
-            }, DispatcherPriority.Normal);
+            WpfHelper.Invoke(() => orgWindowsState = MinimizeMainWindowForInstall(), DispatcherPriority.Normal);
         }
         var processedCount = 0;
         var updatedCount = 0;
@@ -94,19 +81,87 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             .GroupBy(x => x.SoftwareInstaller.PackageUid)
             .ToList();
         var groupedOtherMatchedApps = Apps
-            .Where(x => !appsToUpdate.Contains(x) && CouldShareUpdateIdentity(x, appsToUpdate))
+            .Where(x => IsOtherMatchedApp(x, appsToUpdate, groupedApps))
             .GroupBy(x => x.SoftwareInstaller.PackageUid)
             .ToList();
         var pipelineItems = groupedApps.Select(group => new UpdateBatchWorkItem(group)).ToList();
         AdministratorAccessResolution? updateAdministratorAccess = null;
-        Task<AdministratorAccessResolution?>? updateAdministratorAccessTask = null;
-        Task? restorePointTask = null;
+        Task<AdministratorAccessResolution>? updateAdministratorAccessTask = null;
+        Task<AppBatchStageResult>? restorePointTask = null;
+
+        // Administrator access is resolved once per batch; the restore point and every group
+        // share the answer.
+        async Task<AdministratorAccessResolution> ResolveBatchAdministratorAccessAsync(CancellationToken token)
+        {
+            updateAdministratorAccessTask ??= ResolveUpdateAdministratorAccessAsync(token);
+            return updateAdministratorAccess = (await updateAdministratorAccessTask) with { IsBatch = pipelineItems.Count > 1 };
+        }
+
+        // Downloads the package of a group (its first row) and prepares it when it is to be
+        // installed.
+        async Task<AppBatchStageResult> DownloadUpdateBatchAsync(UpdateBatchWorkItem item, CancellationToken token)
+        {
+            var app = item.Items[0];
+            // Only an exception raised by this download is reported as its failure.
+            var previousException = app.SWStatus.LastException;
+            var downloaded = await FetchService.DownloadAsync(app, token);
+            AppBatchPipeline.ThrowIfCancellationCausedFailure(downloaded, token);
+            if (!downloaded)
+            {
+                return AppBatchStageResult.Failed(
+                    app.SWStatus.LastException is { } exception && !ReferenceEquals(exception, previousException)
+                        ? exception
+                        : new InvalidOperationException($"Download did not complete for '{app.AppDisplayName}'."),
+                    FailureExpectation.ExpectedExternalOutcome);
+            }
+
+            if (installAfterDownload)
+            {
+                item.SetPreparation(await PrepareUpdateInstallAsync(app, silent, session?.OperationId ?? Guid.Empty, token));
+                app.SWStatus.SetStatus(SWPackageStatus.Queued, Loc.Get("Status.DownloadedWaitingToInstall"));
+            }
+            return AppBatchStageResult.Completed;
+        }
+
+        // Installs the prepared package of a group, after the batch's restore point.
+        async Task<AppBatchStageResult> InstallUpdateBatchAsync(UpdateBatchWorkItem item, CancellationToken token)
+        {
+            var app = item.Items[0];
+            // The restore point is made at most once per batch; every later group awaits the same
+            // task and stops on its result.
+            restorePointTask ??= StartSystemRestorePointAsync(
+                ResolveBatchAdministratorAccessAsync,
+                CreateUpdateSystemRestorePointAsync,
+                token,
+                automatic?.Options.HasRetainedHostAsync);
+            var restorePoint = await restorePointTask;
+            if (restorePoint != AppBatchStageResult.Completed)
+                return restorePoint;
+
+            var administratorAccess = item.PreparedPrivilegeRequirement is PrivilegeRequirement.Administrator or PrivilegeRequirement.InstallerManaged
+                ? await ResolveBatchAdministratorAccessAsync(token)
+                : AdministratorAccessResolution.NotRequired;
+            var applyResult = await ApplyPreparedUpdateInstallAsync(app, item.TakePreparation(), administratorAccess, token);
+            var stageResult = AppBatchPipeline.FromApplyResult(applyResult, () => AppBatchStageResult.Failed(
+                app.SWStatus.LastException ?? new InvalidOperationException($"Update did not complete for '{app.AppDisplayName}'."),
+                FailureExpectation.ExpectedExternalOutcome));
+            AppBatchPipeline.ThrowIfCancellationCausedFailure(stageResult == AppBatchStageResult.Completed, token);
+            if (stageResult == AppBatchStageResult.Completed)
+            {
+                app.MarkPackageInstallSatisfied();
+                if (app.AppSettings is { } appSettings)
+                    appSettings.LastUpdated = DateTime.Now;
+                app.RaiseAppSettingsChanged();
+            }
+            return stageResult;
+        }
+
         try
         {
             // Every target shows WaitingToDownload before the pipeline starts, so rows queued
             // behind the first batch do not look idle.
             foreach (var app in appsToUpdate)
-                app.SWStatus.SetStatus(SWPackageStatus.WaitingToDownload, Loc.Get("Status.WaitingToDownload"));
+                app.SWStatus.SetStatus(SWPackageStatus.Queued, Loc.Get("Status.WaitingToDownload"));
 
             if (Settings.AutoSortAppsByUpdates)
             {
@@ -124,8 +179,9 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 (processed, result) =>
                 {
                     // The count is of rows, not batches. A completed batch of two rows adds 2.
-                    if (result.IsCompleted)
+                    if (result.State == AppBatchTerminalState.Completed)
                         updatedCount += processed.Items.Count;
+                    RecordUpdateGroupTerminal(processed, result, automatic, session, ct);
                 },
                 ct,
                 workItem =>
@@ -135,13 +191,15 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                     foreach (var app in workItem.Items.Where(item => item.SWStatus.IsOperationInProgress()))
                         app.SWStatus.StatusText = Loc.Get("Status.Cancelling");
                 },
-                kind => session?.Cancel(kind));
+                kind => _ = kind == ForegroundOperationCancellationKind.User
+                    ? session?.RequestUserCancellation()
+                    : session?.RequestInternalCancellation());
             await updatePipeline;
             return updatedCount;
         }
         finally
         {
-            if (updateAdministratorAccess?.HostLifetime == PrivilegedHostLifetime.BatchOperation)
+            if (updateAdministratorAccess?.HostLifetime == PrivilegedHostLifetime.Batch)
             {
                 await ReleaseUpdateAdministratorBatchAsync();
             }
@@ -161,7 +219,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                     // cancellation was requested, and as Failed otherwise.
                     FinishRowOperation(
                         app,
-                        ct.IsCancellationRequested ? AppOperationState.Cancelled : AppOperationState.Failed,
+                        ct.IsCancellationRequested ? AppOperationState.Cancelled : AppOperationState.Error,
                         Loc.Get(ct.IsCancellationRequested ? "Status.Cancelled" : "Status.UpdateNotCompleted"));
                     OnAppBecameIdle(app);
                 }
@@ -177,16 +235,11 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             // The flag is cleared only after rows are finalised and state is saved, so observers
             // never see the run as finished while cleanup is still going on.
             IsApplyingUpdates = false;
-            NotifyUpdateAvailabilityChanged();
+            UpdateToolButtonsCanExecute();
             if (!autoApplyAllUpdates)
             {
-                WpfHelper.Invoke(() =>
-                {
-                    WindowInteraction.RestoreWindow();
-                    // The window state saved before the run is reapplied.
-                    WPApp.Current.MainWindow!.WindowState = orgWindowsState;
-                    WindowInteraction.CenterAndActivate(WPApp.Current.MainWindow!);
-                }, DispatcherPriority.Normal);
+                // The window state saved before the run is reapplied.
+                WpfHelper.Invoke(() => RestoreMainWindowAfterInstall(orgWindowsState), DispatcherPriority.Normal);
             }
         }
     }
@@ -210,7 +263,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
         // The portable flag is taken from the first row only and applied to the whole request, so
         // callers pass lists whose rows agree on it.
         var portable = apps.First().IsPortable;
-        return await GetUpdatesResultAsync(AppSoftwareRequestMapper.MapToAppSoftwareRequests(apps), portable, ct);
+        return await AppUpdatesService.GetUpdatesAsync(AppSoftwareRequestMapper.MapToAppSoftwareRequests(apps), portable, ct);
     }
 
     /// <summary>
@@ -233,7 +286,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 appViewModel.Publisher,
                 (InstallPlatformType)appViewModel.Platform,
                 appViewModel.Language,
-                packageType,
+                (PackageType)packageType,
                 appViewModel.IsCurrentUser,
                 appViewModel.InstallLocation,
                 appViewModel.InstallExecutable);
@@ -254,10 +307,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 StatusFieldChange.Set(Loc.Get("Apps.SubmitSignInNotCompleted")),
                 StatusFieldChange.Preserve,
                 StatusPresentationTone.Warning,
-                default,
-                default,
-                occurrence.Id,
-                null);
+                occurrenceId: occurrence.Id);
             OccurrenceLogger.TryLogOccurrence(
                 Logger,
                 occurrence,
@@ -274,10 +324,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 StatusFieldChange.Set(Loc.Get("Common.ErrorOccured")),
                 StatusFieldChange.Preserve,
                 StatusPresentationTone.Error,
-                default,
-                default,
-                occurrence.Id,
-                null);
+                occurrenceId: occurrence.Id);
             OccurrenceLogger.TryLogOccurrence(
                 Logger,
                 occurrence,
@@ -294,12 +341,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
     /// </summary>
     /// <param name="apps">The applications to re-check.</param>
     /// <param name="reason">The reason for the refresh.</param>
-    /// <param name="ct">Cancels the work cooperatively.</param>
+    /// <param name="cancellationToken">Cancels the work cooperatively.</param>
     /// <returns>A task that completes after the targeted check ends.</returns>
     public async Task RefreshTargetedUpdatesAsync(
         IEnumerable<TItem> apps,
-        UpdateRefreshReason reason,
-        CancellationToken ct)
+        UpdateRefreshReason reason = UpdateRefreshReason.ObservedLocalVersionChange,
+        CancellationToken cancellationToken = default)
     {
         // Duplicates by AppKey are dropped and the first row for each key is kept, so no app is
         // checked twice in one pass.
@@ -320,11 +367,11 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
 
         try
         {
-            await _targetedUpdateChecks.RunTargetedCheckAsync(
+            await TargetedUpdateChecks.RunTargetedCheckAsync(
                 directCandidates,
                 HasUpdatesBeenChecked || refreshRequired,
                 reason,
-                ct);
+                cancellationToken);
         }
         finally
         {
@@ -346,7 +393,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             // the other reasons.
             if (reason == UpdateRefreshReason.TargetedReenrichment)
             {
-                await _targetedUpdateChecks.RunPendingWhenIdleAsync(
+                await TargetedUpdateChecks.RunPendingWhenIdleAsync(
                     app,
                     HasUpdatesBeenChecked,
                     ReenrichTargetedUpdateCandidateAsync,
@@ -361,13 +408,13 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             // marking it returns every affected row.
             var changedApps = reason != UpdateRefreshReason.ObservedLocalVersionChange
                 ? new List<TItem> { app }
-                : MarkObservedLocalVersionChange(new ObservedLocalVersionChange<TItem>(app));
+                : MarkObservedLocalVersionChange([app]);
             var refreshRequired = HasForcedObservedLocalCheck(changedApps) ||
                 changedApps.Any(row => row.SWStatus.IsUpdateVerdictStale);
 
             try
             {
-                await _targetedUpdateChecks.RunTargetedCheckAsync(
+                await TargetedUpdateChecks.RunTargetedCheckAsync(
                     changedApps,
                     HasUpdatesBeenChecked || refreshRequired,
                     reason,

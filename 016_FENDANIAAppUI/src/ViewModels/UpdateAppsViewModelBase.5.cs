@@ -55,14 +55,16 @@ namespace FENDANIA.App.UI.ViewModels
                             else app.Submission = null;
 
                         var appUpdates = appUpdatesCheck.Matches;
-                        AddNewUpdates(appList, appUpdates, markSuccessfulRows);
+                        foreach (var app in appList)
+                            app.SoftwareInstaller = appUpdates?.GetValueOrDefault(app.AppKey);
+                        AddNewUpdates(appList);
                         // Silent maintenance finishes enrichment here because the visible refresh
                         // and save below are skipped for it.
                         if (isSilentMaintenance) await CompleteAppliedUpdateEnrichmentAsync(appList, ct);
 
                         if (!isSilentMaintenance && applyVisibleSideEffects)
                         {
-                            ApplyRelatedUpdateRows(appUpdatesCheck);
+                            UpdateRelatedAppRows(appUpdatesCheck, null);
                         }
                     }
 
@@ -73,8 +75,8 @@ namespace FENDANIA.App.UI.ViewModels
                             // Only a full-list refresh counts as a completed check; a partial list
                             // passed in by a caller does not mark updates as checked.
                             if (listWasInitiallyNull && Settings.AppsUpdatesAutoCheck) SetUpdatesChecked();
-                            NotifyUpdateAvailabilityChanged();
-                            OnAppsChanged();
+                            UpdateToolButtonsCanExecute();
+                            RaiseAppChanged();
 
                             await SaveAppsLocalAsync(); // await to ensure it's saved before returning
                         }
@@ -92,10 +94,8 @@ namespace FENDANIA.App.UI.ViewModels
                             PublishStatus(
                                 StatusFieldChange.Set(Loc.Get("Common.ErrorOccured")),
                                 StatusFieldChange.Preserve,
-                                StatusPresentationTone.Failure,
-                                generalErrorClearDelay: default,
-                                detailErrorClearDelay: default,
-                                policyOwnedOccurrenceId: occurrence.Id);
+                                StatusPresentationTone.Error,
+                                occurrenceId: occurrence.Id);
                         }
 
                         OccurrenceLogger.TryLogOccurrence(
@@ -130,10 +130,8 @@ namespace FENDANIA.App.UI.ViewModels
                         PublishStatus(
                             StatusFieldChange.Set(Loc.Get("Common.ErrorOccured")),
                             StatusFieldChange.Preserve,
-                            StatusPresentationTone.Failure,
-                            generalErrorClearDelay: default,
-                            detailErrorClearDelay: default,
-                            policyOwnedOccurrenceId: occurrence.Id);
+                            StatusPresentationTone.Error,
+                            occurrenceId: occurrence.Id);
 
                         OccurrenceLogger.TryLogOccurrence(
                             Logger,
@@ -157,15 +155,14 @@ namespace FENDANIA.App.UI.ViewModels
             if (IsUninstalling || ActiveOperationBatchReview != null || removalItems.Count == 0)
                 return false;
 
-            var reviewItems = removalItems.Select(static item => new OperationBatchReviewItemSnapshot(
+            var reviewItems = removalItems.Select(item => new OperationBatchReviewItemSnapshot(
                 item.AppKey,
-                item.Icon,
-                item.AppName,
-                item.AppPublisher ?? string.Empty,
-                item.SoftwareType ?? string.Empty,
-                item.Version,
                 item,
-                item.SortRank)).ToArray();
+                item.AppDisplayName ?? item.AppName,
+                item.DisplayVersion,
+                item.Platform.ToString(),
+                (item as AppModelBase)?.AppIcon ?? (item as PortableAppModel)?.AppIcon,
+                SupportsAutomaticRemoval(item))).ToArray();
 
             using var review = new OperationBatchReviewModel(CreateRemovalReviewRequest(
                 reviewItems,
@@ -211,11 +208,11 @@ namespace FENDANIA.App.UI.ViewModels
             // C→0, A→1; cleared in finally so it lasts only for this operation.
             var confirmedDisplayOrder = confirmedItems
                 .Select(static (item, index) => (Item: item, Rank: index))
-                .ToDictionary(static pair => pair.Item, static pair => pair.Rank, ReferenceEqualityComparer.Instance);
+                .ToDictionary<(TItem Item, int Rank), TItem, int>(static pair => pair.Item, static pair => pair.Rank, ReferenceEqualityComparer.Instance);
             _confirmedBatchRanks = confirmedDisplayOrder;
             try
             {
-                return await RunUninstallOperationAsync(confirmedItems, result.OptionId);
+                return await RequestUninstallSelectedAsync(confirmedItems, result.OptionId);
             }
             finally
             {
@@ -223,33 +220,10 @@ namespace FENDANIA.App.UI.ViewModels
             }
         }
 
-        public async Task<bool> UninstallAppsListAsync(IReadOnlyList<TItem> uninstallList, string? optionId)
-        {
-            // Sessions are created before the operation so the finally block can dispose every one
-            // of them whatever the outcome.
-            var sessions = await CreateUninstallSessionsAsync(uninstallList).ConfigureAwait(false);
-            try
-            {
-                var definition = new UninstallForegroundOperationDefinition(this, uninstallList, sessions, optionId, CancellationToken.None);
-                // Resumes on the captured context because the outcome actions below touch the UI.
-                var result = await ForegroundOperationCoordinator.RunAsync(definition).ConfigureAwait(true);
-                // One item reads the single-item context; a batch reads the batch context, or null
-                // when the type does not match.
-                var operationContext = uninstallList.Count == 1
-                    ? (object)(UninstallOperationOutcomeContext?)result.Context
-                    : result.Context as UninstallBatchOperationOutcomeContext;
-                ConfigureVisibleOperationOutcomeActions(GetPresentableOperationOutcome(result.ActualState), operationContext);
-                return result.ActualState == ForegroundOperationState.Succeeded;
-            }
-            finally
-            {
-                // Runs on success, failure or exception, before the sessions are disposed.
-                CaptureBatchRestorePoint();
-
-                var logger = Logger;
-                foreach (var session in sessions.Values)
-                    AppOperationSession.Dispose(session, logger);
-            }
-        }
+        /// <summary>
+        /// Removes the rows with the chosen option, without a review.
+        /// </summary>
+        public Task<bool> UninstallAppsListAsync(IReadOnlyList<TItem> uninstallList, string? optionId)
+            => RequestUninstallSelectedAsync(uninstallList, optionId);
     }
 }

@@ -32,7 +32,7 @@ enum UpdateCheckOrigin
   // kind, even when the other apps are installed ones.
   bool isPortable = uninstallList.Any(x => x.IsPortable);
   Dictionary<TItem,bool> administratorRequirements =
-   uninstallList.ToDictionary(app => app, RequiresAdministratorRemoval, ReferenceEqualityComparer.Instance);
+   uninstallList.ToDictionary<TItem,TItem,bool>(app => app, RequiresAdministratorRemoval, ReferenceEqualityComparer.Instance);
   // Set whenever more than one app is selected, whether or not any of them needs administrator
   // rights.
   bool isAdministratorBatch = uninstallList.Count > 1;
@@ -56,15 +56,13 @@ enum UpdateCheckOrigin
   Dictionary<TItem,AppOperationSession> operations = uninstallList.ToDictionary(app => app, app => app.SWStatus.BeginOperation(operationKind));
   ForegroundOperationResult? operationResult = null;
   FENDANIA.App.UI.Services.AdministratorAccessResolution? administratorAccess = null;
-  FENDANIA.App.UI.Services.AdministratorAccessProcessingException? administratorAccessFailure = null;
-  bool administratorAccessResolutionAttempted = false;
   try
   {
    operationResult = await RunForegroundOperationAsync(new ForegroundOperationDefinition(
-    operationId: GetType().Name + "." + (isPortable ? "Delete" : "Uninstall"),
+    owner: GetType().Name + "." + (isPortable ? "Delete" : "Uninstall"),
     intent: isPortable ? ForegroundOperationIntent.Delete : ForegroundOperationIntent.Uninstall,
-    title: progressing,
-    successStatus: uninstallList.Count == 1
+    activeStatus: progressing,
+    completedStatus: uninstallList.Count == 1
      ? completedSingle
      : ZalnoRia.Core.WPF.Localization.Loc.Get(completedMultipleKey,uninstallList.Count,uninstallList.Count),
     cancelledStatus: uninstallList.Count == 1
@@ -75,196 +73,87 @@ enum UpdateCheckOrigin
       ? ZalnoRia.Core.WPF.Localization.Loc.Get("Status.DeleteNotCompleted")
       : ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UninstallNotCompleted")
      : ZalnoRia.Core.WPF.Localization.Loc.Get(failedMultipleKey,uninstallList.Count),
-    failureExpectation: FENDANIA.App.UI.Diagnostics.FailureExpectation.UnexpectedProductFailure,
-    mixedOutcomeStatus: ZalnoRia.Core.WPF.Localization.Loc.Get(mixedMultipleKey,0,0,0,uninstallList.Count),
-    operationItemIds: uninstallList.Select(GetForegroundOperationItemId),
-    successStatusFactory: result =>
+    terminalFailureExpectation: FENDANIA.App.UI.Diagnostics.FailureExpectation.UnexpectedProductFailure,
+    mixedStatus: ZalnoRia.Core.WPF.Localization.Loc.Get(mixedMultipleKey,0,0,0,uninstallList.Count),
+    itemIds: uninstallList.Select(GetForegroundOperationItemId),
+    // Only the completed text counts the removals; other outcomes keep their status text.
+    terminalStatusFactory: result =>
     {
+     if (result.Outcome != ForegroundOperationOutcome.Completed)
+      return null!;
      return uninstallList.Count == 1
        ? completedSingle
-       : ZalnoRia.Core.WPF.Localization.Loc.Get(completedMultipleKey,result.Summary.CompletedCount,uninstallList.Count);
+       : ZalnoRia.Core.WPF.Localization.Loc.Get(completedMultipleKey,result.Counts.Completed,uninstallList.Count);
     }), async (session, _) =>
     {
      // Administrator access is requested once for the whole batch, and only when at least one app
      // needs it; otherwise it stays null and no manager is passed on.
      if (uninstallList.Any(administratorRequirements.GetValueOrDefault))
-     {
-      administratorAccessResolutionAttempted = true;
-      try
-      {
-       administratorAccess = await EnsureRemovalAdministratorBatchAsync(session.CancellationToken).ConfigureAwait(true);
-      }
-      catch(System.Exception ex) when(ex is not System.OperationCanceledException)
-      {
-       administratorAccessFailure = FENDANIA.App.UI.Services.AdministratorAccessFailure.Processing(
-        FENDANIA.App.Models.QIActionType.Uninstall,
-       ex);
-       throw;
-      }
-     }
+      administratorAccess = await ResolveRemovalAdministratorAccessAsync(session.Token).ConfigureAwait(true);
 
      List<Task> operationTasks = [];
      foreach(TItem app in uninstallList)
      {
       // Checked before each app is queued, so a cancellation partway through the loop leaves later
       // apps unstarted; their rows are settled in the outer finally.
-      session.CancellationToken.ThrowIfCancellationRequested();
+      session.Token.ThrowIfCancellationRequested();
       AppOperationSession operation = operations[app];
       // The apps run concurrently; shared state must be reached only through the session and each
       // app's own operation.
       Task operationTask = Task.Run(async () =>
       {
+       string itemId = GetForegroundOperationItemId(app);
        try
        {
-        operation.MarkRunning();
-        if(administratorRequirements.GetValueOrDefault(app))
-         await app.StopRunningApplicationsAsync(operation,progressing,waiting,progressingLog,session.CancellationToken).ConfigureAwait(false);
-        session.CancellationToken.ThrowIfCancellationRequested();
-        ForegroundOperationItemResult outcome;
-        try
+        app.SWStatus.SetOperation(AppOperationState.Processing);
+        app.SWStatus.StatusText = progressing;
+        // The page runs the removal; apps that need administrator rights get the batch's access.
+        AppRemovalResult result = await UninstallAppAsync(
+         app,
+         isPortable ? ZalnoRia.InstalledApps.UninstallMode.Delete : ZalnoRia.InstalledApps.UninstallMode.Uninstall,
+         optionId,
+         operation,
+         administratorRequirements.GetValueOrDefault(app) && administratorAccess is not null
+          ? administratorAccess
+          : FENDANIA.App.UI.Services.AdministratorAccessResolution.NotRequired,
+         isAdministratorBatch,
+         session.Token).ConfigureAwait(false);
+        session.Token.ThrowIfCancellationRequested();
+        switch (result)
         {
-         if(administratorRequirements.GetValueOrDefault(app))
-          app.ConfigureElevatedRemovalExecution(administratorAccess!);
-
-         var result = await app.RunCoreAsync(optionId,operation.ProgressReporter,session.CancellationToken,administratorAccess?.Manager).ConfigureAwait(false);
-         session.CancellationToken.ThrowIfCancellationRequested();
-         // The failure is passed on only when this operation owns a terminal failure and has a
-         // message; that message replaces the one on the app's failure.
-         FENDANIA.App.UI.Views.V1.Operations.ForegroundOperationFailure? operationFailure =
-          operation.State == AppOperationState.Failed
-           && operation.OwnsTerminalFailure
-           && !string.IsNullOrWhiteSpace(operation.Information)
-           && app.OperationFailure is not null
-            ? app.OperationFailure with { Message = operation.Information }
-            : null;
-         if (result)
-         {
-          operation.Complete(
-           AppOperationCompletionOutcome.Completed,
-           administratorRequirements.GetValueOrDefault(app)
-            ? result.RestartRequired
-              ? EvaluationProperty.AdministratorRequiredRestartRequired
-              : EvaluationProperty.AdministratorRequired
-            : result.RestartRequired
-             ? EvaluationProperty.RestartRequired
-             : null,
-           completedSingle);
-          if (app is FENDANIA.App.UI.Services.ISWAppactionTarget target)
-          {
-           FENDANIA.App.Web.Models.V1.SWAppactionResult? actionResult = target.TakeSoftwareActionResult();
-           if (actionResult is not null)
-           {
-            SemanticVersion? installedVersion = null;
-            string? versionError = null;
-            // An unparsable version reported by the server does not fail the removal; the parse
-            // error travels with the result instead.
-            if (!string.IsNullOrWhiteSpace(actionResult.InstalledVersion))
-            {
-             try
-             {
-              installedVersion = SemanticVersion.Parse(actionResult.InstalledVersion);
-             }
-             catch (ArgumentException ex)
-             {
-              versionError = ex.Message;
-             }
-             catch (FormatException ex)
-             {
-              versionError = ex.Message;
-             }
-            }
-
-            outcome = new ForegroundOperationItemResult(
-             app,
-             operation.State,
-             operation.Information,
-             operationFailure,
-             null,
-             installedVersion,
-             actionResult,
-             versionError);
-           }
-           else
-           {
-            outcome = new ForegroundOperationItemResult(
-             app,
-             operation.State,
-             operation.Information,
-             operationFailure);
-           }
-          }
-          else
-           outcome = new ForegroundOperationItemResult(
-            app,
-            operation.State,
-            operation.Information,
-            operationFailure);
-         }
-         else
-         {
-          // A false result is treated as a cancellation. States already Completed, Failed or
-          // Stopped are kept as they are rather than overwritten with Cancelled.
-          if(operation.State == AppOperationState.Running ||
-           operation.State == AppOperationState.WaitingForUser ||
-           operation.State == AppOperationState.Stopped)
-           operation.Stop(cancelledSingle);
-          AppOperationState cancelledState =
-           operation.State switch
-           {
-            AppOperationState.Completed => AppOperationState.Completed,
-            AppOperationState.Failed => AppOperationState.Failed,
-            AppOperationState.Stopped => AppOperationState.Stopped,
-            _ => AppOperationState.Cancelled
-           };
-          outcome = new ForegroundOperationItemResult(
-           app,
-           cancelledState,
-           operation.Information,
-           operationFailure);
-         }
+         case AppRemovalResult.Completed:
+          UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Completed,completedSingle);
+          session.RecordItemCompleted(itemId);
+          break;
+         case AppRemovalResult.Cancelled:
+          UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Cancelled,cancelledSingle);
+          session.RecordItemCancelled(itemId);
+          break;
+         default:
+          // The row's own exception, when it has one, is the failure reported for the item.
+          UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Error,isPortable
+           ? ZalnoRia.Core.WPF.Localization.Loc.Get("Status.DeleteNotCompleted")
+           : ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UninstallNotCompleted"));
+          session.RecordItemFailed(itemId,app.SWStatus.LastException
+           ?? new InvalidOperationException(progressingLog + " did not complete for '" + app.AppDisplayName + "'."));
+          break;
         }
-        catch(System.OperationCanceledException)
-        {
-         if(operation.State == AppOperationState.Running ||
-          operation.State == AppOperationState.WaitingForUser ||
-          operation.State == AppOperationState.Stopped)
-          operation.Stop(cancelledSingle);
-         AppOperationState cancelledState =
-          operation.State switch
-          {
-           AppOperationState.Completed => AppOperationState.Completed,
-           AppOperationState.Failed => AppOperationState.Failed,
-           AppOperationState.Stopped => AppOperationState.Stopped,
-           _ => AppOperationState.Cancelled
-          };
-         // No failure is attached to a cancelled outcome.
-         outcome = new ForegroundOperationItemResult(
-          app,
-          cancelledState,
-          operation.Information,
-          null);
-        }
-        // The session decides what each item outcome means for the batch: it may cancel the
-        // remaining items or turn a managed failure into a cancellation of this task.
-        ForegroundItemTerminalDecision terminalDecision = session.RecordItemOutcome(app,outcome);
-        if(terminalDecision.ImmediateCancellationRequested)
-         session.Cancel();
-        if(terminalDecision.ManagedFailure is not null)
-         throw new System.OperationCanceledException();
+       }
+       catch(System.OperationCanceledException)
+       {
+        // No failure is attached to a cancelled outcome.
+        UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Cancelled,cancelledSingle);
+        session.RecordItemCancelled(itemId);
        }
        finally
        {
-        // Ensures every operation ends in a final state, even when the task throws before an
-        // outcome is recorded.
-        if(!operation.IsFinal)
-         operation.Fail(
-          ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UnexpectedSoftwareOperationFailure"),
-         UnexpectedOperationFailureDetail);
-
-        if(!operation.IsFinal)
-         UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Failed,operation.Information);
+        // Ensures every row ends in a final state, even when the task throws before an outcome
+        // is recorded.
+        if(app.SWStatus.IsOperationInProgress())
+         UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,AppOperationState.Error,
+          ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UnexpectedSoftwareOperationFailure"));
        }
-      },session.CancellationToken);
+      },session.Token);
 
       operationTasks.Add(operationTask);
      }
@@ -272,7 +161,7 @@ enum UpdateCheckOrigin
      // Awaiting all tasks lets each one record its outcome before cancellation is checked for the
      // whole batch.
      await Task.WhenAll(operationTasks);
-     session.CancellationToken.ThrowIfCancellationRequested();
+     session.Token.ThrowIfCancellationRequested();
     },default).ConfigureAwait(true);
   }
   finally
@@ -284,9 +173,9 @@ enum UpdateCheckOrigin
 
    foreach (var (app, operation) in operations)
    {
-    // Rows still marked Running after the run ended are set to Cancelled or Failed according to
+    // Rows still in progress after the run ended are set to Cancelled or Failed according to
     // the overall outcome, so no row is left showing progress.
-    if(app.SWStatus.OperationState == AppOperationState.Running)
+    if(app.SWStatus.IsOperationInProgress())
     {
       app.SWStatus.StatusText = operationResult?.Outcome == ForegroundOperationOutcome.Cancelled
        ? cancelledSingle
@@ -294,7 +183,7 @@ enum UpdateCheckOrigin
         ? ZalnoRia.Core.WPF.Localization.Loc.Get("Status.DeleteNotCompleted")
         : ZalnoRia.Core.WPF.Localization.Loc.Get("Status.UninstallNotCompleted");
       UpdateAppsViewModelBase<TItem>.FinishRowOperation(app,
-       operationResult?.Outcome == ForegroundOperationOutcome.Cancelled ? AppOperationState.Cancelled : AppOperationState.Failed);
+       operationResult?.Outcome == ForegroundOperationOutcome.Cancelled ? AppOperationState.Cancelled : AppOperationState.Error);
      }
 
     operation.Dispose();
@@ -302,7 +191,7 @@ enum UpdateCheckOrigin
    // Cleared only after every row has been settled, and the change is announced after that, so
    // update availability is read from final states.
    IsUninstalling = false;
-   NotifyUpdateAvailabilityChanged();
+   UpdateToolButtonsCanExecute();
   }
 
   return operationResult?.Outcome == ForegroundOperationOutcome.Completed;
@@ -314,16 +203,13 @@ enum UpdateCheckOrigin
   // Updates are checked on silent staging copies, so the listed rows themselves are left
   // untouched. Apps with the same AppKey make ToDictionary throw.
   Dictionary<System.Guid,TItem> stages = apps.ToDictionary(app => app.AppKey,CreateSilentStagingCopy);
-  await RefreshUpdatesCore(stages.Values.ToList(),result,false,true,ct,
-   true).ConfigureAwait(true);
+  await FetchAppsUpdatesResultAsync(stages.Values.ToList(),result,null,false,true,
+   true,ct).ConfigureAwait(true);
   // The apply and callback delegates do nothing, so using this result only builds requests; it
   // changes no rows.
   return new UpdateResultApplication<TItem>((_,_) => Task.CompletedTask,_ =>
   {
-  },app => new FENDANIA.Models.Shared.V1.AppSoftwareRequest(
-   app.AppKey,
-   app.Id,
-   FENDANIA.Models.Shared.SoftwareLicenseType.None,differentUrlName:UrlName));
+  },CaptureUpdateCheckRequest);
  }
 
  private async Task<UpdateResultApplication<TItem>?> RunSilentUpdatePreviewRefreshCoreAsync(
@@ -331,12 +217,9 @@ enum UpdateCheckOrigin
  {
   Dictionary<System.Guid,TItem> stages = apps.ToDictionary(app => app.AppKey,CreateSilentStagingCopy);
   // Unlike RefreshUpdatesAfterOperationAsync, this passes false for both trailing flags.
-  await RefreshUpdatesCore(stages.Values.ToList(),result,false,false,ct,false).ConfigureAwait(true);
+  await FetchAppsUpdatesResultAsync(stages.Values.ToList(),result,null,false,false,false,ct).ConfigureAwait(true);
   return new UpdateResultApplication<TItem>((_,_) => Task.CompletedTask,_ =>
   {
-  },app => new FENDANIA.Models.Shared.V1.AppSoftwareRequest(
-   app.AppKey,
-   app.Id,
-   FENDANIA.Models.Shared.SoftwareLicenseType.None,differentUrlName:UrlName));
+  },CaptureUpdateCheckRequest);
  }
 }

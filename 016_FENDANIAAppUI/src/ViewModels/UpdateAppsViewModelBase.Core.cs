@@ -204,6 +204,140 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     #endregion
 
+    #region Used by the pieces .4, .5 and .6
+
+    private readonly HashSet<Guid> _forcedObservedLocalChecks = [];
+    private readonly HashSet<Guid> _observedLocalVersionChangeBatchKeys = [];
+    private int _observedLocalVersionChangeBatchDepth;
+    private TargetedUpdateCheckCoordinator<TItem>? _targetedUpdateCheckCoordinator;
+    private OperationBatchReviewModel? _activeOperationBatchReview;
+
+    /// <summary>
+    /// The confirmed removal order of the review being run, by row.
+    /// </summary>
+    private Dictionary<TItem, int>? _confirmedBatchRanks;
+
+    /// <summary>
+    /// The removal review the screen shows; null when none is open.
+    /// </summary>
+    public OperationBatchReviewModel? ActiveOperationBatchReview
+    {
+        get => _activeOperationBatchReview;
+        private set => SetProperty(ref _activeOperationBatchReview, value);
+    }
+
+    /// <summary>
+    /// Targeted checks of this list run one at a time.
+    /// </summary>
+    private ITargetedUpdateCheckCoordinator<TItem> TargetedUpdateChecks =>
+        _targetedUpdateCheckCoordinator ??= new TargetedUpdateCheckCoordinator<TItem>(CheckTargetedUpdatesAsync);
+
+    /// <summary>
+    /// Asks the catalogue about the given rows and applies the answer.
+    /// </summary>
+    private async Task CheckTargetedUpdatesAsync(IReadOnlyList<TItem> rows, CancellationToken ct)
+    {
+        var appList = rows.ToList();
+        var result = await GetUpdatesResultAsync(appList, ct);
+        if (result is not null)
+            await FetchAppsUpdatesResultAsync(appList, result, ct: ct);
+    }
+
+    /// <summary>
+    /// Ends the operation of a row in the given state; a text, when given, becomes its status text.
+    /// </summary>
+    private static void FinishRowOperation(TItem app, AppOperationState state, string? statusText = null)
+    {
+        app.SWStatus.SetOperation(state);
+        if (statusText is not null)
+            app.SWStatus.StatusText = statusText;
+    }
+
+    /// <summary>
+    /// Marks rows whose installed version changed outside this app, with the other rows matched to
+    /// the same package, for a forced update check; returns the rows marked. Within a batch a row
+    /// is returned once, however many changes touch it.
+    /// </summary>
+    public List<TItem> MarkObservedLocalVersionChange(IReadOnlyCollection<TItem> rows)
+    {
+        var packageUids = rows.Select(row => row.SoftwareInstaller?.PackageUid).OfType<Guid>().ToHashSet();
+        List<TItem> affected;
+        lock (_appsSyncObject)
+        {
+            affected = rows
+                .Concat(Apps.Where(x => x.SoftwareInstaller?.PackageUid is { } uid && packageUids.Contains(uid)))
+                .Distinct()
+                .ToList();
+        }
+
+        var marked = new List<TItem>(affected.Count);
+        lock (_forcedObservedLocalChecks)
+        {
+            foreach (var row in affected)
+            {
+                if (_observedLocalVersionChangeBatchDepth > 0 && !_observedLocalVersionChangeBatchKeys.Add(row.AppKey))
+                    continue;
+                _forcedObservedLocalChecks.Add(row.AppKey);
+                marked.Add(row);
+            }
+        }
+        return marked;
+    }
+
+    /// <summary>
+    /// Starts a batch of observed changes; batches nest and end when the outermost is disposed.
+    /// </summary>
+    public IDisposable BeginObservedLocalVersionChangeBatch()
+    {
+        lock (_forcedObservedLocalChecks)
+        {
+            _observedLocalVersionChangeBatchDepth++;
+        }
+        return new ObservedLocalVersionChangeBatch(this);
+    }
+
+    private bool HasForcedObservedLocalCheck(IEnumerable<TItem> rows)
+    {
+        lock (_forcedObservedLocalChecks)
+        {
+            return rows.Any(row => _forcedObservedLocalChecks.Contains(row.AppKey));
+        }
+    }
+
+    private void CompleteForcedObservedLocalChecks(IEnumerable<TItem> rows)
+    {
+        lock (_forcedObservedLocalChecks)
+        {
+            foreach (var row in rows)
+                _forcedObservedLocalChecks.Remove(row.AppKey);
+        }
+    }
+
+    private sealed class ObservedLocalVersionChangeBatch : IDisposable
+    {
+        private UpdateAppsViewModelBase<TItem>? _owner;
+
+        public ObservedLocalVersionChangeBatch(UpdateAppsViewModelBase<TItem> owner)
+        {
+            _owner = owner;
+        }
+
+        public void Dispose()
+        {
+            // A second Dispose does not end another batch.
+            if (Interlocked.Exchange(ref _owner, null) is not { } owner)
+                return;
+
+            lock (owner._forcedObservedLocalChecks)
+            {
+                if (--owner._observedLocalVersionChangeBatchDepth == 0)
+                    owner._observedLocalVersionChangeBatchKeys.Clear();
+            }
+        }
+    }
+
+    #endregion
+
     #region Local cache
 
     /// <summary>
