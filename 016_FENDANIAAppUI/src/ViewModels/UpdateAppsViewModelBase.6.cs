@@ -87,7 +87,7 @@ enum UpdateCheckOrigin
     }), async (session, _) =>
     {
      // Administrator access is requested once for the whole batch, and only when at least one app
-     // needs it; otherwise it stays null and no manager is passed on.
+     // needs it; otherwise it stays null and the apps run without it.
      if (uninstallList.Any(administratorRequirements.GetValueOrDefault))
       administratorAccess = await ResolveRemovalAdministratorAccessAsync(session.Token).ConfigureAwait(true);
 
@@ -98,6 +98,7 @@ enum UpdateCheckOrigin
       // apps unstarted; their rows are settled in the outer finally.
       session.Token.ThrowIfCancellationRequested();
       AppOperationSession operation = operations[app];
+      app.SWStatus.SetStatus(SWPackageStatus.Queued,waiting);
       // The apps run concurrently; shared state must be reached only through the session and each
       // app's own operation.
       Task operationTask = Task.Run(async () =>
