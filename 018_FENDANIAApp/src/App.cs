@@ -1,14 +1,20 @@
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows;
+using ZalnoRia.Core;
 using ZalnoRia.Core.Windows.Configuration;
+using ZalnoRia.Core.WPF.Helpers;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using FENDANIA.App.Models;
 using FENDANIA.App.Properties;
 using FENDANIA.App.UI;
 using FENDANIA.App.UI.Logging;
 using FENDANIA.App.UI.Services;
 using FENDANIA.App.UI.ViewModels;
+using FENDANIA.Models.Shared;
 using Application = System.Windows.Application;
 
 namespace FENDANIA.App;
@@ -71,6 +77,9 @@ public sealed partial class App : Application, IDisposable
     private readonly SingleProgramInstance? _instance;
     private bool _startMinimized;
     private readonly bool _isInstallUpdates;
+    private readonly ScheduledClientInvocation? _scheduledInvocation;
+    private ScheduledClientSession? _scheduledSession;
+    private ScheduledClientLifetime? _scheduledLifetime;
     private Views.SplashWindow? _splash;
     private Views.MainWindow? _mainWindow;
     #endregion props
@@ -120,9 +129,20 @@ public sealed partial class App : Application, IDisposable
                 return;
             }
 
+            // The elevated copy ElevatedAutomaticUpdateTaskConfigurator starts: it sets the tasks
+            // and exits with the result, beside the running copy and without a window.
+            if (AppStartupInfo.Arguments.FirstOrDefault() == "--configure-update-task")
+            {
+                IsAppShutdownStarted = true;
+                MainViewModel.SkipSaveSettings = true;
+                Current.Shutdown(ConfigureUpdateTask(AppStartupInfo.Arguments));
+                return;
+            }
+
             // Read before the instance check because a second copy uses it to choose between
             // forwarding arguments and asking the running copy to show itself.
             _isInstallUpdates = AppStartupInfo.ArgumentsDictionary.ContainsKey("UPDATE");
+            ScheduledClientInvocation.TryParseArguments(AppStartupInfo.Arguments, out _scheduledInvocation);
             _instance = new ZalnoRia.Core.Windows.Configuration.SingleProgramInstance(true);
             // Waits 5 * 1000 = 5000 ms.
             _instance.WaitForSingleInstance(5 * 1000);
@@ -145,6 +165,11 @@ public sealed partial class App : Application, IDisposable
                         Logger?.LogInformation("Sending message to app instance.");
                         ZalnoRia.Core.Windows.Messaging.Messaging.SendText(message, msgWindow);
                     }
+                    else if (_scheduledInvocation != null)
+                    {
+                        // A scheduled run is done by the running copy, in its own session.
+                        ZalnoRia.Core.Windows.Messaging.Messaging.SendText(_scheduledInvocation.ToMessage(), msgWindow);
+                    }
                     else
                     {
                         ZalnoRia.Core.Windows.Messaging.Messaging.SendMessage(msgWindow, 1025);
@@ -163,9 +188,9 @@ public sealed partial class App : Application, IDisposable
 
             try
             {
-                var noSplash = new SettingService().GetUserSetting("NoSplash", false);
+                var noSplash = new SettingsStorageService(LogHelper.LoggerFactory).GetUserSetting("NoSplash", false);
                 // No splash when it is turned off, on a minimized start, or on an update run.
-                if (!noSplash && !AppStartupInfo.ArgumentsDictionary.ContainsKey("MINIMIZED") && !_isInstallUpdates)
+                if (!noSplash && !AppStartupInfo.ArgumentsDictionary.ContainsKey("MINIMIZED") && !_isInstallUpdates && _scheduledInvocation == null)
                 {
                     _splash = Views.SplashWindow.Show(@"Resources\Splash-Loading.png", false);
                 }
@@ -305,13 +330,29 @@ public sealed partial class App : Application, IDisposable
             _vmLocator.SettingsVM.Settings.MinimizeToTray = true;
 
             _mainWindow = new Views.MainWindow();
-            if (_isInstallUpdates || _startMinimized)
+            if (_isInstallUpdates || _startMinimized || _scheduledInvocation != null)
             {
                 _mainWindow.WindowState = WindowState.Minimized;
             }
 
             _mainWindow.Show();
             _splash?.CloseSplashScreen();
+
+            // Scheduled runs: the one this copy was started for, and those a second copy forwards.
+            Ioc.Default.GetRequiredService<ISingleInstanceIpc>().MessageReceived += message =>
+            {
+                if (!ScheduledClientInvocation.TryParseMessage(message, out var forwarded))
+                {
+                    return false;
+                }
+
+                RunScheduledUpdate(forwarded!);
+                return true;
+            };
+            if (_scheduledInvocation != null)
+            {
+                RunScheduledUpdate(_scheduledInvocation);
+            }
 
             // A minimized next start happens once, then the flag is cleared.
             _vmLocator.SettingsVM.Settings.AppViewSettings.AppStartNextMinimized = false;
@@ -374,6 +415,105 @@ public sealed partial class App : Application, IDisposable
         }
 
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Runs a scheduled update check in this copy's one session (it refuses a second run while one
+    /// is active), then drops administrator access and resumes the startup the run held back. A
+    /// copy the task started exits with the run's exit code unless the run keeps it open.
+    /// </summary>
+    private async void RunScheduledUpdate(ScheduledClientInvocation invocation)
+    {
+        try
+        {
+            var main = _vmLocator!.Main;
+            var activity = Ioc.Default.GetRequiredService<IForegroundActivityGate>();
+            _scheduledLifetime ??= new ScheduledClientLifetime(_scheduledInvocation != null);
+            _scheduledSession ??= new ScheduledClientSession(() => new ScheduledUpdateRuntime(
+                    main.InstalledAppsVM!, main.PortableAppsVM!,
+                    new AutomaticUpdateBatchOptions(Ioc.Default.GetRequiredService<IPrivilegedHostHandoffClient>().HasVerifiedRetainedHostAsync),
+                    new JsonAutomaticUpdateRunRecordStore(Path.Combine(AppVariables.AppUserLocalStorageFolder, "AutomaticUpdateRun.json")),
+                    new AttentionRetainingAutomaticUpdateRunPresenter(main, _scheduledLifetime.KeepOpenForAttention, () => main.Settings.NotifyAfterAutomaticUpdates),
+                    () => WpfHelper.Invoke(main.ResumeScheduledClientStartup)),
+                activity, _vmLocator.SettingsVM.LoggerFactory.CreateLogger<ScheduledClientSession>());
+            _scheduledLifetime.KeepOpenForCheckOnlyResults(invocation.Selection);
+
+            var exitCode = await _scheduledSession.RunAsync(invocation.RequestId, invocation.Selection);
+            await ScheduledRunAdministratorRelease.ReleaseAfterRunAsync(false, activity, Ioc.Default.GetRequiredService<IPrivilegedOperationClient>());
+            main.ResumeScheduledClientStartup();
+            if (_scheduledLifetime.ShouldExitAfterCompletion(main.IsBusy))
+            {
+                Current.Shutdown(exitCode);
+            }
+        }
+        catch (Exception e)
+        {
+            Logger?.LogError(e, "Scheduled update run failed");
+        }
+    }
+
+    /// <summary>
+    /// Sets the tasks from the --name=value switches ElevatedAutomaticUpdateTaskConfigurator
+    /// passes: the daily update task and the start-with-Windows task are made enabled, disabled or
+    /// absent, and a task whose switch is left out stays as it is; with the user's switches only, the
+    /// daily task keeps the settings of the released one. Returns 0, or 1 when it failed.
+    /// </summary>
+    private static int ConfigureUpdateTask(IEnumerable<string> arguments)
+    {
+        try
+        {
+            var switches = arguments.Select(argument => argument.Split('=', 2)).Where(pair => pair.Length == 2)
+                .ToDictionary(pair => pair[0], pair => pair[1]);
+            bool IsEnabled(string name) => switches.GetValueOrDefault(name) == "enabled";
+            var executable = Environment.ProcessPath!;
+            // The registration record goes to the storage folder of the user who asked.
+            var localAppData = switches.GetValueOrDefault("--original-user-local-appdata")
+                ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var integrationStore = new JsonScheduledIntegrationStore(Path.Combine(localAppData,
+                Path.GetFileName(AppVariables.AppUserLocalStorageFolder), "ScheduledIntegration.json"));
+            using var registration = AutomaticUpdateTaskRegistrationComposition.CreateProduction(integrationStore,
+                new AutomaticUpdateProductIdentity("QuickInstaller", ApplicationTask.AppTaskFolderName, ApplicationTask.AppTaskFolderName, "Check for updates"),
+                AppContext.BaseDirectory, executable, ClientBuildIdentity.IsPortable);
+            switch (switches.GetValueOrDefault("--set-scheduled-updates"))
+            {
+                case "absent":
+                    registration.Remove(executable);
+                    break;
+                case null when !switches.ContainsKey("--set-autostart"):
+                    registration.Reconcile(new AutomaticUpdateTaskOptions(false, false, false, 1, DateTime.Today, false, PreserveReleasedTaskState: true));
+                    break;
+                case null:
+                    break;
+                case var state:
+                    registration.Reconcile(new AutomaticUpdateTaskOptions(state == "enabled",
+                        IsEnabled("--set-installed-automatic-updates"), IsEnabled("--set-portable-automatic-updates"),
+                        short.Parse(switches.GetValueOrDefault("--set-scheduled-interval-days", "1"), CultureInfo.InvariantCulture),
+                        DateTime.Today + TimeOnly.ParseExact(switches["--set-scheduled-time"], "HH:mm", CultureInfo.InvariantCulture).ToTimeSpan(),
+                        IsEnabled("--set-scheduled-only-when-idle")));
+                    break;
+            }
+
+            if (switches.GetValueOrDefault("--set-autostart") is { } autoStart)
+            {
+                using var task = new ApplicationTask(false, "QuickInstaller", "Autostart", "Starts QuickInstaller with Windows.", "/MINIMIZED", runAtLogon: true);
+                if (autoStart == "absent")
+                {
+                    task.DeleteTask();
+                }
+                else
+                {
+                    task.AppTask.Enabled = autoStart == "enabled";
+                    task.SaveTask();
+                }
+            }
+
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Logger?.LogError(e, "Configuring the scheduled tasks failed");
+            return 1;
+        }
     }
 
     public void Dispose()

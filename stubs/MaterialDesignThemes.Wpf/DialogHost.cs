@@ -153,6 +153,14 @@ namespace MaterialDesignThemes.Wpf
             session.SetResult(parameter);
         }
 
+        /// <summary>The main window drags an open dialog by moving the host's first child with a TranslateTransform.</summary>
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            if (VisualChildrenCount > 0 && GetVisualChild(0) is UIElement root)
+                root.RenderTransform = new TranslateTransform();
+        }
+
         /// <summary>A Grid with the host's content and, above it, a scrim holding the dialog card.</summary>
         private static ControlTemplate CreateTemplate()
         {

@@ -16,4 +16,11 @@ public class TrayIcon : TaskbarIcon
         get => (string?)GetValue(TitleProperty);
         set => SetValue(TitleProperty, value);
     }
+
+    /// <summary>Kept as a window resource, the icon shows in the tray as soon as it is made.</summary>
+    protected override void OnInitialized(EventArgs e)
+    {
+        base.OnInitialized(e);
+        ForceCreate(false);
+    }
 }

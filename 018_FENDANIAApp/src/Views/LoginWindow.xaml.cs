@@ -2,13 +2,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using ZalnoRia.Core.WPF;
-using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Web.WebView2.Core;
 using FENDANIA.App.UI.ViewModels;
-using FENDANIA.App.UI.Controls.Dialog.Messages;
 using Microsoft.Web.WebView2.Wpf;
-using MaterialDesignThemes.Wpf;
 
 namespace FENDANIA.App.Views
 {

@@ -87,7 +87,7 @@ namespace FENDANIA.App.Views
 
                 WeakReferenceMessenger.Default.Register<MainWindowMessage>(this, (r, m) =>
                 {
-                    if (m.MessageId == MainWindowMessageIds.LoginWindow)
+                    if (m.MessageId == MainWindowMessageIds.OpenLogin)
                     {
                         var newWindow = new LoginWindow();
                         m.OpenWindow?.Invoke(newWindow);

@@ -24,7 +24,7 @@ public partial class OnlineAppsView
         {
             InitializeComponent();
 
-            if (DataContext is not OnlineAppsViewModel model)
+            if (DataContext is not BrowseAppsViewModel model)
                 return;
 
             model.Categories = CategoriesList.Items.SourceCollection.OfType<SWCategoryModel>().ToList();
@@ -56,11 +56,11 @@ public partial class OnlineAppsView
 
     /// <summary>
     /// Closes the import popup when it loses focus, if the DataContext implements
-    /// IOnlineAppsViewModel.
+    /// IBrowseAppsViewModel.
     /// </summary>
     private void PopupBox_LostFocus(object sender, RoutedEventArgs e)
     {
-        if (DataContext is not IOnlineAppsViewModel model) return;
+        if (DataContext is not IBrowseAppsViewModel model) return;
         model.IsImportPopupOpen = false;
     }
 }
