@@ -16,6 +16,7 @@ using FENDANIA.App.UI.Services;
 using FENDANIA.App.UI.ViewModels;
 using FENDANIA.Models.Shared;
 using Application = System.Windows.Application;
+using TraceConfiguration = ZalnoRia.Core.Windows.Configuration.TraceConfiguration;
 
 namespace FENDANIA.App;
 
