@@ -456,8 +456,8 @@ public sealed partial class App : Application, IDisposable
     /// <summary>
     /// Sets the tasks from the --name=value switches ElevatedAutomaticUpdateTaskConfigurator
     /// passes: the daily update task and the start-with-Windows task are made enabled, disabled or
-    /// absent, and a task whose switch is left out stays as it is; with the user's switches only, the
-    /// daily task keeps the settings of the released one. Returns 0, or 1 when it failed.
+    /// absent, and a task whose switch is left out stays as it is; with the identity switches only,
+    /// the daily task keeps the settings of the released one. Returns 0, or 1 when it failed.
     /// </summary>
     private static int ConfigureUpdateTask(IEnumerable<string> arguments)
     {
@@ -466,7 +466,7 @@ public sealed partial class App : Application, IDisposable
             var switches = arguments.Select(argument => argument.Split('=', 2)).Where(pair => pair.Length == 2)
                 .ToDictionary(pair => pair[0], pair => pair[1]);
             bool IsEnabled(string name) => switches.GetValueOrDefault(name) == "enabled";
-            var executable = Environment.ProcessPath!;
+            var executable = AppStartupInfo.ExecutablePath;
             // The registration record goes to the storage folder of the user who asked.
             var localAppData = switches.GetValueOrDefault("--original-user-local-appdata")
                 ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -474,7 +474,7 @@ public sealed partial class App : Application, IDisposable
                 Path.GetFileName(AppVariables.AppUserLocalStorageFolder), "ScheduledIntegration.json"));
             using var registration = AutomaticUpdateTaskRegistrationComposition.CreateProduction(integrationStore,
                 new AutomaticUpdateProductIdentity("QuickInstaller", ApplicationTask.AppTaskFolderName, ApplicationTask.AppTaskFolderName, "Check for updates"),
-                AppContext.BaseDirectory, executable, ClientBuildIdentity.IsPortable);
+                Path.GetDirectoryName(executable)!, executable, ClientBuildIdentity.IsPortable);
             switch (switches.GetValueOrDefault("--set-scheduled-updates"))
             {
                 case "absent":
