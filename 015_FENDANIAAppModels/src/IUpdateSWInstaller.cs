@@ -6,7 +6,7 @@ namespace FENDANIA.App.Models;
 /// <summary>
 /// A local app (installed or portable) that the catalog can match, check for updates and update.
 /// </summary>
-public interface IUpdateSWInstaller : ILocalApp, ICheckable
+public interface IUpdateSWInstaller : ILocalApp, ICheckable, ISWInstallerItem
 {
     /// <summary>Identifies the row for its lifetime; a detached staging copy keeps its source's key.</summary>
     Guid AppKey { get; }
@@ -14,10 +14,7 @@ public interface IUpdateSWInstaller : ILocalApp, ICheckable
     string? AppPublisher { get; }
     string? InstallExecutableName { get; }
     Version? MatchVersion { get; }
-    SWInstaller? SoftwareInstaller { get; set; }
-    bool HasSoftwareInstaller { get; }
     bool HasSoftwareInstallerError { get; }
-    SWStatusModel SWStatus { get; }
     bool? UpdateVerdict { get; set; }
     UpdateKind UpdateKind { get; set; }
     bool UpdateSuperseded { get; set; }
@@ -42,7 +39,7 @@ public interface ISWInstallerItem
     SWStatusModel SWStatus { get; }
     bool HasDescription { get; }
     bool HasSoftwareInstaller { get; }
-    SWInstaller? SoftwareInstaller { get; }
+    SWInstaller? SoftwareInstaller { get; set; }
 }
 
 /// <summary>An installed app from the registry's uninstall keys, with its catalog match.</summary>
@@ -51,10 +48,8 @@ public interface IInstalledAppModel : IUpdateSWInstaller, IInstalledApp
 }
 
 /// <summary>A row that runs a catalog package: the chosen installer and its execution context.</summary>
-public interface ISWInstallerViewModel
+public interface ISWInstallerViewModel : ISWInstallerItem
 {
-    SWStatusModel SWStatus { get; }
-    SWInstaller? SoftwareInstaller { get; set; }
     PackageExecutionContext? ExecutionContext { get; }
     bool IsBusy { get; set; }
 

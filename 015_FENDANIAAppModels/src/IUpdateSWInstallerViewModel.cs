@@ -14,6 +14,11 @@ public interface IUpdateSWInstallerViewModel : IUpdateSWInstaller
 
 	RelayCommand UninstallAppCommand { get; }
 
+	bool CanUninstall { get; }
+
+	/// <summary>Refreshes the row's commands after its state changed.</summary>
+	void RaiseCanExecuteCommands();
+
 	/// <summary>
 	/// True while this row's data is being reloaded.
 	/// </summary>
@@ -48,6 +53,9 @@ public interface IUpdateSWInstallerViewModel : IUpdateSWInstaller
 	AsyncRelayCommand<bool> RunInstallExecutableCommand { get; }
 
 	RelayCommand SubmitAppCommand { get; }
+
+	/// <summary>The service's submission record for this app, when it has one.</summary>
+	SWAppSubmission? Submission { get; set; }
 
 	/// <summary>
 	/// Settable so that the submission data can enable or disable submitting.

@@ -243,7 +243,7 @@ public static class AppViewModelExtensions
         CancellationToken ct)
     {
         // A missing or blank root yields no matches rather than an exception.
-        if (root.IsNullOrWhiteSpace() || root.DirectoryExists(false) == false)
+        if (string.IsNullOrWhiteSpace(root) || root.DirectoryExists(false) == false)
             return [];
 
         // The leading backslash forces a whole-segment match. "bin\foo.exe" matches

@@ -34,7 +34,6 @@ public interface ILocalAppRowHost : IAppRowHost
 
 public interface ILocalAppRowViewModel : IAppRowViewModel, ISWInstallerViewModel, IUpdateSWInstallerViewModel
 {
-    void RaiseCanExecuteCommands();
     ZalnoRia.Core.Windows.Processes.IProcessService ProcessService { get; }
     string? StopExecutable { get; }    
 }

@@ -1,5 +1,6 @@
 using ZalnoRia.Core;
 using ZalnoRia.Core.Common;
+using ZalnoRia.Core.Common.Json;
 using ZalnoRia.Core.Windows.Configuration;
 using ZalnoRia.Core.Windows.Helpers;
 using ZalnoRia.Core.Windows.Registry;
@@ -8,6 +9,7 @@ using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps;
 using ZalnoRia.InstalledApps.Models;
 using ZalnoRia.InstalledApps.Services;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using FENDANIA.App.Models;
@@ -416,7 +418,7 @@ namespace FENDANIA.App.UI.ViewModels
                 }
 
                 Stopwatch cacheDuration = Stopwatch.StartNew();
-                await owner.SaveAppsLocalMaintenanceAsync();
+                await owner.SaveAppsLocalAsync();
                 cacheDuration.Stop();
                 owner.Logger.LogDebug(
                     "Installed-app maintenance cache persistence completed in {DurationMs} ms.",
@@ -696,6 +698,11 @@ namespace FENDANIA.App.UI.ViewModels
 
         protected override IReadOnlyList<InstalledAppViewModel> CreateCacheSnapshot()
             => Apps.Where(app => app.IsSourcePresent).ToList();
+
+        protected override List<InstalledAppViewModel>? ReadCachedApps(string cachedAppsFilePath)
+            => JsonFileHelper.ReadJsonFile<List<InstalledAppModel>>(cachedAppsFilePath)?
+                .Select(app => new InstalledAppViewModel(this, app))
+                .ToList();
 
         protected override bool IsEligibleForUpdateCheck(InstalledAppViewModel app)
             => app.IsSourcePresent && base.IsEligibleForUpdateCheck(app);
@@ -2287,6 +2294,12 @@ namespace FENDANIA.App.UI.ViewModels
             if (decision.Report is { } report)
                 ReportBackgroundException(report);
         }
+
+        /// <summary>
+        /// Hands a reportable background failure to the main view, which queues its diagnostic.
+        /// </summary>
+        private void ReportBackgroundException(FailureContext report)
+            => Messenger.Send(new FENDANIA.App.UI.Messaging.MainViewMessage(this, FENDANIA.App.UI.Messaging.MainViewMessageIds.ReportBackgroundException, report));
 
         private IDisposable BeginBackgroundFailureScope(FailureClassification classification)
             => Logger.BeginScope(new Dictionary<string, object> { ["FailureClassification"] = classification })!;

@@ -167,10 +167,13 @@ public class PortableAppViewModel : PortableAppModel, IUpdateSWInstallerViewMode
     public AsyncRelayCommand<IgnoreVersionType> IgnoreUpdateCommand =>
         _ignoreUpdateCommand ??= new(ignoreType => this.ToggleIgnoreUpdateAsync(ignoreType), _ => !IsBusy && HasSoftwareInstaller);
 
+    /// <summary>A portable app can be removed while its executable is known.</summary>
+    public bool CanUninstall => !string.IsNullOrEmpty(InstallExecutable);
+
     private RelayCommand? _uninstallAppCommand;
     public RelayCommand UninstallAppCommand =>
-        _uninstallAppCommand ??= new(() => _ = (_host as IUpdateAppsViewModelBase<PortableAppViewModel>)?.UninstallAppsListAsync([this]),
-            () => !IsBusy && !string.IsNullOrEmpty(InstallExecutable));
+        _uninstallAppCommand ??= new(() => _ = (_host as PortableAppsViewModel)?.RequestForegroundUninstallAppAsync(this),
+            () => !IsBusy && CanUninstall);
 
     private RelayCommand<string>? _openLocationCommand;
     public RelayCommand<string> OpenLocationCommand =>
@@ -244,13 +247,13 @@ public class PortableAppViewModel : PortableAppModel, IUpdateSWInstallerViewMode
     #endregion
 
     /// <summary>
-    /// Deletes the executable (to the recycle bin) and its folder when left empty.
+    /// Deletes the executable (to the recycle bin or for good) and its folder when left empty.
     /// </summary>
-    public Task<bool> UninstallAppAsync(CancellationToken cancellationToken) =>
+    public Task<bool> UninstallAppAsync(PortableRemovalDisposition disposition, CancellationToken cancellationToken) =>
         Task.Run(() =>
         {
             PortableRemovalResult result = new PortableAppRemoval().Remove(
-                InstallExecutable, InstallLocation, PortableRemovalDisposition.RecycleBin);
+                InstallExecutable, InstallLocation, disposition);
             if (!result.Succeeded)
             {
                 AppRowReporting.SetError(this, Loc.Get("Status.DeleteNotCompleted"),

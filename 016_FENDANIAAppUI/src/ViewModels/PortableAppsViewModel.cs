@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using ZalnoRia.Core;
 using ZalnoRia.Core.Common;
+using ZalnoRia.Core.Common.Json;
 using ZalnoRia.Core.WPF;
 using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps;
@@ -172,6 +173,19 @@ public class PortableAppsViewModel : UpdateAppsViewModelBase<PortableAppViewMode
         Logger.LogInformation("Scanning portable applications completed: {ApplicationCount}", Apps.Count);
     }
 
+    /// <summary>
+    /// The cache holds each row's model values; new rows take them over as a scan's apps do.
+    /// </summary>
+    protected override List<PortableAppViewModel>? ReadCachedApps(string cachedAppsFilePath)
+        => JsonFileHelper.ReadJsonFile<List<PortableAppModel>>(cachedAppsFilePath)?
+            .Select(cached =>
+            {
+                var app = new PortableAppViewModel(this);
+                cached.CopyProperties(app);
+                return app;
+            })
+            .ToList();
+
     private static List<string> SplitPaths(string? paths)
         => (paths ?? string.Empty).Split([';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .ToList();
@@ -242,7 +256,9 @@ public class PortableAppsViewModel : UpdateAppsViewModelBase<PortableAppViewMode
         bool isBatch,
         CancellationToken cancellationToken)
     {
-        bool completed = await app.UninstallAppAsync(cancellationToken);
+        bool completed = await app.UninstallAppAsync(
+            optionId == OperationBatchReviewOptionIds.Permanent ? PortableRemovalDisposition.Permanent : PortableRemovalDisposition.RecycleBin,
+            cancellationToken);
         if (completed)
             RemoveApp(app, true);
         return completed ? AppRemovalResult.Completed : AppRemovalResult.FailedOrUnverified;

@@ -6,6 +6,7 @@ using ZalnoRia.Core;
 using ZalnoRia.Core.Common.Json;
 using ZalnoRia.Core.WPF;
 using ZalnoRia.Core.WPF.Helpers;
+using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps.Models;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -103,12 +104,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     protected virtual bool RequiresAdministratorRemoval(TItem app) => true;
 
     protected virtual Task<AdministratorAccessResolution> ResolveUpdateAdministratorAccessAsync(CancellationToken cancellationToken)
-        => Task.FromResult(AdministratorAccessResolution.NotRequired);
+        => Task.FromResult(new AdministratorAccessResolution(false, false, null, false));
 
     protected virtual Task ReleaseUpdateAdministratorBatchAsync() => Task.CompletedTask;
 
     protected virtual Task<AdministratorAccessResolution> ResolveRemovalAdministratorAccessAsync(CancellationToken cancellationToken)
-        => Task.FromResult(AdministratorAccessResolution.NotRequired);
+        => Task.FromResult(new AdministratorAccessResolution(false, false, null, false));
 
     protected virtual Task ReleaseRemovalAdministratorBatchAsync() => Task.CompletedTask;
 
@@ -119,10 +120,33 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     protected virtual bool SupportsAutomaticRemoval(TItem app) => false;
 
+    /// <summary>
+    /// The delete review of portable lists (recycle bin or permanent); installed lists override it.
+    /// </summary>
     protected virtual OperationBatchReviewRequest CreateRemovalReviewRequest(
         IReadOnlyList<OperationBatchReviewItemSnapshot> items,
         Func<OperationBatchReviewItemSnapshot, bool> availabilityValidator)
-        => new(items, availabilityValidator);
+        => new(
+            items,
+            Loc.Get("OperationBatch.Portable.Title"),
+            Loc.Get("OperationBatch.Portable.ModeTitle"),
+            [
+                new(OperationBatchReviewOptionIds.RecycleBin, Loc.Get("OperationBatch.Portable.RecycleBin"),
+                    Loc.Get("OperationBatch.Portable.RecycleBinExplanation"), "operation-batch.mode.recycle-bin"),
+                new(OperationBatchReviewOptionIds.Permanent, Loc.Get("OperationBatch.Portable.Permanent"),
+                    Loc.Get("OperationBatch.Portable.PermanentExplanation"), "operation-batch.mode.permanent")
+            ],
+            Settings.PortableDeleteToRecycleBin ? OperationBatchReviewOptionIds.RecycleBin : OperationBatchReviewOptionIds.Permanent,
+            (selected, total) => Loc.Get("OperationBatch.SelectedSummary", selected, total),
+            selected => selected switch
+            {
+                0 => Loc.Get("OperationBatch.SelectApps"),
+                1 => Loc.Get("OperationBatch.Portable.PrimarySingle"),
+                _ => Loc.Get("OperationBatch.Portable.PrimaryMultiple", selected)
+            },
+            availabilityValidator,
+            ShowIcons: Settings.ShowAppIcons,
+            UnavailableText: Loc.Get("OperationBatch.Unavailable"));
 
     protected virtual Task<bool> RunReviewActionAsync(TItem app, string actionId) => Task.FromResult(false);
 
@@ -131,6 +155,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     protected virtual CancellationToken CachedSourceRefreshMaintenanceCancellationToken => CancellationToken.None;
 
     protected virtual Task RefreshCachedAppsSourceAsync(CancellationToken ct) => OnScanAppsAsync(ct);
+
+    /// <summary>
+    /// Reads the cache back into rows: it holds each row's model values, which the page passes to
+    /// new rows. Null when the page keeps no cache.
+    /// </summary>
+    protected virtual List<TItem>? ReadCachedApps(string cachedAppsFilePath) => null;
 
     protected virtual IReadOnlyList<TItem> CreateCacheSnapshot()
     {
@@ -231,7 +261,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
                     return null;
                 }
 
-                var cached = JsonFileHelper.ReadJsonFile<List<TItem>>(CachedAppsFilePath);
+                var cached = ReadCachedApps(CachedAppsFilePath);
                 if (cached is { Count: > 0 } && fi.LastWriteTime.IsRebootedSince())
                 {
                     // A reboot since the cache was written means the pending restarts happened.
@@ -271,10 +301,59 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     public async Task LoadListIfNeededAsync(bool scanWithoutCache)
     {
         if (!scanWithoutCache && await GetAppsLocalAsync())
+        {
+            await RunCachedStartupWorkflowAsync();
             return;
+        }
 
         if (scanWithoutCache || Apps.Count == 0)
             await RequestRefreshAsync(acknowledgeTerminalOperations: false);
+    }
+
+    /// <summary>
+    /// True from the moment a cached list is shown until its source refresh and first update
+    /// check have ended.
+    /// </summary>
+    protected bool IsCachedStartupWorkflowActive { get; private set; }
+
+    /// <summary>
+    /// Brings a list shown from the cache up to date with its source, then checks it for updates.
+    /// </summary>
+    private async Task RunCachedStartupWorkflowAsync()
+    {
+        IsCachedStartupWorkflowActive = true;
+        var cancelled = false;
+        try
+        {
+            if (RunCachedSourceRefreshAsSilentMaintenance)
+            {
+                try
+                {
+                    await RefreshCachedAppsSourceAsync(CachedSourceRefreshMaintenanceCancellationToken);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    Logger.LogError(ex, "Refreshing the cached application list failed");
+                }
+            }
+
+            var result = await RunForegroundOperationAsync(CreateRefreshOperationDefinition(), async (_, ct) =>
+            {
+                if (!RunCachedSourceRefreshAsSilentMaintenance)
+                    await RefreshCachedAppsSourceAsync(ct);
+                await OnCheckUpdatesAsync(ct);
+            });
+            cancelled = result.Outcome == ForegroundOperationOutcome.Cancelled;
+        }
+        catch (OperationCanceledException)
+        {
+            cancelled = true;
+        }
+        finally
+        {
+            IsCachedStartupWorkflowActive = false;
+            OnCachedStartupWorkflowTerminated(cancelled);
+        }
     }
 
     /// <summary>
@@ -409,6 +488,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     public Visibility HasUpdatesBeenCheckedVisible => HasUpdatesBeenChecked.ToVisibility();
 
+    public string LastUpdateCheckText => LastUpdateCheck?.ToString("g") ?? "Unavailable";
+
     public bool IsCheckingUpdates
     {
         get => _isCheckingUpdates;
@@ -527,21 +608,55 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
         if (app is not TItem item)
             return;
 
+        RemoveApp(item, item.DisplayName ?? string.Empty, setStatus);
+
+        // The row is gone from the list first, so the saved cache leaves it out.
+        SaveLocalCache();
+    }
+
+    /// <summary>
+    /// Takes the row out of the list. Without updateUi the caller refreshes status, counts and
+    /// filter itself (a reconciliation removing several rows).
+    /// </summary>
+    protected void RemoveApp(TItem app, string displayName, bool updateUi)
+    {
         WpfHelper.Invoke(() =>
         {
             lock (_appsSyncObject)
             {
-                Apps.Remove(item);
+                Apps.Remove(app);
             }
-            if (setStatus)
-                PublishStatus(StatusFieldChange.Set(Loc.Get("Apps.RemovedFormat", item.DisplayName)), StatusFieldChange.Preserve);
+            if (!updateUi)
+                return;
+            PublishStatus(StatusFieldChange.Set(Loc.Get("Apps.RemovedFormat", displayName)), StatusFieldChange.Preserve);
             RecalculateAppsTotalCount();
             FilterApps();
             RefreshUpdatesCount();
         }, DispatcherPriority.Normal);
+    }
 
-        // The row is gone from the list first, so the saved cache leaves it out.
-        SaveLocalCache();
+    /// <summary>
+    /// A row's own remove command: the removal review for that row, then the removal.
+    /// </summary>
+    public Task<bool> RequestForegroundUninstallAppAsync(TItem app) => UninstallAppsListAsync([app]);
+
+    /// <summary>
+    /// True while the row is busy or an install, update or removal runs on it; background
+    /// catalogue work leaves such rows alone.
+    /// </summary>
+    protected static bool IsCatalogMutationBusy(TItem app) => app.IsBusy || app.SWStatus.IsOperationInProgress();
+
+    /// <summary>
+    /// Gives the rows their remembered local settings (ignored updates, pending restart,
+    /// submission) and the status those settings call for.
+    /// </summary>
+    protected static void AttachRememberedState(IEnumerable<TItem> apps)
+    {
+        foreach (var app in apps)
+        {
+            app.RestartRequired = app.GetOrAddAppSettings().RestartRequired;
+            app.ApplyRememberedStatus();
+        }
     }
 
     public void OnAppBecameIdle(IUpdateSWInstallerViewModel app)
@@ -559,8 +674,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     public async Task ApplyIgnoreUpdateAsync(TItem app, IgnoreVersionType ignoreType, Version versionToIgnore)
     {
-        app.IgnoreUpdate.IgnoreType = ignoreType;
-        app.IgnoreUpdate.Version = ignoreType == IgnoreVersionType.None ? null : versionToIgnore;
+        // Through the row's local settings, so the choice is remembered.
+        var ignoreUpdate = app.GetOrAddAppSettings().IgnoreUpdate ??= new IgnoreUpdate();
+        ignoreUpdate.IgnoreType = ignoreType;
+        ignoreUpdate.VersionToIgnore = ignoreType == IgnoreVersionType.None ? null! : versionToIgnore;
+        app.RaiseAppSettingsChanged();
+        LocalAppService.Save();
         await RefreshUpdate(app, UpdateRefreshReason.ExplicitUserCheck);
         FilterApps();
         await SaveAppsLocalAsync();
