@@ -775,8 +775,11 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     public async Task PrepareAutomaticUpdateRunAsync(bool announceAvailableUpdates, CancellationToken cancellationToken)
     {
-        await LoadListIfNeededAsync(scanWithoutCache: Apps.Count == 0);
-        await OnCheckUpdatesAsync(cancellationToken, disableNotify: !announceAvailableUpdates);
+        // An empty list is scanned first, and the scan checks it as well.
+        if (Apps.Count == 0)
+            await LoadListIfNeededAsync(scanWithoutCache: true);
+        else
+            await OnCheckUpdatesAsync(cancellationToken, disableNotify: !announceAvailableUpdates);
     }
 
     public async Task<IReadOnlyList<AutomaticUpdateRunItem>> ApplyAutomaticUpdatesAsync(AutomaticUpdateBatchOptions options, CancellationToken cancellationToken)
