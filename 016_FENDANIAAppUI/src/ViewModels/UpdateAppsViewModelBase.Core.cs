@@ -104,12 +104,12 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     protected virtual bool RequiresAdministratorRemoval(TItem app) => true;
 
     protected virtual Task<AdministratorAccessResolution> ResolveUpdateAdministratorAccessAsync(CancellationToken cancellationToken)
-        => Task.FromResult(new AdministratorAccessResolution(false, false, null, false));
+        => Task.FromResult(AdministratorAccessResolution.NotRequired);
 
     protected virtual Task ReleaseUpdateAdministratorBatchAsync() => Task.CompletedTask;
 
     protected virtual Task<AdministratorAccessResolution> ResolveRemovalAdministratorAccessAsync(CancellationToken cancellationToken)
-        => Task.FromResult(new AdministratorAccessResolution(false, false, null, false));
+        => Task.FromResult(AdministratorAccessResolution.NotRequired);
 
     protected virtual Task ReleaseRemovalAdministratorBatchAsync() => Task.CompletedTask;
 
