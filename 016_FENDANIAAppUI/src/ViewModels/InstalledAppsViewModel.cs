@@ -2482,7 +2482,7 @@ namespace FENDANIA.App.UI.ViewModels
             => optionId == "automatic" && canUninstallSilent;
 
         internal Task<bool> RequestUninstallAppAsync(InstalledAppViewModel app)
-            => RequestForegroundUninstallAppAsync(app);
+            => UninstallAppsListAsync([app]);
 
         protected override bool IsRemovalAvailable(InstalledAppViewModel app)
             => app.CanUninstall && !app.IsBusy;

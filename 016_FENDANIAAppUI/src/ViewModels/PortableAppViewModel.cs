@@ -172,7 +172,7 @@ public class PortableAppViewModel : PortableAppModel, IUpdateSWInstallerViewMode
 
     private RelayCommand? _uninstallAppCommand;
     public RelayCommand UninstallAppCommand =>
-        _uninstallAppCommand ??= new(() => _ = (_host as PortableAppsViewModel)?.RequestForegroundUninstallAppAsync(this),
+        _uninstallAppCommand ??= new(() => _ = (_host as PortableAppsViewModel)?.UninstallAppsListAsync([this]),
             () => !IsBusy && CanUninstall);
 
     private RelayCommand<string>? _openLocationCommand;

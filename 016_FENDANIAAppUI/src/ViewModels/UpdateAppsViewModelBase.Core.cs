@@ -636,11 +636,6 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     }
 
     /// <summary>
-    /// A row's own remove command: the removal review for that row, then the removal.
-    /// </summary>
-    public Task<bool> RequestForegroundUninstallAppAsync(TItem app) => UninstallAppsListAsync([app]);
-
-    /// <summary>
     /// True while the row is busy or an install, update or removal runs on it; background
     /// catalogue work leaves such rows alone.
     /// </summary>
