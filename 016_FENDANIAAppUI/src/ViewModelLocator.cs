@@ -20,6 +20,7 @@ using FENDANIA.PrivilegedOperations;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using QI.ReleaseNotes;
+using ZalnoRia.Core.Windows.Configuration;
 using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.InstalledApps.Services;
 
@@ -152,7 +153,8 @@ public sealed class ViewModelLocator
             releaseNotesPresentationCoordinator: CreateReleaseNotes(loggerFactory),
             failureReporter: sp.GetRequiredService<IFailureReporter>(),
             clientUpdate: sp.GetRequiredService<IClientUpdateOrchestrationService>(),
-            privilegedLaunchOwnerRequestHandler: new PrivilegedLaunchOwnerRequestHandler(sp.GetRequiredService<IPrivilegedHostHandoffClient>())));
+            privilegedLaunchOwnerRequestHandler: new PrivilegedLaunchOwnerRequestHandler(sp.GetRequiredService<IPrivilegedHostHandoffClient>()),
+            scheduledClientStartup: new ScheduledClientStartup(ScheduledClientInvocation.IsRequested(AppStartupInfo.Arguments))));
 
         Ioc.Default.ConfigureServices(services.BuildServiceProvider());
         // The settings view model loads the stored settings into the model, so it comes first.
