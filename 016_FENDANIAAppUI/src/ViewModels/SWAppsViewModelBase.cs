@@ -357,9 +357,12 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         return AppsToUpdate;
     }
 
+    /// <summary>What applying the checked apps does once they are downloaded.</summary>
+    protected virtual ForegroundOperationIntent ApplyIntent => ForegroundOperationIntent.Install;
+
     protected virtual ForegroundOperationDefinition CreateApplyOperationDefinition(IReadOnlyList<TItem> items) => new(
         GetType().Name + ".Apply",
-        Settings.InstallAfterDownload ? ForegroundOperationIntent.Install : ForegroundOperationIntent.Download,
+        Settings.InstallAfterDownload ? ApplyIntent : ForegroundOperationIntent.Download,
         Loc.Get("Status.ApplyingApplicationsFormat", items.Count),
         Loc.Get("Status.ApplyingApplicationsCompletedFormat", items.Count),
         Loc.Get("Status.ApplyingApplicationsCancelled"),
@@ -369,7 +372,7 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
 
     protected virtual ForegroundOperationDefinition CreateSingleApplyOperationDefinition(TItem item) => new(
         GetType().Name + ".ApplySingle",
-        Settings.InstallAfterDownload ? ForegroundOperationIntent.Install : ForegroundOperationIntent.Download,
+        Settings.InstallAfterDownload ? ApplyIntent : ForegroundOperationIntent.Download,
         Loc.Get("Status.ApplyingAppFormat", GetForegroundOperationDisplayName(item)),
         Loc.Get("Status.ApplyingApplicationsCompletedFormat", 1),
         Loc.Get("Status.ApplyingApplicationsCancelled"),

@@ -962,6 +962,9 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
         await OnCheckUpdatesAsync(ct);
     }
 
+    // The update pipeline installs what it downloads only under an Update intent.
+    protected override ForegroundOperationIntent ApplyIntent => ForegroundOperationIntent.Update;
+
     protected override async Task ApplyUpdatesAsync(bool silent, CancellationToken ct, bool autoApplyAllUpdates = false)
     {
         var appsToUpdate = autoApplyAllUpdates ? GetAppsToUpdate(false, null) : GetAppsToUpdate(true, null);
