@@ -1,6 +1,8 @@
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZalnoRia.Core.Common.Json;
 using FENDANIA.Models.Shared;
+using FENDANIA.Models.Shared.Models;
 
 namespace FENDANIA.App.Models;
 
@@ -132,6 +134,17 @@ public class SettingsModel : ObservableObject, IUserSettings
     public string ActualPortableAppsLocation => string.IsNullOrWhiteSpace(PortableAppsLocation)
         ? Path.Combine(AppVariables.AppUserLocalStorageFolder, "PortableApps")
         : PortableAppsLocation;
+
+    /// <summary>The login page's result as JSON (the login cookie), null when not logged in.</summary>
+    public string? LoginCredentials { get; set; }
+
+    /// <summary>The browser profile of the login page, so its cookies last between runs.</summary>
+    [JsonIgnore]
+    public string BrowserUserDataFolder => Path.Combine(AppVariables.AppUserLocalStorageFolder, "WebView2");
+
+    public void SetLoginCookie(string cookie) => LoginCredentials = cookie;
+
+    public LoginValue? GetLoginValue() => LoginCredentials?.ReadJson<LoginValue>();
 
     [JsonIgnore]
     public bool RestartWindowsOnAppClose { get; set; }

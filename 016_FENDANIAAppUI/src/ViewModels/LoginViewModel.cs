@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using ZalnoRia.Core;
 using ZalnoRia.Core.Common.Json;
 using ZalnoRia.Core.WPF;
 using CommunityToolkit.Mvvm.Input;
