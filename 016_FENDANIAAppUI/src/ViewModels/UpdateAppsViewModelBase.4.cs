@@ -235,7 +235,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             // The flag is cleared only after rows are finalised and state is saved, so observers
             // never see the run as finished while cleanup is still going on.
             IsApplyingUpdates = false;
-            UpdateToolButtonsCanExecute();
+            NotifyUpdateAvailabilityChanged();
             if (!autoApplyAllUpdates)
             {
                 // The window state saved before the run is reapplied.

@@ -75,7 +75,7 @@ namespace FENDANIA.App.UI.ViewModels
                             // Only a full-list refresh counts as a completed check; a partial list
                             // passed in by a caller does not mark updates as checked.
                             if (listWasInitiallyNull && Settings.AppsUpdatesAutoCheck) SetUpdatesChecked();
-                            UpdateToolButtonsCanExecute();
+                            NotifyUpdateAvailabilityChanged();
                             RaiseAppChanged();
 
                             await SaveAppsLocalAsync(); // await to ensure it's saved before returning

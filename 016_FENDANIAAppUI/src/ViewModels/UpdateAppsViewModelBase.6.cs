@@ -192,7 +192,7 @@ enum UpdateCheckOrigin
    // Cleared only after every row has been settled, and the change is announced after that, so
    // update availability is read from final states.
    IsUninstalling = false;
-   UpdateToolButtonsCanExecute();
+   NotifyUpdateAvailabilityChanged();
   }
 
   return operationResult?.Outcome == ForegroundOperationOutcome.Completed;

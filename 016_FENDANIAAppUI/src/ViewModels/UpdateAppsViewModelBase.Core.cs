@@ -9,6 +9,7 @@ using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps.Models;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using FENDANIA.App.Models;
 using FENDANIA.App.UI.Operations;
@@ -657,6 +658,16 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     public bool CanSubmitApps => !IsBusy && CheckedApps.Any(x => x.CanSubmitApp);
 
+    /// <summary>
+    /// Refreshes the tool buttons and tells the main view model that this list's updates changed,
+    /// so it withdraws the available-updates toast once no list has any.
+    /// </summary>
+    protected void NotifyUpdateAvailabilityChanged()
+    {
+        UpdateToolButtonsCanExecute();
+        Messenger.Send(new Messaging.MainViewMessage(this, Messaging.MainViewMessageIds.UpdateAvailabilityChanged));
+    }
+
     public override void UpdateToolButtonsCanExecute()
     {
         base.UpdateToolButtonsCanExecute();
@@ -853,6 +864,9 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
             HasUpdatesBeenChecked = true;
             LastUpdateCheck = DateTime.Now;
             await RefreshUpdates(apps, result, ct);
+            // The main view model gathers the lists' announcements into one available-updates toast.
+            if (!disableNotify)
+                Messenger.Send(new Messaging.MainViewMessage(this, Messaging.MainViewMessageIds.UpdatesAvailable));
         }
         finally
         {

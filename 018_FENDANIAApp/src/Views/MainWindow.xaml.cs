@@ -70,6 +70,7 @@ namespace FENDANIA.App.Views
                         {
                             notifyIcon.Title = "QuickInstaller";
                         }
+                        PresentStartupDialogs();
                     }
                     catch (Exception ex)
                     {
@@ -124,6 +125,32 @@ namespace FENDANIA.App.Views
             {
                 Topmost = false;
                 Activate();
+            }
+
+            PresentStartupDialogs();
+        }
+
+        /// <summary>
+        /// While the window is loaded, shown and active with no dialog open, presents the release
+        /// notes of a new version, then the sharing offer, then the queued blocking conditions; the
+        /// view model shows each at most once a session.
+        /// </summary>
+        private async void PresentStartupDialogs()
+        {
+            if (DataContext is not MainViewModel vm)
+                return;
+
+            bool IsReady() => IsLoaded && IsVisible && IsActive && WindowState != WindowState.Minimized
+                && !MaterialDesignThemes.Wpf.DialogHost.IsDialogOpen("DialogRoot");
+            try
+            {
+                await vm.PresentReleaseNotesIfEligibleAsync(IsReady);
+                await vm.PresentDiagnosticConsentOfferIfEligibleAsync(IsReady);
+                await vm.PresentPendingBlockingConditionsAsync(IsReady());
+            }
+            catch (Exception ex)
+            {
+                App.Logger?.LogError(ex, "Presenting the startup dialogs failed");
             }
         }
 
@@ -188,6 +215,17 @@ namespace FENDANIA.App.Views
         ~MainWindow()
         {
             ReleaseUnmanagedResources();
+        }
+
+        /// <summary>
+        /// A minimized window goes to the tray while MinimizeToTray is set; App sets it for the
+        /// first show, so a /MINIMIZED start lands in the tray.
+        /// </summary>
+        protected override void OnStateChanged(EventArgs e)
+        {
+            base.OnStateChanged(e);
+            if (WindowState == WindowState.Minimized && DataContext is MainViewModel { Settings.MinimizeToTray: true } vm)
+                Dispatcher.BeginInvoke(() => vm.HideWindowCommand.Execute(null));
         }
 
         private const int WM_SETTINGCHANGE = 0x1a;
