@@ -331,6 +331,8 @@ public sealed partial class App : Application, IDisposable
             _vmLocator.SettingsVM.Settings.MinimizeToTray = true;
 
             _mainWindow = new Views.MainWindow();
+            // WPF makes the first window made its MainWindow, which is the splash when one is shown.
+            MainWindow = _mainWindow;
             if (_isInstallUpdates || _startMinimized || _scheduledInvocation != null)
             {
                 _mainWindow.WindowState = WindowState.Minimized;
