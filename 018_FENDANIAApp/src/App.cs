@@ -155,10 +155,21 @@ public sealed partial class App : Application, IDisposable
                 IsAppShutdownStarted = true;
                 MainViewModel.SkipSaveSettings = true;
 
+                // A copy the browser starts with the sign-in's qi-desktop:// callback hands it to the
+                // running copy's sign-in, which waits on this pipe; when that fails the running copy
+                // is told to show the sign-in error.
+                var callback = Task.Run(() => FENDANIA.App.Web.Security.Protocol.ProtocolCallbackArgsHandler.HandleAsync(
+                    AppStartupInfo.Arguments, $"qi-oidc-callback-{FENDANIA.App.Web.QuickInstallerClientCredentials.ClientId}",
+                    CancellationToken.None)).GetAwaiter().GetResult();
                 var msgWindow = ZalnoRia.Core.Windows.Interop.SafeUser32Api.FindWindow(null, "QIMessageWindow");
                 if (msgWindow != IntPtr.Zero)
                 {
-                    if (_isInstallUpdates)
+                    if (callback.Status is not (FENDANIA.App.Web.Security.Protocol.ProtocolCallbackHandlingStatus.NotProtocolCallback
+                        or FENDANIA.App.Web.Security.Protocol.ProtocolCallbackHandlingStatus.Forwarded))
+                    {
+                        ZalnoRia.Core.Windows.Messaging.Messaging.SendText("LOGIN_RETRY", msgWindow);
+                    }
+                    else if (_isInstallUpdates)
                     {
                         // The running copy receives all arguments as one space-separated text
                         // message.
