@@ -8,9 +8,9 @@ namespace NullSoftware.ToolKit;
 public class TrayIcon : TaskbarIcon
 {
     public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-        nameof(Title), typeof(string), typeof(TrayIcon), new PropertyMetadata(null, (d, e) => ((TrayIcon)d).ToolTipText = (string?)e.NewValue ?? string.Empty));
+        nameof(Title), typeof(string), typeof(TrayIcon), new PropertyMetadata(null, (d, e) => d.SetCurrentValue(ToolTipTextProperty, (string?)e.NewValue ?? string.Empty)));
 
-    /// <summary>The text the icon shows when the pointer rests on it.</summary>
+    /// <summary>The text the icon shows when the pointer rests on it, until a ToolTipText binding updates it.</summary>
     public string? Title
     {
         get => (string?)GetValue(TitleProperty);
