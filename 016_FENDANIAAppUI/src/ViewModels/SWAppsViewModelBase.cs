@@ -327,6 +327,8 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
             CheckAllAppsCommand.NotifyCanExecuteChanged();
             InvertCheckedAppsCommand.NotifyCanExecuteChanged();
             ToggleCheckedCommand.NotifyCanExecuteChanged();
+            // The main window's tool buttons follow the pages' busy state.
+            Messenger.Send(new Messaging.MainViewMessage(this, Messaging.MainViewMessageIds.UpdateToolButtonsCanExecute));
         });
     }
 
