@@ -10,6 +10,7 @@ using ZalnoRia.Core.WPF.Helpers;
 using ZalnoRia.Core.WPF.Localization;
 using ZalnoRia.InstalledApps.Models;
 using CommunityToolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using FENDANIA.App.Models;
@@ -151,6 +152,9 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 app.MarkPackageInstallSatisfied();
                 if (app.AppSettings is { } appSettings)
                     appSettings.LastUpdated = DateTime.Now;
+                // The installer's reboot exit code leaves the row waiting for a restart.
+                if (app.SoftwareInstaller?.IsRebootRequired == true)
+                    app.RestartRequired = true;
                 app.RaiseAppSettingsChanged();
             }
             return stageResult;
@@ -240,6 +244,9 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             {
                 // The window state saved before the run is reapplied.
                 WpfHelper.Invoke(() => RestoreMainWindowAfterInstall(orgWindowsState), DispatcherPriority.Normal);
+                // An update that needs a restart brings up the Restart-Windows prompt.
+                if (appsToUpdate.Any(app => app.RestartRequired))
+                    Messenger.Send(new Messaging.MainViewMessage(this, Messaging.MainViewMessageIds.RestartIfNeeded));
             }
         }
     }
