@@ -117,7 +117,7 @@ public sealed class WebClientTests
     }
 
     [TestMethod]
-    public async Task The_desktop_sign_in_completes_on_the_loopback_redirect_and_names_the_user()
+    public async Task The_desktop_sign_in_completes_on_the_loopback_redirect_names_the_user_and_lets_an_app_be_submitted()
     {
         // The test plays the browser: the system's URL opener on Linux is xdg-open, found on PATH.
         var folder = Directory.CreateTempSubdirectory("qi-browser-").FullName;
@@ -146,6 +146,13 @@ public sealed class WebClientTests
             await user.LoadFromStoreAsync(CancellationToken.None);
             user.Current!.UserId.ShouldNotBeNullOrEmpty();
             user.Current.Email.ShouldNotBeNullOrEmpty();
+
+            // Submitting an app (A15) needs the signed-in user: the service answers the page to open.
+            var (api, apiTokens) = CreateApiClient();
+            apiTokens.Tokens = store.Tokens;
+            var submission = await new SoftwareClient(api).PostSubmitAppRedirectAsync(new SubmitAppRequest("Tool", "Tool", "1.0", "Maker",
+                InstallPlatformType.x64, 1033, PackageType.Exe, false, "C:\\Tool", "C:\\Tool\\tool.exe"));
+            submission!.OpenUrl.ShouldContain("/submissions/new?");
         }
         finally
         {
