@@ -1,5 +1,6 @@
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.Logging;
+using FENDANIA.App.UI.Notifications;
 using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Presentation;
 using FENDANIA.Models.Shared.V1.Diagnostics;
@@ -185,5 +186,54 @@ public sealed class ForegroundOperationTests
         Outcome(true, b => b.RecordCompleted("a")).ShouldBe(ForegroundOperationOutcome.Cancelled);
         Outcome(false, b => b.RecordCompleted("a")).ShouldBe(ForegroundOperationOutcome.Mixed);
         Should.Throw<InvalidOperationException>(() => Outcome(false, b => b.RecordCompleted("a"), b => b.RecordCancelled("a")));
+    }
+}
+
+[TestClass]
+public sealed class NotificationTests
+{
+    private sealed class RecordingProvider : IQuickInstallerNotificationProvider
+    {
+        public readonly List<string> Shown = [];
+
+        public ValueTask<NotificationDeliveryResult> DeliverAsync(NotificationEvent notification, Action<NotificationIdentity> onDismissed, CancellationToken cancellationToken = default)
+        {
+            Shown.Add(notification.Message);
+            return ValueTask.FromResult(NotificationDeliveryResult.Delivered());
+        }
+
+        public ValueTask<NotificationDeliveryResult> CloseAsync(NotificationIdentity notification, CancellationToken cancellationToken = default)
+        {
+            Shown.RemoveAt(0);
+            return ValueTask.FromResult(NotificationDeliveryResult.Delivered());
+        }
+    }
+
+    private sealed class Preferences : INotificationPreferenceSource, INotificationSoundPlayer
+    {
+        public bool SoundsEnabled { get; set; }
+
+        public int Played;
+
+        public void Play(NotificationSeverity severity) => Played++;
+    }
+
+    private static NotificationEvent Updates(string message) =>
+        new(Guid.NewGuid(), "updates-available", "Updates", message, NotificationSeverity.Information, TimeSpan.FromMinutes(5));
+
+    [TestMethod]
+    public async Task A_toast_replaces_the_one_with_its_key_sounds_only_when_allowed_and_never_shows_a_path()
+    {
+        var provider = new RecordingProvider();
+        var preferences = new Preferences();
+        using var broker = new NotificationBroker(preferences, provider, preferences, NullLogger<NotificationBroker>.Instance);
+
+        await broker.PublishAsync(Updates("2 updates available"));
+        preferences.SoundsEnabled = true;
+        await broker.PublishAsync(Updates("3 updates available"));
+
+        provider.Shown.ShouldBe(["3 updates available"]);
+        preferences.Played.ShouldBe(1);
+        Should.Throw<ArgumentException>(() => Updates("Log written to C:\\Users\\me\\qi.log"));
     }
 }
