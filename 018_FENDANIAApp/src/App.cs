@@ -113,6 +113,8 @@ public sealed partial class App : Application, IDisposable
             {
                 TraceConfiguration.Register(); //Trace debug messages
                 Logger?.LogInformation("App /UNINSTALL");
+                // OnStartup and OnExit return early, as for a second copy: no window is shown.
+                IsAppShutdownStarted = true;
                 MainViewModel.SkipSaveSettings = true;
                 Current.Shutdown();
 
