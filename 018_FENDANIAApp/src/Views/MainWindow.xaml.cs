@@ -154,6 +154,28 @@ namespace FENDANIA.App.Views
             }
         }
 
+        private bool _settingsCommittedOnExit;
+
+        /// <summary>
+        /// Closing with the settings workspace open first commits it, so its changes (the
+        /// scheduled tasks among them) take effect; the window then closes.
+        /// </summary>
+        private async void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (_settingsCommittedOnExit || DataContext is not MainViewModel { IsSettingsWorkspaceOpen: true } main)
+                return;
+            e.Cancel = true;
+            _settingsCommittedOnExit = true;
+            try
+            {
+                await main.CommitSettingsWorkspaceOnExitAsync();
+            }
+            finally
+            {
+                Close();
+            }
+        }
+
         /// <summary>
         /// Removes the tray icon before shutdown, or the icon can linger in the tray after the
         /// process ends.
