@@ -1,3 +1,4 @@
+using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.ViewModels;
 using System.Linq;
 
@@ -292,108 +293,14 @@ public sealed class AnalyticsConsentCoordinator : IAnalyticsConsentCoordinator, 
         Current = next;
         CloseActivityAdmission();
 
-        // Each step's failure is kept separately so the in-memory Declined state, the observer
-        // notification and the remaining durable step still run before anything is thrown.
-        Exception? revocationFailure = null;
-        Exception? persistenceFailure = null;
-        Exception? revocationClearFailure = null;
-        var revocationMarkerPersisted = false;
-
-        try
-        {
-            // The marker is written before the settings save so a crash between the two still
-            // leaves a durable record of the revocation.
-            _revocationStore.MarkRevoked();
-            revocationMarkerPersisted = true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            revocationFailure = ex;
-        }
-
-        try
-        {
-            _save(next);
-            // The marker is cleared only when it was written and the save succeeded; if clearing
-            // fails, the stale marker only re-applies Declined on the next start.
-            if (revocationMarkerPersisted)
-            {
-                try
-                {
-                    _revocationStore.Clear();
-                }
-                catch (Exception ex) when (
-                    ex is IOException or UnauthorizedAccessException)
-                {
-                    revocationClearFailure = ex;
-                }
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            persistenceFailure = ex;
-        }
-
-        var observerFailure = PublishChange(previous, next);
-        // Neither the settings file nor the revocation marker records the revocation.
-        if (persistenceFailure is not null && !revocationMarkerPersisted)
-        {
-            throw new AggregateException(
-                "Neither usage-analytics consent revocation record could be persisted.",
-                new[] { revocationFailure, persistenceFailure, observerFailure }
-                    .OfType<Exception>());
-        }
-
-        if (persistenceFailure is not null
-            || revocationClearFailure is not null
-            || observerFailure is not null)
-        {
-            // The retained marker or the durable Declined settings file keeps the revocation.
-            throw new AggregateException(
-                "Usage-analytics consent was revoked, but persistence or observer work failed.",
-                new[] { persistenceFailure, revocationClearFailure, observerFailure }
-                    .OfType<Exception>());
-        }
+        ConsentRevocation.Persist(_revocationStore.MarkRevoked, () => _save(next), _revocationStore.Clear,
+            () => PublishChange(previous, next), "usage-analytics");
     }
 
     private Exception? PublishChange(
         AnalyticsConsentState previous,
         AnalyticsConsentState current)
-    {
-        // Handlers are snapshotted and called one by one so a throwing observer cannot stop the
-        // rest from being notified.
-        var handlers = Changed?.GetInvocationList();
-        if (handlers is null)
-        {
-            return null;
-        }
-
-        List<Exception>? observerFailures = null;
-        var args = new AnalyticsConsentChangedEventArgs(previous, current);
-        foreach (var handler in handlers)
-        {
-            if (handler is not EventHandler<AnalyticsConsentChangedEventArgs> observer)
-            {
-                continue;
-            }
-
-            try
-            {
-                observer(this, args);
-            }
-            catch (Exception ex)
-            {
-                (observerFailures ??= []).Add(ex);
-            }
-        }
-
-        // One failure is returned as is; two or more are wrapped in a single AggregateException.
-        return observerFailures is null
-            ? null
-            : observerFailures.Count == 1
-                ? observerFailures[0]
-                : new AggregateException("Usage-analytics consent observers failed.", observerFailures);
-    }
+        => ConsentRevocation.PublishChange(Changed, this, new AnalyticsConsentChangedEventArgs(previous, current), "usage-analytics");
 
     private void OpenActivityAdmission()
     {

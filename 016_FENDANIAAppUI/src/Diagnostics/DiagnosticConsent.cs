@@ -272,97 +272,12 @@ public sealed class DiagnosticConsentCoordinator : IDiagnosticConsentCoordinator
         // Stop new reports before disk I/O.
         Current = next;
 
-        Exception? revocationFailure = null;
-        Exception? persistenceFailure = null;
-        Exception? revocationClearFailure = null;
-        var revocationMarkerPersisted = false;
-
-        try
-        {
-            // The marker is written before the settings save so a crash between the two still
-            // leaves a durable record of the revocation.
-            _revocationStore.MarkRevoked();
-            revocationMarkerPersisted = true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            revocationFailure = ex;
-        }
-
-        try
-        {
-            _save(next);
-            if (revocationMarkerPersisted)
-            {
-                try
-                {
-                    _revocationStore.Clear();
-                }
-                catch (Exception ex) when (
-                    ex is IOException or UnauthorizedAccessException)
-                {
-                    revocationClearFailure = ex;
-                }
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            persistenceFailure = ex;
-        }
-
-        var observerFailure = PublishChange(previous, next);
-        if (persistenceFailure is not null && !revocationMarkerPersisted)
-        {
-            throw new AggregateException(
-                "Neither diagnostic consent revocation record could be persisted.",
-                new[] { revocationFailure, persistenceFailure, observerFailure }
-                    .OfType<Exception>());
-        }
-
-        if (persistenceFailure is not null
-            || revocationClearFailure is not null
-            || observerFailure is not null)
-        {
-            throw new AggregateException(
-                "Diagnostic consent was revoked, but persistence or observer work failed.",
-                new[] { persistenceFailure, revocationClearFailure, observerFailure }
-                    .OfType<Exception>());
-        }
+        ConsentRevocation.Persist(_revocationStore.MarkRevoked, () => _save(next), _revocationStore.Clear,
+            () => PublishChange(previous, next), "diagnostic");
     }
 
     private Exception? PublishChange(
         DiagnosticConsentState previous,
         DiagnosticConsentState current)
-    {
-        var handlers = Changed?.GetInvocationList();
-        if (handlers is null)
-        {
-            return null;
-        }
-
-        List<Exception>? observerFailures = null;
-        var args = new DiagnosticConsentChangedEventArgs(previous, current);
-        foreach (var handler in handlers)
-        {
-            if (handler is not EventHandler<DiagnosticConsentChangedEventArgs> observer)
-            {
-                continue;
-            }
-
-            try
-            {
-                observer(this, args);
-            }
-            catch (Exception ex)
-            {
-                (observerFailures ??= []).Add(ex);
-            }
-        }
-
-        return observerFailures is null
-            ? null
-            : observerFailures.Count == 1
-                ? observerFailures[0]
-                : new AggregateException("Diagnostic consent observers failed.", observerFailures);
-    }
+        => ConsentRevocation.PublishChange(Changed, this, new DiagnosticConsentChangedEventArgs(previous, current), "diagnostic");
 }
