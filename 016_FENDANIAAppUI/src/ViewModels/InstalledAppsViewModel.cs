@@ -1580,19 +1580,7 @@ namespace FENDANIA.App.UI.ViewModels
         #region GetInstalledApps
 
         protected override ForegroundOperationDefinition CreateRefreshOperationDefinition()
-            => new ForegroundOperationDefinition(
-                "InstalledApps.Scan",
-                ForegroundOperationIntent.Scan,
-                Loc.Get("InstalledApps.Scanning"),
-                Loc.Get("InstalledApps.ScanCompletedFormat", Apps.Count),
-                Loc.Get("Status.Cancelled"),
-                Loc.Get("Common.ErrorOccured"),
-                FailureExpectation.ExpectedExternalOutcome,
-                terminalStatusFactory: result => result.Outcome == ForegroundOperationOutcome.Completed
-                    ? Loc.Get("InstalledApps.ScanCompletedFormat", Apps.Count)
-                    : result.Outcome == ForegroundOperationOutcome.Cancelled
-                        ? Loc.Get("Status.Cancelled")
-                        : Loc.Get("Common.ErrorOccured"));
+            => CreateScanOperationDefinition("InstalledApps.Scan", "InstalledApps.Scanning", "InstalledApps.ScanCompletedFormat");
 
         public override async Task OnScanAppsAsync(CancellationToken ct)
         {

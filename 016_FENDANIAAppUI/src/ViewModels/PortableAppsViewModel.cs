@@ -112,19 +112,7 @@ public class PortableAppsViewModel : UpdateAppsViewModelBase<PortableAppViewMode
         => ValueTask.FromResult<IAsyncDisposable>(_noDeferral);
 
     protected override ForegroundOperationDefinition CreateRefreshOperationDefinition()
-        => new ForegroundOperationDefinition(
-            "PortableApps.Scan",
-            ForegroundOperationIntent.Scan,
-            Loc.Get("PortableApps.Scanning"),
-            Loc.Get("PortableApps.ScanCompletedFormat", Apps.Count),
-            Loc.Get("Status.Cancelled"),
-            Loc.Get("Common.ErrorOccured"),
-            FailureExpectation.ExpectedExternalOutcome,
-            terminalStatusFactory: result => result.Outcome == ForegroundOperationOutcome.Completed
-                ? Loc.Get("PortableApps.ScanCompletedFormat", Apps.Count)
-                : result.Outcome == ForegroundOperationOutcome.Cancelled
-                    ? Loc.Get("Status.Cancelled")
-                    : Loc.Get("Common.ErrorOccured"));
+        => CreateScanOperationDefinition("PortableApps.Scan", "PortableApps.Scanning", "PortableApps.ScanCompletedFormat");
 
     /// <summary>
     /// Scans the portable apps folder and the include paths (the exclude paths are skipped) and

@@ -369,6 +369,22 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     #endregion
 
+    /// <summary>A page's scan: its status while scanning, then the count it found.</summary>
+    protected ForegroundOperationDefinition CreateScanOperationDefinition(string name, string scanningKey, string completedFormatKey)
+        => new(
+            name,
+            ForegroundOperationIntent.Scan,
+            Loc.Get(scanningKey),
+            Loc.Get(completedFormatKey, Apps.Count),
+            Loc.Get("Status.Cancelled"),
+            Loc.Get("Common.ErrorOccured"),
+            FENDANIA.App.UI.Diagnostics.FailureExpectation.ExpectedExternalOutcome,
+            terminalStatusFactory: result => result.Outcome == ForegroundOperationOutcome.Completed
+                ? Loc.Get(completedFormatKey, Apps.Count)
+                : result.Outcome == ForegroundOperationOutcome.Cancelled
+                    ? Loc.Get("Status.Cancelled")
+                    : Loc.Get("Common.ErrorOccured"));
+
     #region Local cache
 
     /// <summary>
