@@ -105,7 +105,7 @@ public static class SWInstallerExtensions
     /// Order matters: a missing definition wins over restart, restart over server error, and the
     /// server verdict is consulted only when none of these apply.
     /// </summary>
-    public static SWPackageStatus SetAppUpdate(this IUpdateSWInstallerViewModel app)
+    public static SWPackageStatus SetAppUpdate(this IUpdateSWInstaller app)
     {
         if (app.SoftwareInstaller == null)
         {
@@ -215,10 +215,19 @@ public static class SWInstallerExtensions
     }
 
     /// <summary>
+    /// Takes the row's catalog match from an updates check and shows the verdict it carries.
+    /// </summary>
+    public static void ApplyUpdateMatch(this IUpdateSWInstaller app, SWUpdateCheckResult result)
+    {
+        app.SoftwareInstaller = result.Matches?.GetValueOrDefault(app.AppKey);
+        app.SetAppUpdateStatus();
+    }
+
+    /// <summary>
     /// SetAppUpdate runs first because ApplyRememberedStatus and the ignore checks read the verdict
     /// and UpdateKind it copies from the installer.
     /// </summary>
-    public static void SetAppUpdateStatus(this IUpdateSWInstallerViewModel app)
+    public static void SetAppUpdateStatus(this IUpdateSWInstaller app)
     {
         var status = SetAppUpdate(app);
         app.ApplyRememberedStatus();

@@ -896,17 +896,19 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
         if (!HasUpdatesBeenChecked)
             return;
 
-        var disableCheckForUpdate = appList != null;
         appList ??= Apps.ToList();
         appUpdatesCheck ??= await AppUpdatesService.GetUpdatesAsync(appList.Select(CaptureUpdateCheckRequest).ToList(), appList.FirstOrDefault()?.IsPortable ?? false, ct);
 
         WpfHelper.Invoke(() =>
         {
             foreach (var app in appList)
-                app.SoftwareInstaller = appUpdatesCheck.Matches?.GetValueOrDefault(app.AppKey);
+            {
+                app.Submission = appUpdatesCheck.Submissions?.GetValueOrDefault(app.AppKey);
+                app.ApplyUpdateMatch(appUpdatesCheck);
+            }
             AddNewUpdates(appList);
             UpdateRelatedAppRows(appUpdatesCheck, null);
-            if (!disableCheckForUpdate && Settings.AppsUpdatesAutoCheck)
+            if (Settings.AppsUpdatesAutoCheck)
                 SetUpdatesChecked();
             RefreshUpdatesCount();
             FilterApps();
@@ -936,7 +938,17 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
     {
         // An empty list is scanned first, and the scan checks it as well.
         if (Apps.Count == 0)
-            await LoadListIfNeededAsync(scanWithoutCache: true);
+        {
+            _announceScanUpdates = announceAvailableUpdates;
+            try
+            {
+                await LoadListIfNeededAsync(scanWithoutCache: true);
+            }
+            finally
+            {
+                _announceScanUpdates = true;
+            }
+        }
         else
             await OnCheckUpdatesAsync(cancellationToken, disableNotify: !announceAvailableUpdates);
     }
@@ -989,8 +1001,11 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
         await OnScanAppsAsync(ct);
         IsViewRefreshed = true;
         ct.ThrowIfCancellationRequested();
-        await OnCheckUpdatesAsync(ct);
+        await OnCheckUpdatesAsync(ct, disableNotify: !_announceScanUpdates);
     }
+
+    // Whether the check that follows a scan announces the updates it finds.
+    private bool _announceScanUpdates = true;
 
     // The update pipeline installs what it downloads only under an Update intent.
     protected override ForegroundOperationIntent ApplyIntent => ForegroundOperationIntent.Update;

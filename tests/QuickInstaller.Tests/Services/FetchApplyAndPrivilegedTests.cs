@@ -156,7 +156,7 @@ public sealed class PackageFetchAndUpdatesTests
     }
 
     [TestMethod]
-    public async Task The_updates_check_of_installed_apps_maps_the_service_answer_by_app_key()
+    public async Task The_update_verdict_the_service_answers_ends_on_the_installed_row()
     {
         var catalog = await _client.GetSWCacheAsync(DateTimeOffset.MinValue, InstallPlatformType.x64, CancellationToken.None);
         var installer = catalog.SoftwareInstalls.First(x => !x.IsPortable && x.Platforms.HasFlag(InstallPlatformType.x64));
@@ -167,6 +167,10 @@ public sealed class PackageFetchAndUpdatesTests
 
         result.CheckedAppKeys.ShouldContain(app.AppKey);
         result.Matches![app.AppKey].UpdateVerdict.ShouldBe(true);
+        // As the page's RefreshUpdates applies the answer to each row it checked.
+        app.ApplyUpdateMatch(result);
+        (app.IsUpdateAvailable, app.CanUpdate).ShouldBe((true, true));
+        app.SWStatus.Status.ShouldBeOneOf(SWPackageStatus.MinorUpdateAvailable, SWPackageStatus.MajorUpdateAvailable);
     }
 }
 
