@@ -101,12 +101,13 @@ public sealed class ViewModelLocator
         services.AddSingleton(sp => new PrivilegedHostClient(sp.GetRequiredService<IPrivilegedHostAvailabilityService>(), sp.GetRequiredService<ILogger<PrivilegedHostClient>>()));
         services.AddSingleton<IPrivilegedOperationClient>(sp => sp.GetRequiredService<PrivilegedHostClient>());
         services.AddSingleton<IPrivilegedHostHandoffClient>(sp => sp.GetRequiredService<PrivilegedHostClient>());
+        services.AddSingleton<ICurrentUserMsixDeployment>(_ => new CurrentUserMsixDeployment(new WindowsCurrentUserMsixDeploymentPlatform()));
         services.AddSingleton<IResumableFetchStore>(_ => new ResumableFetchStore());
         services.AddSingleton<IAppPackageFetchService>(sp => new AppPackageFetchService(sp.GetRequiredService<SettingsModel>(), sp.GetRequiredService<ISoftwareClient>(), loggerFactory,
             new ResumableFetchSessionService(sp.GetRequiredService<IResumableFetchStore>(), new FetchRetryDelay(), loggerFactory), sp.GetRequiredService<IResumableFetchStore>()));
         services.AddSingleton<IAppPackageApplyService>(sp => new AppPackageApplyService(sp.GetRequiredService<ISoftwareClient>(), sp.GetRequiredService<IAdministratorAccessConsentService>(),
             sp.GetRequiredService<IPrivilegedOperationClient>(), new ZalnoRia.Core.Windows.Processes.ProcessService(),
-            new CurrentUserMsixDeployment(new WindowsCurrentUserMsixDeploymentPlatform()), loggerFactory));
+            sp.GetRequiredService<ICurrentUserMsixDeployment>(), loggerFactory));
         services.AddSingleton(sp => new SWInstallsCacheService(sp.GetRequiredService<SettingsModel>(), sp.GetRequiredService<ISoftwareClient>(),
             sp.GetRequiredService<IQuickInstallerClient>(), loggerFactory));
 

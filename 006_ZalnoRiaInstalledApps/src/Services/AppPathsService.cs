@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using ZalnoRia.Core;
@@ -18,6 +19,9 @@ public sealed class AppPathsService(ILogger logger) : IAppPathsService
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string ApplicationsKey = @"Software\Classes\Applications";
 
+    // AppPath.Files has no public setter: each cached folder's files are read into the dictionary it makes.
+    private static readonly JsonSerializerOptions CacheReadOptions = new() { PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate };
+
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
     private AppPathCollection _appPathsList = [];
     private bool _disposed;
@@ -35,7 +39,7 @@ public sealed class AppPathsService(ILogger logger) : IAppPathsService
 
         try
         {
-            _appPathsList = JsonSerializer.Deserialize<AppPathCollection>(File.ReadAllText(CacheFileName)) ?? [];
+            _appPathsList = JsonSerializer.Deserialize<AppPathCollection>(File.ReadAllText(CacheFileName), CacheReadOptions) ?? [];
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)

@@ -124,7 +124,7 @@ public class PortableAppsRepository : IPortableAppsRepository
     /// <returns>A <see cref="List{PortableApp}"/> collection</returns>
     public List<PortableApp> GetPortableAppsFromFolder(string folderPath, bool verifyCanAdd = true, CancellationToken ct = default)
     {
-        List<string> excludeList = new(DefaultExcludedList);
+        List<string> excludeList = [.. DefaultExcludedList.Concat(ExcludedList).Distinct()];
         List<string> exeFiles = folderPath.SearchDirectory("*.exe", excludeList, CanAddFile, ct);
 
         exeFiles = [.. exeFiles.Distinct().OrderBy(x => x)];

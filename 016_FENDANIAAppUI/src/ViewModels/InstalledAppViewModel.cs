@@ -441,7 +441,7 @@ public class InstalledAppViewModel : InstalledAppModel, IUpdateSWInstallerViewMo
         }
     }
 
-    private bool RequiresAdministrator => !IsMsix && !IsCurrentUser;
+    private bool RequiresAdministrator => !IsMsix && !IsCurrentUser && SoftwareInstaller?.InstallOptions.RunAsCurrentUser != true;
 
     private async Task<bool> RunRegisteredCommandAsync(
         UninstallMode mode,
@@ -452,6 +452,10 @@ public class InstalledAppViewModel : InstalledAppModel, IUpdateSWInstallerViewMo
         IsMonitoringEnabled = false;
         try
         {
+            // An MSIX package registers no uninstaller: the current user's deployment removes it.
+            if (IsMsix && mode == UninstallMode.Uninstall)
+                return await Ioc.Default.GetRequiredService<ICurrentUserMsixDeployment>().RemoveAsync(PackageFamilyName!, ct);
+
             if (administratorAccess is not null && RequiresAdministrator)
             {
                 if (administratorAccess.Cancelled)
@@ -484,6 +488,7 @@ public class InstalledAppViewModel : InstalledAppModel, IUpdateSWInstallerViewMo
                     return false;
                 }
                 RestartRequired |= IsRestartExitCode(result.ExitCode);
+                LocalAppService.Save();
                 return true;
             }
 
@@ -502,6 +507,7 @@ public class InstalledAppViewModel : InstalledAppModel, IUpdateSWInstallerViewMo
                 return false;
             }
             RestartRequired |= IsRestartExitCode(processResult.ExitCode);
+            LocalAppService.Save();
             return true;
         }
         finally

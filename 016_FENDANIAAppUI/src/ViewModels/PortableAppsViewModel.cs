@@ -15,6 +15,7 @@ using FENDANIA.App.UI.Operations;
 using FENDANIA.App.UI.Presentation;
 using FENDANIA.App.UI.Services;
 using FENDANIA.Models.Shared;
+using FENDANIA.PrivilegedOperations;
 
 namespace FENDANIA.App.UI.ViewModels;
 
@@ -186,6 +187,7 @@ public class PortableAppsViewModel : UpdateAppsViewModelBase<PortableAppViewMode
             return;
         }
 
+        AttachRememberedState([app]);
         if (!appModels.Contains(app))
             appModels.Add(app);
 
@@ -196,6 +198,16 @@ public class PortableAppsViewModel : UpdateAppsViewModelBase<PortableAppViewMode
     protected override void AddNewUpdates(List<PortableAppViewModel> appsList)
     {
     }
+
+    protected override void OnCheckedAppsChange()
+    {
+        base.OnCheckedAppsChange();
+        CreateCheckedAppsShortcutCommand?.NotifyCanExecuteChanged();
+    }
+
+    // Portable lists make no system restore point; the batch logs this and goes on.
+    protected override Task<PrivilegedExecutionResult> CreateUpdateSystemRestorePointAsync(AdministratorAccessResolution access, CancellationToken cancellationToken)
+        => Task.FromResult(new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Unsupported, null, "Portable apps have no system restore point."));
 
     #region Install and uninstall
 

@@ -272,6 +272,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                             appInstall.MarkPackageInstallSatisfied();
                             appInstall.AppSettings?.LastUpdated = DateTime.UtcNow;
                             appInstall.RaiseAppSettingsChanged();
+                            LocalAppService.Save();
                             automatic?.Mark(
                                 groupItems.Where(row => !reflectedRows.Contains(row)),
                                 AutomaticUpdateRunItemReason.VersionUnchanged);

@@ -142,6 +142,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
             var administratorAccess = item.PreparedPrivilegeRequirement is PrivilegeRequirement.Administrator or PrivilegeRequirement.InstallerManaged
                 ? await ResolveBatchAdministratorAccessAsync(token)
                 : AdministratorAccessResolution.NotRequired;
+            await TryCloseAppBeforeUpdate(app, token);
             var applyResult = await ApplyPreparedUpdateInstallAsync(app, item.TakePreparation(), administratorAccess, token);
             var stageResult = AppBatchPipeline.FromApplyResult(applyResult, () => AppBatchStageResult.Failed(
                 app.SWStatus.LastException ?? new InvalidOperationException($"Update did not complete for '{app.AppDisplayName}'."),
@@ -156,6 +157,7 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 if (app.SoftwareInstaller?.IsRebootRequired == true)
                     app.RestartRequired = true;
                 app.RaiseAppSettingsChanged();
+                LocalAppService.Save();
             }
             return stageResult;
         }

@@ -166,7 +166,7 @@ namespace FENDANIA.App.UI.ViewModels
 
             using var review = new OperationBatchReviewModel(CreateRemovalReviewRequest(
                 reviewItems,
-                static item => item.Source is TItem { IsBusy: false }));
+                item => item.Source is TItem { IsBusy: false } source && IsRemovalAvailable(source)));
             // Set before awaiting so the guard above blocks a second review while this one is
             // open; cleared in finally even if Completion faults.
             ActiveOperationBatchReview = review;

@@ -1012,7 +1012,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> : SWAppsViewModelBa
 
     protected override async Task ApplyUpdatesAsync(bool silent, CancellationToken ct, bool autoApplyAllUpdates = false)
     {
-        var appsToUpdate = autoApplyAllUpdates ? GetAppsToUpdate(false, null) : GetAppsToUpdate(true, null);
+        // The checked rows were filtered to those with a catalog match when the apply began.
+        var appsToUpdate = autoApplyAllUpdates ? GetAppsToUpdate(false, null) : AppsToUpdate;
         if (appsToUpdate.Count > 0)
             await UpdateAppsAsync(appsToUpdate, silent, autoApplyAllUpdates, CurrentForegroundOperation, ct);
     }

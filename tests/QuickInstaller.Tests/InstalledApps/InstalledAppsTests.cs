@@ -143,4 +143,39 @@ public class InstalledAppsTests
         repository.BlackListAppNames = ["tool*"];
         repository.GetPortableAppsFromFolder(_root).ShouldBeEmpty();
     }
+
+    [TestMethod]
+    public void PortableScan_LeavesOutTheUsersExcludedFolders()
+    {
+        foreach (var name in new[] { "Keep", "Skip" })
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+            File.WriteAllBytes(Path.Combine(folder, name.ToLowerInvariant() + ".exe"), BinaryPlatformDetectorTests.BuildPe(0x8664, true, null));
+        }
+        var repository = new PortableAppsRepository(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance)
+        {
+            ExcludedList = [Path.Combine(_root, "Skip")]
+        };
+
+        repository.GetPortableAppsFromFolder(_root).Select(app => app.InstallExecutable).ShouldBe([Path.Combine(_root, "Keep", "keep.exe")]);
+    }
+
+    [TestMethod]
+    public void AppPathsCache_GivesBackEachFoldersFiles()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "Tool")).FullName;
+        var exe = Path.Combine(folder, "tool.exe");
+        File.WriteAllBytes(exe, BinaryPlatformDetectorTests.BuildPe(0x8664, true, null));
+        var service = new AppPathsService(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance) { CacheFileName = Path.Combine(_root, "AppPaths.json") };
+        // As the service writes its cache after a refresh.
+        File.WriteAllText(service.CacheFileName, System.Text.Json.JsonSerializer.Serialize(new AppPathCollection
+        {
+            new AppPath(new AppPathFile(folder, Path.Combine(_root, "Tool.lnk"), exe, "", folder, AppPathSource.DesktopLink))
+        }));
+
+        service.GetCache().ShouldBeTrue();
+
+        service.AppPathsList.Single().Files.Keys.ShouldBe([exe]);
+        service.AppPathsList[0].Files[exe.ToUpperInvariant()].AppPathSource.ShouldBe(AppPathSource.DesktopLink);
+    }
 }

@@ -172,6 +172,18 @@ public sealed class PackageFetchAndUpdatesTests
         (app.IsUpdateAvailable, app.CanUpdate).ShouldBe((true, true));
         app.SWStatus.Status.ShouldBeOneOf(SWPackageStatus.MinorUpdateAvailable, SWPackageStatus.MajorUpdateAvailable);
     }
+
+    [TestMethod]
+    public async Task A_catalog_installer_ending_with_its_reboot_code_leaves_the_row_waiting_for_a_restart()
+    {
+        var catalog = await _client.GetSWCacheAsync(DateTimeOffset.MinValue, InstallPlatformType.x64, CancellationToken.None);
+        var installer = catalog.SoftwareInstalls.First(x => x.InstallOptions.RebootExitCode != 0);
+
+        installer.InstallExitCode = installer.InstallOptions.RebootExitCode;
+        installer.IsRebootRequired.ShouldBeTrue();
+        installer.InstallExitCode = 0;
+        installer.IsRebootRequired.ShouldBeFalse();
+    }
 }
 
 [TestClass]
