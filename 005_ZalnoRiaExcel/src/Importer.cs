@@ -18,12 +18,13 @@ namespace ZalnoRia.Excel
                 sheetName = workbook.Worksheets.First().Name;
             }
             IXLWorksheet worksheet = workbook.Worksheet(sheetName);
+            int lastColumn = worksheet.LastColumnUsed()?.ColumnNumber() ?? 0;
 
             foreach (IXLRow row in worksheet.RowsUsed(XLCellsUsedOptions.AllContents))
             {
-                // Blank cells inside a row are skipped, so later values shift left and columns
-                // need not line up across rows.
-                IEnumerable<string> cells = row.CellsUsed().Select(cell =>
+                // Cells are read by position up to the sheet's last column, blank ones included,
+                // so the columns line up across rows.
+                IEnumerable<string> cells = row.Cells(1, lastColumn).Select(cell =>
                 {
                     string value = cell.GetValue<string>() ?? string.Empty;
                     // Inner quotes are doubled, so He said "hi" becomes "He said ""hi""".

@@ -13,7 +13,8 @@ namespace ZalnoRia.InstalledApps.Models
         public LocalApp(string line)
         {
             // Fewer than eight columns throws; extra columns beyond the first ten are ignored.
-            if (line.SplitCSV() is var lineColumns && lineColumns.Count < 8)
+            // The namespace's SplitCSV, which trims the quotes the export writes around text.
+            if (ZalnoRia.Core.StringExtensions.SplitCSV(line) is var lineColumns && lineColumns.Count < 8)
                 throw new ArgumentOutOfRangeException(nameof(line), line, "Invalid CSV line.");
             var ndx = 0;
             AppName = lineColumns[ndx++];

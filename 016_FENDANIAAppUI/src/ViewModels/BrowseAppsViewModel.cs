@@ -1288,10 +1288,10 @@ public sealed partial class BrowseAppsViewModel
     }
 
     protected override ForegroundOperationDefinition CreateSingleApplyOperationDefinition(
-        SWPackageViewModel item)
+        SWPackageViewModel item, bool downloadOnly = false)
     {
         var displayName = GetForegroundOperationDisplayName(item);
-        if (!Settings.InstallAfterDownload)
+        if (!Settings.InstallAfterDownload || downloadOnly)
         {
             return new ForegroundOperationDefinition(
                 owner: "BrowseApps.DownloadSingle",

@@ -90,7 +90,8 @@ public class FeedbackViewModel : CommonViewModel
     private async Task SubmitAsync()
     {
         // The e-mail is checked (and offered for saving) before anything is sent.
-        if (!Settings.ConfirmEmailOnSubmit(Email?.Trim() ?? string.Empty)) return;
+        var email = Email?.Trim() ?? string.Empty;
+        if (!Settings.ConfirmEmailOnSubmit(email)) return;
 
         var feedback = new QIUserFeedback
         {
@@ -101,7 +102,7 @@ public class FeedbackViewModel : CommonViewModel
             Context = FeedbackType == UserFeedbackType.App
                 ? string.Join(Environment.NewLine, new[] { AppInfo, AppContextData }.Where(value => !string.IsNullOrWhiteSpace(value)))
                 : _host.GetType().Name,
-            Email = Settings.UserEmail,
+            Email = email,
             FeedbackType = FeedbackType,
             ReplyRequest = ReplyRequest,
             LogFiles = FeedbackLogBundle.CreateDefault().ToList()

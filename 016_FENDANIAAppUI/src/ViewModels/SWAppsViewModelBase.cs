@@ -372,9 +372,9 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         FailureExpectation.ExpectedExternalOutcome,
         itemIds: items.Select(GetForegroundOperationItemId));
 
-    protected virtual ForegroundOperationDefinition CreateSingleApplyOperationDefinition(TItem item) => new(
+    protected virtual ForegroundOperationDefinition CreateSingleApplyOperationDefinition(TItem item, bool downloadOnly = false) => new(
         GetType().Name + ".ApplySingle",
-        Settings.InstallAfterDownload ? ApplyIntent : ForegroundOperationIntent.Download,
+        Settings.InstallAfterDownload && !downloadOnly ? ApplyIntent : ForegroundOperationIntent.Download,
         Loc.Get("Status.ApplyingAppFormat", GetForegroundOperationDisplayName(item)),
         Loc.Get("Status.ApplyingApplicationsCompletedFormat", 1),
         Loc.Get("Status.ApplyingApplicationsCancelled"),
@@ -587,7 +587,7 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         }
     }
 
-    private async Task ApplySelectedAsync(bool silent)
+    private async Task ApplySelectedAsync(bool silent, bool downloadOnly = false)
     {
         if (SelectedApp is not { } app) return;
 
@@ -596,7 +596,7 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         try
         {
             await RunForegroundOperationAsync(
-                CreateSingleApplyOperationDefinition(app),
+                CreateSingleApplyOperationDefinition(app, downloadOnly),
                 (_, ct) => ApplySingleUpdateAsync(app, silent, ct));
         }
         finally
@@ -711,10 +711,10 @@ public abstract class SWAppsViewModelBase<TItem> : CommonViewModel, ISWAppsViewM
         silent => _ = ApplySelectedAsync(silent),
         _ => !IsBusy && SelectedApp?.SoftwareInstaller is not null);
 
-    /// <summary>The selected row, applied with the user's visible (non-silent) flow.</summary>
+    /// <summary>The selected row, downloaded only, with the user's visible (non-silent) flow.</summary>
     private RelayCommand? _downloadSingleAppCommand;
     public RelayCommand DownloadSingleAppCommand => _downloadSingleAppCommand ??= new(
-        () => _ = ApplySelectedAsync(false),
+        () => _ = ApplySelectedAsync(false, downloadOnly: true),
         () => !IsBusy && SelectedApp?.SoftwareInstaller is not null);
 
     /// <summary>

@@ -299,6 +299,8 @@ public abstract partial class UpdateAppsViewModelBase<TItem> :
                 appViewModel.IsCurrentUser,
                 appViewModel.InstallLocation,
                 appViewModel.InstallExecutable);
+            // Signed in through the user context, so the title bar shows the user.
+            await Ioc.Default.GetRequiredService<IUserContextService>().EnsureAuthenticatedAsync(CancellationToken.None);
             var softwareClient = Ioc.Default.GetRequiredService<ISoftwareClient>();
             var response = await softwareClient.PostSubmitAppRedirectAsync(request);
             // A null response ends the flow with no URL opened and no status shown.

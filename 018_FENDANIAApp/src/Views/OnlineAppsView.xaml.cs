@@ -54,6 +54,12 @@ public partial class OnlineAppsView
         }
     }
 
+    private void MoreResultsButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is IBrowseAppsViewModel model)
+            model.RequestNextBatch();
+    }
+
     /// <summary>
     /// Closes the import popup when it loses focus, if the DataContext implements
     /// IBrowseAppsViewModel.

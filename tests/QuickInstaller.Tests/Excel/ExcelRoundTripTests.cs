@@ -1,4 +1,7 @@
+using FENDANIA.App.Models;
+using FENDANIA.App.UI.ViewModels;
 using ZalnoRia.Excel;
+using ZalnoRia.InstalledApps.Models;
 
 namespace QuickInstaller.Tests.Excel;
 
@@ -26,6 +29,32 @@ public class ExcelRoundTripTests
         finally
         {
             File.Delete(file);
+        }
+    }
+
+    [TestMethod]
+    public void The_programs_own_csv_and_excel_exports_import_back_into_the_browse_page()
+    {
+        ILocalApp[] apps =
+        [
+            new InstalledAppModel { AppName = "Example Editor", DisplayVersion = "2.0", Publisher = "Example", Platform = ZalnoRia.InstalledApps.PlatformType.x64 },
+            new InstalledAppModel { AppName = "Tool", Platform = ZalnoRia.InstalledApps.PlatformType.x86 },
+        ];
+        foreach (var extension in new[] { ".csv", ".xlsx" })
+        {
+            var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + extension);
+            try
+            {
+                if (extension == ".csv") apps.ExportListToCsv(file, append: false);
+                else apps.ExportListToExcel(file);
+
+                BrowseImportFile.Read(file).Apps.Select(app => (app.AppName, app.DisplayVersion ?? "", app.Publisher ?? "", app.Platform))
+                    .ShouldBe(apps.Select(app => (app.AppName, app.DisplayVersion ?? "", app.Publisher ?? "", app.Platform)), extension);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
