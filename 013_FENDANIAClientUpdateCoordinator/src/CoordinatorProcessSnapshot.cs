@@ -42,9 +42,7 @@ public static class CoordinatorProcessSnapshot
 			return null;
 		}
 		var source = Environment.ProcessPath ?? throw new InvalidOperationException("The coordinator executable path is unavailable.");
-		// Both tokens must appear somewhere in the arguments, not necessarily next to each other.
-		var installedEntry = args.Any(value => value.Equals("Installed", StringComparison.OrdinalIgnoreCase))
-			&& args.Any(value => value.Equals("--edition", StringComparison.OrdinalIgnoreCase));
+		var installedEntry = IsInstalledEntry(args);
 		var root = CoordinatorStoragePaths.GetSnapshotRoot();
 		var currentFolder = FENDANIA.Models.Shared.V1.ClientUpdates.ClientUpdateCoordinatorSnapshotAuthority.GetCurrentFolder(root);
 		var leasePath = FENDANIA.Models.Shared.V1.ClientUpdates.ClientUpdateCoordinatorSnapshotAuthority.GetLeasePath(root);
@@ -115,6 +113,12 @@ public static class CoordinatorProcessSnapshot
 		// back.
 		return 0;
 	}
+
+	/// <summary>Whether an installed client started this pass, so that the whole folder is copied.</summary>
+	internal static bool IsInstalledEntry(IReadOnlyList<string> args)
+		// Both tokens must appear somewhere in the arguments, not necessarily next to each other.
+		=> args.Any(value => value.Equals("Installed", StringComparison.OrdinalIgnoreCase))
+			&& args.Any(value => value.Equals("--edition", StringComparison.OrdinalIgnoreCase));
 
 	private static void CopyDirectory(string source, string destination)
 	{

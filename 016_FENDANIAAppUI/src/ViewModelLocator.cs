@@ -131,8 +131,9 @@ public sealed class ViewModelLocator
 
         // Settings, the pages and the main window.
         services.AddSingleton(sp => new SettingsViewModel(loggerFactory, sp.GetRequiredService<SettingsModel>(), startup.SettingsStorage, startup.LanguageProvider,
-            new WpfThemeManager(loggerFactory), new ElevatedAutomaticUpdateTaskConfigurator(sp.GetRequiredService<IPrivilegedOperationClient>()),
-            sp.GetRequiredService<DiagnosticConsentSettingsWorkflow>(), sp.GetRequiredService<AnalyticsConsentSettingsWorkflow>(), sp.GetRequiredService<IFailureReporter>()));
+            new WpfThemeManager(loggerFactory), new ElevatedAutomaticUpdateTaskConfigurator(),
+            sp.GetRequiredService<DiagnosticConsentSettingsWorkflow>(), sp.GetRequiredService<AnalyticsConsentSettingsWorkflow>(), sp.GetRequiredService<IFailureReporter>(),
+            sp.GetRequiredService<ActiveInstallationAnalytics>()));
         services.AddSingleton(sp => new InstalledAppsViewModel(new InstalledAppsRegRepository(loggerFactory, null), loggerFactory, sp.GetRequiredService<SettingsModel>(),
             sp.GetRequiredService<IAppPackageFetchService>(), sp.GetRequiredService<IAppPackageApplyService>(), sp.GetRequiredService<IAppUpdatesService>(),
             sp.GetRequiredService<SWInstallsCacheService>(), sp.GetRequiredService<IForegroundOperationRunner>(), sp.GetRequiredService<IStatusPresenter>()));

@@ -485,11 +485,13 @@ public sealed partial class App : Application, IDisposable
             // The registration record goes to the storage folder of the user who asked.
             var localAppData = switches.GetValueOrDefault("--original-user-local-appdata")
                 ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            // The tasks are registered for the user who asked, not for the elevated account.
+            var originalUserSid = switches.GetValueOrDefault("--original-user-sid");
             var integrationStore = new JsonScheduledIntegrationStore(Path.Combine(localAppData,
                 Path.GetFileName(AppVariables.AppUserLocalStorageFolder), "ScheduledIntegration.json"));
             using var registration = AutomaticUpdateTaskRegistrationComposition.CreateProduction(integrationStore,
                 new AutomaticUpdateProductIdentity("QuickInstaller", ApplicationTask.AppTaskFolderName, ApplicationTask.AppTaskFolderName, "Check for updates"),
-                Path.GetDirectoryName(executable)!, executable, ClientBuildIdentity.IsPortable);
+                Path.GetDirectoryName(executable)!, executable, ClientBuildIdentity.IsPortable, originalUserSid);
             switch (switches.GetValueOrDefault("--set-scheduled-updates"))
             {
                 case "absent":
@@ -512,6 +514,7 @@ public sealed partial class App : Application, IDisposable
             if (switches.GetValueOrDefault("--set-autostart") is { } autoStart)
             {
                 using var task = new ApplicationTask(false, "QuickInstaller", "Autostart", "Starts QuickInstaller with Windows.", "/MINIMIZED", runAtLogon: true);
+                task.AppTask.PrincipalUserId = originalUserSid;
                 if (autoStart == "absent")
                 {
                     task.DeleteTask();

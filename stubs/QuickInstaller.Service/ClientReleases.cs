@@ -67,7 +67,8 @@ public sealed class ClientReleases
 
     /// <summary>
     /// The newest release for the client's channel, edition, runtime, deployment mode and
-    /// coordinator contract, compared with the client's version; null when none is published.
+    /// coordinator contract, compared with the client's version (no update when none is
+    /// published); null when the client's version can't be read.
     /// </summary>
     public ClientUpdatePolicyResponse? GetPolicy(ClientUpdateCheckRequest request, Uri packageBase)
     {
@@ -76,9 +77,15 @@ public sealed class ClientReleases
                 && string.Equals(item.Release.RuntimeIdentifier, request.RuntimeIdentifier, StringComparison.OrdinalIgnoreCase)
                 && item.Release.DeploymentMode == request.DeploymentMode
                 && item.Release.CoordinatorContractVersion == request.CoordinatorContractVersion)
-            .MaxBy(item => Version.Parse(item.Release.Version));
-        if (latest.Release is null || !Version.TryParse(request.ClientVersion, out var client))
+            .OrderByDescending(item => Version.Parse(item.Release.Version))
+            .FirstOrDefault();
+        if (!Version.TryParse(request.ClientVersion, out var client))
             return null;
+        // No release for this client: the client and the coordinator read a policy without an
+        // update as "no update".
+        if (latest.Release is null)
+            return new ClientUpdatePolicyResponse(request.Channel, request.ClientVersion, request.ClientVersion, DateTimeOffset.UnixEpoch,
+                IsRequired: false, IsUpdateAvailable: false, Artifact: null!);
 
         var release = latest.Release;
         var artifact = new ClientUpdateArtifactDescriptor(release.Edition, release.RuntimeIdentifier, new Uri(packageBase, latest.Sha256 + ".zip"),

@@ -365,6 +365,9 @@ public sealed class AnalyticsConsentSettingsWorkflow
         _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
+    /// <summary>Whether usage analytics are shared now.</summary>
+    public bool IsSharingEnabled => _consent.HasFreshAffirmativeConsent;
+
     /// <summary>
     /// Durably revokes contribution before a UI toggle completes.
     /// </summary>

@@ -20,6 +20,9 @@ public sealed class DiagnosticConsentSettingsWorkflow
         _lifecycle = lifecycle ?? throw new System.ArgumentNullException(nameof(lifecycle));
     }
 
+    /// <summary>Whether diagnostic reports are shared now.</summary>
+    public bool IsSharingEnabled => _consent.HasFreshAffirmativeConsent;
+
     public async Task SetSharingEnabledAsync(bool enabled, CancellationToken ct)
     {
         // Enabling when fresh consent already exists, or disabling when it does not, is a no-op,

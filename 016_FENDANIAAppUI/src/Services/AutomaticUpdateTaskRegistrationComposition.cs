@@ -49,7 +49,8 @@ namespace FENDANIA.App.UI.Services
         }
 
         /// <summary>
-        /// Creates the production registration for the current account, including the legacy
+        /// Creates the production registration for the current account (or the account of the
+        /// given SID, which the elevated copy gets from the user who asked), including the legacy
         /// administrator task stores.
         /// </summary>
         public static IAutomaticUpdateTaskRegistration CreateProduction(
@@ -57,14 +58,15 @@ namespace FENDANIA.App.UI.Services
             AutomaticUpdateProductIdentity identity,
             string applicationDirectory,
             string applicationExecutablePath,
-            bool isPortable)
+            bool isPortable,
+            string? principalSid = null)
         {
             ArgumentNullException.ThrowIfNull(integrationStore);
             ArgumentNullException.ThrowIfNull(identity);
             ArgumentException.ThrowIfNullOrWhiteSpace(applicationDirectory);
             ArgumentException.ThrowIfNullOrWhiteSpace(applicationExecutablePath);
 
-            string? principalSid = WindowsIdentity.GetCurrent().User?.Value;
+            principalSid ??= WindowsIdentity.GetCurrent().User?.Value;
             if (principalSid is null)
             {
                 throw new InvalidOperationException(

@@ -35,36 +35,37 @@ public sealed class WindowsClientUpdateLauncher(WindowsClientUpdateLauncherOptio
     }
 
     /// <summary>
-    /// The command line the coordinator's CoordinatorCommandLine parses, each option as
-    /// "--name=value": the installed edition names its deployment mode and install scope, the
-    /// portable edition its package root.
+    /// The command line the coordinator's CoordinatorCommandLine parses, each option as its name
+    /// followed by its value (the coordinator's snapshot looks for "--edition" and "Installed" as
+    /// words): the installed edition names its deployment mode and install scope, the portable
+    /// edition its package root.
     /// </summary>
     internal IReadOnlyList<string> BuildArguments(ClientUpdateLaunchRequest request, int clientProcessId)
     {
         List<string> arguments =
         [
-            "--service-url=" + options.ServiceUrl.AbsoluteUri,
-            "--channel=" + options.Channel,
-            "--edition=" + options.Edition,
+            "--service-url", options.ServiceUrl.AbsoluteUri,
+            "--channel", options.Channel.ToString(),
+            "--edition", options.Edition.ToString(),
         ];
         if (options.Edition == ClientEdition.Installed)
         {
             if (options.DeploymentMode is { } deploymentMode)
-                arguments.Add("--deployment-mode=" + deploymentMode);
+                arguments.AddRange(["--deployment-mode", deploymentMode.ToString()]);
             if (options.InstallScope is { } installScope)
-                arguments.Add("--install-scope=" + installScope);
+                arguments.AddRange(["--install-scope", installScope.ToString()]);
         }
-        arguments.Add("--rid=" + options.RuntimeIdentifier);
-        arguments.Add("--client-version=" + options.ClientVersion);
-        arguments.Add("--trigger=" + request.Trigger);
-        arguments.Add("--client-pid=" + clientProcessId.ToString(CultureInfo.InvariantCulture));
-        arguments.Add("--client-exe=" + Path.GetFullPath(options.ClientExecutablePath));
+        arguments.AddRange(["--rid", options.RuntimeIdentifier]);
+        arguments.AddRange(["--client-version", options.ClientVersion]);
+        arguments.AddRange(["--trigger", request.Trigger.ToString()]);
+        arguments.AddRange(["--client-pid", clientProcessId.ToString(CultureInfo.InvariantCulture)]);
+        arguments.AddRange(["--client-exe", Path.GetFullPath(options.ClientExecutablePath)]);
         if (options.Edition == ClientEdition.Portable)
-            arguments.Add("--package-root=" + options.PackageRoot);
+            arguments.AddRange(["--package-root", options.PackageRoot]);
         foreach (var restartArgument in request.RestartArguments)
-            arguments.Add("--restart=" + restartArgument);
+            arguments.AddRange(["--restart", restartArgument]);
         if (request.AcceptedEula is { } eula)
-            arguments.Add("--accepted-eula=" + eula.AcceptanceToken);
+            arguments.AddRange(["--accepted-eula", eula.AcceptanceToken]);
         return arguments;
     }
 

@@ -13,6 +13,7 @@ using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using FENDANIA.App.Models;
+using FENDANIA.App.UI.Analytics;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.Logging;
 using FENDANIA.App.UI.Notifications;
@@ -317,11 +318,12 @@ namespace FENDANIA.App.UI.ViewModels
                         StartInitialClientUpdateCheck();
                     }
                     // The periodic client-update tick first fires 6 hours after construction and
-                    // repeats every 6 hours. The initial check is done separately, 1 s after
-                    // start.
+                    // repeats every 6 hours; the day's active-installation report goes with it. The
+                    // initial check is done separately, 1 s after start.
                     _clientUpdateTimer = new Timer(async (_) =>
                     {
                         await _clientUpdate.TimerTickAsync(CancellationToken.None);
+                        await Ioc.Default.GetRequiredService<ActiveInstallationAnalytics>().RecordActivityAsync(CancellationToken.None);
                     }, null, TimeSpan.FromHours(6), TimeSpan.FromHours(6));
                 }
                 // For the first 10 seconds, AppStartNextMinimized keeps its stored value. After

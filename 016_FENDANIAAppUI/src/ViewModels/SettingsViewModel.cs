@@ -59,13 +59,17 @@ namespace FENDANIA.App.UI.ViewModels
         private readonly AnalyticsConsentSettingsWorkflow _analyticsConsent;
         private readonly SettingsCommitCoordinator<SettingsSnapshot> _commits;
         private readonly SettingsCommitFailureBoundary _failureBoundary;
+        private readonly IActiveInstallationAnalytics? _activeInstallation;
         private OwnedTaskConfigurationChoices _pendingOwnedTasks;
+        // The task choices that took effect: the settings file keeps these, not a choice whose
+        // effect failed or was cancelled.
+        private OwnedTaskConfigurationChoices _appliedOwnedTasks;
 
         public SettingsViewModel(ILoggerFactory loggerFactory, SettingsModel settings, SettingsStorageService storage,
             JsonLanguageProvider languageProvider, IThemeManager themeManager,
             IAutomaticUpdateTaskConfigurator taskConfigurator,
             DiagnosticConsentSettingsWorkflow diagnosticConsent, AnalyticsConsentSettingsWorkflow analyticsConsent,
-            IFailureReporter? failureReporter = null)
+            IFailureReporter? failureReporter = null, IActiveInstallationAnalytics? activeInstallation = null)
         {
             LoggerFactory = loggerFactory;
             Settings = settings;
@@ -74,12 +78,13 @@ namespace FENDANIA.App.UI.ViewModels
             _themeManager = themeManager;
             _diagnosticConsent = diagnosticConsent;
             _analyticsConsent = analyticsConsent;
+            _activeInstallation = activeInstallation;
             _failureBoundary = new SettingsCommitFailureBoundary(_logger, failureReporter ?? NullFailureReporter.Instance);
 
             LoadUserSettings();
             LoadViewSettings();
             var loaded = new SettingsSnapshot(ReadValues(), LoadOwnedTasks());
-            _pendingOwnedTasks = loaded.OwnedTasks;
+            _pendingOwnedTasks = _appliedOwnedTasks = loaded.OwnedTasks;
             _commits = new SettingsCommitCoordinator<SettingsSnapshot>(loaded, PersistAsync,
             [
                 new ThemeAndColorModeSettingsEffect(themeManager),
@@ -199,6 +204,7 @@ namespace FENDANIA.App.UI.ViewModels
                     effects: OwnedTaskEffects)
                 : await _commits.RetryAsync();
             ObserveFailures(result);
+            SaveAppliedOwnedTasks(result);
             OnPropertyChanged(nameof(HasPendingOwnedTaskChanges));
         }
 
@@ -207,6 +213,36 @@ namespace FENDANIA.App.UI.ViewModels
             ArgumentNullException.ThrowIfNull(choices);
             await _diagnosticConsent.SetSharingEnabledAsync(choices.ShareDiagnostics, cancellationToken);
             await _analyticsConsent.SetSharingEnabledAsync(choices.ShareAnalytics, cancellationToken);
+            // Once usage analytics may be shared, today's active-installation report goes.
+            if (choices.ShareAnalytics && _activeInstallation is not null)
+                await _activeInstallation.RecordActivityAsync(cancellationToken);
+        }
+
+        /// <summary>Unticking withdraws the consent, which asks the service to delete what was shared.</summary>
+        public bool ShareDiagnostics
+        {
+            get => _diagnosticConsent.IsSharingEnabled;
+            set => _ = ChangeSharingAsync(new SharingConsentChoices(value, ShareAnalytics));
+        }
+
+        public bool ShareAnalytics
+        {
+            get => _analyticsConsent.IsSharingEnabled;
+            set => _ = ChangeSharingAsync(new SharingConsentChoices(ShareDiagnostics, value));
+        }
+
+        private async Task ChangeSharingAsync(SharingConsentChoices choices)
+        {
+            try
+            {
+                await ApplySharingChoicesAsync(choices, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Changing the sharing choices failed");
+            }
+            OnPropertyChanged(nameof(ShareDiagnostics));
+            OnPropertyChanged(nameof(ShareAnalytics));
         }
 
         /// <summary>
@@ -238,7 +274,7 @@ namespace FENDANIA.App.UI.ViewModels
         }
 
         private static bool IsStoredType(Type type)
-            => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(DateTime);
+            => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(DateTime) || type == typeof(Uri);
 
         private static OwnedTaskDesiredState ToDesiredState(bool enabled)
             => enabled ? OwnedTaskDesiredState.Enabled : OwnedTaskDesiredState.Disabled;
@@ -304,18 +340,47 @@ namespace FENDANIA.App.UI.ViewModels
             _storage.GetUserSetting(nameof(OwnedTaskConfigurationChoices.StartMinuteOfDay), 12 * 60),
             _storage.GetUserSetting(nameof(OwnedTaskConfigurationChoices.OnlyWhenIdle), true));
 
+        /// <summary>
+        /// The task choices are saved as they took effect; SaveAppliedOwnedTasks saves them again
+        /// once their effects ran.
+        /// </summary>
         private ValueTask PersistAsync(SettingsSnapshot snapshot, CancellationToken cancellationToken)
         {
             var values = snapshot.Values.ToDictionary(value => value.Key, value => (object?)value.Value);
-            values[nameof(OwnedTaskConfigurationChoices.AutoStart)] = snapshot.OwnedTasks.AutoStart;
-            values[nameof(OwnedTaskConfigurationChoices.DailyUpdates)] = snapshot.OwnedTasks.DailyUpdates;
-            values[nameof(OwnedTaskConfigurationChoices.UpdateInstalledApps)] = snapshot.OwnedTasks.UpdateInstalledApps;
-            values[nameof(OwnedTaskConfigurationChoices.UpdatePortableApps)] = snapshot.OwnedTasks.UpdatePortableApps;
-            values[nameof(OwnedTaskConfigurationChoices.IntervalDays)] = snapshot.OwnedTasks.IntervalDays;
-            values[nameof(OwnedTaskConfigurationChoices.StartMinuteOfDay)] = snapshot.OwnedTasks.StartMinuteOfDay;
-            values[nameof(OwnedTaskConfigurationChoices.OnlyWhenIdle)] = snapshot.OwnedTasks.OnlyWhenIdle;
+            foreach (var (name, value) in ToStoredValues(_appliedOwnedTasks))
+                values[name] = value;
             _storage.SetUserSettings(values);
             return ValueTask.CompletedTask;
+        }
+
+        private static Dictionary<string, object?> ToStoredValues(OwnedTaskConfigurationChoices tasks) => new()
+        {
+            [nameof(OwnedTaskConfigurationChoices.AutoStart)] = tasks.AutoStart,
+            [nameof(OwnedTaskConfigurationChoices.DailyUpdates)] = tasks.DailyUpdates,
+            [nameof(OwnedTaskConfigurationChoices.UpdateInstalledApps)] = tasks.UpdateInstalledApps,
+            [nameof(OwnedTaskConfigurationChoices.UpdatePortableApps)] = tasks.UpdatePortableApps,
+            [nameof(OwnedTaskConfigurationChoices.IntervalDays)] = tasks.IntervalDays,
+            [nameof(OwnedTaskConfigurationChoices.StartMinuteOfDay)] = tasks.StartMinuteOfDay,
+            [nameof(OwnedTaskConfigurationChoices.OnlyWhenIdle)] = tasks.OnlyWhenIdle
+        };
+
+        /// <summary>
+        /// Keeps the task choices whose effect ran: a failed or cancelled task keeps its earlier
+        /// choice in the file (this run still retries it), so the next start shows what is set.
+        /// </summary>
+        private void SaveAppliedOwnedTasks(SettingsCommitResult<SettingsSnapshot> result)
+        {
+            if (result.Outcome is not (SettingsCommitOutcome.Saved or SettingsCommitOutcome.EffectsFailed or SettingsCommitOutcome.EffectsCancelled))
+                return;
+
+            var chosen = _commits.CommittedSnapshot.OwnedTasks;
+            bool TookEffect(SettingsEffectId effect) => result.Outcome != SettingsCommitOutcome.EffectsCancelled
+                && result.Status.EffectFailures?.Any(failure => failure.Effect == effect) != true;
+            _appliedOwnedTasks = (TookEffect(SettingsEffectId.AutomaticUpdateTaskRegistration) ? chosen : _appliedOwnedTasks) with
+            {
+                AutoStart = TookEffect(SettingsEffectId.StartupRegistration) ? chosen.AutoStart : _appliedOwnedTasks.AutoStart
+            };
+            _storage.SetUserSettings(ToStoredValues(_appliedOwnedTasks));
         }
 
         private void ObserveFailures(SettingsCommitResult<SettingsSnapshot> result)

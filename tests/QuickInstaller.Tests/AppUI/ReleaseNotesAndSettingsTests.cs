@@ -1,5 +1,12 @@
+using FENDANIA.App.Models;
+using FENDANIA.App.UI.Analytics;
+using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.ReleaseNotes;
+using FENDANIA.App.UI.Services;
 using FENDANIA.App.UI.Settings;
+using FENDANIA.App.UI.ViewModels;
+using FENDANIA.Models.Shared;
+using FENDANIA.PrivilegedOperations;
 using Microsoft.Extensions.Logging.Abstractions;
 using QI.ReleaseNotes;
 
@@ -136,5 +143,71 @@ public sealed class SettingsCommitTests
         failTheme = false;
         (await coordinator.RetryAsync()).Outcome.ShouldBe(SettingsCommitOutcome.Saved);
         (theme.Applied.Count, language.Applied.Count).ShouldBe((1, 1));
+    }
+}
+
+[TestClass]
+[DoNotParallelize]
+public sealed class SettingsWorkspaceTests
+{
+    private sealed class Themes : FENDANIA.App.UI.Theming.IThemeManager
+    {
+        public ThemeSelection Current => default!;
+        public IReadOnlyList<FENDANIA.App.UI.Theming.BuiltInTheme> BuiltInThemes => [];
+        public void Apply(ThemeSelection selection) { }
+        public void Dispose() { }
+    }
+
+    /// <summary>A task configuration that Windows refuses.</summary>
+    private sealed class RefusedTasks : IAutomaticUpdateTaskConfigurator
+    {
+        public PrivilegedExecutionResult Configure(AutomaticUpdateTaskOptions request, PrivilegedHostLifetime hostLifetime) => Refused;
+        public PrivilegedExecutionResult ConfigureOwnedTasks(OwnedTaskConfigurationChoices choices, PrivilegedHostLifetime hostLifetime) => Refused;
+        private static PrivilegedExecutionResult Refused => new(PrivilegedExecutionOutcome.Failed, 1, "refused");
+    }
+
+    private sealed class NoDeletion : IDiagnosticLifecycleService, IAnalyticsDeletionService
+    {
+        public Task StartAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task WhenDeletionRequestRecordedAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task ProcessPendingAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    // As ViewModelLocator composes it, over the user settings file of this test's instance.
+    private static SettingsViewModel Open(SettingsModel settings)
+    {
+        var storage = new SettingsStorageService(NullLoggerFactory.Instance);
+        DiagnosticConsentState? diagnostics = null;
+        var diagnosticConsent = new DiagnosticConsentCoordinator(() => diagnostics!, state => diagnostics = state, () => false, () => { },
+            revocationStore: new FileDiagnosticConsentRevocationStore(storage.DiagnosticConsentRevocationFile));
+        return new SettingsViewModel(NullLoggerFactory.Instance, settings, storage, new ZalnoRia.Core.WPF.Localization.JsonLanguageProvider(),
+            new Themes(), new RefusedTasks(), new DiagnosticConsentSettingsWorkflow(diagnosticConsent, new NoDeletion()),
+            new AnalyticsConsentSettingsWorkflow(new AnalyticsConsentCoordinator(storage),
+                new AnalyticsIdentifierManager(new FileAnalyticsStateStore(NullLogger<FileAnalyticsStateStore>.Instance)), new NoDeletion()));
+    }
+
+    [TestMethod]
+    public async Task The_service_address_loads_back_and_a_task_that_failed_is_saved_as_it_was()
+    {
+        var previous = Environment.GetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE");
+        Environment.SetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE", "settings-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var standIn = new Uri("http://127.0.0.1:5105/");
+            var workspace = Open(new SettingsModel { ServiceUrl = standIn });
+            workspace.SaveUserSettings();
+            workspace.StartWithWindows = true;
+            await workspace.ApplyPendingOwnedTasksAsync();
+            workspace.CommitStatus.ShouldBe(SettingsCommitDisplayState.SavedEffectFailed);
+
+            var next = Open(new SettingsModel());
+            next.Settings.ServiceUrl.ShouldBe(standIn);
+            next.StartWithWindows.ShouldBeFalse();
+        }
+        finally
+        {
+            Directory.Delete(AppVariables.AppUserLocalStorageFolder, true);
+            Environment.SetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE", previous);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using FENDANIA.App.Models;
 using FENDANIA.App.UI.Services;
 using FENDANIA.App.Web;
 using FENDANIA.App.Web.Clients;
@@ -312,12 +313,17 @@ public sealed class ScheduledAndSelfUpdateTests
             ClientReleaseChannel.Test, ClientEdition.Installed, ClientDeploymentMode.Machine, InstallScopeType.User, "win-x64");
         var portable = installed with { Channel = ClientReleaseChannel.Production, Edition = ClientEdition.Portable, DeploymentMode = null, InstallScope = null, RuntimeIdentifier = "win-any" };
 
-        var parsed = CoordinatorCommandLine.Parse(new WindowsClientUpdateLauncher(installed).BuildArguments(new ClientUpdateLaunchRequest(ClientUpdateTrigger.Restart, false, restart, eula), 4242));
+        var installedArguments = new WindowsClientUpdateLauncher(installed).BuildArguments(new ClientUpdateLaunchRequest(ClientUpdateTrigger.Restart, false, restart, eula), 4242);
+        // An installed client's pass copies the coordinator's whole folder, a portable one only its executable.
+        CoordinatorProcessSnapshot.IsInstalledEntry(installedArguments).ShouldBeTrue();
+        var parsed = CoordinatorCommandLine.Parse(installedArguments);
         parsed.RestartArguments.ShouldBe(restart);
         (parsed with { RestartArguments = restart }).ShouldBe(new CoordinatorCommandLine(installed.ServiceUrl, ClientReleaseChannel.Test, ClientEdition.Installed,
             ClientDeploymentMode.Machine, InstallScopeType.User, "win-x64", "1.2.0.0", ClientUpdateTrigger.Restart, 4242, executable, null, restart, eula.AcceptanceToken));
 
-        parsed = CoordinatorCommandLine.Parse(new WindowsClientUpdateLauncher(portable).BuildArguments(new ClientUpdateLaunchRequest(ClientUpdateTrigger.Manual, false, none), 7));
+        var portableArguments = new WindowsClientUpdateLauncher(portable).BuildArguments(new ClientUpdateLaunchRequest(ClientUpdateTrigger.Manual, false, none), 7);
+        CoordinatorProcessSnapshot.IsInstalledEntry(portableArguments).ShouldBeFalse();
+        parsed = CoordinatorCommandLine.Parse(portableArguments);
         parsed.RestartArguments.ShouldBeEmpty();
         (parsed with { RestartArguments = none }).ShouldBe(new CoordinatorCommandLine(portable.ServiceUrl, ClientReleaseChannel.Production, ClientEdition.Portable,
             null, null, "win-any", "1.2.0.0", ClientUpdateTrigger.Manual, 7, executable, _folder, none));
@@ -345,6 +351,35 @@ public sealed class ScheduledAndSelfUpdateTests
         presenter.Shown.ShouldBe([(terms.AcceptanceToken, false), (terms.AcceptanceToken, false), (changed.AcceptanceToken, false)]);
         File.WriteAllText(path, "null"); // an unreadable record asks again rather than skipping the terms
         nextStart.IsAccepted(terms).ShouldBeFalse();
+    }
+
+    [TestMethod]
+    public async Task The_programs_own_check_gets_the_published_release_and_a_client_without_one_gets_no_update()
+    {
+        await using var service = ServiceStandIn.Build(["--urls", "http://127.0.0.1:0"]);
+        await service.StartAsync();
+        var serviceUrl = new Uri(service.Urls.First() + "/");
+        var software = new SoftwareClient(new ApiClient(new HttpClient(), new HttpClient(), QuickInstallerClientCredentials.ApiKey, QuickInstallerClientCredentials.ClientId,
+            QuickInstallerClientCredentials.Scope, new MemoryTokenStore(), new ApiEndpointProvider(() => serviceUrl, () => serviceUrl), NullLoggerFactory.Instance));
+        // As ViewModelLocator composes the program's build identity.
+        var options = new WindowsClientUpdateLauncherOptions(serviceUrl, "1.0.0.0", Path.Combine(_folder, "QuickInstaller.exe"), _folder,
+            ClientBuildIdentity.Channel, ClientBuildIdentity.Edition, ClientDeploymentMode.Machine, InstallScopeType.Machine, ClientBuildIdentity.RuntimeIdentifier);
+        var events = new List<string>();
+        ClientUpdateOrchestrationService Updates(WindowsClientUpdateLauncherOptions launch)
+        {
+            var updates = new ClientUpdateOrchestrationService(launch, software, new RecordingLauncher(ClientUpdateCoordinatorOutcome.Staged),
+                new EulaAcceptanceService(new JsonEulaAcceptanceStore(Path.Combine(_folder, "accepted.json")), new EulaPresenter(true), NullLogger<EulaAcceptanceService>.Instance),
+                NullLogger<ClientUpdateOrchestrationService>.Instance, () => { });
+            updates.InteractiveUpdateStaged += (_, version) => events.Add("staged " + version);
+            updates.InteractiveNoUpdate += (_, _) => events.Add("no update");
+            updates.InteractiveFailure += (_, _) => events.Add("failed");
+            return updates;
+        }
+
+        await Updates(options).ManualAsync(CancellationToken.None);
+        await Updates(options with { RuntimeIdentifier = "win-arm64" }).ManualAsync(CancellationToken.None);
+
+        events.ShouldBe(["staged 2.0.0.0", "no update"]);
     }
 
     [TestMethod]
