@@ -88,7 +88,7 @@ public sealed class ViewModelLocator
             new QuickInstallerNotificationProvider(sp.GetRequiredService<INotificationActionRouter>(), sp.GetRequiredService<ILogger<QuickInstallerNotificationProvider>>()),
             sp.GetRequiredService<INotificationSoundPlayer>(), sp.GetRequiredService<ILogger<NotificationBroker>>(), actionRouter: sp.GetRequiredService<INotificationActionRouter>()));
         services.AddSingleton<IForegroundActivityGate, ForegroundActivityGate>();
-        services.AddSingleton<ITrayActivityPresenter>(_ => new TrayActivityPresenter("QuickInstaller", intent => intent.ToString()));
+        services.AddSingleton<ITrayActivityPresenter>(_ => new TrayActivityPresenter("QuickInstaller", MainViewModel.ResolveTrayActivitySuffix));
         services.AddSingleton<IForegroundOperationRunner>(sp => new ForegroundOperationRunner(new OperationPresentationCoordinator(
             sp.GetRequiredService<IStatusPresenter>(), sp.GetRequiredService<ITrayActivityPresenter>(), loggerFactory.CreateLogger<OperationPresentationCoordinator>(),
             new DiagnosticForegroundFailureReporter(sp.GetRequiredService<IFailureReporter>()), sp.GetRequiredService<INotificationBroker>(),

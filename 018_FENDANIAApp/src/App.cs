@@ -352,6 +352,11 @@ public sealed partial class App : Application, IDisposable
             }
 
             _mainWindow.Show();
+            // Shown minimized, the window raises no StateChanged, so it goes to the tray here.
+            if (_mainWindow.WindowState == WindowState.Minimized)
+            {
+                _mainWindow.Hide();
+            }
             _splash?.CloseSplashScreen();
 
             // Scheduled runs: the one this copy was started for, and those a second copy forwards.

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
 using ZalnoRia.Core.WPF;
 using ZalnoRia.Core.WPF.Images;
@@ -70,7 +71,8 @@ namespace FENDANIA.App.Views
                         {
                             notifyIcon.Title = "QuickInstaller";
                         }
-                        PresentStartupDialogs();
+                        // After the rest of the tree has loaded, so the DialogHost DialogRoot is there.
+                        Dispatcher.BeginInvoke(PresentStartupDialogs, DispatcherPriority.Loaded);
                     }
                     catch (Exception ex)
                     {

@@ -71,3 +71,34 @@ public class LocTests
         keys.Where(key => Loc.Get(key) == key).ShouldBeEmpty();
     }
 }
+
+[TestClass]
+public class ThemeResourceTests
+{
+    private static List<string> CompiledPages(string assemblyFile)
+    {
+        var assembly = System.Reflection.Assembly.LoadFile(assemblyFile);
+        using var reader = new System.Resources.ResourceReader(assembly.GetManifestResourceStream(assembly.GetName().Name + ".g.resources")!);
+        var names = new List<string>();
+        for (var entry = reader.GetEnumerator(); entry.MoveNext();)
+            names.Add((string)entry.Key);
+        return names;
+    }
+
+    [TestMethod]
+    public void The_theme_dictionaries_are_compiled_where_the_theme_manager_and_ThemeInfo_look_for_them()
+    {
+        var tests = AppContext.BaseDirectory;
+        var root = tests;
+        while (!File.Exists(Path.Combine(root, "QuickInstaller.sln")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+        var output = Path.GetRelativePath(Path.Combine(root, "tests", "QuickInstaller.Tests"), tests);
+
+        // WpfThemeManager loads pack://application:,,,/QuickInstaller;component/Themes/BuiltIn/….
+        CompiledPages(Path.Combine(root, "018_FENDANIAApp", output, "QuickInstaller.dll"))
+            .ShouldContain("themes/builtin/quickinstaller.light.baml");
+        CompiledPages(Path.Combine(tests, "QI.IconPacks.dll")).ShouldContain("themes/generic.baml");
+    }
+}
