@@ -83,8 +83,8 @@ public static class LocalAppService
                 Trace.WriteLine(ex);
             }
 
-            // Boot time is estimated as now minus uptime. It shifts slightly between runs, so a
-            // later estimate does not always mean a reboot.
+            // Boot time is estimated as now minus uptime. It shifts slightly between runs, so only
+            // an estimate later by more than a minute means a reboot.
             var timeSinceStartup = TimeSpan.FromMilliseconds(Environment.TickCount64);
             var currentTime = DateTime.Now;
 
@@ -97,10 +97,10 @@ public static class LocalAppService
                 AppsSettings.SystemBootTime = systemBootTime;
             }
 
-            // A boot later than the stored one means the machine restarted, so every pending
-            // restart flag is cleared. The new boot time is kept, so the next Save stores it and a
+            // A boot more than a minute later than the stored one means the machine restarted, so
+            // every pending restart flag is cleared. The new boot time is kept, so the next Save stores it and a
             // later start without a restart keeps the flags set since.
-            if (systemBootTime > AppsSettings.SystemBootTime)
+            if (systemBootTime > AppsSettings.SystemBootTime + TimeSpan.FromMinutes(1))
             {
                 foreach (var item in AppsSettings.Apps)
                 {

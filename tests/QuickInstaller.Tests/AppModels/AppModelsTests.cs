@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using FENDANIA.App.Models;
 using FENDANIA.Models.Shared;
@@ -144,7 +145,7 @@ public sealed class AppListExportTests
 public sealed class LocalAppSettingsTests
 {
     [TestMethod]
-    public void Settings_persist_and_restart_flags_clear_after_a_reboot()
+    public void Settings_persist_and_restart_flags_clear_only_after_a_reboot()
     {
         var instance = $"test-{Guid.NewGuid():N}";
         var previous = Environment.GetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE");
@@ -174,6 +175,12 @@ public sealed class LocalAppSettingsTests
             entry.RestartRequired.ShouldBeTrue();
             entry.IgnoreUpdate!.IgnoreType.ShouldBe(IgnoreVersionType.All);
             saved.SystemBootTime.ShouldBe(LocalAppService.AppsSettings.SystemBootTime);
+
+            // The next start in the same boot: its estimate lies a little later than the one saved.
+            saved.SystemBootTime = saved.SystemBootTime!.Value.AddSeconds(-5);
+            File.WriteAllText(LocalAppService.AppSettingsFile, JsonSerializer.Serialize(saved, JsonHelper.DefaultJsonSerializer));
+            typeof(LocalAppService).GetMethod("Refresh", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+            LocalAppService.AppsSettings.Apps.Single(x => x.AppName == "Tool").RestartRequired.ShouldBeTrue();
         }
         finally
         {

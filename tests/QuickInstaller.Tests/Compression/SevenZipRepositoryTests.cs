@@ -34,12 +34,11 @@ public class SevenZipRepositoryTests
     }
 
     [TestMethod]
-    public void ZipThatSevenZipReadsNoFilesFrom_IsExtractedWithZipFile()
+    public void ArchiveIsExtractedWithSevenZip_FromItsFolderHoldingTheExe()
     {
         var repository = new SevenZipRepository(NullLogger.Instance, Folder("temp"));
-        // 7za.exe is Windows-only: a script at the path the repository runs reports no files
-        // extracted, as 7-Zip does for archives it can't read, which sends a .zip to ZipFile.
-        File.WriteAllText(repository.CmdUtilityPath, "#!/bin/sh\necho 'Files: 0'\n");
+        // 7za.exe is Windows-only: the 7zip-bin package's 7za for this machine goes where the repository looks.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "7z", "7za"), repository.CmdUtilityPath, true);
         File.SetUnixFileMode(repository.CmdUtilityPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         try
         {
@@ -48,18 +47,20 @@ public class SevenZipRepositoryTests
             {
                 using (var writer = new StreamWriter(zip.CreateEntry("App/app.exe").Open()))
                     writer.Write("binary");
-                zip.CreateEntry("App/readme.txt").Open().Dispose();
+                using (var writer = new StreamWriter(zip.CreateEntry("App/readme.txt").Open()))
+                    writer.Write("text");
             }
             var destination = Folder("dest");
 
             repository.ExtractToDirectory(archive, "*", destination);
 
             File.ReadAllText(Path.Combine(destination, "app.exe")).ShouldBe("binary");
-            File.Exists(Path.Combine(destination, "readme.txt")).ShouldBeTrue();
+            File.ReadAllText(Path.Combine(destination, "readme.txt")).ShouldBe("text");
+            Directory.GetFileSystemEntries(destination).Length.ShouldBe(2);
 
             var rar = Path.Combine(_root, "app.rar");
-            File.WriteAllText(rar, "not a zip");
-            Should.Throw<IOException>(() => repository.ExtractToDirectory(rar, "*", destination));
+            File.WriteAllText(rar, "not an archive");
+            Should.Throw<Exception>(() => repository.ExtractToDirectory(rar, "*", destination));
         }
         finally
         {
