@@ -168,6 +168,23 @@ public sealed class ViewModelLocator
         Main = Ioc.Default.GetRequiredService<MainViewModel>();
         Ioc.Default.GetRequiredService<ISingleInstanceIpc>().StartServer();
         _ = Ioc.Default.GetRequiredService<ActiveInstallationAnalytics>().RecordActivityAsync(CancellationToken.None);
+        _ = ProcessPendingAnalyticsDeletionsAsync(loggerFactory.CreateLogger<AnalyticsDeletionService>());
+    }
+
+    /// <summary>
+    /// Asks again for the deletion of usage analytics withdrawn while the service could not be
+    /// reached; a failure is logged and leaves them pending.
+    /// </summary>
+    private static async Task ProcessPendingAnalyticsDeletionsAsync(ILogger logger)
+    {
+        try
+        {
+            await Ioc.Default.GetRequiredService<IAnalyticsDeletionService>().ProcessPendingAsync(CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "The withdrawn usage analytics could not be deleted yet; they stay pending");
+        }
     }
 
     public SettingsViewModel SettingsVM { get; }

@@ -305,7 +305,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
             SetStatus(effectsCancelled);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.EffectsCancelled, current, effectsCancelled);
+                SettingsCommitOutcome.EffectsCancelled, current, effectsCancelled, requestedEffects);
         }
 
         // Failures take priority over cancellations: when both occur, only the failed effects are
@@ -328,7 +328,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
             SetStatus(effectsFailed);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.EffectsFailed, current, effectsFailed);
+                SettingsCommitOutcome.EffectsFailed, current, effectsFailed, requestedEffects);
         }
 
         if (dispatch.CancelledEffects.Count > 0)
@@ -345,7 +345,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
             SetStatus(effectsCancelled);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.EffectsCancelled, current, effectsCancelled);
+                SettingsCommitOutcome.EffectsCancelled, current, effectsCancelled, requestedEffects);
         }
 
         var completed = storageComplete with { Effects = SettingsEffectState.Applied };
@@ -356,7 +356,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
         SetStatus(completed);
         return new SettingsCommitResult<TSnapshot>(
-            SettingsCommitOutcome.Saved, current, completed);
+            SettingsCommitOutcome.Saved, current, completed, requestedEffects);
     }
 
     private async Task<SettingsCommitResult<TSnapshot>> RetryCoreAsync(
@@ -427,7 +427,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
             SetStatus(failed);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.EffectsFailed, CommittedSnapshot, failed);
+                SettingsCommitOutcome.EffectsFailed, CommittedSnapshot, failed, retry.Effects);
         }
 
         if (dispatch.CancelledEffects.Count > 0)
@@ -442,13 +442,13 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
 
             SetStatus(cancelled);
             return new SettingsCommitResult<TSnapshot>(
-                SettingsCommitOutcome.EffectsCancelled, CommittedSnapshot, cancelled);
+                SettingsCommitOutcome.EffectsCancelled, CommittedSnapshot, cancelled, retry.Effects);
         }
 
         var completed = applying with { Effects = SettingsEffectState.Applied };
         SetStatus(completed);
         return new SettingsCommitResult<TSnapshot>(
-            SettingsCommitOutcome.Saved, CommittedSnapshot, completed);
+            SettingsCommitOutcome.Saved, CommittedSnapshot, completed, retry.Effects);
     }
 
     /// <summary>

@@ -46,7 +46,9 @@ public sealed record SettingsCommitStatus(
         Effects: SettingsEffectState.NotRequired);
 }
 
+/// <summary>DispatchedEffects: the effects that ran in this commit or retry, null when none ran.</summary>
 public sealed record SettingsCommitResult<TSnapshot>(
     SettingsCommitOutcome Outcome,
     TSnapshot CommittedSnapshot,
-    SettingsCommitStatus Status);
+    SettingsCommitStatus Status,
+    IReadOnlyCollection<SettingsEffectId>? DispatchedEffects = null);

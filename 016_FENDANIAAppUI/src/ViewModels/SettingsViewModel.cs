@@ -365,8 +365,9 @@ namespace FENDANIA.App.UI.ViewModels
         };
 
         /// <summary>
-        /// Keeps the task choices whose effect ran: a failed or cancelled task keeps its earlier
-        /// choice in the file (this run still retries it), so the next start shows what is set.
+        /// Keeps the task choices whose effect ran in this commit: a failed, cancelled or not retried
+        /// task keeps its earlier choice in the file (this run still retries it), so the next start
+        /// shows what is set.
         /// </summary>
         private void SaveAppliedOwnedTasks(SettingsCommitResult<SettingsSnapshot> result)
         {
@@ -375,6 +376,7 @@ namespace FENDANIA.App.UI.ViewModels
 
             var chosen = _commits.CommittedSnapshot.OwnedTasks;
             bool TookEffect(SettingsEffectId effect) => result.Outcome != SettingsCommitOutcome.EffectsCancelled
+                && result.DispatchedEffects?.Contains(effect) == true
                 && result.Status.EffectFailures?.Any(failure => failure.Effect == effect) != true;
             _appliedOwnedTasks = (TookEffect(SettingsEffectId.AutomaticUpdateTaskRegistration) ? chosen : _appliedOwnedTasks) with
             {

@@ -1,13 +1,19 @@
 using FENDANIA.App.Models;
+using FENDANIA.App.UI;
 using FENDANIA.App.UI.Analytics;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.ReleaseNotes;
 using FENDANIA.App.UI.Services;
 using FENDANIA.App.UI.Settings;
 using FENDANIA.App.UI.ViewModels;
+using FENDANIA.App.Web;
+using FENDANIA.App.Web.Clients;
 using FENDANIA.Models.Shared;
 using FENDANIA.PrivilegedOperations;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using QuickInstaller.Service;
 using QI.ReleaseNotes;
 
 namespace QuickInstaller.Tests.AppUI;
@@ -154,7 +160,10 @@ public sealed class SettingsWorkspaceTests
     {
         public ThemeSelection Current => default!;
         public IReadOnlyList<FENDANIA.App.UI.Theming.BuiltInTheme> BuiltInThemes => [];
-        public void Apply(ThemeSelection selection) { }
+        public void Apply(ThemeSelection selection)
+        {
+            if (selection.ThemeId == "missing") throw new InvalidOperationException("no such theme");
+        }
         public void Dispose() { }
     }
 
@@ -199,10 +208,56 @@ public sealed class SettingsWorkspaceTests
             workspace.StartWithWindows = true;
             await workspace.ApplyPendingOwnedTasksAsync();
             workspace.CommitStatus.ShouldBe(SettingsCommitDisplayState.SavedEffectFailed);
+            // Close again after another effect failed: its retry runs no task effect.
+            workspace.Settings.ThemeId = "missing";
+            await workspace.CommitPendingSettingsAsync();
+            await workspace.ApplyPendingOwnedTasksAsync();
+            workspace.CommitStatus.ShouldBe(SettingsCommitDisplayState.SavedEffectFailed);
 
             var next = Open(new SettingsModel());
             next.Settings.ServiceUrl.ShouldBe(standIn);
             next.StartWithWindows.ShouldBeFalse();
+        }
+        finally
+        {
+            Directory.Delete(AppVariables.AppUserLocalStorageFolder, true);
+            Environment.SetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE", previous);
+        }
+    }
+
+    // The service client as ViewModelLocator wires it.
+    private static IQuickInstallerClient Client(string serviceUrl)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);
+        services.AddSingleton(new SettingsModel { ServiceUrl = new Uri(serviceUrl) });
+        services.ConfigureApiClient(QuickInstallerClientCredentials.ClientId, QuickInstallerClientCredentials.Scope, QuickInstallerClientCredentials.ApiKey);
+        return new QuickInstallerClient(services.BuildServiceProvider().GetRequiredService<IApiClient>());
+    }
+
+    [TestMethod]
+    public async Task Analytics_withdrawn_while_the_service_is_unreachable_stay_pending_until_a_later_start_deletes_them()
+    {
+        var previous = Environment.GetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE");
+        Environment.SetEnvironmentVariable("QUICKINSTALLER_E2E_INSTANCE", "analytics-" + Guid.NewGuid().ToString("N"));
+        await using var service = ServiceStandIn.Build(["--urls", "http://127.0.0.1:0"]);
+        await service.StartAsync();
+        try
+        {
+            // The analytics state as the file keeps it between starts (the file store needs DPAPI).
+            var state = new VolatileAnalyticsStateStore();
+            var identifiers = new AnalyticsIdentifierManager(state);
+            var sharing = new AnalyticsConsentSettingsWorkflow(new AnalyticsConsentCoordinator(new SettingsStorageService(NullLoggerFactory.Instance),
+                localeProvider: () => "en", appVersionProvider: () => "1.0.0.0"),
+                identifiers, new AnalyticsDeletionService(identifiers, Client("http://127.0.0.1:1/")));
+            await sharing.SetSharingEnabledAsync(true, CancellationToken.None);
+            await Should.ThrowAsync<AggregateException>(sharing.SetSharingEnabledAsync(false, CancellationToken.None));
+            (await identifiers.GetPendingDeletionIdentifiersAsync(CancellationToken.None)).Count.ShouldBe(1);
+
+            // The next start, with the service reachable.
+            var atStart = new AnalyticsIdentifierManager(state);
+            await new AnalyticsDeletionService(atStart, Client(service.Urls.First() + "/")).ProcessPendingAsync(CancellationToken.None);
+            (await atStart.GetPendingDeletionIdentifiersAsync(CancellationToken.None)).ShouldBeEmpty();
         }
         finally
         {
