@@ -36,6 +36,9 @@ public sealed class Catalog
 {
     public const int BrowsePageSize = 20;
 
+    /// <summary>The Browse page's search length: shorter text searches the checked categories even with "all categories".</summary>
+    public const int CategorySearchLength = 3;
+
     /// <summary>The catalog file may name enums by name or number.</summary>
     private static readonly JsonSerializerOptions FileOptions = new(JsonHelper.DefaultJsonSerializer) { Converters = { new JsonStringEnumConverter() } };
 
@@ -119,20 +122,23 @@ public sealed class Catalog
 
     /// <summary>
     /// One page of catalog rows for the search: text in the app or display name (and the description
-    /// when asked), the categories unless all are searched, the licence type unless none is given, the
-    /// install type (1 installed, 2 portable) and the runnable platforms.
+    /// when asked), the categories given unless all are searched with text of the page's search length,
+    /// the licence type unless none is given, the install type (1 installed, 2 portable) and the
+    /// runnable platforms.
     /// </summary>
     public BrowseAppsResponse Search(BrowseAppsRequest request)
     {
         var text = request.SearchText?.Trim() ?? string.Empty;
         bool Contains(string? value) => value?.Contains(text, StringComparison.OrdinalIgnoreCase) == true;
+        var categories = request.CategoryIds ?? [];
+        var byCategory = categories.Count > 0 && (!request.SearchAllCategories || text.Length < CategorySearchLength);
 
         var found = Offered.Where(package =>
         {
             var installer = package.Installer;
             return (text.Length == 0 || installer.AppNames.Any(Contains) || Contains(installer.AppDisplayName)
                     || (request.SearchDescriptions && (Contains(installer.Description) || Contains(installer.ShortDescription))))
-                && (request.SearchAllCategories || (request.CategoryIds ?? []).Contains(installer.SoftwareCategoryId))
+                && (!byCategory || categories.Contains(installer.SoftwareCategoryId))
                 && (request.LicenseType is LicenseTypeEnum.Undefined or LicenseTypeEnum.All || installer.LicenseTypeId == request.LicenseType)
                 && (request.InstallType <= 0 || installer.IsPortable == (request.InstallType == 2))
                 && Runs(installer.Platforms, request.RunnablePlatforms);

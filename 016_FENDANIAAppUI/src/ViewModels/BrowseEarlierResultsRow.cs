@@ -1,6 +1,7 @@
 using ZalnoRia.Core.Common.IO;
 using FENDANIA.App.Models;
 using FENDANIA.Models.Shared;
+using ZalnoRia.Core.WPF.Localization;
 
 namespace FENDANIA.App.UI.ViewModels;
 
@@ -28,13 +29,24 @@ public sealed class BrowseEarlierResultsRow : SWPackageViewModel
         get => _isLoading;
         // SetProperty raises change notification only when the value differs, so repeated sets
         // cause no extra UI updates.
-        set => SetProperty(ref _isLoading, value);
+        set
+        {
+            if (SetProperty(ref _isLoading, value)) OnPropertyChanged(nameof(Text));
+        }
     }
 
     /// <summary>Indicates that retrieval of the exact prior page failed.</summary>
     public bool HasFailed
     {
         get => _hasFailed;
-        set => SetProperty(ref _hasFailed, value);
+        set
+        {
+            if (SetProperty(ref _hasFailed, value)) OnPropertyChanged(nameof(Text));
+        }
     }
+
+    /// <summary>The row's text from the language file: earlier results, loading, or failed.</summary>
+    public string Text => HasFailed ? Loc.Get("BrowseApps.EarlierResultsFailed")
+        : IsLoading ? Loc.Get("BrowseApps.EarlierResultsLoading")
+        : Loc.Get("BrowseApps.EarlierResults");
 }
