@@ -226,7 +226,7 @@ public sealed class SettingsWorkspaceTests
     }
 
     // The service client as ViewModelLocator wires it.
-    private static IQuickInstallerClient Client(string serviceUrl)
+    internal static IQuickInstallerClient Client(string serviceUrl)
     {
         var services = new ServiceCollection();
         services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);

@@ -1,9 +1,6 @@
 using FENDANIA.App.Models;
-using FENDANIA.App.UI;
 using FENDANIA.App.UI.Diagnostics;
 using FENDANIA.App.UI.ViewModels;
-using FENDANIA.App.Web;
-using FENDANIA.App.Web.Clients;
 using FENDANIA.Models.Shared;
 using FENDANIA.Models.Shared.V1;
 using Microsoft.AspNetCore.Builder;
@@ -121,13 +118,7 @@ public sealed class FeedbackTests
     [TestMethod]
     public async Task A_feedback_goes_to_the_service_with_the_newest_logs_and_a_refused_one_throws()
     {
-        // The client as ViewModelLocator wires it, for the service stand-in.
-        var services = new ServiceCollection();
-        services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);
-        services.AddSingleton(new SettingsModel { ServiceUrl = new Uri(_service.Urls.First() + "/") });
-        services.ConfigureApiClient(QuickInstallerClientCredentials.ClientId, QuickInstallerClientCredentials.Scope, QuickInstallerClientCredentials.ApiKey);
-        services.AddSingleton<IQuickInstallerClient>(sp => new QuickInstallerClient(sp.GetRequiredService<IApiClient>()));
-        var client = services.BuildServiceProvider().GetRequiredService<IQuickInstallerClient>();
+        var client = SettingsWorkspaceTests.Client(_service.Urls.First() + "/");
         var folder = Directory.CreateTempSubdirectory("qi-feedback-").FullName;
         try
         {
