@@ -15,6 +15,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuickInstaller.Service;
 using QI.ReleaseNotes;
+using ZalnoRia.Core;
 
 namespace QuickInstaller.Tests.AppUI;
 
@@ -233,6 +234,13 @@ public sealed class SettingsWorkspaceTests
         services.AddSingleton(new SettingsModel { ServiceUrl = new Uri(serviceUrl) });
         services.ConfigureApiClient(QuickInstallerClientCredentials.ClientId, QuickInstallerClientCredentials.Scope, QuickInstallerClientCredentials.ApiKey);
         return new QuickInstallerClient(services.BuildServiceProvider().GetRequiredService<IApiClient>());
+    }
+
+    [TestMethod]
+    public void The_e_mail_box_refuses_an_address_that_is_not_one()
+    {
+        "tester(at)example".IsValidEmailAddress().ShouldBeFalse(); // EmailValidationRule's check
+        "tester@example.com".IsValidEmailAddress().ShouldBeTrue();
     }
 
     [TestMethod]
