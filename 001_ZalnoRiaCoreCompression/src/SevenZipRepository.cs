@@ -83,20 +83,16 @@ public class SevenZipRepository
         if (!Directory.Exists(extractToPath))
             throw new DirectoryNotFoundException($"Cannot find the directory to extract: {extractToPath}");
 
-        // A null or empty path extracts the whole archive and skips the temp cleanup below, so
-        // leftovers from earlier runs may remain and be moved too.
+        // A null or empty path extracts the whole archive.
         bool isNamedPath = !string.IsNullOrEmpty(extractFromPath);
         bool isGlobAllExtractPath = extractFromPath == "*";
 
         string tempArchiveDir = _tempExtractDirectory;
 
-        if (isNamedPath)
-        {
-            DeleteDirectory(_tempExtractDirectory, true);
-            ct.ThrowIfCancellationRequested();
+        DeleteDirectory(_tempExtractDirectory, true);
+        ct.ThrowIfCancellationRequested();
 
-            Directory.CreateDirectory(tempArchiveDir);
-        }
+        Directory.CreateDirectory(tempArchiveDir);
 
         // File list
         string commandLine = $"x -aoa \"{zipFile}\" -o\"{tempArchiveDir}\"";
@@ -137,6 +133,9 @@ public class SevenZipRepository
             if (process is null)
                 throw new InvalidOperationException($"Could not start 7-Zip: {CmdUtilityPath} Args: {commandLine}");
 
+            var stdErrTask = process.StandardError.ReadToEndAsync();
+            var stdOutTask = process.StandardOutput.ReadToEndAsync();
+
             // Wait for 7-zip to finish. Poll every second so we can handle cancellation if requested
             if (ct != CancellationToken.None)
             {
@@ -156,9 +155,8 @@ public class SevenZipRepository
             // Handle the exit code. Can't get exceptions to bubble up from the Process class
             if (!HandleExitCode(process.ExitCode))
             {
-                // Streams are read only after exit; output large enough to fill the pipe buffer
-                // could block 7-Zip before it exits.
-                string errOut = process.StandardError?.ReadToEnd()
+                // Streams are read while 7-Zip runs, so a full pipe buffer cannot block it.
+                string errOut = stdErrTask.Result
                     .Replace("ERROR:", string.Empty)
                     .Trim();
 
@@ -174,7 +172,7 @@ public class SevenZipRepository
             {
                 // Determine if 7 zip actually said it extracted some files. Files: X will be the var
                 // 0 files might mean there were no files archived, OR 7zip wasn't able to read this archive
-                var stdOutLines = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.TrimEntries);
+                var stdOutLines = stdOutTask.Result.Split('\n', StringSplitOptions.TrimEntries);
                 _logger.LogDebug(string.Join('\n', stdOutLines));
                 string? stdOutFileCountLine = stdOutLines.FirstOrDefault(x => x.StartsWith("Files:"));
                 if (stdOutFileCountLine is not null)
@@ -236,10 +234,8 @@ public class SevenZipRepository
                 {
                     // Navigate the folder structure to find the proper directory which will be our source
                     var dirInfo = new DirectoryInfo(tempArchiveDir);
-                    // The default is the temp folder's own name, which, combined with the temp
-                    // folder below, only leads to a valid source when a subfolder of that name
-                    // exists.
-                    extractFromPath = dirInfo.Name;
+                    // The default is empty, so the temp folder itself is the source.
+                    extractFromPath = string.Empty;
                     // Validate there's some content we care about, i.e. an exe
                     if (dirInfo.GetFiles("*.exe").Length == 0)
                     {

@@ -58,6 +58,14 @@ public class SevenZipRepositoryTests
             File.ReadAllText(Path.Combine(destination, "readme.txt")).ShouldBe("text");
             Directory.GetFileSystemEntries(destination).Length.ShouldBe(2);
 
+            // An archive whose exe sits at its top level is taken from the top.
+            var flat = Path.Combine(_root, "flat.zip");
+            using (var zip = ZipFile.Open(flat, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("tool.exe").Open()))
+                writer.Write("tool");
+            repository.ExtractToDirectory(flat, "*", Folder("flat"));
+            File.ReadAllText(Path.Combine(_root, "flat", "tool.exe")).ShouldBe("tool");
+
             var rar = Path.Combine(_root, "app.rar");
             File.WriteAllText(rar, "not an archive");
             Should.Throw<Exception>(() => repository.ExtractToDirectory(rar, "*", destination));
