@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 
 namespace ZalnoRia.Core.Windows.Drawing;
 
@@ -126,8 +127,8 @@ public static class ImageHelper
 
     internal static Icon ToIcon(Image img, int size, bool keepAspectRatio)
     {
-        var square = new Bitmap(size, size); // create new bitmap
-        var g = Graphics.FromImage(square); // allow drawing to it
+        using var square = new Bitmap(size, size); // create new bitmap
+        using var g = Graphics.FromImage(square); // allow drawing to it
 
         int x, y, w, h; //dimensions for new image
 
@@ -164,7 +165,19 @@ public static class ImageHelper
         g.DrawImage(img, x, y, w, h); // draw new image on the bitmap
         g.Flush();
 
-        // The icon wraps a handle from GetHicon, so its pixels come from the square bitmap.
-        return Icon.FromHandle(square.GetHicon());
+        // The icon is copied from a handle from GetHicon, so its pixels come from the square bitmap.
+        var hIcon = square.GetHicon();
+        try
+        {
+            using var temp = Icon.FromHandle(hIcon);
+            return (Icon)temp.Clone();
+        }
+        finally
+        {
+            DestroyIcon(hIcon);
+        }
     }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 }
