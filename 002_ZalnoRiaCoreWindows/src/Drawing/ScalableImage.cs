@@ -28,7 +28,7 @@ public class ScalableImage
     public Image LoadAndScaleImage(string originalImagePath, float scale = 0)
     {
         // Image.FromFile keeps the file locked while the loaded image is alive.
-        var originalImage = Image.FromFile(originalImagePath);
+        using var originalImage = Image.FromFile(originalImagePath);
         var newImage = scale > 0 ? ScaleImage(originalImage, scale) : ScaleImage(originalImage);
 
         return newImage;
