@@ -162,20 +162,23 @@ public class FileSystemWatcherEx : FileSystemWatcher, IDisposable
 		// never merged.
 		string key = $"{changeType}:{fileName}";
 		DateTime now = DateTime.UtcNow;
-		if (_lastFileEvent.TryGetValue(key, out DateTime lastEventTime))
+		lock (_lastFileEvent)
 		{
-			// Only an event within Interval milliseconds of the last one is suppressed; e.g. with
-			// 200, events 150 ms apart collapse and 250 ms apart both pass.
-			if ((now - lastEventTime).TotalMilliseconds < Interval)
+			if (_lastFileEvent.TryGetValue(key, out DateTime lastEventTime))
 			{
-				return true;
+				// Only an event within Interval milliseconds of the last one is suppressed; e.g. with
+				// 200, events 150 ms apart collapse and 250 ms apart both pass.
+				if ((now - lastEventTime).TotalMilliseconds < Interval)
+				{
+					return true;
+				}
 			}
-		}
 
-		// The stored time is updated only for events that pass, so a steady stream under Interval
-		// still lets one through each Interval.
-		_lastFileEvent[key] = now;
-		return false;
+			// The stored time is updated only for events that pass, so a steady stream under Interval
+			// still lets one through each Interval.
+			_lastFileEvent[key] = now;
+			return false;
+		}
 	}
 
 	/// <summary>
