@@ -44,7 +44,7 @@ public static class IOExtensions
 			var kvpString = item.TrimEnd().Split(sepChars, StringSplitOptions.RemoveEmptyEntries);
 
 			if (kvpString.Length == 2)
-				kvpStrings.Add(kvpString[1], kvpString[0]);
+				kvpStrings.Add(kvpString[0], kvpString[1]);
 		}
 
 		return kvpStrings;
