@@ -70,7 +70,10 @@ namespace ZalnoRia.Core.WPF
                         if (oldIndex >= 0)
                             collection.Move(oldIndex, i);
                         else
+                        {
                             collection.Insert(i, orderedList[i]);
+                            count = Math.Min(collection.Count, orderedList.Count);
+                        }
                     }
                 }
 
