@@ -55,8 +55,13 @@ public static class ImageExtensions
         {
             return null;
         }
-        // Reads from the stream's current position. Disposing the reader also disposes
-        // StreamSource.
+        // A MemoryStream source yields its whole content, even after it has been closed.
+        if (image.StreamSource is MemoryStream memoryStream)
+        {
+            return memoryStream.ToArray();
+        }
+        // Other streams are read from their current position. Disposing the reader also
+        // disposes StreamSource.
         using var reader = new BinaryReader(image.StreamSource);
         return reader.ReadBytes((int)reader.BaseStream.Length);
     }
