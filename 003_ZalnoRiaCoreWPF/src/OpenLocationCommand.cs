@@ -50,7 +50,7 @@ namespace ZalnoRia.Core.WPF
 
         public override bool CanExecute(object? parameter)
         {
-            return parameter is string path && FileHelper.DirectoryOrFileExists(path);
+            return parameter is string[] || (parameter is string path && FileHelper.DirectoryOrFileExists(path));
         }
     }
 }
