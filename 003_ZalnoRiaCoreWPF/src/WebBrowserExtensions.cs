@@ -17,8 +17,9 @@ namespace ZalnoRia.Core.WPF
         public static void SetUserAgent(this WebBrowser webBrowser, string userAgent)
         {
             _userAgent = userAgent;
-            // Each call adds another handler. The user agent is static, so the last value set
+            // Each browser keeps a single handler. The user agent is static, so the last value set
             // applies to all browsers.
+            webBrowser.Navigating -= WebBrowserOnNavigating;
             webBrowser.Navigating += WebBrowserOnNavigating;
         }
         private static void WebBrowserOnNavigating(object sender, NavigatingCancelEventArgs e)
@@ -32,7 +33,7 @@ namespace ZalnoRia.Core.WPF
             {
                 _isUserAgentSet = true;
                 e.Cancel = true;
-                webBrowser.Navigate(e.Uri.OriginalString, "TargetFrame", null, "User-Agent: " + _userAgent);
+                webBrowser.Navigate(e.Uri.OriginalString, null, null, "User-Agent: " + _userAgent);
             }
             else
             {
