@@ -23,7 +23,18 @@ public static class LocalAppExtensions
         WindowsArchitecture.Itanium => PlatformType.Itanium,
         _ => PlatformType.Undefined
     };
-    public static bool ContainsApp(this IList<ILocalApp> appList, ILocalApp appToCheck) => appList.GetMatch(appToCheck, null) is not null;
+    public static bool ContainsApp(this IList<ILocalApp> appList, ILocalApp appToCheck)
+    {
+        try
+        {
+            return appList.GetMatch(appToCheck, null) is not null;
+        }
+        catch (ArgumentException)
+        {
+            // More than one match still means the app is in the list.
+            return true;
+        }
+    }
     /// <summary>
     /// Candidates must match exactly on scope, name (ordinal, case-sensitive), platform and
     /// language, and are ordered from the highest version down. With notSelf, likeApp is dropped
