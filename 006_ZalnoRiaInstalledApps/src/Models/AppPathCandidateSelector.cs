@@ -151,7 +151,10 @@ public static partial class AppPathCandidateSelector
         {
             return AppPathVersionAgreement.Unavailable;
         }
-        if (installed == candidate)
+        if (installed.Major == candidate.Major
+            && installed.Minor == candidate.Minor
+            && Math.Max(installed.Build, 0) == Math.Max(candidate.Build, 0)
+            && Math.Max(installed.Revision, 0) == Math.Max(candidate.Revision, 0))
         {
             return AppPathVersionAgreement.Exact;
         }
