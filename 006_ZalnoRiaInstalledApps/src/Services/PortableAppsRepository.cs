@@ -36,7 +36,7 @@ public class PortableAppsRepository : IPortableAppsRepository
         _logger = loggerFactory.CreateLogger<PortableAppsRepository>();
     }
 
-    public bool SkipUnknownPlatform { get; set; }
+    public bool SkipUnknownPlatform { get; set; } = true;
 
     public void ResetIncludedList()
     {
@@ -156,9 +156,9 @@ public class PortableAppsRepository : IPortableAppsRepository
         if (AppNameBlacklist.IsBlacklisted(portableApp.AppName, BlackListAppNames))
             return null;
 
-        // Apps with no display name or an undetectable platform are always dropped.
-        // SkipUnknownPlatform is not consulted here.
-        if (string.IsNullOrEmpty(portableApp.DisplayName) || portableApp.Platform == PlatformType.Undefined)
+        // Apps with no display name are always dropped; apps with an undetectable platform are
+        // dropped when SkipUnknownPlatform is set.
+        if (string.IsNullOrEmpty(portableApp.DisplayName) || (SkipUnknownPlatform && portableApp.Platform == PlatformType.Undefined))
             return null;
 
         return portableApp;
