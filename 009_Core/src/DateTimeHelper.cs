@@ -27,9 +27,8 @@ public static class DateTimeHelper
 
     public static DateTime GetWindowsStartupTime()
     {
-        // TickCount wraps after about 24.9 days, and masking off the sign bit keeps the value
-        // non-negative, so past that span the startup time comes out later than it really is.
-        return DateTime.Now.Subtract(TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue));
+        // TickCount64 does not wrap in practice, so the uptime stays correct for long-running machines.
+        return DateTime.Now.Subtract(TimeSpan.FromMilliseconds(Environment.TickCount64));
     }
 
     public static bool IsRebootedSince(this DateTime time)
