@@ -78,7 +78,7 @@ public static class ExpandoMapper<T> where T : class
                         {
                             try
                             {
-                                var newVal = kv.Value as Enum;
+                                var newVal = (Enum)kv.Value;
                                 propertyInfo.SetValue(destination, newVal, null);
                             }
                             catch (Exception)
