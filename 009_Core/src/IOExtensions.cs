@@ -13,12 +13,12 @@ public static class IOExtensions
     {
         if (string.IsNullOrWhiteSpace(filePath))
         {
-            filePath = string.Empty;
+            filePath = ".";
         }
 
         if (!string.IsNullOrWhiteSpace(filePath) && !string.IsNullOrWhiteSpace(combinePath))
         {
-            filePath = Path.Combine(filePath, combinePath);
+            filePath = Path.Combine(combinePath, filePath.GetFileName());
         }
         else if (!string.IsNullOrWhiteSpace(combinePath))
         {
@@ -372,7 +372,7 @@ public static class IOExtensions
                 foundFiles.Add(file.FullName);
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Console.WriteLine(ex);
         }
@@ -399,7 +399,7 @@ public static class IOExtensions
                 foundFiles.AddRange(SearchDirectory(dInfo.FullName, searchPattern, excludedList, isValidFileFunc, ct));
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Console.WriteLine(ex);
         }
