@@ -12,12 +12,11 @@ public static class LinkedListExtensions
     /// <returns>Found Node or null, if not found.</returns>
     public static LinkedListNode<TNode>? Get<T, TNode>(this LinkedList<TNode> linkedList)
     {
-        // SingleOrDefault throws when more than one item is of type T, so the list may hold at
-        // most one of each type.
-        var item = linkedList.OfType<T>().Cast<TNode>().SingleOrDefault();
+        // LastOrDefault picks the last item of type T when the list holds more than one.
+        var item = linkedList.OfType<T>().Cast<TNode>().LastOrDefault();
         if (item != null)
         {
-            return linkedList.Find(item);
+            return linkedList.FindLast(item);
         }
 
         return null;
