@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 
 /// <summary>
@@ -20,9 +21,11 @@ public class MethodInvokerEx
         _methodName = methodName;
         var classType = _assembly.GetType(_className);
         _classInstance = Activator.CreateInstance(classType) ?? throw new ArgumentNullException("_classInstance");
-        // The method is looked up with a single parameter of the class's own type, so other
-        // overloads are never found.
-        _methodInfo = classType.GetRuntimeMethod(_methodName, new[] { classType }) ?? throw new ArgumentNullException("_methodInfo");
+        // A method with a single parameter of the class's own type is preferred; otherwise the
+        // first public method with that name is used.
+        _methodInfo = classType.GetRuntimeMethod(_methodName, new[] { classType })
+            ?? classType.GetRuntimeMethods().FirstOrDefault(m => m.Name == _methodName && m.IsPublic)
+            ?? throw new ArgumentNullException("_methodInfo");
     }
 
     /// <summary>
