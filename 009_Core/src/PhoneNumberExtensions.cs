@@ -58,7 +58,7 @@ public static class PhoneNumberExtensions
         string result = string.Empty;
         foreach (var item in value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            result += item.GetPhoneNumber(setCountryCode, omitPlusPrefix) + ", ";
+            result += item.Trim().GetPhoneNumber(setCountryCode, omitPlusPrefix) + ", ";
         }
 
         if (!string.IsNullOrEmpty(result))

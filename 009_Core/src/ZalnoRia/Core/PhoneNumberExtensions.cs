@@ -77,7 +77,7 @@ public static class PhoneNumberExtensions
         string[] nums = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
         foreach (string num in nums)
-            res += GetPhoneNumber(num, setCountryCode, omitPlusPrefix) + ", ";
+            res += GetPhoneNumber(num.Trim(), setCountryCode, omitPlusPrefix) + ", ";
 
         // Drops the trailing ", " added after the last number.
         if (!string.IsNullOrEmpty(res))
