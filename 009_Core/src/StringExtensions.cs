@@ -90,7 +90,6 @@ public static class StringExtensions
                 {
                     foundIndex = i;
                     lastIndex = pos;
-                    break;
                 }
             }
         }
@@ -326,12 +325,12 @@ public static class StringExtensions
         do
         {
             count++;
-            pos = text.IndexOf(replaceText, StringComparison.OrdinalIgnoreCase);
+            pos = text.IndexOf(replaceText, StringComparison.Ordinal);
             if (pos != -1)
             {
                 text = text.Replace(replaceText, replaceWith);
             }
-        } while (pos != -1 && count < maxCount);
+        } while (pos != -1 && count < maxCount && replaceWith?.Contains(replaceText, StringComparison.Ordinal) != true);
 
         return text;
     }
@@ -415,7 +414,7 @@ public static class StringExtensions
     {
         int pos = text.IndexOf(getAfter, StringComparison.OrdinalIgnoreCase);
         if (pos != -1)
-            return text.Substring(pos + 1).Trim();
+            return text.Substring(pos + getAfter.Length).Trim();
 
         return text;
     }
@@ -433,7 +432,7 @@ public static class StringExtensions
 
         int pos = text.LastIndexOf(getAfter, StringComparison.OrdinalIgnoreCase);
         if (pos != -1)
-            return text.Substring(pos + 1).Trim();
+            return text.Substring(pos + getAfter.Length).Trim();
 
         return text;
     }
@@ -826,7 +825,8 @@ public static class StringExtensions
 
         // Gets rid of nested quotes in tag so that we can clearly find attribute values
         int pos = html.IndexOf(attribute, StringComparison.InvariantCultureIgnoreCase);
-        pos = html.IndexOfAny(new char[] { '>', '<' }, pos);
+        if (pos != -1)
+            pos = html.IndexOfAny(new char[] { '>', '<' }, pos);
         if (pos != -1)
             html = html.Substring(0, pos);
 
@@ -898,7 +898,7 @@ public static class StringExtensions
         {
             line = line
                 .Replace("&quot;", "\"")
-                .Replace("&#39;", "\"")
+                .Replace("&#39;", "'")
                 .Replace("%22", "\"")
                 .Replace("%20", " ")
                 .Replace("%2B", "+")
