@@ -145,11 +145,11 @@ public static class FileHelper
         foreach (var item in items)
         {
             var split = item.Trim().Split(separator);
-            // Only lines with exactly one separator are used. The text after the separator becomes
-            // the key and the text before it the value, so "a;b" stores b => a. A repeated key
+            // Only lines with exactly one separator are used. The text before the separator becomes
+            // the key and the text after it the value, so "a;b" stores a => b. A repeated key
             // makes Add throw.
             if (split.Length == 2)
-                results.Add(split[1], split[0]);
+                results.Add(split[0], split[1]);
         }
 
         return results;
@@ -460,7 +460,6 @@ public static class FileHelper
                 catch (Exception ex)
                 {
                     // With throwException false, a failed file is logged and the loop moves on.
-                    // The final Delete below can still throw if anything is left.
                     if (throwException) throw;
                     Trace.WriteLine(ex);
                 }
@@ -500,8 +499,16 @@ public static class FileHelper
 
         // Resetting the attributes to just Directory clears read-only on the folder itself before
         // it is deleted.
-        dInfo.Attributes = FileAttributes.Directory;
-        dInfo.Delete();
+        try
+        {
+            dInfo.Attributes = FileAttributes.Directory;
+            dInfo.Delete();
+        }
+        catch (Exception ex)
+        {
+            if (throwException) throw;
+            Trace.WriteLine(ex);
+        }
     }
 
     /// <summary>
