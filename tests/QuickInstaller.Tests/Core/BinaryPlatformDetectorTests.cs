@@ -60,7 +60,7 @@ public class BinaryPlatformDetectorTests
     [DataRow((ushort)0x8664, true, -1, CpuArch.X64, 64, DotNetTarget.NotDotNet)]
     [DataRow((ushort)0xAA64, true, 0x1, CpuArch.Arm64, 64, DotNetTarget.Arm64)]
     [DataRow((ushort)0x014C, false, 0x1, CpuArch.X86, 32, DotNetTarget.AnyCpu)]
-    [DataRow((ushort)0x014C, false, 0x20001, CpuArch.X86, 32, DotNetTarget.AnyCpu32Preferred)]
+    [DataRow((ushort)0x014C, false, 0x20003, CpuArch.X86, 32, DotNetTarget.AnyCpu32Preferred)]
     [DataRow((ushort)0x014C, false, 0x3, CpuArch.X86, 32, DotNetTarget.X86)]
     [DataRow((ushort)0x8664, false, 0x1, CpuArch.Unknown, 32, DotNetTarget.Unknown)] // machine and magic disagree
     public void PeHeaders_GiveArchitectureAndDotNetTarget(ushort machine, bool pe32Plus, int corFlags, CpuArch arch, int bitness, DotNetTarget target)

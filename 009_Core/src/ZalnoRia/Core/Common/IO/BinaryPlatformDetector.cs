@@ -292,7 +292,7 @@ namespace ZalnoRia.Core.Common.IO
                     }
                     if (!il && p)
                     {
-                        return DotNetTarget.AnyCpu32Preferred;
+                        return DotNetTarget.Unknown;
                     }
                     if (!il && !p)
                     {
@@ -300,8 +300,8 @@ namespace ZalnoRia.Core.Common.IO
                     }
 
                     // Only the case with both 32-bit flags set reaches this line, so it yields
-                    // X86.
-                    return (il && p) ? DotNetTarget.X86 : DotNetTarget.Unknown;
+                    // AnyCpu32Preferred.
+                    return (il && p) ? DotNetTarget.AnyCpu32Preferred : DotNetTarget.Unknown;
                 }
 
                 return machine switch
@@ -409,6 +409,10 @@ namespace ZalnoRia.Core.Common.IO
         private static ushort ReadUInt16Endian(BinaryReader br, byte eiData)
         {
             var raw = br.ReadBytes(2);
+            if (raw.Length < 2)
+            {
+                throw new EndOfStreamException();
+            }
             return eiData == 2
                 ? BinaryPrimitives.ReadUInt16BigEndian(raw)
                 : BinaryPrimitives.ReadUInt16LittleEndian(raw);
@@ -461,6 +465,10 @@ namespace ZalnoRia.Core.Common.IO
         private static int ReadInt32(BinaryReader br, bool bigEndian)
         {
             var raw = br.ReadBytes(4);
+            if (raw.Length < 4)
+            {
+                throw new EndOfStreamException();
+            }
             return bigEndian
                 ? BinaryPrimitives.ReadInt32BigEndian(raw)
                 : BinaryPrimitives.ReadInt32LittleEndian(raw);
