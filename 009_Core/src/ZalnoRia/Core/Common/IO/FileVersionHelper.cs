@@ -375,14 +375,14 @@ namespace ZalnoRia.Core.Common.IO
         public static FileVersionInfoEx? GetFileVersionInfo(Stream stream)
         {
             FileVersionInfoEx? fileVersionInfo = null;
-            // One 8 KiB buffer is shared by both passes, and each read fills it completely.
+            // One 8 KiB buffer is shared by both passes, and each read fills it as far as the remaining bytes allow.
             var contentBuffer = new byte[8 * 1024]; // 8kb buffer
 
             if (stream.CanSeek)
             {
                 // The last 30000 bytes are searched first. When that pass finds nothing, the
                 // stream is rewound to 0, so the second call below scans from the start.
-                stream.Seek(-30000L, SeekOrigin.End);
+                stream.Seek(-Math.Min(30000L, stream.Length), SeekOrigin.End);
                 fileVersionInfo = GetFileVersionInfoFromStream(stream, contentBuffer);
             }
 
@@ -399,9 +399,9 @@ namespace ZalnoRia.Core.Common.IO
             // position reaches the last byte.
             while (fileVersionInfo == null && stream.Position < stream.Length - 1)
             {
-                // ReadExactly throws EndOfStreamException when fewer than a full buffer of bytes
-                // remain.
-                stream.ReadExactly(contentBuffer);
+                // A last partial block is read as far as it goes and the rest of the buffer is
+                // zeroed.
+                int read = ReadBlock(stream, contentBuffer);
 
                 int position = contentBuffer.IndexOf(versionInfo, null, 0);
                 if (position != -1)
@@ -413,10 +413,10 @@ namespace ZalnoRia.Core.Common.IO
                     if (stream.CanSeek)
                     {
                         // move position back so the first rich string isn't cut.
-                        stream.Seek(-(contentBuffer.Length - position), SeekOrigin.Current);
+                        stream.Seek(-(read - position), SeekOrigin.Current);
 
                         // re-read the content from the new position.
-                        stream.ReadExactly(contentBuffer);
+                        ReadBlock(stream, contentBuffer);
                     }
 
                     // A null result here lets the loop go on to the next block.
@@ -431,6 +431,13 @@ namespace ZalnoRia.Core.Common.IO
             }
 
             return fileVersionInfo;
+        }
+
+        private static int ReadBlock(Stream stream, byte[] buffer)
+        {
+            int read = stream.ReadAtLeast(buffer, buffer.Length, false);
+            Array.Clear(buffer, read, buffer.Length - read);
+            return read;
         }
 
         #endregion FileVersionInfo
@@ -473,7 +480,7 @@ namespace ZalnoRia.Core.Common.IO
             // position.
             while (fileVersionInfo == null && stream.Position < stream.Length - 1)
             {
-                stream.ReadExactly(contentBuffer);
+                int read = ReadBlock(stream, contentBuffer);
                 // The MSI marker is matched as ASCII bytes.
                 int position = contentBuffer.IndexOf(INSTALLATION_DATABASE, System.Text.Encoding.ASCII, 0);
                 if (position != -1)
@@ -481,10 +488,10 @@ namespace ZalnoRia.Core.Common.IO
                     if (stream.CanSeek)
                     {
                         // move position back so the first rich string isn't cut.
-                        stream.Seek(-(contentBuffer.Length - position), SeekOrigin.Current);
+                        stream.Seek(-(read - position), SeekOrigin.Current);
 
                         // re-read the content from the new position.
-                        stream.ReadExactly(contentBuffer);
+                        ReadBlock(stream, contentBuffer);
                     }
 
                     fileVersionInfo = GetMsiFileVersionInfo(contentBuffer);
@@ -531,8 +538,10 @@ namespace ZalnoRia.Core.Common.IO
             }
 
             // Comments is taken from the fifth field without its first 8 bytes, decoded as ASCII.
-            // With fewer than five fields the list indexer throws ArgumentOutOfRangeException. A
-            // field of 8 bytes or fewer gives an empty string. Only Comments is filled in.
+            // With fewer than five fields null is returned. A field of 8 bytes or fewer gives an
+            // empty string. Only Comments is filled in.
+            if (finderData.Count < 5)
+                return null;
             var idPkgBytes = finderData[4].Skip(8).ToArray();
             fileInfo.Comments = encoding.GetString(idPkgBytes);
 
