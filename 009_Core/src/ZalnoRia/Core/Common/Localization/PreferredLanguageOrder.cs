@@ -71,6 +71,9 @@ namespace ZalnoRia.Core.Common.Localization {
         }
 
         private static string TwoLetter(string tag) {
+            if (tag == null) {
+                return null;
+            }
             try {
                 return new CultureInfo(tag).TwoLetterISOLanguageName;
             } catch (CultureNotFoundException) {
