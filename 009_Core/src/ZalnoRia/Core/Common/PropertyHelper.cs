@@ -345,11 +345,11 @@ public static class StringHelper
     public static string GetQueryString<T>(T urlObject)
     {
         var result = string.Empty;
-        // Properties come from the static type T, not the runtime type. Names and values are
-        // written as-is without URL encoding, and a null value gives an empty entry such as
+        // Properties come from the static type T, not the runtime type. Names are written as-is,
+        // values are URL encoded, and a null value gives an empty entry such as
         // "Name=".
         foreach (var propertyInfo in typeof(T).GetProperties().Where(x => x.CanRead))
-                    result += $@"&{propertyInfo.Name}={propertyInfo.GetValue(urlObject)}";
+                    result += $@"&{propertyInfo.Name}={Uri.EscapeDataString(propertyInfo.GetValue(urlObject)?.ToString() ?? string.Empty)}";
 
         // This drops the leading '&' added before the first pair. For example, "&a=1&b=2" becomes
         // "a=1&b=2".
