@@ -143,6 +143,7 @@ namespace ZalnoRia.Core.Common.Threading {
                     // Captured before the run, so only a supersede that existed when this run
                     // started is completed by it; a later one waits for the next run.
                     supersedeToComplete = _supersedeTcs;
+                    _supersedeTcs = null;
                 }
 
                 try {
@@ -160,12 +161,9 @@ namespace ZalnoRia.Core.Common.Threading {
                             _runCts = null;
                         }
 
-                        // A newer supersede request replaced nothing here, since the source is
-                        // shared; the identity check still guards against one already resolved by
-                        // Dispose.
-                        if (supersedeToComplete != null &&
-                            ReferenceEquals(_supersedeTcs, supersedeToComplete)) {
-                            _supersedeTcs = null;
+                        // The captured source was taken out of the shared field when this run
+                        // started, so a newer supersede request waits for the next run.
+                        if (supersedeToComplete != null) {
                             supersedeToComplete.TrySetResult(true);
                         }
                     }
