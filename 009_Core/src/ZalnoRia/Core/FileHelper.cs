@@ -198,9 +198,9 @@ public static class FileHelper
             var tokens = s.Trim().Split(separator);
             if (tokens.Length == 2)
             {
-                // The second token becomes the key and the first the value, so "a;b" maps b to a.
+                // The first token becomes the key and the second the value, so "a;b" maps a to b.
                 // A duplicate key makes Add throw.
-                dict.Add(tokens[1], tokens[0]);
+                dict.Add(tokens[0], tokens[1]);
             }
         }
 
@@ -533,10 +533,9 @@ public static class FileHelper
             {
                 try
                 {
-                    // Once all is false, short-circuit evaluation skips the recursive delete of
-                    // the remaining subfolders, so only the first failing subfolder is attempted.
-                    // Later ones stay, and the final Delete then fails.
-                    all = all && DeleteDirectory(subDir.FullName, throwException);
+                    // Every subfolder is attempted even after an earlier one fails; all records
+                    // whether each of them succeeded.
+                    all = DeleteDirectory(subDir.FullName, throwException) && all;
                 }
                 catch (Exception e)
                 {
@@ -557,8 +556,18 @@ public static class FileHelper
         }
 
         // Remove the directory.
-        dir.Attributes = FileAttributes.Directory;
-        dir.Delete();
+        try
+        {
+            dir.Attributes = FileAttributes.Directory;
+            dir.Delete();
+        }
+        catch (Exception e)
+        {
+            if (throwException)
+                throw;
+            System.Diagnostics.Trace.WriteLine(e);
+            return false;
+        }
 
         return all;
     }
