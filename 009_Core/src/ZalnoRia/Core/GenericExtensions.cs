@@ -28,8 +28,8 @@ public static class GenericExtensions
 
     public static bool IsAnyNull<T>([NotNullWhen(false)] this IEnumerable<T>? collection)
     {
-        // A null collection throws here instead of being treated as null.
-        return collection.Any(item => item == null);
+        // A null collection is treated as containing null.
+        return collection == null || collection.Any(item => item == null);
     }
 
     public static bool IsAllNull<T>(this IEnumerable<T> collection)
