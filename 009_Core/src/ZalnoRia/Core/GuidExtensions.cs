@@ -34,7 +34,7 @@ public static class GuidExtensions
 		// returned.
 		int start = value.LastIndexOf('{');
 		int end = value.LastIndexOf('}');
-		if (start != -1 && end != -1)
+		if (start != -1 && end > start)
 		{
 			string result = value.Substring(start, end - start + 1);
 			if (result.IsValidGuid())
@@ -100,9 +100,9 @@ public static class GuidExtensions
 		var cid = new System.Text.StringBuilder();
 		for (int i = 0; i < 3; i++)
 		{
-			// String.Reverse yields an IEnumerable<char>, so whatever text Append gives for that
-			// object is what goes into the key.
-			cid.Append(guidTokens[i].Reverse());
+			// String.Reverse yields an IEnumerable<char>, so it is turned into a char array before
+			// its characters go into the key.
+			cid.Append(guidTokens[i].Reverse().ToArray());
 		}
 
 		for (int i = 3; i <= 4; i++)
