@@ -32,12 +32,11 @@ public static class IOExtensions
     public static string GetPath(this string filePath, string combinePath = "")
     {
         if (string.IsNullOrWhiteSpace(filePath))
-            filePath = string.Empty;
+            filePath = ".";
 
         filePath = !string.IsNullOrWhiteSpace(combinePath)
             ? Path.Combine(filePath, combinePath)
             : filePath;
-        // A blank filePath with no combinePath gives GetFullPath an empty string, which throws.
         return Path.GetFullPath(filePath);
     }
 
@@ -340,8 +339,9 @@ public static class IOExtensions
         var dir = Path.GetDirectoryName(filePath);
         if (string.IsNullOrEmpty(extension))
             extension = Path.GetExtension(filePath);
-        // A non-empty extension is used as given, so a value without a dot is joined straight to
-        // the name.
+        else if (!extension.StartsWith("."))
+            extension = "." + extension;
+        // A non-empty extension without a leading dot gets one before it is joined to the name.
         return dir + @"\" + partToPrefix + Path.GetFileNameWithoutExtension(filePath) + extension;
     }
 
