@@ -6,7 +6,7 @@ public static class StringBuilderExtensions
     public static void AppendField(this System.Text.StringBuilder builder, string fieldName, string value)
     {
         // The "&" is added only once the builder holds text, so the first field has none; values
-        // are appended without encoding.
+        // are percent-encoded.
         if (builder.Length > 0)
         {
             builder.Append("&");
@@ -14,7 +14,7 @@ public static class StringBuilderExtensions
 
         builder.Append(fieldName);
         builder.Append("=");
-        builder.Append(value);
+        builder.Append(Uri.EscapeDataString(value ?? string.Empty));
     }
 
     public static string ToHtml(this System.Text.StringBuilder sb)

@@ -14,14 +14,14 @@ public static class StringBuilderExtensions
     /// <param name="value"></param>
     public static void AppendField(this StringBuilder builder, string fieldName, string value)
     {
-        // The value is appended unencoded, so characters like & or = inside it change how the
+        // The value is percent-encoded, so characters like & or = inside it do not change how the
         // result reads.
         if (builder.Length > 0)
             builder.Append('&');
 
         builder.Append(fieldName);
         builder.Append('=');
-        builder.Append(value);
+        builder.Append(Uri.EscapeDataString(value ?? string.Empty));
     }
     /// <summary>
     /// Sets the content as HTML by replacing line breaks with HTML breaks
