@@ -91,9 +91,8 @@ namespace ZalnoRia.Core
         }
 
         /// <summary>
-        /// Returns the position of the first value in list order that occurs at all, and foundIndex
-        /// is that value's index. The loop breaks on the first hit, so a later value found earlier
-        /// in the text is not considered.
+        /// Returns the smallest position at which any value occurs, and foundIndex is that value's
+        /// index.
         /// </summary>
         public static int IndexOfAnyX(this string source, IList<string> values, out int foundIndex, int startIndex = 0, bool caseSensitive = false)
         {
@@ -109,7 +108,6 @@ namespace ZalnoRia.Core
                     {
                         foundIndex = i;
                         pos = index;
-                        break;
                     }
                 }
             }
@@ -372,7 +370,7 @@ namespace ZalnoRia.Core
                     text = text.Replace(replaceText, replaceWith, StringComparison.OrdinalIgnoreCase);
                 }
             }
-            while (index != -1 && i < maxCount);
+            while (index != -1 && i < maxCount && replaceWith?.Contains(replaceText, StringComparison.OrdinalIgnoreCase) != true);
             return text;
         }
 
@@ -433,16 +431,11 @@ namespace ZalnoRia.Core
             return text?.Length > maxLength ? text.Substring(0, maxLength) : text;
         }
 
-        /// <summary>
-        /// Skips only one character past the match start, not the whole getAfter length. For
-        /// example, "a=&gt;b" after "=&gt;" gives "&gt;b". This is correct only for a one-character
-        /// getAfter.
-        /// </summary>
         public static string GetAfterString(this string text, string getAfter)
         {
             var index = text.IndexOf(getAfter, StringComparison.OrdinalIgnoreCase);
             // Returns the whole text when getAfter is absent, and throws on null text.
-            return index != -1 ? text.Substring(index + 1).Trim() : text;
+            return index != -1 ? text.Substring(index + getAfter.Length).Trim() : text;
         }
 
         public static string GetAfterLastString(this string text, string getAfter)
@@ -451,9 +444,8 @@ namespace ZalnoRia.Core
             {
                 return string.Empty;
             }
-            // Same one-character skip as in GetAfterString.
             var index = text.LastIndexOf(getAfter, StringComparison.OrdinalIgnoreCase);
-            return index != -1 ? text.Substring(index + 1).Trim() : text;
+            return index != -1 ? text.Substring(index + getAfter.Length).Trim() : text;
         }
 
         public static string GetBeforeString(this string text, string getBefore)
@@ -898,7 +890,7 @@ namespace ZalnoRia.Core
             {
                 line = line.Replace("&amp;", "&")
                     .Replace("&quot;", "\"")
-                    .Replace("&#39;", "\"")
+                    .Replace("&#39;", "'")
                     .Replace("%22", "\"")
                     .Replace("%20", " ")
                     .Replace("%2B", "+")
