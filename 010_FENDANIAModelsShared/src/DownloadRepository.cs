@@ -47,6 +47,7 @@ public static class DownloadRepository
 
                 pageUri = result.RedirectedUri ?? new Uri(result.UrlResult);
                 linesFlattened = result.LinesFlattened ?? string.Empty;
+                pageContent = linesFlattened;
                 isDirectDownload = result.IsDirectDownload;
                 // Rules without a search, or responses that are a file rather than a page, keep
                 // the current URL.
@@ -97,6 +98,7 @@ public static class DownloadRepository
                 // the first version whose URL exists wins.
                 if (versionsFound.Count > 0 && item.HasUrlFormat && item.UrlFormatHasVersion)
                 {
+                    displayVersion = null;
                     foreach (string s in versionsFound)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -292,7 +294,7 @@ public static class DownloadRepository
                 {
                     // On the final backward step the slice runs from that href to the end of the
                     // whole content, so the attribute value can extend past the search hit.
-                    var linePart = i == -1 ? content.Substring(posHref) : line.Substring(0, posHref + searchString.Length);
+                    var linePart = i == -1 ? content.Substring(posHref) : line.Substring(0, posHref);
                     // When that slice is longer than 256 characters, a bare "http" address after
                     // the last href is preferred, but only if it is a valid URL.
                     if(i == hrefIndex && i == -1 && linePart.Length > 256)
@@ -483,6 +485,8 @@ public static class DownloadRepository
                         // look for that literal text as a regex rather than the original pattern.
                         versionSearch = matchQ.Value;
                     }
+                    else
+                        searchPos = -1;
                 }
                 else
                     searchPos = pageHtml.IndexOf(versionSearch, searchPos + 1, StringComparison.InvariantCultureIgnoreCase);
