@@ -74,8 +74,9 @@ public static class FeedbackLogFileRules
             // These kinds accept any file name within the allow-listed prefix and suffix.
             FeedbackLogFileKind.QuickInstaller => fileName.StartsWith("QuickInstaller", StringComparison.Ordinal)
                 && fileName.EndsWith(".log", StringComparison.Ordinal),
-            FeedbackLogFileKind.PrivilegedOperationHostAudit => fileName.StartsWith("PrivilegedOperationHost-", StringComparison.Ordinal)
-                && fileName.EndsWith(".audit.jsonl", StringComparison.Ordinal),
+            FeedbackLogFileKind.PrivilegedOperationHostAudit => string.Equals(fileName, exactName, StringComparison.Ordinal)
+                || (fileName.StartsWith("PrivilegedOperationHost-", StringComparison.Ordinal)
+                && fileName.EndsWith(".audit.jsonl", StringComparison.Ordinal)),
             _ => string.Equals(fileName, exactName, StringComparison.Ordinal)
         };
     }
