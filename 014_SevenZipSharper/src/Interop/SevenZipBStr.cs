@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace SevenZipSharper.Interop;
 
@@ -49,12 +50,20 @@ internal static class SevenZipBStr
 			return Marshal.PtrToStringUni(bstr, byteLength / 2);
 		}
 		int charCount = byteLength / 4;
-		char[] chars = new char[charCount];
+		StringBuilder chars = new StringBuilder(charCount);
 		for (int i = 0; i < charCount; i++)
 		{
-			chars[i] = (char)Marshal.ReadInt32(bstr, i * 4);
+			int codePoint = Marshal.ReadInt32(bstr, i * 4);
+			if (codePoint > 0xFFFF && codePoint <= 0x10FFFF)
+			{
+				chars.Append(char.ConvertFromUtf32(codePoint));
+			}
+			else
+			{
+				chars.Append((char)codePoint);
+			}
 		}
-		return new string(chars);
+		return chars.ToString();
 	}
 
 	internal static void Free(nint bstr)
