@@ -32,6 +32,7 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
     private long _processedRevision;
     private long _committedRevision;
     private long _failedRevision;
+    private long _failedDirtyRevision;
     private long _activeFirstRevision;
     private long _activeTargetRevision;
     private TaskCompletionSource? _activeRunCompleted;
@@ -286,12 +287,12 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
     private void EnsurePumpNoLock()
     {
         AdvanceCancelledRevisionsNoLock();
-        // After a failure, work resumes only once a revision newer than the failed target arrives.
-        // This stops a failing adapter from being retried in a tight loop.
+        // After a failure, work resumes only once a revision newer than those known when the failed
+        // run started arrives. This stops a failing adapter from being retried in a tight loop.
         bool hasWork = !_disposed
             && _deferralCount == 0
             && _dirtyRevision > _processedRevision
-            && (_failure is null || _dirtyRevision > _failedRevision);
+            && (_failure is null || _dirtyRevision > _failedDirtyRevision);
         // At most one pump runs at a time. A pump that is still running will see the new revision
         // on its next loop.
         bool pumpRunning = _pumpTask is not null && !_pumpTask.IsCompleted;
@@ -345,6 +346,7 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
             CancellationTokenSource runCancellation;
             long nextCommittedRevision;
             long firstRevision;
+            long startDirtyRevision;
             TaskCompletionSource runCompleted;
             lock (_gate)
             {
@@ -352,7 +354,7 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
                 bool hasWork = !_disposed
                     && _deferralCount == 0
                     && _dirtyRevision > _processedRevision
-                    && (_failure is null || _dirtyRevision > _failedRevision);
+                    && (_failure is null || _dirtyRevision > _failedDirtyRevision);
                 if (!hasWork)
                 {
                     _pumpTask = null;
@@ -361,6 +363,7 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
                 }
 
                 firstRevision = _processedRevision + 1;
+                startDirtyRevision = _dirtyRevision;
                 targetRevision = GetTargetRevisionNoLock();
                 nextCommittedRevision = _committedRevision + 1;
                 // The run is a full sync if any full-sync request falls within its range. Lighter
@@ -463,6 +466,7 @@ public sealed class AppListSynchronizer<TSnapshot> : IAppListSynchronizer
                 {
                     _failure = exception;
                     _failedRevision = targetRevision;
+                    _failedDirtyRevision = startDirtyRevision;
                     CompleteFailedRequestsNoLock(targetRevision, exception);
                     SignalStateChangedNoLock();
                 }
@@ -776,9 +780,9 @@ internal sealed class DedicatedThreadTaskScheduler : TaskScheduler, IDisposable
         if (!ReferenceEquals(Thread.CurrentThread, _thread))
         {
             _thread.Join();
+            // The collection is disposed only after the thread has left the consuming loop. In the
+            // self-dispose case it is left undisposed.
+            _tasks.Dispose();
         }
-        // The collection is disposed only after the thread has left the consuming loop, apart from
-        // the self-dispose case.
-        _tasks.Dispose();
     }
 }
