@@ -115,7 +115,7 @@ public static class SWInstallerExtensions
             {
                 return SWPackageStatus.SubmittedByMe;
             }
-            return app.IsSubmitted ? SWPackageStatus.Submitted : SWPackageStatus.NotChecked;
+            return app.IsSubmitted ? SWPackageStatus.Submitted : SWPackageStatus.NoDefinitionAvailable;
         }
 
         // Restart returns before the verdict is copied, so any earlier verdict stays in place.

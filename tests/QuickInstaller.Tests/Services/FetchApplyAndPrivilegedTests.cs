@@ -161,9 +161,10 @@ public sealed class PackageFetchAndUpdatesTests
         var catalog = await _client.GetSWCacheAsync(DateTimeOffset.MinValue, InstallPlatformType.x64, CancellationToken.None);
         var installer = catalog.SoftwareInstalls.First(x => !x.IsPortable && x.Platforms.HasFlag(InstallPlatformType.x64));
         var app = new InstalledAppModel { AppName = installer.AppName, DisplayName = installer.AppName, DisplayVersion = "0.0.1", Platform = ZalnoRia.InstalledApps.PlatformType.x64 };
+        var unknown = new InstalledAppModel { AppName = "Not in the catalog", DisplayName = "Not in the catalog", DisplayVersion = "1.0", Platform = ZalnoRia.InstalledApps.PlatformType.x64 };
         var service = new AppUpdatesService(new SettingsModel(), _client, NullLoggerFactory.Instance);
 
-        var result = await service.GetUpdatesAsync(new IUpdateSWInstaller[] { app }.MapToAppSoftwareRequests(), false, CancellationToken.None);
+        var result = await service.GetUpdatesAsync(new IUpdateSWInstaller[] { app, unknown }.MapToAppSoftwareRequests(), false, CancellationToken.None);
 
         result.CheckedAppKeys.ShouldContain(app.AppKey);
         result.Matches![app.AppKey].UpdateVerdict.ShouldBe(true);
@@ -171,6 +172,8 @@ public sealed class PackageFetchAndUpdatesTests
         app.ApplyUpdateMatch(result);
         (app.IsUpdateAvailable, app.CanUpdate).ShouldBe((true, true));
         app.SWStatus.Status.ShouldBeOneOf(SWPackageStatus.MinorUpdateAvailable, SWPackageStatus.MajorUpdateAvailable);
+        unknown.ApplyUpdateMatch(result);
+        unknown.SWStatus.Status.ShouldBe(SWPackageStatus.NoDefinitionAvailable);
     }
 
     [TestMethod]
