@@ -238,15 +238,15 @@ public class SWPackageModel : ObservableRecipient
 
     private SWPackageInstallModel? Choose(int? language, InstallPlatformType platform)
     {
-        // Filters by the currently selected LCID, not by the requested language. A requested
-        // language that matches none of the candidates is ignored rather than leaving an empty
-        // list.
+        // Filters by the requested language, else by the currently selected LCID. A language
+        // that matches none of the installers is ignored rather than leaving an empty list.
         var candidates = _packageInstalls
             .Where(x => _selectedLCID == 0 || x.DisplayLCID == _selectedLCID)
             .ToList();
-        if (language is { } lcid && candidates.Any(x => x.DisplayLCID == lcid))
+        if (candidates.Count == 0) candidates = [.. _packageInstalls];
+        if (language is { } lcid && _packageInstalls.Any(x => x.DisplayLCID == lcid))
         {
-            candidates = candidates
+            candidates = _packageInstalls
                 .Where(x => x.DisplayLCID == lcid)
                 .ToList();
         }
