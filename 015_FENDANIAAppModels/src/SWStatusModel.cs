@@ -68,12 +68,15 @@ namespace FENDANIA.App.Models
             this._updatePresentationText = staged._updatePresentationText;
             this._updatePresentationTextIsAuto = staged._updatePresentationTextIsAuto;
             this._updateStatusText = staged._updateStatusText;
+            var supersededChanged = this._isSuperseded != staged._isSuperseded;
             this._isSuperseded = staged._isSuperseded;
             // The update fields are copied before the base state is applied. Handlers raised by
             // the base apply (PresentedStatus, IsUpdateVerdictStale) then already read the staged
             // text.
             this.ApplyDetachedUpdateOutcome((AppStatusModel)staged);
             this.OnPropertyChanged(nameof(this.UpdateStatusText));
+            if (supersededChanged)
+                this.OnPropertyChanged(nameof(this.IsSuperseded));
             // A pending restart or a running operation owns the presented text. The update text is
             // only pushed when neither is active, and it otherwise resurfaces from
             // OnPresentedStatusChanged once they clear.
@@ -178,6 +181,8 @@ namespace FENDANIA.App.Models
                     this._updatePresentationTextIsAuto = true;
                 }
             }
+            else if (status != SWPackageStatus.RestartRequired)
+                this._operationPresentationText = string.Empty;
             switch (status)
             {
                 case SWPackageStatus.NotChecked:
@@ -363,7 +368,7 @@ namespace FENDANIA.App.Models
             if (statusText is not null)
             {
                 this._updatePresentationText = statusText;
-                this.SetProperty(ref this._statusText, this.GetPresentedUpdateText());
+                this.SetProperty(ref this._statusText, this.GetPresentedUpdateText(), nameof(this.StatusText));
             }
         }
 
