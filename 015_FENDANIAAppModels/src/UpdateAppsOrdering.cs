@@ -19,6 +19,11 @@ namespace FENDANIA.App.Models
 			// below.
 			var ordered = apps.OrderBy(app => app, Comparer<T>.Create(
 				(left, right) => Compare(left, right, appNameDirection))).ToList();
+            if (byStatus)
+            {
+                // The status ordering runs first, before the confirmed slots are filled.
+                ordered = ordered.Cast<IUpdateSWInstaller>().OrderByStatus().Cast<T>().ToList();
+            }
             if (byStatus && confirmedBatchRank is not null)
             {
                 // Confirmed execution trumps queue status, but the original
@@ -46,11 +51,6 @@ namespace FENDANIA.App.Models
             }
 
             IEnumerable<T> ordering = ordered;
-            if (byStatus)
-            {
-                // The status ordering runs last, after the confirmed slots have been filled.
-                ordering = ordering.Cast<IUpdateSWInstaller>().OrderByStatus().Cast<T>();
-            }
             return ordering.ToList();
         }
 
