@@ -120,7 +120,7 @@ namespace FENDANIA.App.UI.Messaging
                 }
                 else
                 {
-                    ReleaseHandle();
+                    DestroyHandle();
                     _isEnabled = false;
                 }
             }
