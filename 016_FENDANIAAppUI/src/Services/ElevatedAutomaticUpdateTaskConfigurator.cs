@@ -68,9 +68,11 @@ public sealed class ElevatedAutomaticUpdateTaskConfigurator : IAutomaticUpdateTa
         {
             // The privileged path maps the legacy options onto owned-task choices and leaves
             // autostart as Preserve, so this call never changes autostart.
-            var dailyState = request.Enabled
-                ? OwnedTaskDesiredState.Enabled
-                : OwnedTaskDesiredState.Disabled;
+            var dailyState = request.PreserveReleasedTaskState
+                ? OwnedTaskDesiredState.Preserve
+                : request.Enabled
+                    ? OwnedTaskDesiredState.Enabled
+                    : OwnedTaskDesiredState.Disabled;
             // `checked` throws if the minutes do not fit in an int. For example, 07:30 becomes
             // 450.
             return await ConfigureOwnedTasksAsync(
