@@ -846,7 +846,10 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
 
                         if (await update.DownloadAsync(Settings.DownloadLocation, Settings.ServiceUrl, Logger, ct))
                         {
-                            appsToInstall.Add(update);
+                            lock (appsToInstall)
+                            {
+                                appsToInstall.Add(update);
+                            }
 
                             if (Settings.InstallAfterDownload)
                             {
@@ -863,18 +866,22 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
                 if (Settings.InstallAfterDownload)
                 {
                     // Wait for each app download to complete, then install
-                    while (!downloadsCompleted || appsToInstall.Count > 0)
+                    while ((!downloadsCompleted && !downloadTask.IsCompleted) || appsToInstall.Count > 0)
                     {
                         await Task.Delay(1000, ct);
 
                         ct.ThrowIfCancellationRequested();
 
-                        // appsToInstall is also added to by the download task with no lock. Here
+                        // appsToInstall is also added to by the download task under a lock. Here
                         // the index is stepped back after each removal so the loop stays on the
                         // same slot.
                         for (var i = 0; i < appsToInstall.Count; i++)
                         {
-                            var appInstall = appsToInstall[i];
+                            SWPackageViewModel appInstall;
+                            lock (appsToInstall)
+                            {
+                                appInstall = appsToInstall[i];
+                            }
                             if (await InstallAsync(appInstall, silent, ct))
                             {
                                 // Only a successful install is unchecked. A failed one stays
@@ -882,11 +889,16 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
                                 appInstall.IsChecked = false;
                             }
 
-                            appsToInstall.RemoveAt(i--);
+                            lock (appsToInstall)
+                            {
+                                appsToInstall.RemoveAt(i--);
+                            }
 
                             ct.ThrowIfCancellationRequested();
                         }
                     }
+
+                    await downloadTask;
                 }
                 else
                 {
@@ -894,7 +906,6 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
                 }
 
                 SetInfo($"Applying {AppsToUpdate.Count} applications completed");
-                EndSystemRestorePoint(systemRestoreDescription);
 
                 // With install-after-download every item has been removed from the list by now, so
                 // this returns zero in that mode. Without it, this returns the number of
@@ -921,6 +932,7 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
             }
             finally
             {
+                EndSystemRestorePoint(systemRestoreDescription);
                 SetTooltipUpdates();
 
                 // The window is only restored when this method minimized it: a manual run,
@@ -1199,7 +1211,7 @@ public sealed class OnlineAppsViewModel : SWAppsViewModelBase<SWPackageViewModel
                     // A line that matches an already imported package with the same platforms is
                     // skipped as a duplicate. A different platform adds a second row built from
                     // the same installers.
-                    if (previousApp.SelectedInstall?.Platforms == appInstall.Platforms)
+                    if (appInstall == null || previousApp.SelectedInstall?.Platforms == appInstall.Platforms)
                     {
                         continue;
                     }
