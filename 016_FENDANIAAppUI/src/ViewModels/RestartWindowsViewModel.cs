@@ -55,7 +55,7 @@ namespace FENDANIA.App.UI.ViewModels {
             // blocked by the open dialog.
             DialogHost.CloseDialogCommand.Execute(parameter: null, target: null);
 
-            if(RestartOnAppClose) {
+            if(!RestartOnAppClose) {
                 PublishRestartStatus(Loc.Get("RestartWindows.Restarting"), "Restarting Windows...");
 
                 _mainVM.ExitApplicationCommand.Execute(parameter: null);
