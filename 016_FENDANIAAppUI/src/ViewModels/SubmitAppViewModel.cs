@@ -658,10 +658,12 @@ namespace FENDANIA.App.UI.ViewModels
             if (login is null)
             {
                 _appViewModel.SetError("User not logged in.");
+                IsSubmitting = false;
                 return;
             }
             if (string.IsNullOrWhiteSpace(CurrentApp?.DisplayName))
             {
+                IsSubmitting = false;
                 return;
             }
 
