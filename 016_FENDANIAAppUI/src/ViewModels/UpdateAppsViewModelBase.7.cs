@@ -1465,7 +1465,7 @@ namespace FENDANIA.App.UI.ViewModels
                     }
 
                     // The polling loop reads this flag to know no further downloads will arrive.
-                    // If it were never set, the loop would keep polling until cancelled.
+                    // The loop also stops polling once the download task has ended.
                     downloadsCompleted = true;
 
                 }, ct);
@@ -1477,7 +1477,7 @@ namespace FENDANIA.App.UI.ViewModels
                     // The loop keeps running while downloads are still in progress or downloaded
                     // packages are waiting, so installs overlap with later downloads. Both tasks
                     // touch appsToInstall without a lock.
-                    while (!downloadsCompleted || appsToInstall.Count > 0)
+                    while ((!downloadsCompleted && !downloadTask.IsCompleted) || appsToInstall.Count > 0)
                     {
                         await Task.Delay(200, ct); // Check for downloaded packages
                         ct.ThrowIfCancellationRequested();
@@ -1524,6 +1524,7 @@ namespace FENDANIA.App.UI.ViewModels
                             ct.ThrowIfCancellationRequested();
                         }
                     }
+                    await downloadTask; // Observe any download error
                 }
                 else
                 {
@@ -1578,7 +1579,7 @@ namespace FENDANIA.App.UI.ViewModels
         {
             // Submitting requires a loaded catalogue that is not busy, because the submit dialog
             // uses its categories and licence types.
-            get => Apps.Count > 0 && !SWInstallsCache.IsBusy && SWInstallsCache.SoftwareInstalls.Any();
+            get => Apps.Count > 0 && !SWInstallsCache.IsBusy && SWInstallsCache.SoftwareInstalls?.Any() == true;
         }
 
         private RelayCommand? _submitAppCommand;
@@ -1680,9 +1681,9 @@ namespace FENDANIA.App.UI.ViewModels
             {
                 confirmMsg += app.AppDisplayName + "\n";
             }
-            // The confirmation is shown only in silent mode, where the uninstaller itself will not
-            // ask. Any answer other than Yes aborts.
-            if (Settings.UninstallSilent)
+            // The confirmation is shown in silent mode or for portable apps, where the uninstaller
+            // itself will not ask. Any answer other than Yes aborts.
+            if (Settings.UninstallSilent || isPortable)
             {
                 if (WpfHelper.Invoke<bool>(() =>
                 {
