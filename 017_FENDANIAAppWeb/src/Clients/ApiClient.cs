@@ -290,6 +290,14 @@ namespace FENDANIA.App.Web.Clients
 							"Optional token refresh failed in transport; attempting the request with the API key. Failure type: {FailureType}",
 							ex.GetBaseException().GetType().Name);
 					}
+					catch (InvalidOperationException ex) when (!ct.IsCancellationRequested)
+					{
+						// A rejected refresh falls back to the API key.
+						// Log only the failure type; never log token material.
+						_logger.LogWarning(
+							"Optional token refresh was rejected; attempting the request with the API key. Failure type: {FailureType}",
+							ex.GetType().Name);
+					}
 				}
 				// Header name is not validated because X-Api-Key is a custom header.
 				request.Headers.TryAddWithoutValidation(ApiKeyHeaderName, _apiKey);
