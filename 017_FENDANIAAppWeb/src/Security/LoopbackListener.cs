@@ -34,6 +34,8 @@ namespace FENDANIA.App.Web.Security
                 catch
                 {
                     // port busy -> try next
+                    try { listener.Close(); } catch { }
+                    listener = new HttpListener();
                 }
             }
 
