@@ -31,19 +31,24 @@ namespace FENDANIA.App.Web.Security
             public static void BringMainWindowToFrontIfVisible()
             {
                 var app = Application.Current;
-                var main = app?.MainWindow;
-                if (main is null || !main.IsVisible)
-                {
-                    return;
-                }
-                if (main.WindowState == WindowState.Minimized)
+                if (app is null)
                 {
                     return;
                 }
 
                 // WPF needs Dispatcher for window operations
-                app!.Dispatcher.Invoke(() =>
+                app.Dispatcher.Invoke(() =>
                 {
+                    var main = app.MainWindow;
+                    if (main is null || !main.IsVisible)
+                    {
+                        return;
+                    }
+                    if (main.WindowState == WindowState.Minimized)
+                    {
+                        return;
+                    }
+
                     // Temporarily flag as topmost then remove topmost flag to bring to front and focus
                     main.Topmost = true;
                     main.Activate();
