@@ -25,7 +25,7 @@ public sealed class SignIn
     public const string DesktopCallbackPath = "/desktop/callback";
     public const string DesktopProtocolCallback = "qi-desktop://callback";
     public const string ApiKeyHeader = "X-Api-Key";
-    public const string EmailClaim = ClaimTypes.Email;
+    public const string EmailClaim = "email";
     /// <summary>The loopback ports ApiClient offers the desktop sign-in.</summary>
     public const int FirstLoopbackPort = 7890, LastLoopbackPort = 7899;
     public static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(5);

@@ -80,12 +80,10 @@ namespace FENDANIA.App.Web.Security
                 var old = _current;
                 // Listeners are still notified when the user is unchanged, so Changed fires on
                 // every load and authentication, not only on a real change.
-                if (AreEqual(old, next))
+                if (!AreEqual(old, next))
                 {
-                    Changed?.Invoke(this, next);
-                    return;
+                    _current = next;
                 }
-                _current = next;
             }
 
             // Raised outside the lock so a handler that reads Current or triggers another load
@@ -128,7 +126,8 @@ namespace FENDANIA.App.Web.Security
             if (string.IsNullOrWhiteSpace(userId)) return null;
 
             // Email
-            var email = jwt.Claims.FirstOrDefault(x => x.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
+            var email = jwt.Claims.FirstOrDefault(x => x.Type == "email")?.Value
+                    ?? jwt.Claims.FirstOrDefault(x => x.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value;
 
             // User name / preferred username
             var userName = jwt.Claims.FirstOrDefault(x => x.Type == "preferred_username")?.Value
