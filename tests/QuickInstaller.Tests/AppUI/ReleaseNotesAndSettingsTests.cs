@@ -79,7 +79,7 @@ public sealed class ReleaseNotesPresentationTests
         {
             root = Path.GetDirectoryName(root)!;
         }
-        var catalog = ReleaseNotesCatalogCodec.Parse(File.ReadAllBytes(Path.Combine(root, "018_FENDANIAApp", "src", "ReleaseNotes", "release-notes.json")));
+        var catalog = ReleaseNotesCatalogCodec.Parse(File.ReadAllBytes(Path.Combine(root, "FENDANIA.App", "src", "ReleaseNotes", "release-notes.json")));
 
         ReleaseNotesCatalogRules.SelectForBuild(catalog, ReleaseNotesChannel.Release, "1.0.0.0").Version.ShouldBe("1.0.0.0");
         Should.Throw<InvalidOperationException>(() => ReleaseNotesCatalogRules.SelectForBuild(catalog, ReleaseNotesChannel.Release, "0.9.0.0"));

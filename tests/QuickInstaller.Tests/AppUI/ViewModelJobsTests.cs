@@ -16,7 +16,7 @@ namespace QuickInstaller.Tests.AppUI;
 public sealed class InstallObservationTests
 {
     /// <summary>
-    /// The portable row's install observation on the model it is built on: 016's rows and pages
+    /// The portable row's install observation on the model it is built on: FENDANIA.App.UI's rows and pages
     /// implement IBusyModel, whose WPF Visibility members keep them from loading on Linux.
     /// </summary>
     private sealed class PortableRow : PortableAppModel, IAppRowViewModel

@@ -57,10 +57,10 @@ public class LocTests
         {
             root = Path.GetDirectoryName(root)!;
         }
-        var provider = new JsonLanguageProvider { LanguageFolder = Path.Combine(root, "018_FENDANIAApp", "src", "Languages") };
+        var provider = new JsonLanguageProvider { LanguageFolder = Path.Combine(root, "FENDANIA.App", "src", "Languages") };
         provider.CurrentCulture = provider.ResolveInitialCulture("en");
         Loc.Init(provider);
-        var keys = Directory.EnumerateDirectories(root, "0*")
+        var keys = Directory.EnumerateDirectories(root).Where(project => Directory.EnumerateFiles(project, "*.csproj").Any())
             .SelectMany(project => Directory.EnumerateFiles(project, "*.cs", SearchOption.AllDirectories))
             .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Loc\.Get\(\s*""([^""]+)""").Select(match => match.Groups[1].Value))
@@ -97,7 +97,7 @@ public class ThemeResourceTests
         var output = Path.GetRelativePath(Path.Combine(root, "tests", "QuickInstaller.Tests"), tests);
 
         // WpfThemeManager loads pack://application:,,,/QuickInstaller;component/Themes/BuiltIn/….
-        CompiledPages(Path.Combine(root, "018_FENDANIAApp", output, "QuickInstaller.dll"))
+        CompiledPages(Path.Combine(root, "FENDANIA.App", output, "QuickInstaller.dll"))
             .ShouldContain("themes/builtin/quickinstaller.light.baml");
         CompiledPages(Path.Combine(tests, "QI.IconPacks.dll")).ShouldContain("themes/generic.baml");
     }
