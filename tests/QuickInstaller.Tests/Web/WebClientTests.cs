@@ -147,7 +147,7 @@ public sealed class WebClientTests
             user.Current!.UserId.ShouldNotBeNullOrEmpty();
             user.Current.Email.ShouldNotBeNullOrEmpty();
 
-            // Submitting an app (A15) needs the signed-in user: the service answers the page to open.
+            // Submitting an app needs the signed-in user: the service answers the page to open.
             var (api, apiTokens) = CreateApiClient();
             apiTokens.Tokens = store.Tokens;
             var submission = await new SoftwareClient(api).PostSubmitAppRedirectAsync(new SubmitAppRequest("Tool", "Tool", "1.0", "Maker",
