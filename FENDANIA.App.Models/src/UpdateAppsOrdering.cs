@@ -50,8 +50,7 @@ namespace FENDANIA.App.Models
                 }
             }
 
-            IEnumerable<T> ordering = ordered;
-            return ordering.ToList();
+            return ordered;
         }
 
 		public static int Compare<T>(

@@ -285,7 +285,7 @@ public static class DownloadRepository
         {
             // A negative hrefIndex walks backward from the end of the search hit: -1 takes the
             // last "href" before it, and -2 the one before that.
-            line = content[..(searchPos + searchString.Length)].Trim(); ;
+            line = content[..(searchPos + searchString.Length)].Trim();
 
             for (int i = hrefIndex; i < 0; i++)
             {

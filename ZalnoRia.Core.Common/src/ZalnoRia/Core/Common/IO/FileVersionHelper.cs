@@ -517,7 +517,7 @@ namespace ZalnoRia.Core.Common.IO
                 return null;
             }
 
-            byte[] after = fileContent.GetAfter(position); ;
+            byte[] after = fileContent.GetAfter(position);
 
             if (after == null)
                 return null;
