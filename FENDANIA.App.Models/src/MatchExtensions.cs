@@ -54,24 +54,24 @@ public static class MatchExtensions
         // kind is left as is.
         if (!includeBetas)
         {
-            var list1 = list.Where(x => x.IsBeta).ToList();
-            var list2 = list.Where(x => !x.IsBeta).ToList();
-            if (list1.Any() && list2.Any())
+            var betas = list.Where(x => x.IsBeta).ToList();
+            var stableReleases = list.Where(x => !x.IsBeta).ToList();
+            if (betas.Any() && stableReleases.Any())
             {
-                var source = list1.Where(x => VersionExtensions.IsNewer(x.AppVersionFull, app.MatchVersion));
+                var newerBetas = betas.Where(x => VersionExtensions.IsNewer(x.AppVersionFull, app.MatchVersion));
                 // A stable release at or above the installed version is preferred. Otherwise a
                 // newer beta is taken, and failing that, the stable releases anyway.
-                if (list2.Any(x => VersionExtensions.IsNewer(x.AppVersionFull, app.MatchVersion) || app.MatchVersion.Equals(x.AppVersionFull)))
+                if (stableReleases.Any(x => VersionExtensions.IsNewer(x.AppVersionFull, app.MatchVersion) || app.MatchVersion.Equals(x.AppVersionFull)))
                 {
-                    list = list2;
+                    list = stableReleases;
                 }
-                else if (source.Any())
+                else if (newerBetas.Any())
                 {
-                    list = source.ToList();
+                    list = newerBetas.ToList();
                 }
                 else
                 {
-                    list = list2.ToList();
+                    list = stableReleases;
                 }
             }
         }

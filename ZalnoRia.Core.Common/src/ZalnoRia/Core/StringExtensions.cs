@@ -121,14 +121,14 @@ namespace ZalnoRia.Core
         public static int IndexOfAnyX(this string source, IList<string> values, int startIndex = 0, bool caseSensitive = false)
         {
             int pos = -1;
-            foreach (string stack in values)
+            foreach (string value in values)
             {
-                int num = IndexOfX(source, stack, startIndex, caseSensitive);
-                if (num != -1)
+                int index = IndexOfX(source, value, startIndex, caseSensitive);
+                if (index != -1)
                 {
-                    if (pos == -1 || num < pos)
+                    if (pos == -1 || index < pos)
                     {
-                        pos = num;
+                        pos = index;
                     }
                 }
             }
