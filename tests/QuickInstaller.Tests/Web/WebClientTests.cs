@@ -129,7 +129,7 @@ public sealed class WebClientTests
         Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
         try
         {
-            var login = OidcDesktopLogin.LoginAsync(_serviceUrl, QuickInstallerClientCredentials.ClientId, [7890, 7891, 7892, 7893, 7894, 7895, 7896, 7897, 7898, 7899],
+            var login = OidcDesktopLogin.LoginAsync(_serviceUrl, QuickInstallerClientCredentials.ClientId, [.. Enumerable.Range(SignIn.FirstLoopbackPort, SignIn.LastLoopbackPort - SignIn.FirstLoopbackPort + 1)],
                 TimeSpan.FromSeconds(30), NullLogger.Instance, CancellationToken.None);
             while (!File.Exists(opened))
             {
