@@ -65,5 +65,5 @@ public sealed partial class IconEx : IDisposable
 
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool DestroyIcon(nint icon);
+    internal static partial bool DestroyIcon(nint icon);
 }

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace ZalnoRia.Core.Windows.Drawing;
 
@@ -174,10 +173,7 @@ public static class ImageHelper
         }
         finally
         {
-            DestroyIcon(hIcon);
+            IconEx.DestroyIcon(hIcon);
         }
     }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool DestroyIcon(IntPtr hIcon);
 }
