@@ -13,7 +13,7 @@ public static class IOExtensions
     {
         if (string.IsNullOrWhiteSpace(filePath))
         {
-            filePath = ".";
+            filePath = string.Empty;
         }
 
         if (!string.IsNullOrWhiteSpace(filePath) && !string.IsNullOrWhiteSpace(combinePath))
@@ -25,7 +25,8 @@ public static class IOExtensions
             filePath = combinePath;
         }
 
-        return Path.GetFullPath(filePath);
+        // A blank filePath with no combinePath is the current folder.
+        return Path.GetFullPath(filePath.Length == 0 ? "." : filePath);
     }
 
     public static string? GetDirectoryPath(this string filePath)
