@@ -6,7 +6,7 @@ namespace ZalnoRia.Excel;
 
 public class Exporter
 {
-    public static void Export2Excel<T>(IEnumerable<T> list, string sheetTitle, string? saveToFileName = null, string[]? header = null)
+    public static string Export2Excel<T>(IEnumerable<T> list, string sheetTitle, string? saveToFileName = null, string[]? header = null)
     {
         // Use ClosedXML library
         using var worksheets = new ClosedXML.Excel.XLWorkbook();
@@ -39,6 +39,7 @@ public class Exporter
         sheet.Columns().AdjustToContents();
         var filepath = string.IsNullOrEmpty(saveToFileName) ? GetNewFile().FullName : saveToFileName!;
         worksheets.SaveAs(filepath);
+        return filepath;
     }
 
     static FileInfo GetNewFile()

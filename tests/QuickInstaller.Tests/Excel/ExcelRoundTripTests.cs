@@ -30,6 +30,17 @@ public class ExcelRoundTripTests
         {
             File.Delete(file);
         }
+
+        // Without a file name the workbook goes to a new temporary file, which is returned.
+        file = Exporter.Export2Excel([new AppRow("Tool", "1.0", 1)], "Apps");
+        try
+        {
+            Importer.ImportAsCommaLines(file).ShouldBe(["\"Tool\",\"1.0\",\"1\""]);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     [TestMethod]
