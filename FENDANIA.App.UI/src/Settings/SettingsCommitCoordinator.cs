@@ -171,7 +171,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
         {
             var failed = new SettingsCommitStatus(
                 revision,
-                revision - 1,
+                Status.CommittedRevision,
                 SettingsValidationState.NotValidated,
                 SettingsSaveState.Failed,
                 SettingsEffectState.NotRequired,
@@ -195,7 +195,7 @@ public sealed class SettingsCommitCoordinator<TSnapshot>
         {
             var invalid = new SettingsCommitStatus(
                 revision,
-                revision - 1,
+                Status.CommittedRevision,
                 SettingsValidationState.Invalid,
                 SettingsSaveState.Idle,
                 SettingsEffectState.NotRequired,

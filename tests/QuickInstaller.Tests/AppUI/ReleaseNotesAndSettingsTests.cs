@@ -147,6 +147,9 @@ public sealed class SettingsCommitTests
         result.Outcome.ShouldBe(SettingsCommitOutcome.EffectsFailed);
         result.Status.Save.ShouldBe(SettingsSaveState.Saved);
         result.Status.EffectFailures!.Single().Effect.ShouldBe(SettingsEffectId.ThemeAndColorMode);
+        // An unchanged and then an invalid commit leave the save, and so its retry, in place.
+        (await coordinator.CommitAsync(value => value)).Outcome.ShouldBe(SettingsCommitOutcome.NoChanges);
+        (await coordinator.CommitAsync(_ => -1, _ => SettingsValidationResult.Invalid("negative"))).Status.CommittedRevision.ShouldBe(1);
         failTheme = false;
         (await coordinator.RetryAsync()).Outcome.ShouldBe(SettingsCommitOutcome.Saved);
         (theme.Applied.Count, language.Applied.Count).ShouldBe((1, 1));
