@@ -85,8 +85,8 @@ internal sealed class InstallObservationTracker
                 await InstallReflectionWaiter.WaitAsync(beforeInstall, _observe, refresh, delay);
             if (observedChange)
             {
-                // The status text captured before the update is restored here.
-                _row.SWStatus.SetStatus(SWPackageStatus.NotChecked, swStatusText);
+                // The status and text captured before the update are restored here.
+                _row.SWStatus.SetStatus(swStatus, swStatusText);
                 return true;
             }
 

@@ -54,7 +54,8 @@ public sealed class InstallObservationTests
             var exe = Path.Combine(folder, "Tool.exe");
             File.Copy(typeof(SettingsModel).Assembly.Location, exe);
             var row = new PortableRow { InstallExecutable = exe };
-            row.SWStatus.StatusText = "Update available";
+            row.SWStatus.SetStatus(SWPackageStatus.MinorUpdateAvailable);
+            row.SWStatus.SetStatus(SWPackageStatus.Completed, "Installed"); // as the install left it
             var delays = new List<TimeSpan>();
             Task Delay(TimeSpan delay) { delays.Add(delay); return Task.CompletedTask; }
             Task Refresh() => row.RefreshAppValuesAsync(CancellationToken.None);
@@ -71,7 +72,8 @@ public sealed class InstallObservationTests
             File.Copy(typeof(ShouldBeTestExtensions).Assembly.Location, exe, true);
             (await tracker.VerifyAsync(Refresh, Delay)).ShouldBeTrue();
             delays.Count.ShouldBe(1);
-            (row.SWStatus.Status, row.SWStatus.StatusText).ShouldBe((SWPackageStatus.NotChecked, "Update available"));
+            // The row gets back what it showed; the update run then marks it up to date.
+            (row.SWStatus.Status, row.SWStatus.StatusText, row.SWStatus.UpdateState).ShouldBe((SWPackageStatus.Completed, "Installed", AppUpdateState.MinorUpdateAvailable));
             // Each snapshot is verified once.
             (await tracker.VerifyAsync(Refresh, Delay)).ShouldBeFalse();
         }
