@@ -289,13 +289,15 @@ public sealed partial class App : Application, IDisposable
                 return;
             }
 
-            _handlesException = true;
-            // This COM error code is swallowed without logging or shutdown.
+            // This COM error code is swallowed without logging or shutdown, and a later
+            // exception is still handled.
             if (e.Exception is COMException { ErrorCode: -2147221040 })
             {
                 e.Handled = true;
                 return;
             }
+
+            _handlesException = true;
 
             if (e.Exception is not NotImplementedException)
             {
