@@ -10,7 +10,8 @@ namespace ZalnoRia.Core.WPF;
 public static class MessageBoxExtensions
 {
     /// <summary>
-    /// Serializes message-box calls made from different threads.
+    /// Serializes message-box calls made from different threads. It is taken on the UI thread, so
+    /// no thread holds it while it waits for the dispatcher.
     /// </summary>
     private static readonly object LockObject = new();
 
@@ -37,9 +38,9 @@ public static class MessageBoxExtensions
 
     public static MessageBoxResult ShowMessageBox(this string message, string title, MessageBoxButton messageBoxButton, MessageBoxImage messageBoxImage)
     {
-        lock (LockObject)
+        return WpfHelper.Invoke(() =>
         {
-            return WpfHelper.Invoke(() =>
+            lock (LockObject)
             {
                 var activeForm = GetActive();
 
@@ -50,8 +51,8 @@ public static class MessageBoxExtensions
                     return MessageBox.Show(activeForm, message, title, messageBoxButton, messageBoxImage);
                 }
                 return MessageBox.Show(message, title, messageBoxButton, messageBoxImage);
-            }, DispatcherPriority.Normal);
-        }
+            }
+        }, DispatcherPriority.Normal);
     }
 
     public static void ShowErrorMessageBox(this Exception ex, bool getInnerMostEx = true, string? title = null)
@@ -59,12 +60,7 @@ public static class MessageBoxExtensions
         // By default this shows the full ToString of GetMostInnerException's result, stack trace
         // included. Passing false shows only the outer message.
         string msg = getInnerMostEx ? ex.GetMostInnerException().ToString() : ex.Message;
-        // Monitor locks are re-entrant, so taking LockObject here and again inside ShowMessageBox
-        // on the same thread does not deadlock.
-        lock (LockObject)
-        {
-            ShowMessageBox(msg, title, MessageBoxButton.OK, MessageBoxImage.Error);
-        }
+        ShowMessageBox(msg, title, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
     /// <summary>
