@@ -118,10 +118,10 @@ public static class IOExtensions
             return string.Empty;
         }
 
-        // The last dot anywhere in the path counts, including a dot in a folder name when the file
-        // itself has no extension.
+        // Only a dot after the last folder separator counts, so a dot in a folder name is no
+        // extension.
         int dotIndex = filePath.LastIndexOf('.');
-        if (dotIndex != -1)
+        if (dotIndex > filePath.LastIndexOfAny(['\\', '/']))
         {
             if (!includePeriod)
             {

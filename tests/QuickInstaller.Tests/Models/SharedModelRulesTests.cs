@@ -42,6 +42,18 @@ public class SharedModelRulesTests
     }
 
     [TestMethod]
+    public void The_download_file_name_takes_the_extension_of_the_installer_file_alone()
+    {
+        var package = Package(InstallPlatformType.x64, "2.1");
+        package.AppName = "Tool";
+        package.InstallerFile = "files/v2.1/Tool.msi";
+        Path.GetFileName(package.GetDownloadFileName("downloads")).ShouldBe("Tool_2.1_x64.msi");
+        package.InstallerFile = "files/v2.1/setup";
+        Path.GetFileName(package.GetDownloadFileName("downloads")).ShouldBe("Tool_2.1_x64");
+        ZalnoRia.Core.IOExtensions.GetExtension(@"c:\v1.2\setup").ShouldBe(string.Empty);
+    }
+
+    [TestMethod]
     public void InstallSwitch_CombinesScopeAndSilentSwitches()
     {
         var options = new InstallPackageOptions { SwitchLM = "/ALLUSERS", SwitchCU = "/CURRENTUSER", SilentSwitch = "/S", UpdateSilentSwitch = "/S /UPDATE" };

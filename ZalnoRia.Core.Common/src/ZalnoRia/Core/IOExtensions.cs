@@ -139,10 +139,9 @@ public static class IOExtensions
         if (string.IsNullOrEmpty(filePath))
             return string.Empty;
 
-        // The last dot anywhere in the string counts, so in "c:\v1.2\file" the extension found is
-        // ".2\file".
+        // Only a dot after the last folder separator counts, so "c:\v1.2\file" has no extension.
         int at = filePath.LastIndexOf('.');
-        if (at != -1)
+        if (at > filePath.LastIndexOfAny(['\\', '/']))
         {
             if (!includePeriod) at++;
             return filePath.Substring(at);
