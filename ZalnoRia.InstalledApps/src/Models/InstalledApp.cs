@@ -53,8 +53,8 @@ namespace ZalnoRia.InstalledApps.Models
             set
             {
                 // Confidence is reset only when the path actually changes; a blank path drops it
-                // to None and any other new path sets it to Provider, overwriting a higher level
-                // set earlier.
+                // to NotEstimated and any other new path sets it to Provider, overwriting a
+                // higher level set earlier.
                 if (!_installExecutable.EqualsX(value)) this.ExecutableAssociationConfidence = string.IsNullOrWhiteSpace(value) ? ExecutableAssociationConfidence.NotEstimated : ExecutableAssociationConfidence.Provider;
                 _installExecutable = value;
                 // Setting the path refreshes the version info, which in turn refreshes both
